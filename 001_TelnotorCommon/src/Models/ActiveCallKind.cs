@@ -1,0 +1,10 @@
+namespace Telnotor.Common.Models;
+
+/// <summary>
+/// Which kind of live call is in progress.
+/// </summary>
+public enum ActiveCallKind
+{
+    Meeting,
+    GroupCall,
+}

@@ -1,0 +1,12 @@
+namespace Telnotor.Common.enums;
+
+/// <summary>
+/// Outcome of asking to join a call in progress.
+/// </summary>
+public enum JoinCallRequestResult
+{
+    NoActiveCall,
+    HostUnavailable,
+    RequestSent,
+    AlreadyInCall,
+}

@@ -1,0 +1,15 @@
+namespace GarvaRio.Core.Updates;
+
+/// <summary>
+/// Differentiates "could not reach the server" from "server returned something unusable"
+/// (DD-1 §34.13).
+/// </summary>
+public enum FetchOutcome
+{
+    /// <summary>
+    /// Unreachable is member zero, so a default FetchOutcome means the server was not reached.
+    /// </summary>
+    Unreachable,
+    Invalid,
+    Verified,
+}
