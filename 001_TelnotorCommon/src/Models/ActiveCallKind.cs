@@ -7,4 +7,5 @@ public enum ActiveCallKind
 {
     Meeting,
     GroupCall,
+    Dm,
 }

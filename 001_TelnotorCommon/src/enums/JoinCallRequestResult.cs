@@ -9,4 +9,7 @@ public enum JoinCallRequestResult
     HostUnavailable,
     RequestSent,
     AlreadyInCall,
+    Joined,
+    WaitingForApproval,
+    OwnerOffline,
 }

@@ -44,7 +44,7 @@ namespace GarvaRio.Core.Records
         public FolderDto? Folder(Guid? id) => id is null ? null : Folders.FirstOrDefault(f => f.Id == id.Value);
         public CollectionDto? Collection(Guid? id) => id is null ? null : Collections.FirstOrDefault(c => c.Id == id.Value);
 
-        public string PathOf(Guid? workspaceId, Guid? folderId)
+        public string PathOf(Guid? workspaceId, Guid? folderId = null)
         {
             var ws = Workspace(workspaceId);
             // An unknown or null workspace yields an empty string even when the folder id

@@ -189,7 +189,7 @@ public static class CrashReporter
         if (result.IsOk) { TryDelete(file); return true; }
 
         // Permanent refusals are dropped too — the Portal enforces size and shape.
-        if (result.Outcome is SupportOutcome.TooLarge or SupportOutcome.BadRequest or SupportOutcome.Forbidden or SupportOutcome.NotFound)
+        if (result.Outcome is SupportOutcome.TooLarge or SupportOutcome.Invalid or SupportOutcome.Forbidden or SupportOutcome.NotAvailable)
             TryDelete(file);
         return false;
     }

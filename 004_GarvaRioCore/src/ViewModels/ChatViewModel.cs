@@ -247,7 +247,7 @@ public partial class ChatViewModel : ViewModelBase
     /// </summary>
     public bool ShowReadOnlyBanner => _userSession.IsReadOnly;
 
-    public GarvaRio.Core.Updates.UpdateBannerViewModel UpdateBar { get; } = new();
+    public GarvaRio.Core.Updates.UpdateBannerViewModel UpdateBar { get; }
 
     public string ReadOnlyBannerText
     {

@@ -17,6 +17,7 @@ public partial class MessageSearchViewModel : ViewModelBase
     private readonly IChatService _chat;
     private readonly IDispatcherService _dispatcher;
     private DateTime? _nextBefore;
+    public bool HasMore => _nextBefore != null;
     private string _lastQuery = string.Empty;
     private string _query = string.Empty;
     private bool _isBusy;

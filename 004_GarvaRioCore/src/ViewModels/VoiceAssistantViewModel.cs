@@ -318,8 +318,8 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
                 VoiceIntentKind.Help => new VoiceActionResult(true, VoiceStrings.Get("Help", Lang), VoiceStrings.Get("Help", Lang)),
                 VoiceIntentKind.ShowAllChats => await _actions.ShowAllChatsAsync(),
                 VoiceIntentKind.OpenCalendar => await _actions.OpenCalendarAsync(),
-                VoiceIntentKind.CallPerson => await _actions.StartCallAsync(intent.Entity!, withVideo: false, Lang),
-                VoiceIntentKind.VideoCallPerson => await _actions.StartCallAsync(intent.Entity!, withVideo: true, Lang),
+                VoiceIntentKind.CallPerson => await _actions.StartCallAsync(intent.Entity!, video: false, Lang),
+                VoiceIntentKind.VideoCallPerson => await _actions.StartCallAsync(intent.Entity!, video: true, Lang),
                 _ => new VoiceActionResult(false, VoiceStrings.Get("DidntGetThat", Lang))
             };
         }

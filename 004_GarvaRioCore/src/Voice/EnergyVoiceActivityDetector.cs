@@ -55,8 +55,8 @@ namespace GarvaRio.Core.Voice
             return new VadSnapshot(
                 SpeechDetected: _speechDetected,
                 TrailingSilence: TimeSpan.FromSeconds(_trailingSilenceFrames * FrameSamples / (double)SampleRate),
-                TotalLength: TimeSpan.FromSeconds(_totalFrames * FrameSamples / (double)SampleRate),
-                InputLevel: Math.Min(1.0, _lastRms / 3000.0));
+                TotalAudio: TimeSpan.FromSeconds(_totalFrames * FrameSamples / (double)SampleRate),
+                LastProbability: Math.Min(1.0, _lastRms / 3000.0));
         }
 
         private void RunFrame()

@@ -13,7 +13,7 @@ public sealed class LazyVoiceActivityDetector(Action<string>? logWarning = null)
             // The lock stops concurrent first calls from building two detectors; a failed Silero
             // load falls back to energy and is not retried.
             lock (_gate)
-                return _inner ??= SileroVoiceActivityDetector.TryCreate(logWarning)
+                return _inner ??= (IVoiceActivityDetector?)SileroVoiceActivityDetector.TryCreate(logWarning)
                     ?? new EnergyVoiceActivityDetector();
         }
     }

@@ -77,7 +77,7 @@ public sealed partial class NativeCallSession : ObservableObject
         // From a device this one has been moved away from, the join is a preview: the microphone
         // stays shut until the person asks to unmute. Asking permission here would hijack the new
         // device for nothing.
-        MicOn = !_session.IsAddedDevice;
+        MicOn = !CallIdentity.IsAddedDevice(_session.ParticipantIdentity);
         _engine.Connect(_session.Url, _session.Token, MicOn, _session.StartWithVideo);
     }
 
