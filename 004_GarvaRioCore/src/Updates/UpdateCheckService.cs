@@ -247,6 +247,78 @@ public sealed partial class UpdateCheckService : IDisposable
 
     // ------------------------------------------------------------------ download
 
+    /// <summary>
+    /// Downloads <see cref="ReleaseEntry.FileName"/> from <see cref="UpdateCheckOptions.DownloadBaseUrl"/>
+    /// into the platform's download directory, reporting progress 0..1, and keeps it only when its
+    /// size and SHA-256 match the signed entry. The bytes land in a <c>.part</c> file first, so a
+    /// file under the final name has always passed the check. Network and disk failures come back
+    /// as <see cref="UpdateDownload.Failure"/>; only the caller's cancellation throws.
+    /// </summary>
+    public async Task<UpdateDownload> DownloadAsync(ReleaseEntry release, IProgress<double>? progress,
+        CancellationToken ct = default)
+    {
+        // The same validity rule as discovery; it also keeps the file name inside the directory.
+        if (!ReleaseManifestVerifier.IsUsable(release))
+            return UpdateDownload.Failure("The update information is not valid, so nothing was downloaded.");
+
+        var target = Path.Combine(_platform.DownloadDirectory, release.FileName);
+        var partial = target + ".part";
+        try
+        {
+            Directory.CreateDirectory(_platform.DownloadDirectory);
+            using var response = await _http.GetAsync(new Uri(_options.DownloadBaseUrl, release.FileName),
+                HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false);
+            if (!response.IsSuccessStatusCode)
+            {
+                _logger.LogWarning($"[Update] download of {release.FileName}: HTTP {(int)response.StatusCode}");
+                return UpdateDownload.Failure("The update could not be downloaded. Please try again later.");
+            }
+            if (response.Content.Headers.ContentLength is long declared && declared != release.Size)
+            {
+                _logger.LogWarning($"[Update] {release.FileName} is {declared} bytes, the manifest says {release.Size}");
+                return UpdateDownload.Failure("The downloaded file is not the published update, so it was not run.");
+            }
+
+            await using (var source = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
+            await using (var file = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
+            {
+                var buffer = new byte[81920];
+                long received = 0;
+                int n;
+                progress?.Report(0);
+                while ((n = await source.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
+                {
+                    received += n;
+                    // More bytes than signed for can never pass the check; stop reading.
+                    if (received > release.Size) break;
+                    await file.WriteAsync(buffer.AsMemory(0, n), ct).ConfigureAwait(false);
+                    progress?.Report((double)received / release.Size);
+                }
+            }
+
+            if (!await FileMatchesAsync(partial, release, ct).ConfigureAwait(false))
+            {
+                _logger.LogWarning($"[Update] {release.FileName} failed its size or SHA-256 check");
+                TryDelete(partial);
+                return UpdateDownload.Failure("The downloaded file is not the published update, so it was not run.");
+            }
+            File.Move(partial, target, overwrite: true);
+            return UpdateDownload.Success(target);
+        }
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
+        {
+            TryDelete(partial);
+            throw;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or IOException or UnauthorizedAccessException
+                                       or OperationCanceledException)
+        {
+            _logger.LogWarning($"[Update] download of {release.FileName} failed: {ex.GetType().Name}: {ex.Message}");
+            TryDelete(partial);
+            return UpdateDownload.Failure("The update could not be downloaded. Please try again later.");
+        }
+    }
+
     private static async Task<bool> FileMatchesAsync(string path, ReleaseEntry release, CancellationToken ct)
     {
         try
