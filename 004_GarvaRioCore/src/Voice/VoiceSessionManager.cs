@@ -99,10 +99,11 @@ public sealed class VoiceSessionManager
                 }
             }
 
+            // Marked first, so whatever a failed start did open is stopped again.
+            captureStarted = true;
             try
             {
                 await _capture.StartAsync(OnPcm, ct);
-                captureStarted = true;
             }
             catch (OperationCanceledException) when (ct.IsCancellationRequested)
             {
