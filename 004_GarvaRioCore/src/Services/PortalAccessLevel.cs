@@ -14,4 +14,10 @@ public enum PortalAccessLevel
 
     /// <summary>Full shop portal.</summary>
     Full,
+
+    /// <summary>A registered, active seat on the free level.</summary>
+    Free,
+
+    /// <summary>No seat: not registered, or deactivated.</summary>
+    Unregistered,
 }

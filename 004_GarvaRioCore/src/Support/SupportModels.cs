@@ -148,3 +148,43 @@ internal sealed class SupportError
 {
     public string? Error { get; set; }
 }
+
+/// <summary>
+/// A new ticket, as the report form fills it. Kept as JSON in the pending-report queue until sent.
+/// </summary>
+public sealed class SupportTicketRequest
+{
+    /// <summary>"problem", "suggestion" or "change".</summary>
+    public string Type { get; set; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
+    public string Description { get; set; } = string.Empty;
+
+    /// <summary>A <see cref="SupportFrequency"/> value, problems only.</summary>
+    public string? Frequency { get; set; }
+
+    /// <summary>The log id that ties the ticket to this app's local logs.</summary>
+    public string? CorrelationId { get; set; }
+
+    public string Product { get; set; } = "chat";
+    public string AppVersion { get; set; } = string.Empty;
+    public string Platform { get; set; } = string.Empty;
+    public string OsVersion { get; set; } = string.Empty;
+    public string DeviceModel { get; set; } = string.Empty;
+}
+
+public sealed class SupportTicketList
+{
+    public List<SupportTicketSummary> Items { get; set; } = new();
+}
+
+/// <summary>A file attached to a ticket.</summary>
+public sealed class SupportAttachmentInfo
+{
+    public Guid Id { get; set; }
+
+    /// <summary>"screenshot", "logs" or "file".</summary>
+    public string Kind { get; set; } = string.Empty;
+
+    public string FileName { get; set; } = string.Empty;
+    public long Size { get; set; }
+}
