@@ -1,0 +1,234 @@
+using System.Reflection;
+using System.Security.Cryptography;
+using GarvaRio.Core.Data;
+using GarvaRio.Core.Interfaces;
+using GarvaRio.Core.Security;
+using GarvaRio.Core.Services;
+using GarvaRio.Core.ViewModels;
+using Microsoft.Data.Sqlite;
+using Telnotor.Common.Models;
+using Xunit;
+
+namespace GarvaRio.Tests;
+
+public class SecurityAndCardsTests
+{
+    // FieldCipher is process-wide: every test that needs it sets the same key and none unsets it,
+    // so tests of other classes running alongside see one consistent cipher.
+    private static readonly byte[] Key = RandomNumberGenerator.GetBytes(32);
+
+    static SecurityAndCardsTests() => FieldCipher.Configure(Key);
+
+    [Fact]
+    public void FieldCipher_RoundTrips_AndRejectsATamperedValue()
+    {
+        var stored = FieldCipher.Encrypt("meet at 5, door code 4411");
+
+        Assert.True(FieldCipher.IsEncrypted(stored));
+        Assert.DoesNotContain("4411", stored);
+        Assert.Equal("meet at 5, door code 4411", FieldCipher.Decrypt(stored));
+
+        var bytes = Convert.FromBase64String(stored[5..]);
+        bytes[^1] ^= 1;
+        Assert.Null(FieldCipher.Decrypt(stored[..5] + Convert.ToBase64String(bytes)));
+    }
+
+    [Fact]
+    public async Task EncryptedColumns_StoreCipherText_AndStillReadRowsWrittenInPlainText()
+    {
+        var folder = Directory.CreateTempSubdirectory("garvario-outbox-");
+        var dbPath = Path.Combine(folder.FullName, "outbox.db");
+        try
+        {
+            var store = new OutboxStore(dbPath);
+            var secret = new OutboxMessage { MessageId = Guid.NewGuid(), ConversationId = "new", Content = "salary figures" };
+            var legacy = new OutboxMessage { MessageId = Guid.NewGuid(), ConversationId = "legacy", Content = "x", QueuedAtUtc = secret.QueuedAtUtc.AddSeconds(1) };
+            await store.EnqueueAsync(secret);
+            await store.EnqueueAsync(legacy);
+
+            using (var raw = new SqliteConnection($"Data Source={dbPath};Pooling=False"))
+            {
+                raw.Open();
+                var read = raw.CreateCommand();
+                read.CommandText = "SELECT Content FROM Messages WHERE ConversationId = 'new'";
+                var onDisk = (string)read.ExecuteScalar()!;
+                Assert.True(FieldCipher.IsEncrypted(onDisk));
+                Assert.DoesNotContain("salary", onDisk);
+
+                // A row from before the key existed holds plain text.
+                var write = raw.CreateCommand();
+                write.CommandText = "UPDATE Messages SET Content = 'written before encryption' WHERE ConversationId = 'legacy'";
+                write.ExecuteNonQuery();
+            }
+
+            var pending = await store.GetPendingAsync();
+            Assert.Equal(new[] { "salary figures", "written before encryption" }, pending.Select(m => m.Content));
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            folder.Delete(recursive: true);
+        }
+    }
+
+    [Fact]
+    public void SafeAttachment_RefusesPrograms_AndKeepsHostileNamesInsideItsTempFolder()
+    {
+        Assert.True(SafeAttachment.IsRunnable("invoice.pdf.exe. "));
+        Assert.False(SafeAttachment.IsRunnable("invoice.pdf"));
+
+        var path = SafeAttachment.TempPathFor("abc123", "..\\..\\Startup/evil:run.bat");
+        var folder = Path.Combine(Path.GetTempPath(), "rnchat_files", "abc123");
+        Assert.Equal(Path.Combine(folder, "evil_run.bat"), path);
+    }
+
+    [Fact]
+    public void PollView_From_CountsPeopleNotBallots()
+    {
+        var ann = new PersonDto("ann", "Ann");
+        var bob = new PersonDto("bob", "Bob");
+        var dto = new PollDto(Guid.NewGuid(), "ann", "Lunch?", true, false,
+        [
+            new PollOptionDto(Guid.NewGuid(), "Pizza", [ann, bob]),
+            new PollOptionDto(Guid.NewGuid(), "Soup", [new PersonDto("ANN", "Ann")]),
+        ]);
+
+        var view = PollView.From(dto, "bob");
+
+        Assert.Equal(2, view.VoterCount);
+        Assert.Equal(new[] { 100, 50 }, view.Options.Select(o => o.Percent));
+    }
+
+    [Fact]
+    public void MeetingInviteContent_TryParse_ReturnsNullForAMalformedPayload()
+    {
+        Assert.Null(MeetingInviteContent.TryParse("{\"title\": \"Standup\", \"startUtc\": "));
+    }
+
+    [Fact]
+    public async Task PollEventService_VoteAsync_SendsTheSelectionAfterTheTap()
+    {
+        var chat = Fake.Of<IChatService>();
+        var sent = new List<Guid>();
+        var messageId = Guid.NewGuid();
+        var (pizza, soup) = (Guid.NewGuid(), Guid.NewGuid());
+        PollDto Poll(params Guid[] mine) => new(messageId, "ann", "Lunch?", true, false,
+        [
+            new PollOptionDto(pizza, "Pizza", mine.Contains(pizza) ? [new PersonDto("me", "Me")] : []),
+            new PollOptionDto(soup, "Soup", mine.Contains(soup) ? [new PersonDto("me", "Me")] : []),
+        ]);
+        chat.On("GetPollsAsync", _ => Task.FromResult<List<PollDto>?>([Poll(pizza)]));
+        chat.On("VotePollAsync", args =>
+        {
+            sent = (List<Guid>)args[1]!;
+            return Task.FromResult<PollDto?>(Poll(sent.ToArray()));
+        });
+        var session = Fake.Of<IUserSession>().On("get_CurrentUserId", _ => "me");
+        var service = new PollEventService(chat.Proxy, session.Proxy, Fake.InlineDispatcher());
+        var message = new ChatMessage { Id = messageId, Type = Telnotor.Common.enums.MessageType.Poll };
+
+        service.Attach([message]);
+        var soupOption = message.PollView!.Options.Single(o => o.OptionId == soup);
+        await service.VoteAsync(soupOption);
+
+        Assert.Equal(new[] { pizza, soup }, sent);
+        Assert.True(message.PollView!.Options.Single(o => o.OptionId == soup).IsMine);
+    }
+
+    [Fact]
+    public async Task ConversationMuteService_IsMuted_UntilTheTimedMuteEnds()
+    {
+        var now = new DateTime(2030, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+        var chat = Fake.Of<IChatService>().On("GetMutedConversationsAsync", _ => Task.FromResult<List<MutedConversation>?>(
+        [
+            new MutedConversation("bob", false, now.AddHours(1)),
+            new MutedConversation("team", true, null),
+        ]));
+        var mutes = new ConversationMuteService(chat.Proxy, () => now);
+        var changed = 0;
+        mutes.Changed += () => changed++;
+
+        await mutes.LoadAsync();
+
+        Assert.True(mutes.Supported);
+        Assert.Equal(1, changed);
+        Assert.True(mutes.IsMuted("BOB", out var until));
+        Assert.Equal(now.AddHours(1), until);
+        Assert.True(mutes.AnyTimed);
+
+        now = now.AddHours(1);
+        Assert.False(mutes.IsMuted("bob", out _));
+        Assert.False(mutes.AnyTimed);
+        Assert.True(mutes.IsMuted("team", out var forever));
+        Assert.Null(forever);
+    }
+
+    [Fact]
+    public void ActiveCallBar_ShowsTheCallOfTheSelectedRow_AsTheStoreChanges()
+    {
+        var store = new ActiveCallsStore(() => Task.FromResult(new List<ActiveCallDto>()));
+        var bar = new ActiveCallBarViewModel(store, () => "me", action => action());
+        ActiveCallDto? joined = null;
+        bar.JoinRequested += call => { joined = call; return Task.CompletedTask; };
+
+        bar.ChatRowId = "bob";
+        Assert.False(bar.IsVisible);
+
+        var call = new ActiveCallDto
+        {
+            Kind = ActiveCallKind.Dm, CallKey = "dm:1", Title = "Bob", ConversationId = "bob_me", ParticipantCount = 1,
+            Participants = [new ActiveCallParticipant { UserId = "bob", DisplayName = "Bob" }],
+        };
+        store.Apply(new ActiveCallDto { Kind = ActiveCallKind.GroupCall, CallKey = "group:team", ConversationId = "team", IsGroupConversation = true });
+        store.Apply(call);
+
+        Assert.True(bar.IsVisible);
+        Assert.Same(call, bar.Item!.Call);
+        bar.JoinCommand.Execute(null);
+        Assert.Same(call, joined);
+
+        store.Remove("dm:1");
+        Assert.False(bar.IsVisible);
+    }
+
+    /// <summary>
+    /// Stand-ins for the app's interfaces: a call goes to the handler set for its method name;
+    /// any other call returns a finished task with a default result. Event handlers are ignored.
+    /// </summary>
+    public class Fake : DispatchProxy
+    {
+        private readonly Dictionary<string, Func<object?[], object?>> _handlers = new();
+
+        public static Fake<T> Of<T>() where T : class => new(DispatchProxy.Create<T, Fake>());
+
+        public static IDispatcherService InlineDispatcher()
+            => Of<IDispatcherService>().On("Invoke", args => { ((Action)args[0]!)(); return null; }).Proxy;
+
+        internal void Set(string method, Func<object?[], object?> handler) => _handlers[method] = handler;
+
+        protected override object? Invoke(MethodInfo? method, object?[]? args)
+        {
+            if (_handlers.TryGetValue(method!.Name, out var handler)) return handler(args ?? []);
+            var type = method.ReturnType;
+            if (type == typeof(Task)) return Task.CompletedTask;
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(Task<>))
+            {
+                var result = type.GetGenericArguments()[0];
+                return typeof(Task).GetMethod(nameof(Task.FromResult))!.MakeGenericMethod(result)
+                    .Invoke(null, [result.IsValueType ? Activator.CreateInstance(result) : null]);
+            }
+            return type.IsValueType && type != typeof(void) ? Activator.CreateInstance(type) : null;
+        }
+    }
+
+    public sealed class Fake<T>(T proxy) where T : class
+    {
+        public T Proxy { get; } = proxy;
+
+        public Fake<T> On(string method, Func<object?[], object?> handler)
+        {
+            ((Fake)(object)Proxy).Set(method, handler);
+            return this;
+        }
+    }
+}
