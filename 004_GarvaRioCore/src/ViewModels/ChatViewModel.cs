@@ -36,6 +36,150 @@ public partial class ChatViewModel : ViewModelBase
     private readonly IAppLifecycleService _appLifecycle;
     private readonly PhotoCacheService _photoCache;
     private readonly IOutboxStore _outbox;
+
+    /// <summary>
+    /// Built once per sign-in by the container, after the session holds the user: every
+    /// parameter is registered by both apps. Wires the commands and the service events, then
+    /// starts the hub connection and the first load.
+    /// </summary>
+    public ChatViewModel(
+        IAudioService audioService,
+        INotificationService notificationService,
+        IChatService chatService,
+        ICallService callService,
+        IDispatcherService dispatcher,
+        IFileService fileService,
+        IUserSession userSession,
+        IDialogService dialogService,
+        ILocalDatabaseService localDb,
+        IConnectivityService connectivity,
+        Telnotor.Identity.Client.TelnotorAuthClient authClient,
+        IAppLifecycleService appLifecycle,
+        PhotoCacheService photoCache,
+        IOutboxStore outbox,
+        FeatureAccessService features,
+        ILocalDataEraser localDataEraser,
+        GarvaRio.Core.Updates.UpdateBannerViewModel updateBar)
+    {
+        _audioService = audioService;
+        _notificationService = notificationService;
+        _chatService = chatService;
+        _callService = callService;
+        _dispatcher = dispatcher;
+        _fileService = fileService;
+        _userSession = userSession;
+        _dialogService = dialogService;
+        _localDb = localDb;
+        _connectivity = connectivity;
+        _authClient = authClient;
+        _appLifecycle = appLifecycle;
+        _photoCache = photoCache;
+        _outbox = outbox;
+        _features = features;
+        _localDataEraser = localDataEraser;
+        UpdateBar = updateBar;
+        // Neither app registers these two; each wraps this chat service for this view model.
+        _pollEvents = new PollEventService(chatService, userSession, dispatcher);
+        _muteService = new ConversationMuteService(chatService);
+
+        // The first collection is hooked here; the CurrentMessages setter swaps the hook later.
+        _currentMessages.CollectionChanged += OnCurrentMessagesCollectionChanged;
+
+        // Composer. The CanExecute of these follows the session rights; OnAccessChanged re-queries them.
+        SendMessageCommand = new AsyncRelayCommand<object?>(SendMessageAsync, CanSendMessage);
+        ShowEmojiPickerCommand = new RelayCommand<object?>(ShowEmojiPicker);
+        AttachFileCommand = new RelayCommand<object?>(AttachFileFromCommand, CanAttachFile);
+        RemoveAttachmentCommand = new RelayCommand<object?>(RemoveAttachment);
+        CancelActionCommand = new RelayCommand<object?>(CancelAction);
+
+        // Chat list and groups.
+        CreateGroupCommand = new RelayCommand<object?>(CreateGroup, CanCreateGroup);
+        DeleteChatCommand = new RelayCommand<ChatUser?>(DeleteChat);
+        ClearChatCommand = new AsyncRelayCommand<ChatUser?>(ClearChatAsync);
+        ApplyFilterCommand = new RelayCommand<string?>(filter => SetFilterType(filter ?? "All"));
+        ToggleInfoCommand = new RelayCommand<object?>(ToggleInfo);
+        AddMemberCommand = new RelayCommand<object?>(AddMember, CanAddMember);
+        RemoveMemberCommand = new RelayCommand<ChatUser?>(RemoveMember, CanRemoveMember);
+        FileChatCommand = new RelayCommand<ChatUser?>(FileChat);
+
+        // Mutes. A null parameter means the open chat.
+        MuteFor1HourCommand = new AsyncRelayCommand<ChatUser?>(MuteFor1HourAsync);
+        MuteFor8HoursCommand = new AsyncRelayCommand<ChatUser?>(MuteFor8HoursAsync);
+        MuteFor1WeekCommand = new AsyncRelayCommand<ChatUser?>(MuteFor1WeekAsync);
+        MuteUntilUnmutedCommand = new AsyncRelayCommand<ChatUser?>(MuteUntilUnmutedAsync);
+        UnmuteCommand = new AsyncRelayCommand<ChatUser?>(UnmuteChatAsync);
+
+        // Poll and event cards.
+        VotePollCommand = new AsyncRelayCommand<PollOptionView?>(VotePollAsync, CanVotePoll);
+        ClosePollCommand = new AsyncRelayCommand<ChatMessage?>(ClosePollAsync);
+        EventGoingCommand = new AsyncRelayCommand<ChatMessage?>(RespondGoingAsync);
+        EventMaybeCommand = new AsyncRelayCommand<ChatMessage?>(RespondMaybeAsync);
+        EventNotGoingCommand = new AsyncRelayCommand<ChatMessage?>(RespondNotGoingAsync);
+        CancelEventCommand = new AsyncRelayCommand<ChatMessage?>(CancelEventAsync);
+
+        // Message actions.
+        ToggleFullMessageCommand = new RelayCommand<ChatMessage?>(ToggleFullMessage);
+        ReplyCommand = new RelayCommand<ChatMessage?>(Reply);
+        ShowMessageInfoCommand = new RelayCommand<ChatMessage?>(ShowMessageInfo);
+        EditCommand = new RelayCommand<ChatMessage?>(Edit);
+        DeleteMessageCommand = new AsyncRelayCommand<ChatMessage?>(DeleteMessageAsync, CanDeleteMessage);
+        ReactCommand = new AsyncRelayCommand<ReactionCommandArgs?>(ReactAsync, CanReact);
+        ReactToChipCommand = new AsyncRelayCommand<ReactionGroup?>(ReactToChipAsync, CanReactToChip);
+        ForwardCommand = new AsyncRelayCommand<ChatMessage?>(ForwardAsync);
+        GoToMessageCommand = new RelayCommand<ChatMessage?>(GoToMessage);
+
+        // Voice notes and files.
+        StartRecordingCommand = new RelayCommand(StartRecording);
+        StopRecordingCommand = new AsyncRelayCommand(StopAndSendRecordingAsync);
+        CancelRecordingCommand = new AsyncRelayCommand(CancelRecordingAsync);
+        PlayAudioCommand = new AsyncRelayCommand<ChatMessage?>(PlayAudioAsync);
+        OpenFileCommand = new AsyncRelayCommand<ChatMessage?>(OpenFileAsync);
+
+        // Pins.
+        TogglePinCommand = new AsyncRelayCommand<ChatMessage?>(TogglePinAsync);
+        NextPinCommand = new RelayCommand(NextPin);
+        OpenPinCommand = new RelayCommand(OpenCurrentPin);
+        UnpinCurrentCommand = new AsyncRelayCommand(UnpinCurrentAsync);
+
+        // Profile and status.
+        ChangeProfilePictureCommand = new RelayCommand<object?>(ChangeProfilePicture);
+        ChangeStatusCommand = new AsyncRelayCommand<UserStatus>(ChangeStatusAsync);
+        SetStatusMessageCommand = new AsyncRelayCommand(SetStatusMessageAsync);
+        ClearStatusMessageCommand = new AsyncRelayCommand(ClearStatusMessageAsync);
+        LogoutCommand = new AsyncRelayCommand(LogoutAsync);
+
+        // Hub pushes. Every handler marshals to the dispatcher itself.
+        _chatService.MessageReceived += OnMessageReceived;
+        _chatService.GroupMessageReceived += OnGroupMessageReceived;
+        _chatService.UserStatusChanged += OnUserStatusChanged;
+        _chatService.StatusMessageChanged += OnStatusMessageChanged;
+        _chatService.GroupCreated += OnGroupCreated;
+        _chatService.MemberAdded += OnMemberAdded;
+        _chatService.MemberRemoved += OnMemberRemoved;
+        _chatService.MessageDeleted += OnMessageDeleted;
+        _chatService.MessageEdited += OnMessageEdited;
+        _chatService.MessageReactionsChanged += OnMessageReactionsChanged;
+        _chatService.ConversationRead += OnConversationRead;
+        _chatService.PinsChanged += OnPinsChanged;
+        _chatService.ProfilePictureUpdated += OnProfilePictureUpdated;
+        _chatService.Reconnected += OnChatReconnected;
+
+        _connectivity.ConnectivityChanged += OnConnectivityChanged;
+        _muteService.Changed += OnMutesChanged;
+        _features.FeaturesChanged += OnFeaturesChanged;
+        _userSession.AccessChanged += OnAccessChanged;
+
+        _audioService.RecordingProgressChanged += OnRecordingTimeChanged;
+        _audioService.PlaybackProgressChanged += OnPlaybackPositionChanged;
+        _audioService.PlaybackDurationAvailable += OnPlaybackDurationChanged;
+        _audioService.PlaybackStopped += OnPlaybackEnded;
+
+        // Scheduled and saved messages, then the connection and the first load: cached contacts
+        // first, then the hub.
+        InitScheduledAndSaved();
+        _ = InitializeConnectionAndUsersAsync();
+    }
+
     private ChatMessage? _currentlyPlayingMessage;
     private int _conversationLoadVersion;
     private bool _isInfoOpen;
@@ -1402,7 +1546,7 @@ public partial class ChatViewModel : ViewModelBase
         await _outbox.EnqueueAsync(new GarvaRio.Core.Data.OutboxMessage
         {
             MessageId = newMessage.Id,
-            ConversationId = SelectedChatUser.StringId,
+            ConversationId = conversationId2,
             RecipientId = SelectedChatUser.IsGroup ? null : SelectedChatUser.StringId,
             IsGroup = SelectedChatUser.IsGroup,
             SenderId = _userSession.CurrentUserId,
