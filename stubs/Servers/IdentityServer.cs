@@ -232,8 +232,11 @@ public sealed class IdentityServer
         return Results.Json(body);
     }
 
-    private string Sign(string audience, DateTime now, TimeSpan lifetime, Dictionary<string, object> claims) =>
-        _tokens.CreateToken(new SecurityTokenDescriptor
+    private string Sign(string audience, DateTime now, TimeSpan lifetime, Dictionary<string, object> claims)
+    {
+        // Each token its own id, so two issued in the same second still differ.
+        claims["jti"] = NewHandle();
+        return _tokens.CreateToken(new SecurityTokenDescriptor
         {
             Issuer = Issuer,
             Audience = audience,
@@ -243,6 +246,7 @@ public sealed class IdentityServer
             Claims = claims,
             SigningCredentials = new SigningCredentials(_key, SecurityAlgorithms.RsaSha256),
         });
+    }
 
     private IResult UserInfo(ClaimsPrincipal principal)
     {
