@@ -59,8 +59,8 @@ public static class StubServers
     }
 
     /// <summary>
-    /// An app with no ambient configuration, listening on the configured address (scheme, host and
-    /// port of it) or on a free loopback port.
+    /// An app rooted beside the program (no file watchers), quiet below warnings, listening on the
+    /// configured address (its scheme, host and port) or on a free loopback port.
     /// </summary>
     private static WebApplicationBuilder CreateBuilder(string? url)
     {
