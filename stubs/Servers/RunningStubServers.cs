@@ -8,13 +8,15 @@ public sealed class RunningStubServers : IAsyncDisposable
     private readonly IReadOnlyList<WebApplication> _apps;
 
     internal RunningStubServers(IReadOnlyList<WebApplication> apps, string apiBaseUrl, string identityAuthority,
-        string aiGatewayUrl, IdentityServer identity, UserDirectory users)
+        string aiGatewayUrl, string portalApiUrl, IdentityServer identity, PortalServer portal, UserDirectory users)
     {
         _apps = apps;
         ApiBaseUrl = apiBaseUrl;
         IdentityAuthority = identityAuthority;
         AiGatewayUrl = aiGatewayUrl;
+        PortalApiUrl = portalApiUrl;
         Identity = identity;
+        Portal = portal;
         Users = users;
     }
 
@@ -27,7 +29,13 @@ public sealed class RunningStubServers : IAsyncDisposable
     /// <summary>For the app's AiGatewayUrl.</summary>
     public string AiGatewayUrl { get; }
 
+    /// <summary>For the app's PortalApiUrl.</summary>
+    public string PortalApiUrl { get; }
+
     public IdentityServer Identity { get; }
+
+    /// <summary>The billing stand-in, for a test that switches a user to paid.</summary>
+    public PortalServer Portal { get; }
 
     public UserDirectory Users { get; }
 

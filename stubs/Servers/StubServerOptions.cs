@@ -14,6 +14,9 @@ public sealed class StubServerOptions
     /// <summary>The AI gateway (the app's AiGatewayUrl).</summary>
     public string? AiGatewayUrl { get; set; }
 
+    /// <summary>The portal (the app's PortalApiUrl).</summary>
+    public string? PortalApiUrl { get; set; }
+
     /// <summary>The user the identity stand-in signs in, by id or email (Identity:SignInAs); null: the first user.</summary>
     public string? SignInAs { get; set; }
 

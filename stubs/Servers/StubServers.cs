@@ -2,8 +2,7 @@
 //   chat server      (ApiBaseUrl)          ChatApi + ChatHub
 //   identity server  (Identity:Authority)  IdentityServer
 //   AI gateway       (AiGatewayUrl)        AiGateway
-//   portal           (PortalApiUrl)        not yet: its stand-in comes with the PortalApiService client,
-//                                          as one more app started here.
+//   portal           (PortalApiUrl)        PortalServer
 // Used by Program (command line) and by tests (free loopback ports).
 using System.Net;
 using Microsoft.AspNetCore.DataProtection;
@@ -48,8 +47,15 @@ public static class StubServers
             AiGateway.Map(aiApp);
             string aiGatewayUrl = await StartAsync(aiApp, apps, options.AiGatewayUrl, ct);
 
+            var portal = new PortalServer(users);
+            var portalBuilder = CreateBuilder(options.PortalApiUrl);
+            portal.AddServices(portalBuilder, identity);
+            var portalApp = portalBuilder.Build();
+            portal.Map(portalApp);
+            string portalApiUrl = await StartAsync(portalApp, apps, options.PortalApiUrl, ct);
+
             return new RunningStubServers(apps, apiBaseUrl.EndsWith('/') ? apiBaseUrl : apiBaseUrl + "/",
-                authority, aiGatewayUrl, identity, users);
+                authority, aiGatewayUrl, portalApiUrl, identity, portal, users);
         }
         catch
         {

@@ -89,6 +89,22 @@ public class SignInAndChatTests : IAsyncLifetime
         }
     }
 
+    [Fact]
+    public async Task RegistrationGate_RefusesTheUnpaidSeat_AndAllowsItOnceTheTestSwitchesItToPaid()
+    {
+        var chiara = _servers.Users.Users[2];
+        var gate = new PortalRegistrationGate(new PortalApiService(_servers.PortalApiUrl, await SignInAsync(chiara), new NullLogger()));
+
+        var unpaid = await gate.EvaluateAsync();
+        Assert.False(unpaid.Allowed);
+        Assert.Equal(PortalRegistrationGate.SubscriptionEndedMessage, unpaid.FailureMessage);
+
+        _servers.Portal.MarkPaid(chiara.Id, "Business");
+        var paid = await gate.EvaluateAsync();
+        Assert.True(paid.Allowed);
+        Assert.Equal(PortalAccessLevel.Full, paid.Status!.EffectiveAccessLevel);
+    }
+
     private TelnotorAuthClient NewAuthClient(ITokenStore store)
     {
         var browser = new LoopbackSystemBrowser("GarvaRio");
