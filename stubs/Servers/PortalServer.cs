@@ -107,12 +107,12 @@ public sealed class PortalServer
         });
     }
 
-    private async Task<IResult> CreateTicketAsync(HttpContext http)
+    private async Task<IResult> CreateTicketAsync(HttpRequest http)
     {
-        var request = await JsonSerializer.DeserializeAsync<TicketRequest>(http.Request.Body, Json);
+        var request = await JsonSerializer.DeserializeAsync<TicketRequest>(http.Body, Json);
         if (request is null || string.IsNullOrWhiteSpace(request.Title) || string.IsNullOrWhiteSpace(request.Type))
             return Results.BadRequest(new { error = "A ticket needs a type and a title." });
-        var ticket = new Ticket(Guid.NewGuid(), $"T-{Interlocked.Increment(ref _lastTicketNumber):D4}", Caller(http), request, DateTimeOffset.UtcNow);
+        var ticket = new Ticket(Guid.NewGuid(), $"T-{Interlocked.Increment(ref _lastTicketNumber):D4}", Caller(http.HttpContext), request, DateTimeOffset.UtcNow);
         _tickets[ticket.Id] = ticket;
         return Results.Json(ticket.Summary(), Json);
     }
@@ -154,7 +154,7 @@ public sealed class PortalServer
 
         public Guid Id => id;
         public Guid OwnerId => ownerId;
-        public DateTimeOffset CreatedAt => createdAt;
+        public DateTimeOffset CreatedAt { get; } = createdAt;
 
         public void AddEvent(TicketEvent e) { lock (_events) { _events.Add(e); _updatedAt = e.At; } }
 
@@ -163,7 +163,7 @@ public sealed class PortalServer
         public object Summary()
         {
             lock (_events)
-                return new { id, number, type = request.Type, title = request.Title, status = "new", product = request.Product ?? "chat", createdAt, updatedAt = _updatedAt };
+                return new { id, number, type = request.Type, title = request.Title, status = "new", product = request.Product ?? "chat", createdAt = CreatedAt, updatedAt = _updatedAt };
         }
 
         public object Detail()
@@ -173,7 +173,7 @@ public sealed class PortalServer
                 {
                     id, number, type = request.Type, title = request.Title, description = request.Description ?? string.Empty,
                     status = "new", product = request.Product ?? "chat", frequency = request.Frequency,
-                    appVersion = request.AppVersion, platform = request.Platform, createdAt, updatedAt = _updatedAt,
+                    appVersion = request.AppVersion, platform = request.Platform, createdAt = CreatedAt, updatedAt = _updatedAt,
                     events = _events.ToArray(), attachments = _attachments.ToArray(),
                 };
         }
