@@ -18,6 +18,7 @@ namespace GarvaRio.Tests;
 /// honours); then chat through SignalRChatService against the chat stand-in. The stand-ins run
 /// in-process on free loopback ports.
 /// </summary>
+[Collection("SignalRChatService.ApiBaseUrl")]
 public class SignInAndChatTests : IAsyncLifetime
 {
     private RunningStubServers _servers = null!;
@@ -125,7 +126,7 @@ public class SignInAndChatTests : IAsyncLifetime
     /// <summary>A browser that never comes back ends the sign-in here, not after its 5 minutes.</summary>
     private static CancellationToken Bounded() => new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token;
 
-    private static string FollowRedirectsScript()
+    internal static string FollowRedirectsScript()
     {
         for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
         {

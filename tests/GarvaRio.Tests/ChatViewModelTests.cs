@@ -1,0 +1,314 @@
+using System.Collections;
+using System.Collections.Concurrent;
+using GarvaRio.Core.Auth;
+using GarvaRio.Core.Interfaces;
+using GarvaRio.Core.Services;
+using GarvaRio.Core.Updates;
+using GarvaRio.Core.ViewModels;
+using GarvaRio.Stubs.Servers;
+using GarvaRio.WPF.Security;
+using GarvaRio.WPF.Services;
+using IdentityModel.OidcClient;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging.Abstractions;
+using Telnotor.Common.Models;
+using Telnotor.Identity.Client;
+using Telnotor.Identity.Client.Wpf;
+using Xunit;
+using Fake = GarvaRio.Tests.SecurityAndCardsTests.Fake;
+
+namespace GarvaRio.Tests;
+
+/// <summary>
+/// The chat as the apps start it after sign-in: ChatViewModel resolved from a container registered
+/// like theirs (the real SignalRChatService, LocalDatabaseService, OutboxStore, TelnotorAuthClient,
+/// UserSession), with small stand-ins for what the platform supplies, against the chat stand-in.
+/// The call hub is a stand-in that connects at once (SignalRCallService is not here yet). The
+/// local cache lives under LocalApplicationData, pointed at a temp folder for this process.
+/// </summary>
+// SignalRChatService.ApiBaseUrl is process-wide: the classes that set it run one after another.
+[Collection("SignalRChatService.ApiBaseUrl")]
+public sealed class ChatViewModelTests : IAsyncLifetime
+{
+    private static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
+    private readonly UiThread _ui = new();
+    private readonly List<Func<Task>> _stops = new();
+    private RunningStubServers _servers = null!;
+
+    static ChatViewModelTests()
+    {
+        var dataHome = Directory.CreateTempSubdirectory("garvario-chat-").FullName;
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(dataHome, recursive: true);
+    }
+
+    public async Task InitializeAsync()
+    {
+        Environment.SetEnvironmentVariable("BROWSER", SignInAndChatTests.FollowRedirectsScript());
+        _servers = await StubServers.StartAsync(new StubServerOptions());
+        SignalRChatService.ApiBaseUrl = _servers.ApiBaseUrl;
+        ChatMessage.ApiBaseUrl = _servers.ApiBaseUrl;
+    }
+
+    public async Task DisposeAsync()
+    {
+        foreach (var stop in _stops) await stop();
+        await _servers.DisposeAsync();
+        _ui.Dispose();
+    }
+
+    [Fact]
+    public async Task TheChat_LoadsAfterConnecting_SendsToTheOtherUser_AndShowsOrCountsWhatArrives()
+    {
+        var (asha, ben, chiara) = (_servers.Users.Users[0], _servers.Users.Users[1], _servers.Users.Users[2]);
+        var benChat = await ConnectAsync(ben);
+        var chiaraChat = await ConnectAsync(chiara);
+        await benChat.SendDirectMessageAsync(ben.Id.ToString(), asha.Id.ToString(), "Morning, Asha");
+        await chiaraChat.SendDirectMessageAsync(chiara.Id.ToString(), asha.Id.ToString(), "Hi from Chiara");
+        var benGot = new TaskCompletionSource<ChatMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+        benChat.MessageReceived += m => benGot.TrySetResult(m);
+
+        var (services, chat) = await StartChatAsync(asha);
+
+        // The list comes from the hub: both people who wrote, the group, never Asha herself.
+        await OpenAsync(chat, ben, "Morning, Asha", ben, chiara);
+        var chiaraRow = await _ui.Read(() => chat.FilteredChats.Single(c => c.StringId == chiara.Id.ToString()));
+
+        await SendAsync(chat, "Hello Ben");
+        var sent = await benGot.Task.WaitAsync(Bound);
+        Assert.Equal((asha.Id, "Hello Ben"), (sent.SenderId, sent.Content));
+        var stored = (await services.GetRequiredService<ILocalDatabaseService>().GetMessagesAsync(sent.ConversationId))
+            .Single(m => m.Id == sent.Id);
+        Assert.False(stored.IsSyncPending);
+        Assert.Equal(0, await services.GetRequiredService<IOutboxStore>().CountAsync());
+
+        await benChat.SendDirectMessageAsync(ben.Id.ToString(), asha.Id.ToString(), "Are you there?");
+        await Eventually(() => chat.CurrentMessages.Any(m => m.Content == "Are you there?"));
+        await chiaraChat.SendDirectMessageAsync(chiara.Id.ToString(), asha.Id.ToString(), "Lunch at one?");
+        await Eventually(() => chiaraRow.UnreadCount == 1);
+        Assert.DoesNotContain(await _ui.Read(() => chat.CurrentMessages.ToList()), m => m.Content == "Lunch at one?");
+        Assert.Empty(_ui.Faults);
+    }
+
+    [Fact]
+    public async Task AFailedSend_IsKeptInTheOutbox_AndSentWhenTheChatStartsAgain()
+    {
+        var (asha, ben) = (_servers.Users.Users[0], _servers.Users.Users[1]);
+        var benChat = await ConnectAsync(ben);
+        await benChat.SendDirectMessageAsync(ben.Id.ToString(), asha.Id.ToString(), "Ping");
+        var benGot = new TaskCompletionSource<ChatMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+        benChat.MessageReceived += m => benGot.TrySetResult(m);
+
+        var (services, chat) = await StartChatAsync(asha);
+        await OpenAsync(chat, ben, "Ping", ben);
+        await services.GetRequiredService<IChatService>().DisconnectAsync();
+
+        await SendAsync(chat, "Sent while the hub was down");
+
+        var queued = Assert.Single(await services.GetRequiredService<IOutboxStore>().GetPendingAsync());
+        var localDb = services.GetRequiredService<ILocalDatabaseService>();
+        Assert.True((await localDb.GetMessagesAsync(queued.ConversationId)).Single(m => m.Id == queued.MessageId).IsSyncPending);
+        Assert.Contains(await _ui.Read(() => chat.CurrentMessages.ToList()), m => m.Id == queued.MessageId);
+
+        // The next start drains the outbox: the same message reaches Ben, and the local copy is no longer pending.
+        var (restarted, _) = await StartChatAsync(asha);
+        var resent = await benGot.Task.WaitAsync(Bound);
+        Assert.Equal((queued.MessageId, "Sent while the hub was down"), (resent.Id, resent.Content));
+        await EventuallyAsync(async () => await restarted.GetRequiredService<IOutboxStore>().CountAsync() == 0
+            && !(await localDb.GetMessagesAsync(queued.ConversationId)).Single(m => m.Id == queued.MessageId).IsSyncPending);
+        Assert.Empty(_ui.Faults);
+    }
+
+    /// <summary>
+    /// What the apps do once the sign-in is through: sign in, put the user in the session, pass the
+    /// registration gate (the billing stand-in switched to paid by this test), resolve the chat.
+    /// </summary>
+    private async Task<(ServiceProvider Services, ChatViewModel Chat)> StartChatAsync(StubUser user)
+    {
+        var services = Register().BuildServiceProvider();
+        var result = await SignInAsync(services.GetRequiredService<TelnotorAuthClient>(), user);
+        var session = services.GetRequiredService<IUserSession>();
+        session.CurrentUserId = result.User.FindFirst("sub")!.Value;
+        session.CurrentUserDisplayName = result.User.Identity?.Name;
+        _servers.Portal.MarkPaid(user.Id, "Business");
+        var status = (await services.GetRequiredService<PortalRegistrationGate>().EvaluateAsync()).Status!;
+        session.SetRegistrationStatus(status.IsRegistered, status.IsActive, status.EffectiveAccessLevel, status.ReadOnlyUntil);
+
+        var chat = await _ui.Read(services.GetRequiredService<ChatViewModel>);
+        _stops.Add(async () =>
+        {
+            await services.GetRequiredService<IChatService>().DisconnectAsync();
+            await services.DisposeAsync();
+        });
+        return (services, chat);
+    }
+
+    /// <summary>The registrations of DesktopServices/AppServices that the chat reaches.</summary>
+    private ServiceCollection Register()
+    {
+        var services = new ServiceCollection();
+        services.AddLogging();
+        services.AddSingleton(Fake.Of<ILoggerService>().Proxy);
+        services.AddSingleton(Fake.Of<IDialogService>().Proxy);
+        services.AddSingleton<IDispatcherService>(_ui);
+        services.AddSingleton(Fake.Of<IFileService>().Proxy);
+        services.AddSingleton<IUserSession, UserSession>();
+        services.AddSingleton(Fake.Of<IAudioService>().Proxy);
+        services.AddSingleton(Fake.Of<INotificationService>().Proxy);
+        // A call hub that connects at once, in place of SignalRCallService.
+        services.AddSingleton(Fake.Of<ICallService>().Proxy);
+        services.AddSingleton(new RnIdentityOptions { Authority = _servers.IdentityAuthority });
+        services.AddSingleton(MemoryTokenStore());
+        services.AddSingleton(_ => new LoopbackSystemBrowser("GarvaRio"));
+        services.AddSingleton(sp => new TelnotorAuthClient(
+            sp.GetRequiredService<RnIdentityOptions>(),
+            sp.GetRequiredService<ITokenStore>(),
+            sp.GetRequiredService<LoopbackSystemBrowser>(),
+            NullLogger<TelnotorAuthClient>.Instance,
+            sp.GetRequiredService<LoopbackSystemBrowser>().RedirectUri));
+        services.AddSingleton<IAccessTokenProvider, TelnotorAuthAccessTokenProvider>();
+        services.AddSingleton(sp => new PortalApiService(_servers.PortalApiUrl,
+            sp.GetRequiredService<IAccessTokenProvider>(), sp.GetRequiredService<ILoggerService>()));
+        services.AddSingleton(sp => new PortalRegistrationGate(sp.GetRequiredService<PortalApiService>()));
+        services.AddSingleton(sp => new FeatureAccessService(
+            sp.GetRequiredService<PortalApiService>(), sp.GetRequiredService<ILoggerService>()));
+        services.AddSingleton(sp => new IdentityPhotoApiService(_servers.IdentityAuthority,
+            sp.GetRequiredService<IAccessTokenProvider>(), sp.GetRequiredService<ILoggerService>()));
+        services.AddSingleton<IPhotoCacheStore, WpfPhotoCacheStore>();
+        services.AddSingleton<PhotoCacheService>();
+        services.AddSingleton<IChatService, SignalRChatService>();
+        services.AddSingleton<ILocalDatabaseService, LocalDatabaseService>();
+        services.AddSingleton(Fake.Of<IConnectivityService>().On("get_IsOnline", _ => true).Proxy);
+        services.AddSingleton(Fake.Of<IAppLifecycleService>().Proxy);
+        services.AddSingleton(Fake.Of<ILocalDataEraser>().Proxy);
+        services.AddSingleton<IOutboxStore>(_ => new OutboxStore(Path.Combine(
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Telnotor", "outbox.db")));
+        services.AddSingleton(Fake.Of<IUpdatePlatform>().Proxy);
+        services.AddSingleton(sp => new UpdateCheckService(
+            sp.GetRequiredService<IUpdatePlatform>(), sp.GetRequiredService<ILoggerService>()));
+        services.AddSingleton<UpdateBannerViewModel>();
+        services.AddSingleton<ChatViewModel>();
+        return services;
+    }
+
+    private async Task<LoginResult> SignInAsync(TelnotorAuthClient auth, StubUser user)
+    {
+        _servers.Identity.SignInAs = user;
+        var result = await auth.LoginAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
+        Assert.False(result.IsError, result.Error);
+        return result;
+    }
+
+    /// <summary>Another user's client, signed in and connected to the hub.</summary>
+    private async Task<SignalRChatService> ConnectAsync(StubUser user)
+    {
+        var browser = new LoopbackSystemBrowser("GarvaRio");
+        var auth = new TelnotorAuthClient(new RnIdentityOptions { Authority = _servers.IdentityAuthority },
+            MemoryTokenStore(), browser, NullLogger<TelnotorAuthClient>.Instance, browser.RedirectUri);
+        await SignInAsync(auth, user);
+        var client = new SignalRChatService(new TelnotorAuthAccessTokenProvider(auth, Fake.Of<ILoggerService>().Proxy));
+        Assert.Equal(user.Id.ToString(), await client.ConnectAsync(user.Id.ToString()));
+        _stops.Add(client.DisconnectAsync);
+        return client;
+    }
+
+    /// <summary>
+    /// Waits for the hub's chat list (the people given and the group; an older cache lists others),
+    /// then opens the chat with <paramref name="open"/> and waits for its history from the server.
+    /// </summary>
+    private async Task OpenAsync(ChatViewModel chat, StubUser open, string lastMessage, params StubUser[] people)
+    {
+        var expected = people.Select(p => p.Id.ToString()).Append(_servers.Users.Groups[0].Id.ToString()).Order().ToList();
+        await Eventually(() => chat.FilteredChats.Select(c => c.StringId).Order().SequenceEqual(expected));
+        await _ui.InvokeAsync(() => chat.SelectedChatUser = chat.FilteredChats.Single(c => c.StringId == open.Id.ToString()));
+        await Eventually(() => chat.CurrentMessages.Any(m => m.Content == lastMessage));
+    }
+
+    private async Task SendAsync(ChatViewModel chat, string text)
+    {
+        var sending = await _ui.Read(() =>
+        {
+            chat.MessageText = text;
+            chat.SendMessageCommand.Execute(null);
+            return ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)chat.SendMessageCommand).ExecutionTask!;
+        });
+        await sending.WaitAsync(Bound);
+    }
+
+    private static ITokenStore MemoryTokenStore()
+    {
+        TokenBundle? saved = null;
+        return Fake.Of<ITokenStore>()
+            .On(nameof(ITokenStore.SaveAsync), args => { saved = (TokenBundle)args[0]!; return Task.CompletedTask; })
+            .On(nameof(ITokenStore.LoadAsync), _ => Task.FromResult(saved))
+            .On(nameof(ITokenStore.ClearAsync), _ => { saved = null; return Task.CompletedTask; }).Proxy;
+    }
+
+    /// <summary>Waits, within the bound, until the view model's state (read on its UI thread) holds.</summary>
+    private Task Eventually(Func<bool> condition) => EventuallyAsync(() => _ui.Read(condition));
+
+    private static async Task EventuallyAsync(Func<Task<bool>> condition)
+    {
+        var deadline = DateTime.UtcNow + Bound;
+        while (!await condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "The condition did not hold in time.");
+            await Task.Delay(20);
+        }
+    }
+
+    /// <summary>
+    /// The app's UI thread: one thread running posted work in order, as the dispatcher and the
+    /// synchronization context of the view model. What escapes it is kept in <see cref="Faults"/>.
+    /// </summary>
+    private sealed class UiThread : SynchronizationContext, IDispatcherService, IDisposable
+    {
+        private readonly BlockingCollection<(SendOrPostCallback Work, object? State)> _queue = new();
+        private readonly Thread _thread;
+
+        public UiThread()
+        {
+            _thread = new Thread(() =>
+            {
+                SetSynchronizationContext(this);
+                foreach (var (work, state) in _queue.GetConsumingEnumerable())
+                {
+                    try { work(state); }
+                    catch (Exception ex) { Faults.Add(ex); }
+                }
+            }) { IsBackground = true, Name = "UI" };
+            _thread.Start();
+        }
+
+        public ConcurrentBag<Exception> Faults { get; } = new();
+
+        public override void Post(SendOrPostCallback d, object? state) => _queue.Add((d, state));
+
+        public override SynchronizationContext CreateCopy() => this;
+
+        public Task<T> Read<T>(Func<T> read)
+        {
+            var done = new TaskCompletionSource<T>(TaskCreationOptions.RunContinuationsAsynchronously);
+            Post(_ =>
+            {
+                try { done.SetResult(read()); }
+                catch (Exception ex) { done.SetException(ex); }
+            }, null);
+            return done.Task;
+        }
+
+        public Task InvokeAsync(Action action) => Read(() => { action(); return true; });
+
+        public void Invoke(Action action)
+        {
+            if (Thread.CurrentThread == _thread) action();
+            else InvokeAsync(action).GetAwaiter().GetResult();
+        }
+
+        public void ShowEmojiPicker() { }
+        public void RefreshUI() { }
+        public void EnableCollectionSynchronization(IEnumerable collection, object lockObject) { }
+
+        public void Dispose() => _queue.CompleteAdding();
+    }
+}
