@@ -22,6 +22,14 @@ public interface ILiveKitCallService
     /// <summary>Leaves the call of <paramref name="groupId"/>; <paramref name="roomName"/> is optional.</summary>
     Task LeaveCallAsync(string groupId, string? roomName = null);
 
+    /// <summary>Leaves <paramref name="roomName"/> on this device only (<paramref name="identity"/> is
+    /// this device's participant identity); the person stays in on their other devices.</summary>
+    Task LeaveCallOnDeviceAsync(string? groupId, string roomName, string identity);
+
+    /// <summary>Marks <paramref name="roomName"/> as moved to another device, so leaving it here
+    /// does not end the call there.</summary>
+    void MarkMovedAway(string roomName);
+
     /// <summary>Invites <paramref name="targetUserId"/> into an existing call. Returns a call id, or null on failure.</summary>
     Task<string?> InviteToExistingCallAsync(string callId, string targetUserId, string roomName, bool isVideo);
 
@@ -31,10 +39,10 @@ public interface ILiveKitCallService
 
     event Action<CallInvite> IncomingCall;
     /// <summary>
-    /// Accepting hands over the room name and token through this event together with the call id,
-    /// not only through AcceptAsync's result.
+    /// Tells the caller who accepted: the call id with the accepting user's id and display name
+    /// (the call window shows the name as joining).
     /// </summary>
-    event Action<string /*CallId*/, string /*RoomName*/, string /*Token*/> CallAccepted;
+    event Action<string /*CallId*/, string /*UserId*/, string /*DisplayName*/> CallAccepted;
     event Action<string /*CallId*/, string /*DecliningUserId*/, CallDeclineReason> CallDeclined;
     event Action<string /*CallId*/> CallCancelled;
     event Action<JoinCallRequest> JoinRequested;
