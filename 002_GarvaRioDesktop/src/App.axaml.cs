@@ -106,7 +106,7 @@ public class App : Application
             await WipeAndQuitAsync(main: null);
             return;
         }
-        if (accessResult == AccessCheckResult.Offline &&
+        if (accessResult == AccessCheckResult.Unreachable &&
             _accessGuard.IsOfflineTooLong(DateTime.UtcNow))
         {
             await MessageDialog.ShowAsync(
@@ -279,7 +279,7 @@ public class App : Application
         {
             await WipeAndQuitAsync(main);
         }
-        else if (result == AccessCheckResult.Offline &&
+        else if (result == AccessCheckResult.Unreachable &&
                  _accessGuard.IsOfflineTooLong(DateTime.UtcNow))
         {
             // The chats are not reopened past this point; the app quits.

@@ -217,7 +217,7 @@ public partial class App : Application
             await WipeAndExitAsync();
             return;
         }
-        if (access == Core.Security.AccessCheckResult.Offline && _accessGuard.IsOfflineTooLong(DateTime.UtcNow))
+        if (access == Core.Security.AccessCheckResult.Unreachable && _accessGuard.IsOfflineTooLong(DateTime.UtcNow))
         {
             System.Windows.MessageBox.Show(
                 "Connect to the internet to keep using Telnotor. For security, stored chats " +
@@ -410,7 +410,7 @@ public partial class App : Application
         }
 
         // Offline only ends the session once 24 hours have passed.
-        if (result == Core.Security.AccessCheckResult.Offline && _accessGuard.IsOfflineTooLong(DateTime.UtcNow))
+        if (result == Core.Security.AccessCheckResult.Unreachable && _accessGuard.IsOfflineTooLong(DateTime.UtcNow))
         {
             _accessTimer?.Stop();
             foreach (var w in Application.Current.Windows.Cast<Window>().ToList())

@@ -11,5 +11,7 @@ public enum UserStatus
     DoNotDisturb,
     BeRightBack,
     Away,
-    AppearOffline
+    AppearOffline,
+    /// <summary>In a call.</summary>
+    OnAcall
 }

@@ -20,7 +20,7 @@ public static class Conv
     /// </summary>
     public static IBrush StatusColour(UserStatus s) => new SolidColorBrush(Color.Parse(s switch
     {
-        UserStatus.Available      => "#34A853",
+        UserStatus.Online      => "#34A853",
         UserStatus.Busy           => "#E53935",
         UserStatus.DoNotDisturb   => "#C62828",
         UserStatus.BeRightBack or
@@ -33,7 +33,7 @@ public static class Conv
     /// </summary>
     public static string StatusName(UserStatus s) => s switch
     {
-        UserStatus.Available     => "Available",
+        UserStatus.Online     => "Available",
         UserStatus.DoNotDisturb  => "Do Not Disturb",
         UserStatus.BeRightBack   => "Be Right Back",
         UserStatus.AppearOffline => "Appear Offline",

@@ -105,7 +105,7 @@ public sealed class IncomingCallOrchestrator
                 // A timeout is reported as no answer and a button press as a refusal, so the
                 // caller can tell the two apart.
                 await _calls.DeclineAsync(invite.CallId,
-                    window.TimedOut ? CallDeclineReason.NoAnswer : CallDeclineReason.Declined);
+                    window.TimedOut ? CallDeclineReason.Timeout : CallDeclineReason.Declined);
             }
             // null == the caller cancelled while we were ringing; nothing to do.
         }

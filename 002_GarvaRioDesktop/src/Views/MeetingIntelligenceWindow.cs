@@ -398,7 +398,7 @@ public sealed class MeetingIntelligenceWindow : Window
         _fileMeeting.IsVisible = access.CanFileMeetings;
         // Ask TelnoTor is shown only with enterprise records mode and AI recommendation access;
         // file meeting needs only filing access.
-        _askTelnotor.IsVisible = access.Records == FeatureMode.Enterprise && access.CanRecommendWithAi;
+        _askTelnotor.IsVisible = access.Records == FeatureMode.Enabled && access.CanRecommendWithAi;
         string participants = view.Participants.Count > 0 ? " · " + string.Join(", ", view.Participants) : "";
         // The start time is converted from UTC to local time for display, for example "Tue 4 Mar,
         // 14:30 · Ann, Bo".

@@ -13,4 +13,7 @@ public interface IDesktopPreferences
     bool FlashTaskbar { get; set; }
     bool KeepRunningInTray { get; set; }
     bool StartWithWindows { get; set; }
+
+    /// <summary>Show my own camera mirrored in calls, as in a mirror.</summary>
+    bool MirrorMyVideo { get; set; }
 }

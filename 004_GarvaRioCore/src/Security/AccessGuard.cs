@@ -188,6 +188,25 @@ public sealed class AccessGuard
     /// <summary>Erases everything this app stored, without marking the device as removed.</summary>
     public Task EraseForLockoutAsync() => EraseAsync(markRemoved: false);
 
+    /// <summary>
+    /// True when this device was registered to another person than <paramref name="subject"/>, whose
+    /// chats must not be left for the one signing in now. A device never checked before, or a
+    /// blank subject, is not a different person.
+    /// </summary>
+    public bool IsDifferentPerson(string? subject)
+    {
+        var stored = StoredSubject;
+        return !string.IsNullOrWhiteSpace(stored) && !string.IsNullOrWhiteSpace(subject)
+               && !string.Equals(stored, subject, StringComparison.OrdinalIgnoreCase);
+    }
+
+    /// <summary>
+    /// Erases the previous person's data before a different person uses this device, without
+    /// marking the device as removed. True when the erase was complete; false when something was
+    /// still in use or another erase was running.
+    /// </summary>
+    public async Task<bool> EraseForNewPersonAsync() => await EraseAsync(markRemoved: false).ConfigureAwait(false) == true;
+
     /// <returns>Null when another erase is already running; true when complete; false on a partial erase.</returns>
     private async Task<bool?> EraseAsync(bool markRemoved)
     {

@@ -8,5 +8,9 @@ public enum DialogType
     Info,
     Error,
     Question,
-    Input
+    Input,
+    /// <summary>A caution before or after a step that cannot be undone: OK, with Cancel beside it.</summary>
+    Warning,
+    /// <summary>A finished step: OK only.</summary>
+    Success
 }

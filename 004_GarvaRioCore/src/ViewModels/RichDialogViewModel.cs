@@ -113,6 +113,16 @@ namespace GarvaRio.Core.ViewModels
                     CancelButtonText = "No";
                     IsCancelVisible = true;
                     break;
+                // Callers ask before a destructive step with a Warning and act only on OK.
+                case DialogType.Warning:
+                    OkButtonText = "OK";
+                    CancelButtonText = "Cancel";
+                    IsCancelVisible = true;
+                    break;
+                case DialogType.Success:
+                    OkButtonText = "OK";
+                    IsCancelVisible = false;
+                    break;
                 // Input is the only type that shows the input box.
                 case DialogType.Input:
                     IsInputVisible = true;

@@ -36,7 +36,7 @@ namespace GarvaRio.WPF.Converters
 
             return status switch
             {
-                Telnotor.Common.enums.UserStatus.Available => Green,
+                Telnotor.Common.enums.UserStatus.Online => Green,
                 Telnotor.Common.enums.UserStatus.Busy => Red,
                 Telnotor.Common.enums.UserStatus.DoNotDisturb => DarkRed,
                 Telnotor.Common.enums.UserStatus.BeRightBack => Amber,

@@ -19,7 +19,7 @@ namespace GarvaRio.WPF.Converters
 
             return status switch
             {
-                Telnotor.Common.enums.UserStatus.Available => "Available",
+                Telnotor.Common.enums.UserStatus.Online => "Available",
                 Telnotor.Common.enums.UserStatus.Busy => "Busy",
                 Telnotor.Common.enums.UserStatus.DoNotDisturb => "Do Not Disturb",
                 Telnotor.Common.enums.UserStatus.BeRightBack => "Be Right Back",

@@ -64,8 +64,8 @@ namespace GarvaRio.WPF.Services
             else if (window.Accepted == false)
             {
                 var reason = window.TimedOut
-                    ? Telnotor.Common.enums.CallDeclineReason.NoAnswer
-                    : Telnotor.Common.enums.CallDeclineReason.UserBusy;
+                    ? Telnotor.Common.enums.CallDeclineReason.Timeout
+                    : Telnotor.Common.enums.CallDeclineReason.Busy;
                 await _callService.DeclineAsync(invite.CallId, reason);
             }
         }

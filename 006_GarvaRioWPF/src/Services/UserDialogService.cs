@@ -13,7 +13,7 @@ namespace GarvaRio.WPF.Services
             {
                 // Shown as a confirmation-style dialog with empty extra text; Invoke blocks the
                 // caller until it closes.
-                var dialog = new RichDialogWindow(caption, message, DialogType.Confirmation, "");
+                var dialog = new RichDialogWindow(caption, message, DialogType.Question, "");
                 dialog.ShowDialog();
             });
         }

@@ -37,7 +37,7 @@ namespace GarvaRio.WPF.Services
             var saved = WpfPreferences.Get(ThemePreferenceKey, "");
             if (saved.Length > 0) return ChatThemes.ById(saved);
 
-            return ChatThemes.FromLegacy(WpfPreferences.Get(LegacyAccentPreferenceKey, ""));
+            return ChatThemes.FromLegacy(WpfPreferences.Get(LegacyAccentPreferenceKey, ""), string.Empty);
         }
 
         /// <summary>

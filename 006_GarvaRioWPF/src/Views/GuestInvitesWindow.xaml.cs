@@ -113,7 +113,7 @@ namespace GarvaRio.WPF.Views
             var confirm = new RichDialogWindow(
                 title: "Revoke invite",
                 message: "This guest will be disconnected immediately and the link will stop working.",
-                type: Core.ViewModels.DialogType.Confirm,
+                type: Core.ViewModels.DialogType.Question,
                 confirmText: "Revoke") { Owner = this };
             if (confirm.ShowDialog() != true)
                 return;

@@ -1089,7 +1089,7 @@ public partial class LiveKitCallWindow : Window
             var content = sb.ToString();
 
             // System report message type.
-            const MessageType SystemType = MessageType.CallSystemReport;
+            const MessageType SystemType = MessageType.System;
             if (_isGroup && _groupId != null)
             {
                 await _chatService.SendGroupMessageAsync(_userSession.CurrentUserId, _groupId, content, SystemType);

@@ -120,7 +120,7 @@ namespace GarvaRio.WPF.Views
                 ? Visibility.Visible
                 : Visibility.Collapsed;
             // Ask Telnotor needs both the full-workspace records mode and AI recommendations.
-            AskTelnotorButton.Visibility = access.Records == FeatureMode.FullWorkspace &&
+            AskTelnotorButton.Visibility = access.Records == FeatureMode.Enabled &&
                                              access.CanRecommendWithAi
                 ? Visibility.Visible
                 : Visibility.Collapsed;

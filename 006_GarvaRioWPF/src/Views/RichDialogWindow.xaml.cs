@@ -8,7 +8,7 @@ public partial class RichDialogWindow : Window
 {
     public RichDialogViewModel ViewModel => (RichDialogViewModel)DataContext;
 
-    public RichDialogWindow(string title, string message, DialogType type = DialogType.Information, string defaultInput = "")
+    public RichDialogWindow(string title, string message, DialogType type = DialogType.Info, string defaultInput = "")
     {
         InitializeComponent();
         
