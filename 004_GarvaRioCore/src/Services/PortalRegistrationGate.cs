@@ -33,32 +33,157 @@ public sealed class PortalRegistrationGate
         "Your Telnotor subscription has ended and this app is no longer available. Renew in the Telnotor Portal to restore access.";
 
     private readonly PortalApiService _portal;
+    private readonly GarvaRio.Core.Security.IAccessRecordStore? _record;
+    private readonly Action<string>? _log;
 
     public PortalRegistrationGate(PortalApiService portal)
     {
         _portal = portal;
     }
 
+    /// <param name="record">Where the last verdict the portal confirmed is kept
+    /// (<see cref="LastVerifiedRegistration"/>), so a sign-in while the portal cannot answer is
+    /// judged on it.</param>
+    /// <param name="log">Receives one line per decision that used or changed the record.</param>
+    public PortalRegistrationGate(PortalApiService portal, GarvaRio.Core.Security.IAccessRecordStore record, Action<string> log)
+        : this(portal)
+    {
+        _record = record;
+        _log = log;
+    }
+
+    /// <summary>
+    /// True while this device was let in on its last verified registration because the portal did
+    /// not answer; <see cref="RecheckIfPendingAsync"/> then asks again.
+    /// </summary>
+    public bool RecheckPending { get; private set; }
+
     /// <summary>Evaluates the gate against the current Daltavan token the supplied portal client carries.</summary>
     public async Task<LoginGateResult> EvaluateAsync(CancellationToken cancellationToken = default)
+        => (await CheckAsync(cancellationToken)).Result;
+
+    /// <summary>
+    /// Evaluates the gate for <paramref name="subject"/>. An answer from the portal decides, and an
+    /// allowed one is recorded for this subject. When the portal does not answer, a verdict it
+    /// confirmed for the same subject within <see cref="GarvaRio.Core.Security.AccessGuard.OfflineLimit"/>
+    /// lets the person in read-only, parked as pending until the portal answers; without one the
+    /// gate fails closed.
+    /// </summary>
+    public async Task<LoginGateResult> EvaluateAsync(string subject)
+    {
+        var (outcome, result) = await CheckAsync(CancellationToken.None);
+        if (outcome != PortalCheckOutcome.Unreachable)
+        {
+            Settle(subject, outcome, result);
+            return result;
+        }
+
+        var last = LastVerified(subject);
+        if (last is null)
+            return result;
+
+        RecheckPending = true;
+        _log?.Invoke($"[RegistrationGate] portal did not answer; admitted read-only on the registration verified {last.VerifiedUtc:O}");
+        return new LoginGateResult(true, null, new PortalRegistrationStatus
+        {
+            IsRegistered = last.IsRegistered,
+            IsActive = last.IsActive,
+            EffectiveAccessLevel = PortalAccessLevel.ReadOnly,
+            ReadOnlyUntil = null,
+        });
+    }
+
+    /// <summary>
+    /// While <see cref="RecheckPending"/>, asks the portal again. Null when nothing is pending or
+    /// the portal still does not answer; otherwise its answer, which ends the pending state.
+    /// </summary>
+    public async Task<LoginGateResult?> RecheckIfPendingAsync(string? subject)
+    {
+        if (!RecheckPending)
+            return null;
+        var (outcome, result) = await CheckAsync(CancellationToken.None);
+        if (outcome == PortalCheckOutcome.Unreachable)
+            return null;
+        Settle(subject, outcome, result);
+        return result;
+    }
+
+    /// <summary>The gate's rules over one live read of the seat.</summary>
+    private async Task<(PortalCheckOutcome Outcome, LoginGateResult Result)> CheckAsync(CancellationToken cancellationToken)
     {
         // A null status covers any failure to fetch it. The gate fails closed and attaches no
         // status.
         var status = await _portal.GetRegistrationStatusAsync(cancellationToken);
         if (status is null)
-            return new LoginGateResult(false, CouldNotVerifyMessage, null);
+            return (PortalCheckOutcome.Unreachable, new LoginGateResult(false, CouldNotVerifyMessage, null));
 
         // This is checked before the access level, so a deactivated seat gets the not-registered
         // message even when its access is also None.
         if (!status.IsRegistered || !status.IsActive)
-            return new LoginGateResult(false, NotRegisteredMessage, status);
+            return (PortalCheckOutcome.SignInRefused, new LoginGateResult(false, NotRegisteredMessage, status));
 
         // Only an exact None denies here, and every other access level passes.
         if (status.EffectiveAccessLevel == PortalAccessLevelRules.None)
-            return new LoginGateResult(false, SubscriptionEndedMessage, status);
+            return (PortalCheckOutcome.SignInRefused, new LoginGateResult(false, SubscriptionEndedMessage, status));
 
         // Status is returned on every outcome except the unverifiable one, so callers can still
         // inspect it after a denial.
-        return new LoginGateResult(true, null, status);
+        return (PortalCheckOutcome.Answered, new LoginGateResult(true, null, status));
+    }
+
+    /// <summary>
+    /// Records an allowed answer for <paramref name="subject"/>, and forgets the record on a
+    /// refusal, so a later sign-in the portal cannot answer is not judged on a revoked seat.
+    /// </summary>
+    private void Settle(string? subject, PortalCheckOutcome outcome, LoginGateResult result)
+    {
+        RecheckPending = false;
+        if (_record is null)
+            return;
+        try
+        {
+            if (outcome == PortalCheckOutcome.Answered && result.Status is { } s && !string.IsNullOrWhiteSpace(subject))
+            {
+                _record.Write(System.Text.Json.JsonSerializer.Serialize(new LastVerifiedRegistration(
+                    subject, s.IsRegistered, s.IsActive, s.EffectiveAccessLevel, s.ReadOnlyUntil, DateTime.UtcNow)));
+            }
+            else if (outcome == PortalCheckOutcome.SignInRefused)
+            {
+                _record.Delete();
+                _log?.Invoke("[RegistrationGate] portal refused the seat; the last verified registration was removed");
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            _log?.Invoke("[RegistrationGate] registration record not updated: " + ex.GetType().Name);
+        }
+    }
+
+    /// <summary>
+    /// The stored verdict, when it is for <paramref name="subject"/>, allowed, and neither older
+    /// than the offline limit nor from a clock that ran backwards.
+    /// </summary>
+    private LastVerifiedRegistration? LastVerified(string subject)
+    {
+        if (_record is null || string.IsNullOrWhiteSpace(subject))
+            return null;
+        LastVerifiedRegistration? last;
+        try
+        {
+            var raw = _record.Read();
+            last = string.IsNullOrEmpty(raw) ? null : System.Text.Json.JsonSerializer.Deserialize<LastVerifiedRegistration>(raw);
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
+        {
+            return null;
+        }
+        if (last is null || !string.Equals(last.Subject, subject, StringComparison.OrdinalIgnoreCase))
+            return null;
+        if (!last.IsRegistered || !last.IsActive || last.AccessLevel == PortalAccessLevelRules.None)
+            return null;
+        var age = DateTime.UtcNow - last.VerifiedUtc;
+        if (age < -GarvaRio.Core.Security.AccessGuard.ClockSlack || age > GarvaRio.Core.Security.AccessGuard.OfflineLimit)
+            return null;
+        return last;
     }
 }
