@@ -53,7 +53,11 @@ public sealed class LiveKitCallService : ILiveKitCallService
         _connection = (chatService as SignalRChatService)?.HubConnection
             ?? throw new ArgumentException("Call signalling rides the SignalR chat connection.", nameof(chatService));
 
-        _connection.On<CallInvite>("IncomingCall", invite => IncomingCall?.Invoke(invite));
+        // A ring for a room already open in a window on this device is not shown again.
+        _connection.On<CallInvite>("IncomingCall", invite =>
+        {
+            if (!Calls.ThisDeviceCalls.IsOpen(invite.RoomName)) IncomingCall?.Invoke(invite);
+        });
         _connection.On<string, string, string>("CallAccepted",
             (callId, userId, displayName) => CallAccepted?.Invoke(callId, userId, displayName));
         _connection.On<string, string, CallDeclineReason>("CallDeclined",
