@@ -2,6 +2,7 @@
 // api/... routes the client calls, with bearer tokens from the identity stand-in. For now:
 //   POST api/file/upload              multipart part "file" (at most 100 MiB) -> {systemFileName: "guid[.ext]"}
 //   GET  api/file/download/{id}       the stored bytes
+//   the call routes of CallsApi, and on the hub the call methods of ChatHub.Calls.cs
 // Routes match case-insensitively, as the client spells some of them with capitals.
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http.Features;
@@ -24,6 +25,7 @@ public static partial class ChatApi
         builder.Services.AddSingleton(store);
         builder.Services.AddSingleton(users);
         builder.Services.AddSignalR();
+        CallsApi.AddServices(builder);
         identity.AddBearerAuthentication(builder.Services, o => o.Events = new()
         {
             // Browsers and the WebSocket transport cannot send headers: the token rides on the query.
@@ -45,6 +47,7 @@ public static partial class ChatApi
         app.UseAuthentication();
         app.UseAuthorization();
         app.MapHub<ChatHub>("/chathub");
+        CallsApi.Map(app);
         app.MapPost("/api/file/upload", (HttpRequest request) => UploadAsync(request, store)).RequireAuthorization();
         app.MapGet("/api/file/download/{id}", (string id) =>
             store.ReadFile(id) is { } file

@@ -17,7 +17,7 @@ using Telnotor.Common.Models;
 namespace GarvaRio.Stubs.Servers;
 
 [Authorize]
-public sealed class ChatHub : Hub
+public sealed partial class ChatHub : Hub
 {
     private readonly ChatStore _store;
     private readonly UserDirectory _users;
