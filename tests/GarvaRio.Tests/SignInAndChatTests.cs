@@ -18,6 +18,7 @@ namespace GarvaRio.Tests;
 /// honours); then chat through SignalRChatService against the chat stand-in. The stand-ins run
 /// in-process on free loopback ports.
 /// </summary>
+[Collection(StubServersCollection.Name)]
 public class SignInAndChatTests : IAsyncLifetime
 {
     private RunningStubServers _servers = null!;

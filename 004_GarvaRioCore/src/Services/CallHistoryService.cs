@@ -15,13 +15,7 @@ public sealed class CallHistoryService : ICallHistoryService
 
     public CallHistoryService(IAccessTokenProvider? tokenProvider = null)
     {
-        var baseUrl = SignalRChatService.ApiBaseUrl.EndsWith("/", StringComparison.Ordinal)
-            ? SignalRChatService.ApiBaseUrl
-            : SignalRChatService.ApiBaseUrl + "/";
-        var baseUri = new Uri(baseUrl);
-        _httpClient = tokenProvider is not null
-            ? new HttpClient(new BearerTokenHandler(tokenProvider)) { BaseAddress = baseUri }
-            : new HttpClient { BaseAddress = baseUri };
+        _httpClient = ChatApiHttpClient.Create(tokenProvider);
     }
 
     /// <summary>A failed request throws, so the window shows why the list is empty.</summary>

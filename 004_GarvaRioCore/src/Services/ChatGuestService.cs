@@ -21,13 +21,7 @@ public sealed class ChatGuestService : IChatGuestService
 
     public ChatGuestService(IAccessTokenProvider? tokenProvider = null)
     {
-        var baseUrl = SignalRChatService.ApiBaseUrl.EndsWith("/", StringComparison.Ordinal)
-            ? SignalRChatService.ApiBaseUrl
-            : SignalRChatService.ApiBaseUrl + "/";
-        var baseUri = new Uri(baseUrl);
-        _httpClient = tokenProvider is not null
-            ? new HttpClient(new BearerTokenHandler(tokenProvider)) { BaseAddress = baseUri }
-            : new HttpClient { BaseAddress = baseUri };
+        _httpClient = ChatApiHttpClient.Create(tokenProvider);
     }
 
     public async Task<ChatGuestInviteResult> CreateInviteAsync(string groupId, CreateChatGuestInviteRequest request)

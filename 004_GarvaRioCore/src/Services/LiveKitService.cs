@@ -21,13 +21,7 @@ public sealed class LiveKitService : ILiveKitService
 
     public LiveKitService(IAccessTokenProvider? tokenProvider = null)
     {
-        var baseUrl = SignalRChatService.ApiBaseUrl.EndsWith("/", StringComparison.Ordinal)
-            ? SignalRChatService.ApiBaseUrl
-            : SignalRChatService.ApiBaseUrl + "/";
-        var baseUri = new Uri(baseUrl);
-        _httpClient = tokenProvider is not null
-            ? new HttpClient(new BearerTokenHandler(tokenProvider)) { BaseAddress = baseUri }
-            : new HttpClient { BaseAddress = baseUri };
+        _httpClient = ChatApiHttpClient.Create(tokenProvider);
     }
 
     /// <summary>A target the server does not know (404) gives null; other failures throw.</summary>
