@@ -19,6 +19,10 @@ namespace GarvaRio.Core.Services;
 /// <item><c>GET api/me/billing-summary</c> → <see cref="PortalBillingSummary"/></item>
 /// <item><c>GET api/team-inbox/notices?since={ISO 8601 instant}</c> → <see cref="TeamInboxFeed"/>;
 /// 404 on a deployment without the team inbox</item>
+/// <item><c>POST api/records/ask</c> with <c>{question}</c> → <see cref="Records.AskAnswerDto"/></item>
+/// <item><c>GET api/records/search?q=</c> → a list of <see cref="Records.RecordSearchHitDto"/></item>
+/// <item><c>POST api/records/{recordId}/links</c> with <c>{meetingId, conversationId}</c>: links a
+/// call or a chat to a record</item>
 /// <item>the support routes listed on <see cref="Support.SupportClient"/></item>
 /// </list>
 /// </summary>
@@ -85,6 +89,26 @@ public sealed class PortalApiService
         }
     }
 
+    /// <summary>Asks the records vault a question; null when it cannot answer.</summary>
+    public async Task<Records.AskAnswerDto?> AskRecordsAsync(string question, CancellationToken cancellationToken = default)
+    {
+        using var response = await PostAsync("/api/records/ask", new { question }, cancellationToken);
+        return response is { IsSuccessStatusCode: true }
+            ? await response.Content.ReadFromJsonAsync<Records.AskAnswerDto>(Json, cancellationToken)
+            : null;
+    }
+
+    /// <summary>Vault records matching <paramref name="query"/>; null on a failed read.</summary>
+    public Task<List<Records.RecordSearchHitDto>?> SearchRecordsAsync(string query, CancellationToken cancellationToken = default) =>
+        GetAsync<List<Records.RecordSearchHitDto>>("/api/records/search?q=" + Uri.EscapeDataString(query), cancellationToken);
+
+    /// <summary>Links a call (<paramref name="meetingId"/>) or a chat (<paramref name="conversationId"/>) to a record.</summary>
+    public async Task<bool> LinkRecordAsync(Guid recordId, Guid? meetingId, string? conversationId, CancellationToken cancellationToken = default)
+    {
+        using var response = await PostAsync($"/api/records/{recordId}/links", new { meetingId, conversationId }, cancellationToken);
+        return response is { IsSuccessStatusCode: true };
+    }
+
     /// <summary>False when no portal URL is configured.</summary>
     internal bool IsConfigured => _baseUrl.Length > 0;
 
@@ -95,6 +119,25 @@ public sealed class PortalApiService
     /// </summary>
     internal Task<HttpResponseMessage> SendAsync(HttpMethod method, string relativePath, HttpContent? content, CancellationToken cancellationToken) =>
         _httpClient.SendAsync(new HttpRequestMessage(method, _baseUrl + relativePath) { Content = content }, cancellationToken);
+
+    /// <summary>Posts <paramref name="body"/> as JSON; null when nothing could be sent or no answer came.</summary>
+    private async Task<HttpResponseMessage?> PostAsync(string relativePath, object body, CancellationToken cancellationToken)
+    {
+        if (string.IsNullOrEmpty(_baseUrl))
+            return null;
+        try
+        {
+            var response = await _httpClient.PostAsJsonAsync(_baseUrl + relativePath, body, Json, cancellationToken);
+            if (!response.IsSuccessStatusCode)
+                _logger?.LogWarning($"[Portal] {relativePath} failed: HTTP {(int)response.StatusCode}");
+            return response;
+        }
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        {
+            _logger?.LogWarning($"[Portal] {relativePath} failed ({ex.GetType().Name})");
+            return null;
+        }
+    }
 
     private async Task<T?> GetAsync<T>(string relativePath, CancellationToken cancellationToken) where T : class
     {
