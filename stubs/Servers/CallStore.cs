@@ -48,6 +48,11 @@ public sealed class CallStore
     private readonly Dictionary<Guid, List<CallHistoryEntry>> _history = new();
     private readonly Dictionary<Guid, ChatGuestInvite> _invites = new();
     private readonly Dictionary<Guid, (string? Name, string? Email)> _guests = new();
+    private readonly Dictionary<string, RemoteControlSession> _remoteControl = new(StringComparer.Ordinal);
+
+    /// <summary>A remote-control session a sharer registered: who gave control to whom, in which room.</summary>
+    public sealed record RemoteControlSession(string Id, string RoomName, Guid SharerId, string ControllerIdentity,
+        DateTime StartedUtc, DateTime? EndedUtc = null, string? EndReason = null);
 
     /// <summary>The lock every caller that reads or changes a <see cref="Call"/> holds.</summary>
     public object Gate => _gate;
@@ -135,5 +140,28 @@ public sealed class CallStore
     public void Revoke(ChatGuestInvite invite)
     {
         lock (_gate) invite.RevokedAt ??= DateTime.UtcNow;
+    }
+
+    /// <summary>Registers a session, when the sharer is in the call of that room; null otherwise.</summary>
+    public RemoteControlSession? StartRemoteControl(string roomName, Guid sharerId, string controllerIdentity)
+    {
+        lock (_gate)
+        {
+            if (ByRoom(roomName) is not { } call || !call.People.Contains(sharerId)) return null;
+            var session = new RemoteControlSession(Guid.NewGuid().ToString("N"), roomName, sharerId, controllerIdentity, DateTime.UtcNow);
+            _remoteControl[session.Id] = session;
+            return session;
+        }
+    }
+
+    /// <summary>Ends the sharer's session; false when there is no such session of theirs.</summary>
+    public bool EndRemoteControl(string id, Guid sharerId, string? reason)
+    {
+        lock (_gate)
+        {
+            if (!_remoteControl.TryGetValue(id, out var session) || session.SharerId != sharerId) return false;
+            _remoteControl[id] = session with { EndedUtc = session.EndedUtc ?? DateTime.UtcNow, EndReason = session.EndReason ?? reason };
+            return true;
+        }
     }
 }

@@ -7,6 +7,8 @@
 //   POST   api/groups/{groupId}/guest-invites     CreateChatGuestInviteRequest -> ChatGuestInviteResult
 //   GET    api/groups/{groupId}/guest-invites?callerId=   -> the group's live invites (ChatGuestInviteRow)
 //   DELETE api/guest-invites/{inviteId}?callerId=         revokes
+//   POST   api/remote-control/sessions         {roomName, controllerIdentity} -> {sessionId}; 403 unless the caller is in that call
+//   POST   api/remote-control/sessions/{id}/end {reason}
 // The caller is the token's `sub`; a refusal answers its reason as plain text. No e-mail is sent, so an
 // invite's link is for the host to pass on (EmailSent false).
 using System.Security.Claims;
@@ -111,6 +113,29 @@ public static class CallsApi
                 return Results.Text("Only a member of the group can revoke its invites.", statusCode: 403);
             calls.Revoke(invite);
             return Results.NoContent();
+        }).RequireAuthorization();
+
+        MapRemoteControl(app, calls, users);
+    }
+
+    private sealed record RemoteControlStart(string RoomName, string ControllerIdentity);
+
+    private sealed record RemoteControlEnd(string? Reason);
+
+    private static void MapRemoteControl(WebApplication app, CallStore calls, UserDirectory users)
+    {
+        app.MapPost("/api/remote-control/sessions", (RemoteControlStart body, ClaimsPrincipal principal) =>
+        {
+            if (Caller(principal, users) is not { } me) return Results.Forbid();
+            return calls.StartRemoteControl(body.RoomName, me.Id, body.ControllerIdentity) is { } session
+                ? Results.Json(new { sessionId = session.Id })
+                : Results.Text("You are not in a call in that room.", statusCode: 403);
+        }).RequireAuthorization();
+
+        app.MapPost("/api/remote-control/sessions/{id}/end", (string id, RemoteControlEnd body, ClaimsPrincipal principal) =>
+        {
+            if (Caller(principal, users) is not { } me) return Results.Forbid();
+            return calls.EndRemoteControl(id, me.Id, body.Reason) ? Results.NoContent() : Results.NotFound();
         }).RequireAuthorization();
     }
 
