@@ -22,12 +22,11 @@ namespace GarvaRio.Tests;
 /// <summary>
 /// The chat as the apps start it after sign-in: ChatViewModel resolved from a container registered
 /// like theirs (the real SignalRChatService, LocalDatabaseService, OutboxStore, TelnotorAuthClient,
-/// UserSession), with small stand-ins for what the platform supplies, against the chat stand-in.
-/// The call hub is a stand-in that connects at once (SignalRCallService is not here yet). The
-/// local cache lives under LocalApplicationData, pointed at a temp folder for this process.
+/// SignalRCallService, UserSession), with small stand-ins for what the platform supplies, against
+/// the chat stand-in. The local cache lives under LocalApplicationData, pointed at a temp folder
+/// for this process.
 /// </summary>
-// SignalRChatService.ApiBaseUrl is process-wide: the classes that set it run one after another.
-[Collection("SignalRChatService.ApiBaseUrl")]
+[Collection(StubServersCollection.Name)]
 public sealed class ChatViewModelTests : IAsyncLifetime
 {
     private static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
@@ -44,7 +43,7 @@ public sealed class ChatViewModelTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Environment.SetEnvironmentVariable("BROWSER", SignInAndChatTests.FollowRedirectsScript());
+        StubSignIn.UseFollowRedirectsBrowser();
         _servers = await StubServers.StartAsync(new StubServerOptions());
         SignalRChatService.ApiBaseUrl = _servers.ApiBaseUrl;
         ChatMessage.ApiBaseUrl = _servers.ApiBaseUrl;
@@ -138,6 +137,7 @@ public sealed class ChatViewModelTests : IAsyncLifetime
         _stops.Add(async () =>
         {
             await services.GetRequiredService<IChatService>().DisconnectAsync();
+            await services.GetRequiredService<ICallService>().DisconnectAsync();
             await services.DisposeAsync();
         });
         return (services, chat);
@@ -155,8 +155,7 @@ public sealed class ChatViewModelTests : IAsyncLifetime
         services.AddSingleton<IUserSession, UserSession>();
         services.AddSingleton(Fake.Of<IAudioService>().Proxy);
         services.AddSingleton(Fake.Of<INotificationService>().Proxy);
-        // A call hub that connects at once, in place of SignalRCallService.
-        services.AddSingleton(Fake.Of<ICallService>().Proxy);
+        services.AddSingleton<ICallService, SignalRCallService>();
         services.AddSingleton(new RnIdentityOptions { Authority = _servers.IdentityAuthority });
         services.AddSingleton(MemoryTokenStore());
         services.AddSingleton(_ => new LoopbackSystemBrowser("GarvaRio"));
@@ -202,11 +201,7 @@ public sealed class ChatViewModelTests : IAsyncLifetime
     /// <summary>Another user's client, signed in and connected to the hub.</summary>
     private async Task<SignalRChatService> ConnectAsync(StubUser user)
     {
-        var browser = new LoopbackSystemBrowser("GarvaRio");
-        var auth = new TelnotorAuthClient(new RnIdentityOptions { Authority = _servers.IdentityAuthority },
-            MemoryTokenStore(), browser, NullLogger<TelnotorAuthClient>.Instance, browser.RedirectUri);
-        await SignInAsync(auth, user);
-        var client = new SignalRChatService(new TelnotorAuthAccessTokenProvider(auth, Fake.Of<ILoggerService>().Proxy));
+        var client = new SignalRChatService(await StubSignIn.AsAsync(_servers, user));
         Assert.Equal(user.Id.ToString(), await client.ConnectAsync(user.Id.ToString()));
         _stops.Add(client.DisconnectAsync);
         return client;
