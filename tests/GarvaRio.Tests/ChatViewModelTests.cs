@@ -8,7 +8,6 @@ using GarvaRio.Core.ViewModels;
 using GarvaRio.Stubs.Servers;
 using GarvaRio.WPF.Security;
 using GarvaRio.WPF.Services;
-using IdentityModel.OidcClient;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging.Abstractions;
 using Telnotor.Common.Models;
@@ -125,7 +124,10 @@ public sealed class ChatViewModelTests : IAsyncLifetime
     private async Task<(ServiceProvider Services, ChatViewModel Chat)> StartChatAsync(StubUser user)
     {
         var services = Register().BuildServiceProvider();
-        var result = await SignInAsync(services.GetRequiredService<TelnotorAuthClient>(), user);
+        _servers.Identity.SignInAs = user;
+        var result = await services.GetRequiredService<TelnotorAuthClient>()
+            .LoginAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
+        Assert.False(result.IsError, result.Error);
         var session = services.GetRequiredService<IUserSession>();
         session.CurrentUserId = result.User.FindFirst("sub")!.Value;
         session.CurrentUserDisplayName = result.User.Identity?.Name;
@@ -188,14 +190,6 @@ public sealed class ChatViewModelTests : IAsyncLifetime
         services.AddSingleton<UpdateBannerViewModel>();
         services.AddSingleton<ChatViewModel>();
         return services;
-    }
-
-    private async Task<LoginResult> SignInAsync(TelnotorAuthClient auth, StubUser user)
-    {
-        _servers.Identity.SignInAs = user;
-        var result = await auth.LoginAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
-        Assert.False(result.IsError, result.Error);
-        return result;
     }
 
     /// <summary>Another user's client, signed in and connected to the hub.</summary>
