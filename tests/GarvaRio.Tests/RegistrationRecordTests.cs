@@ -6,8 +6,8 @@ using Xunit;
 namespace GarvaRio.Tests;
 
 /// <summary>
-/// The registration gate's fuller form against the portal stand-in: a verdict the portal confirmed is
-/// recorded, and only that person's sign-in is judged on it while the portal cannot answer.
+/// The registration gate's fuller form (with the registration record) against the portal stand-in:
+/// it fails closed like the short form, even for a person the portal confirmed before.
 /// </summary>
 public class RegistrationRecordTests : IAsyncLifetime
 {
@@ -22,28 +22,24 @@ public class RegistrationRecordTests : IAsyncLifetime
     public async Task DisposeAsync() => await _servers.DisposeAsync();
 
     [Fact]
-    public async Task UnreachablePortal_AdmitsReadOnlyOnlyTheSubjectItLastConfirmed_UntilItAnswersAgain()
+    public async Task UnreachablePortal_RefusesEvenAPersonItConfirmedBefore()
     {
         var daniel = _servers.Users.Users[3];
         var tokens = await StubSignIn.AsAsync(_servers, daniel);
         var record = new MemoryRecord();
         var subject = daniel.Id.ToString();
-        // Nothing listens on port 1 of this machine: the portal does not answer there.
-        var offline = new PortalRegistrationGate(new PortalApiService("http://localhost:1", tokens), record, _ => { });
-
-        Assert.False((await offline.EvaluateAsync(subject)).Allowed);
-
         _servers.Portal.MarkPaid(daniel.Id, "Business");
         var online = new PortalRegistrationGate(new PortalApiService(_servers.PortalApiUrl, tokens), record, _ => { });
         Assert.True((await online.EvaluateAsync(subject)).Allowed);
+        Assert.NotNull(record.Read());
 
-        var parked = await offline.EvaluateAsync(subject);
-        Assert.True(parked.Allowed);
-        Assert.Equal(PortalAccessLevel.ReadOnly, parked.Status!.EffectiveAccessLevel);
-        Assert.True(offline.RecheckPending);
-        Assert.Null(await offline.RecheckIfPendingAsync(subject));
-        Assert.False((await new PortalRegistrationGate(new PortalApiService("http://localhost:1", tokens), record, _ => { })
-            .EvaluateAsync(_servers.Users.Users[0].Id.ToString())).Allowed);
+        // Nothing listens on port 1 of this machine: the portal does not answer there.
+        var offline = new PortalRegistrationGate(new PortalApiService("http://localhost:1", tokens), record, _ => { });
+        var refused = await offline.EvaluateAsync(subject);
+
+        Assert.False(refused.Allowed);
+        Assert.Equal(PortalRegistrationGate.CouldNotVerifyMessage, refused.FailureMessage);
+        Assert.False(offline.RecheckPending);
     }
 
     private sealed class MemoryRecord : IAccessRecordStore

@@ -42,9 +42,8 @@ public sealed class PortalRegistrationGate
     }
 
     /// <param name="record">Where the last verdict the portal confirmed is kept
-    /// (<see cref="LastVerifiedRegistration"/>), so a sign-in while the portal cannot answer is
-    /// judged on it.</param>
-    /// <param name="log">Receives one line per decision that used or changed the record.</param>
+    /// (<see cref="LastVerifiedRegistration"/>); a refusal removes it.</param>
+    /// <param name="log">Receives one line per change of the record.</param>
     public PortalRegistrationGate(PortalApiService portal, GarvaRio.Core.Security.IAccessRecordStore record, Action<string> log)
         : this(portal)
     {
@@ -53,8 +52,8 @@ public sealed class PortalRegistrationGate
     }
 
     /// <summary>
-    /// True while this device was let in on its last verified registration because the portal did
-    /// not answer; <see cref="RecheckIfPendingAsync"/> then asks again.
+    /// True while a registration awaits a recheck; <see cref="RecheckIfPendingAsync"/> then asks
+    /// again. The gate fails closed, so nothing is admitted pending an answer.
     /// </summary>
     public bool RecheckPending { get; private set; }
 
@@ -63,34 +62,15 @@ public sealed class PortalRegistrationGate
         => (await CheckAsync(cancellationToken)).Result;
 
     /// <summary>
-    /// Evaluates the gate for <paramref name="subject"/>. An answer from the portal decides, and an
-    /// allowed one is recorded for this subject. When the portal does not answer, a verdict it
-    /// confirmed for the same subject within <see cref="GarvaRio.Core.Security.AccessGuard.OfflineLimit"/>
-    /// lets the person in read-only, parked as pending until the portal answers; without one the
-    /// gate fails closed.
+    /// Evaluates the gate for <paramref name="subject"/> by the same rules (an unanswered check
+    /// refuses), recording an allowed answer for this subject.
     /// </summary>
     public async Task<LoginGateResult> EvaluateAsync(string subject)
     {
         var (outcome, result) = await CheckAsync(CancellationToken.None);
         if (outcome != PortalCheckOutcome.Unreachable)
-        {
             Settle(subject, outcome, result);
-            return result;
-        }
-
-        var last = LastVerified(subject);
-        if (last is null)
-            return result;
-
-        RecheckPending = true;
-        _log?.Invoke($"[RegistrationGate] portal did not answer; admitted read-only on the registration verified {last.VerifiedUtc:O}");
-        return new LoginGateResult(true, null, new PortalRegistrationStatus
-        {
-            IsRegistered = last.IsRegistered,
-            IsActive = last.IsActive,
-            EffectiveAccessLevel = PortalAccessLevel.ReadOnly,
-            ReadOnlyUntil = null,
-        });
+        return result;
     }
 
     /// <summary>
@@ -133,7 +113,7 @@ public sealed class PortalRegistrationGate
 
     /// <summary>
     /// Records an allowed answer for <paramref name="subject"/>, and forgets the record on a
-    /// refusal, so a later sign-in the portal cannot answer is not judged on a revoked seat.
+    /// refusal.
     /// </summary>
     private void Settle(string? subject, PortalCheckOutcome outcome, LoginGateResult result)
     {
@@ -157,33 +137,5 @@ public sealed class PortalRegistrationGate
         {
             _log?.Invoke("[RegistrationGate] registration record not updated: " + ex.GetType().Name);
         }
-    }
-
-    /// <summary>
-    /// The stored verdict, when it is for <paramref name="subject"/>, allowed, and neither older
-    /// than the offline limit nor from a clock that ran backwards.
-    /// </summary>
-    private LastVerifiedRegistration? LastVerified(string subject)
-    {
-        if (_record is null || string.IsNullOrWhiteSpace(subject))
-            return null;
-        LastVerifiedRegistration? last;
-        try
-        {
-            var raw = _record.Read();
-            last = string.IsNullOrEmpty(raw) ? null : System.Text.Json.JsonSerializer.Deserialize<LastVerifiedRegistration>(raw);
-        }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Text.Json.JsonException)
-        {
-            return null;
-        }
-        if (last is null || !string.Equals(last.Subject, subject, StringComparison.OrdinalIgnoreCase))
-            return null;
-        if (!last.IsRegistered || !last.IsActive || last.AccessLevel == PortalAccessLevelRules.None)
-            return null;
-        var age = DateTime.UtcNow - last.VerifiedUtc;
-        if (age < -GarvaRio.Core.Security.AccessGuard.ClockSlack || age > GarvaRio.Core.Security.AccessGuard.OfflineLimit)
-            return null;
-        return last;
     }
 }
