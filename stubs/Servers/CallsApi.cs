@@ -159,6 +159,7 @@ public static class CallsApi
         };
     }
 
-    private static StubUser? Caller(ClaimsPrincipal principal, UserDirectory users) =>
+    /// <summary>The signed-in user of a request (the token's `sub`), or null when not in the directory.</summary>
+    internal static StubUser? Caller(ClaimsPrincipal principal, UserDirectory users) =>
         users.Find(principal.FindFirst("sub")?.Value);
 }

@@ -1,8 +1,11 @@
 // Stands in for the chat server's HTTP side (setting ApiBaseUrl): the hub at /chathub and the
-// api/... routes the client calls, with bearer tokens from the identity stand-in. For now:
+// api/... routes the client calls, with bearer tokens from the identity stand-in:
 //   POST api/file/upload              multipart part "file" (at most 100 MiB) -> {systemFileName: "guid[.ext]"}
 //   GET  api/file/download/{id}       the stored bytes
-//   the call routes of CallsApi, and on the hub the call methods of ChatHub.Calls.cs
+//   the routes of CallsApi (calls, guest invites, call history), MessagesApi (seen-by, search, shared
+//   media, profile), MeetingsApi (meetings, calendar, leave, holidays, a meeting's guest lobby),
+//   RecordsApi (filing), IntelligenceApi (meeting intelligence and search) and RecordingApi (recording,
+//   live transcription); each file lists its routes, the hub's partial files (ChatHub*.cs) its methods.
 // Routes match case-insensitively, as the client spells some of them with capitals.
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http.Features;
@@ -20,12 +23,17 @@ public static partial class ChatApi
     [GeneratedRegex(@"^\.[A-Za-z0-9]{1,10}$")]
     private static partial Regex IdExtension();
 
-    public static void AddServices(WebApplicationBuilder builder, IdentityServer identity, ChatStore store, UserDirectory users)
+    public static void AddServices(WebApplicationBuilder builder, IdentityServer identity, ChatStore store, UserDirectory users,
+        PortalServer portal, RecordsStore records)
     {
         builder.Services.AddSingleton(store);
         builder.Services.AddSingleton(users);
+        builder.Services.AddSingleton(portal);
+        builder.Services.AddSingleton(records);
         builder.Services.AddSignalR();
         CallsApi.AddServices(builder);
+        MessagesApi.AddServices(builder);
+        MeetingsApi.AddServices(builder);
         identity.AddBearerAuthentication(builder.Services, o => o.Events = new()
         {
             // Browsers and the WebSocket transport cannot send headers: the token rides on the query.
@@ -48,6 +56,11 @@ public static partial class ChatApi
         app.UseAuthorization();
         app.MapHub<ChatHub>("/chathub");
         CallsApi.Map(app);
+        MessagesApi.Map(app);
+        MeetingsApi.Map(app);
+        RecordsApi.Map(app);
+        IntelligenceApi.Map(app);
+        RecordingApi.Map(app);
         app.MapPost("/api/file/upload", (HttpRequest request) => UploadAsync(request, store)).RequireAuthorization();
         app.MapGet("/api/file/download/{id}", (string id) =>
             store.ReadFile(id) is { } file

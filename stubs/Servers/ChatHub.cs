@@ -2,8 +2,13 @@
 // it stores in ChatStore, fans out to the connections of the people concerned and answers from what
 // was stored. Method names, arguments, results and events are the client's
 // (004_GarvaRioCore/src/Services/SignalRChatService.cs and SignalRChatService.Hub.cs); a method the
-// client calls that is not here gets SignalR's own "Method does not exist" answer, which the client
+// client calls that is not served gets SignalR's own "Method does not exist" answer, which the client
 // treats as "feature absent" where it can.
+// This file: connecting, the directory, messages and their actions. The other areas are partial
+// files, each listing its methods: ChatHub.Calls.cs (call signalling), ChatHub.Conversations.cs
+// (clear, mute, pins, saved and scheduled messages, forward, typing, retention), ChatHub.Cards.cs
+// (polls and events), ChatHub.Groups.cs (groups and channels), ChatHub.Profile.cs (status, status
+// message, photo) and ChatHub.Meetings.cs (meeting lobby, recording status).
 //
 // The caller is always the `sub` of the bearer token (sent as access_token on the query for
 // WebSockets); the user ids the client passes as arguments are not trusted over it.
@@ -30,20 +35,29 @@ public sealed partial class ChatHub : Hub
 
     #region Connection
 
-    /// <summary>Registers this connection for the signed-in user; answers the server's id for them.</summary>
+    /// <summary>
+    /// Registers this connection for the signed-in user; answers the server's id for them. A person's
+    /// first connection brings them online for everyone (UserStatusChanged).
+    /// </summary>
     public async Task<string> ConnectUser(string userId)
     {
         var me = Me;
+        bool cameOnline = !_store.IsOnline(me.Id);
         _store.Connect(me.Id, Context.ConnectionId);
         await Groups.AddToGroupAsync(Context.ConnectionId, UserGroup(me.Id));
+        if (cameOnline) await AnnounceStatusAsync(me.Id, Profiles.Status(me.Id));
         return me.Id.ToString();
     }
 
-    public override Task OnDisconnectedAsync(Exception? exception)
+    /// <summary>A person's last connection gone takes them offline for everyone.</summary>
+    public override async Task OnDisconnectedAsync(Exception? exception)
     {
         if (_users.Find(Context.User?.FindFirst("sub")?.Value) is { } me)
+        {
             _store.Disconnect(me.Id, Context.ConnectionId);
-        return base.OnDisconnectedAsync(exception);
+            if (!_store.IsOnline(me.Id)) await AnnounceStatusAsync(me.Id, UserStatus.Offline);
+        }
+        await base.OnDisconnectedAsync(exception);
     }
 
     /// <summary>Lets this connection receive the group's messages and events.</summary>
@@ -70,7 +84,7 @@ public sealed partial class ChatHub : Hub
 
         var rows = new List<ChatUser> { WithPresence(me) };
         rows.AddRange(partners.Select(WithPresence));
-        rows.AddRange(_users.GroupsOf(me.Id).Select(UserDirectory.ToChatUser));
+        rows.AddRange(_users.GroupsOf(me.Id).Select(g => UserDirectory.ToChatUser(g, me.Id)));
         return rows;
     }
 
@@ -87,7 +101,9 @@ public sealed partial class ChatHub : Hub
         string conversationId = isGroup
             ? MemberGroup(targetId, me).Id.ToString()
             : ChatStore.DirectConversationId(me.Id, (_users.Find(targetId) ?? throw new HubException("Unknown user.")).Id);
-        return _store.History(conversationId, since);
+        // Nothing from before the caller cleared the conversation, or joined a group without its history.
+        var from = Conversations.VisibleFrom(conversationId, me.Id);
+        return _store.History(conversationId, from is { } f && (since is null || f > since) ? f : since);
     }
 
     public async Task SendDirectMessage(string senderId, string receiverId, string content, MessageType type,
@@ -95,14 +111,11 @@ public sealed partial class ChatHub : Hub
     {
         var me = Me;
         var receiver = _users.Find(receiverId) ?? throw new HubException("Unknown receiver.");
-        var message = NewMessage(me, ChatStore.DirectConversationId(me.Id, receiver.Id), content, type,
+        var message = NewMessage(_store, me, ChatStore.DirectConversationId(me.Id, receiver.Id), content, type,
             attachmentFileName, attachmentUrl, replyToMessageId, clientMessageId);
         // The same client message id again is a resend of a message already delivered.
         if (!_store.Add(message)) return;
-
-        if (receiver.Id != me.Id)
-            await Clients.Group(UserGroup(receiver.Id)).SendAsync("ReceiveMessage", message);
-        await Clients.OthersInGroup(UserGroup(me.Id)).SendAsync("OwnMessageSent", message);
+        await DeliverAsync(Clients, _store, message, Context.ConnectionId);
     }
 
     public Task SendGroupMessage(string senderId, string groupId, string content, MessageType type,
@@ -119,15 +132,37 @@ public sealed partial class ChatHub : Hub
     {
         var me = Me;
         var group = MemberGroup(groupId, me);
-        var message = NewMessage(me, group.Id.ToString(), content, type, attachmentFileName, attachmentUrl,
+        if (!group.CanPost(me.Id)) throw new HubException("Only the channel's owner can post in an announcement channel.");
+        var message = NewMessage(_store, me, group.Id.ToString(), content, type, attachmentFileName, attachmentUrl,
             replyToMessageId, clientMessageId);
         if (mentionedUserIds is { Count: > 0 }) message.MentionedUserIds = string.Join(",", mentionedUserIds);
         if (!_store.Add(message)) return;
+        await DeliverAsync(Clients, _store, message, Context.ConnectionId);
+    }
 
-        // Members get it as a group message; the sender's other devices as their own message.
-        await Clients.GroupExcept(group.Id.ToString(), _store.ConnectionsOf(me.Id))
-            .SendAsync("ReceiveGroupMessage", group.Id.ToString(), message);
-        await Clients.OthersInGroup(UserGroup(me.Id)).SendAsync("OwnMessageSent", message);
+    /// <summary>
+    /// Hands a stored message to everyone it concerns: the other person of a direct chat gets
+    /// ReceiveMessage, the group's joined connections ReceiveGroupMessage, and the sender's own
+    /// connections, except <paramref name="senderConnection"/> that sent it, OwnMessageSent. What the
+    /// server sends on someone's behalf (a scheduled message, a card, a meeting invite) excepts none.
+    /// </summary>
+    internal static async Task DeliverAsync(IHubClients<IClientProxy> clients, ChatStore store, ChatMessage message, string? senderConnection)
+    {
+        if (ChatStore.DirectParticipants(message.ConversationId) is { } pair)
+        {
+            var receiver = pair.Item1 == message.SenderId ? pair.Item2 : pair.Item1;
+            if (receiver != message.SenderId)
+                await clients.Group(UserGroup(receiver)).SendAsync("ReceiveMessage", message);
+        }
+        else
+        {
+            await clients.GroupExcept(message.ConversationId, store.ConnectionsOf(message.SenderId))
+                .SendAsync("ReceiveGroupMessage", message.ConversationId, message);
+        }
+        var own = senderConnection is null
+            ? clients.Group(UserGroup(message.SenderId))
+            : clients.GroupExcept(UserGroup(message.SenderId), senderConnection);
+        await own.SendAsync("OwnMessageSent", message);
     }
 
     #endregion
@@ -159,7 +194,8 @@ public sealed partial class ChatHub : Hub
 
     /// <summary>
     /// Marks the conversation read by the caller up to that message; the others get the time of that
-    /// message as the read mark (their own messages up to it are read).
+    /// message as the read mark (their own messages up to it are read). Of a caller who sends no read
+    /// receipts only their own devices hear.
     /// </summary>
     public async Task MarkConversationRead(string conversationId, Guid uptoMessageId)
     {
@@ -168,7 +204,8 @@ public sealed partial class ChatHub : Hub
         if (!string.Equals(message.ConversationId, conversationId, StringComparison.OrdinalIgnoreCase))
             throw new HubException("The message is not in that conversation.");
         var mark = _store.MarkRead(message.ConversationId, me.Id, message.Timestamp);
-        await Audience(message.ConversationId).SendAsync("ConversationRead", message.ConversationId, me.Id.ToString(), me.DisplayName, mark);
+        var audience = Profiles.SendsReadReceipts(me.Id) ? Audience(message.ConversationId) : Clients.Group(UserGroup(me.Id));
+        await audience.SendAsync("ConversationRead", message.ConversationId, me.Id.ToString(), me.DisplayName, mark);
     }
 
     #endregion
@@ -178,7 +215,7 @@ public sealed partial class ChatHub : Hub
     private StubUser Me => _users.Find(Context.User?.FindFirst("sub")?.Value)
         ?? throw new HubException("The signed-in user is not in the directory.");
 
-    private static string UserGroup(Guid userId) => "user:" + userId;
+    internal static string UserGroup(Guid userId) => "user:" + userId;
 
     private StubGroup MemberGroup(string groupId, StubUser me)
     {
@@ -203,19 +240,31 @@ public sealed partial class ChatHub : Hub
     }
 
     /// <summary>Everyone a conversation's events go to: both people of a direct chat, or the group.</summary>
-    private IClientProxy Audience(string conversationId) =>
-        ChatStore.DirectParticipants(conversationId) is { } pair
-            ? Clients.Groups(UserGroup(pair.Item1), UserGroup(pair.Item2))
-            : Clients.Group(conversationId);
+    private IClientProxy Audience(string conversationId) => Audience(Clients, conversationId);
 
+    internal static IClientProxy Audience(IHubClients<IClientProxy> clients, string conversationId) =>
+        ChatStore.DirectParticipants(conversationId) is { } pair
+            ? clients.Groups(UserGroup(pair.Item1), UserGroup(pair.Item2))
+            : clients.Group(conversationId);
+
+    /// <summary>
+    /// The user with the status the caller sees (their chosen one while connected, else Offline; a
+    /// person appearing offline is Offline to others) and their status message.
+    /// </summary>
     private ChatUser WithPresence(StubUser user)
     {
         var row = UserDirectory.ToChatUser(user);
-        row.Status = _store.IsOnline(user.Id) ? UserStatus.Online : UserStatus.Offline;
+        row.Status = StatusSeenBy(user.Id, Me.Id);
+        if (Profiles.Message(user.Id, DateTime.UtcNow) is { } message)
+        {
+            row.StatusMessage = message.Text;
+            row.StatusMessageExpiry = DateTime.TryParse(message.ExpiryUtc, null,
+                System.Globalization.DateTimeStyles.RoundtripKind, out var expiry) ? expiry.ToUniversalTime() : null;
+        }
         return row;
     }
 
-    private ChatMessage NewMessage(StubUser me, string conversationId, string content, MessageType type,
+    internal static ChatMessage NewMessage(ChatStore store, StubUser me, string conversationId, string content, MessageType type,
         string? attachmentFileName, string? attachmentUrl, Guid? replyToMessageId, Guid? clientMessageId) => new()
     {
         Id = clientMessageId ?? Guid.NewGuid(),
@@ -230,9 +279,9 @@ public sealed partial class ChatHub : Hub
         AttachmentFileName = attachmentFileName,
         AttachmentUrl = attachmentUrl,
         FileName = attachmentFileName ?? string.Empty,
-        FileSize = attachmentUrl is null ? 0 : _store.ReadFile(attachmentUrl)?.Bytes.LongLength ?? 0,
+        FileSize = attachmentUrl is null ? 0 : store.ReadFile(attachmentUrl)?.Bytes.LongLength ?? 0,
         ReplyToMessageId = replyToMessageId,
-        ReplyToContentPreview = replyToMessageId is { } replyTo ? _store.Find(replyTo)?.Content : null,
+        ReplyToContentPreview = replyToMessageId is { } replyTo ? store.Find(replyTo)?.Content : null,
     };
 
     #endregion

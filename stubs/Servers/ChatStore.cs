@@ -14,7 +14,7 @@ public sealed class ChatStore
     private readonly Dictionary<Guid, ChatMessage> _messages = new();
     private readonly Dictionary<string, StoredFile> _files = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<Guid, HashSet<string>> _connections = new();
-    private readonly Dictionary<(string ConversationId, Guid UserId), DateTime> _readUpTo = new();
+    private readonly Dictionary<(string ConversationId, Guid UserId), (DateTime UpTo, DateTime At)> _readUpTo = new();
 
     /// <summary>
     /// The conversation id of a direct chat: "{smaller}_{larger}" of the lowercase ids, compared as
@@ -97,10 +97,16 @@ public sealed class ChatStore
         lock (_gate)
         {
             var key = (conversationId, userId);
-            if (_readUpTo.TryGetValue(key, out var mark) && mark >= upToUtc) return mark;
-            _readUpTo[key] = upToUtc;
+            if (_readUpTo.TryGetValue(key, out var mark) && mark.UpTo >= upToUtc) return mark.UpTo;
+            _readUpTo[key] = (upToUtc, DateTime.UtcNow);
             return upToUtc;
         }
+    }
+
+    /// <summary>The user's read mark in the conversation and when they set it; null when they have read nothing.</summary>
+    public (DateTime UpTo, DateTime At)? ReadMark(string conversationId, Guid userId)
+    {
+        lock (_gate) return _readUpTo.TryGetValue((conversationId, userId), out var mark) ? mark : null;
     }
 
     public void SaveFile(string id, StoredFile file)

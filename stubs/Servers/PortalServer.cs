@@ -16,6 +16,7 @@
 //   GET  api/support/tickets                 {items:[...]} of the caller's tickets, newest first
 //   GET  api/support/tickets/{id}            the detail with its events and files; 404 for another user's
 //   POST api/support/tickets/{id}/replies    {body}: a reply event
+// The records routes (Ask, search, links) are in PortalServer.Records.cs.
 using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -23,7 +24,7 @@ using System.Text.Json.Serialization;
 namespace GarvaRio.Stubs.Servers;
 
 /// <summary>Sets up the portal stand-in app and holds its state.</summary>
-public sealed class PortalServer
+public sealed partial class PortalServer
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web)
     {
@@ -34,18 +35,26 @@ public sealed class PortalServer
         { "recording", "transcription", "mom", "liveCaptions", "remoteControl", "records", "recordsMeetings", "recordsAi", "voiceAssistant" };
 
     private readonly UserDirectory _users;
+    private readonly RecordsStore _records;
     private readonly ConcurrentDictionary<Guid, string> _paidPlans = new();
     private readonly ConcurrentDictionary<Guid, Ticket> _tickets = new();
     private readonly ConcurrentQueue<JsonElement> _crashes = new();
     private int _lastTicketNumber;
 
-    public PortalServer(UserDirectory users) => _users = users;
+    public PortalServer(UserDirectory users, RecordsStore records)
+    {
+        _users = users;
+        _records = records;
+    }
 
     /// <summary>The crash reports received, as sent.</summary>
     public IReadOnlyCollection<JsonElement> Crashes => _crashes.ToArray();
 
     /// <summary>Switches the user's workspace to the paid plan <paramref name="planName"/>. Tests only.</summary>
     public void MarkPaid(Guid userId, string planName) => _paidPlans[userId] = planName;
+
+    /// <summary>Whether a test switched the user's workspace to a paid plan; the other hosts' stand-ins ask this.</summary>
+    public bool IsPaid(Guid userId) => _paidPlans.ContainsKey(userId);
 
     public void AddServices(WebApplicationBuilder builder, IdentityServer identity) =>
         identity.AddBearerAuthentication(builder.Services);
@@ -105,6 +114,7 @@ public sealed class PortalServer
             ticket.AddEvent(new TicketEvent("reply", _users.Find(Caller(http).ToString())?.DisplayName, false, reply.Body, null, DateTimeOffset.UtcNow));
             return Results.Ok();
         });
+        MapRecords(api);
     }
 
     private async Task<IResult> CreateTicketAsync(HttpRequest http)

@@ -25,6 +25,9 @@ public static class StubServers
             : users.FindByIdOrEmail(options.SignInAs) ?? throw new ArgumentException($"SignInAs names no user: {options.SignInAs}");
         var identity = new IdentityServer(users, signInAs);
         var store = new ChatStore();
+        // The vault and the billing answer are shared: the chat server files into the one and asks the other.
+        var records = new RecordsStore(Path.Combine(AppContext.BaseDirectory, "records.json"));
+        var portal = new PortalServer(users, records);
         var apps = new List<WebApplication>();
         try
         {
@@ -36,7 +39,7 @@ public static class StubServers
             identity.Issuer = authority;
 
             var chatBuilder = CreateBuilder(options.ApiBaseUrl);
-            ChatApi.AddServices(chatBuilder, identity, store, users);
+            ChatApi.AddServices(chatBuilder, identity, store, users, portal, records);
             var chatApp = chatBuilder.Build();
             ChatApi.Map(chatApp, store);
             string apiBaseUrl = await StartAsync(chatApp, apps, options.ApiBaseUrl, ct);
@@ -47,7 +50,6 @@ public static class StubServers
             AiGateway.Map(aiApp);
             string aiGatewayUrl = await StartAsync(aiApp, apps, options.AiGatewayUrl, ct);
 
-            var portal = new PortalServer(users);
             var portalBuilder = CreateBuilder(options.PortalApiUrl);
             portal.AddServices(portalBuilder, identity);
             var portalApp = portalBuilder.Build();
