@@ -258,8 +258,7 @@ public sealed partial class ChatHub : Hub
         if (Profiles.Message(user.Id, DateTime.UtcNow) is { } message)
         {
             row.StatusMessage = message.Text;
-            row.StatusMessageExpiry = DateTime.TryParse(message.ExpiryUtc, null,
-                System.Globalization.DateTimeStyles.RoundtripKind, out var expiry) ? expiry.ToUniversalTime() : null;
+            row.StatusMessageExpiry = message.ExpiresUtc;
         }
         return row;
     }

@@ -10,7 +10,13 @@ namespace GarvaRio.Stubs.Servers;
 public sealed class ProfileStore
 {
     /// <summary>A status message; <see cref="ExpiryUtc"/> is as the client sent it ("o" form, or "" for none).</summary>
-    public sealed record StatusMessage(string Text, string ExpiryUtc);
+    public sealed record StatusMessage(string Text, string ExpiryUtc)
+    {
+        /// <summary>The expiry as a UTC time; null when there is none.</summary>
+        public DateTime? ExpiresUtc => DateTime.TryParse(ExpiryUtc, null, System.Globalization.DateTimeStyles.RoundtripKind, out var expiry)
+            ? expiry.ToUniversalTime()
+            : null;
+    }
 
     private readonly object _gate = new();
     private readonly Dictionary<Guid, UserStatus> _status = new();
@@ -34,9 +40,7 @@ public sealed class ProfileStore
         lock (_gate)
         {
             if (!_messages.TryGetValue(userId, out var message)) return null;
-            bool expired = DateTime.TryParse(message.ExpiryUtc, null, System.Globalization.DateTimeStyles.RoundtripKind, out var expiry)
-                && expiry.ToUniversalTime() <= nowUtc;
-            return expired ? null : message;
+            return message.ExpiresUtc <= nowUtc ? null : message;
         }
     }
 

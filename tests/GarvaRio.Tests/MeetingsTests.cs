@@ -53,6 +53,26 @@ public sealed class MeetingsTests : StandInTests
     }
 
     [Fact]
+    public async Task AMeetingAboutToStart_RemindsItsAttendee_WithTheStartingNowToast()
+    {
+        var (_, ashaTokens) = await S.ConnectAsync(S.Asha);
+        var (benChat, _) = await S.ConnectAsync(S.Ben);
+        var toasts = new List<string>();
+        var reminded = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var notifications = Fake.Of<INotificationService>().On("ShowMessageNotification", args =>
+        {
+            lock (toasts) toasts.Add((string)args[0]!);
+            return args[0] is "⏰ Meeting reminder" && reminded.TrySetResult((string)args[1]!);
+        }).Proxy;
+        _ = new MeetingToastOrchestrator(benChat, notifications, Fake.Of<IAudioService>().Proxy);
+
+        await new MeetingService(ashaTokens).CreateMeetingAsync(Booking(DateTime.UtcNow.AddSeconds(1)));
+
+        Assert.Equal("'Quarterly plan' is starting now — open the chat and hit Join", await reminded.Task.WaitAsync(StandIns.Bound));
+        lock (toasts) Assert.Equal(new[] { "📅 Call scheduled", "⏰ Meeting reminder" }, toasts);
+    }
+
+    [Fact]
     public async Task SickLeave_IsOnTheCalendarAndTakenFromTheBalance_AndACompanyHolidayIsEveryonesButTheAdders()
     {
         var (_, benTokens) = await S.ConnectAsync(S.Ben);
