@@ -230,7 +230,7 @@ public partial class App : Application
         // Apply the saved appearance before the first window is created. Core's
         // theme model isn't a WPF type, so we convert it at this boundary.
         var themes = new WpfThemeService();
-        themes.ApplyChatTheme(themes.GetCurrentChatTheme(), saveSetting: false);
+        themes.ApplyChatTheme(themes.GetCurrentChatTheme(), persist: false);
 
         // Spec 044 US2 — the app lock gate. Shown before sign-in, only when a PIN is
         // enabled; a correct entry (or no PIN) lets startup continue.
@@ -327,7 +327,7 @@ public partial class App : Application
 
             // 009 US6: Inbox surface — toast on direct requests and guest questions (never
             // auto-switches teams), plus an idle-only new-team-item notice on activation.
-            _ = AppServices.Services.GetRequiredService<TeamInboxNoticeService>().Start();
+            AppServices.Services.GetRequiredService<TeamInboxNoticeService>().Start();
 
             // 009 US1: keep sending Priority & Support tickets queued while offline —
             // the sender had to be running (and hold its connection) when the admin
@@ -588,6 +588,7 @@ public partial class App : Application
 
     protected override void OnExit(ExitEventArgs e)
     {
+        GarvaRio.WPF.Services.SingleInstance.Release();
         Log.CloseAndFlush();
         base.OnExit(e);
     }
@@ -626,7 +627,7 @@ public partial class App : Application
             if (sender is GarvaRio.WPF.Views.LockScreenWindow || IsLockShowing) return;
             // Spec 009 follow-up: if Support & Updates is already open, this pops it forward
             // instead of opening a second window.
-            SupportUi.OpenReport("problem", sender as Window, showHiddenErrorPanel: true);
+            SupportUi.OpenReport("problem", sender as Window, attachLogs: true);
         }
 
         // Spec 010: Ctrl+Shift+A — the global voice shortcut (documented stopgap; the

@@ -278,8 +278,8 @@ public static class AppServices
 
 
             // create-event looks up services at call time
-            resolveService: type => AppServices.Services.GetService(type),
-            showCalendar: () => new GarvaRio.WPF.Views.CalendarWindow
+            resolve: type => AppServices.Services.GetService(type),
+            openCalendar: () => new GarvaRio.WPF.Views.CalendarWindow
             {
                 Owner = System.Windows.Application.Current.MainWindow
             }.Show()));
@@ -299,14 +299,13 @@ public static class AppServices
         // 4. Session manager + wake word monitor
         services.AddSingleton<GarvaRio.Core.Voice.VoiceSessionManager>();
 
-        // The warning logger goes through the constructor, while info and debug are optional
-        // properties set right after it is built.
+        // The warning logger goes through the constructor, while info is an optional property
+        // set right after it is built.
         services.AddSingleton<GarvaRio.Core.Voice.WakeWordMonitor>(sp => new GarvaRio.Core.Voice.WakeWordMonitor(
             sp.GetRequiredService<GarvaRio.Core.Voice.IVoiceAudioCapture>(),
             msg => Serilog.Log.Warning("[Wake] {Msg}", msg))
         {
-            LogInfo = msg => Serilog.Log.Information("[Wake] {Msg}", msg),
-            LogDebug = msg => Serilog.Log.Debug("[Wake] {Msg}", msg)
+            LogInfo = msg => Serilog.Log.Information("[Wake] {Msg}", msg)
         });
 
         // 5. VoiceAssistantViewModel (Singleton so it survives across windows)

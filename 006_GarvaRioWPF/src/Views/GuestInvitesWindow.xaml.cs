@@ -113,8 +113,8 @@ namespace GarvaRio.WPF.Views
             var confirm = new RichDialogWindow(
                 title: "Revoke invite",
                 message: "This guest will be disconnected immediately and the link will stop working.",
-                type: Core.ViewModels.DialogType.Confirm,
-                confirmText: "Revoke") { Owner = this };
+                type: Core.ViewModels.DialogType.Confirmation) { Owner = this };
+            confirm.ViewModel.OkButtonText = "Revoke";
             if (confirm.ShowDialog() != true)
                 return;
 

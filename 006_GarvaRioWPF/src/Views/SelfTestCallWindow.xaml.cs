@@ -64,7 +64,7 @@ public partial class SelfTestCallWindow : Window
                 //    host candidate and a cryptic SDP. Disable it.
                 //  - Backgrounded/occluded tab: Chromium's timer and renderer
                 //    throttling starved QUIC-idle ping/pong — reliable paths died.
-                AdditionalBrowserArguments:
+                additionalBrowserArguments:
                     "--disable-features=WebRtcHideLocalIpsWithMdns" +
                     " --autoplay-policy=no-user-gesture-required" +
                     " --force-webrtc-ip-handling-policy=default_public_interface_only" +
