@@ -23,7 +23,9 @@ public static class HintAssist
         if (d is not Control control || e.OldValue is not null) return;
         control.Loaded += (_, _) =>
         {
-            if (AdornerLayer.GetAdornerLayer(control) is not { } layer) return;
+            // Loaded comes again each time the control re-enters the tree; one hint is enough.
+            if (AdornerLayer.GetAdornerLayer(control) is not { } layer
+                || layer.GetAdorners(control)?.OfType<HintAdorner>().Any() == true) return;
             var adorner = new HintAdorner(control);
             layer.Add(adorner);
             if (control is TextBox box) box.TextChanged += (_, _) => adorner.InvalidateVisual();
