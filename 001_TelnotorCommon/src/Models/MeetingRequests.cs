@@ -36,6 +36,9 @@ public class MeetingAvailabilityRequest
 public class MeetingAvailabilityResponse
 {
     public List<MemberAvailability> Members { get; set; } = [];
+    public bool AllAvailable { get; set; }
+    /// <summary>The names of the busy members, for the scheduler's warning.</summary>
+    public List<string> BusyNames { get; set; } = [];
 }
 
 public class MemberAvailability
@@ -54,6 +57,9 @@ public class CalendarEntryDto
     public DateTime EndUtc { get; set; }
     public string? RoomName { get; set; }
     public bool IsOrganizer { get; set; }
+    /// <summary>0 call, 1 meeting, 2 leave, 3 break, 4 away (the calendars' colours).</summary>
+    public int EventType { get; set; }
+    public bool IsAllDay { get; set; }
 }
 
 public class UpdateMeetingRequest

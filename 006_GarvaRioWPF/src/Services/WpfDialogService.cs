@@ -44,9 +44,8 @@ namespace GarvaRio.WPF.Services
                 return Show(dialog) == true ? dialog.ViewModel.SelectedDateTime : null;
             }).Task;
 
-        /// <summary>The chat app keeps no signature, so there is nothing to edit.</summary>
-        public void ShowSignatureEditor() =>
-            throw new NotSupportedException("The WPF chat app has no signature editor.");
+        /// <summary>The chat app keeps no signature, so there is nothing to edit (as on the Mac).</summary>
+        public void ShowSignatureEditor() { }
 
         /// <summary>An empty list when the dialog is cancelled.</summary>
         public Task<(List<ChatUser> SelectedUsers, bool AddToHistory)> SelectUsersAsync(
