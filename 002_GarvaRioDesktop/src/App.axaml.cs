@@ -83,7 +83,7 @@ public class App : Application
                 "Your access to Telnotor has been removed by your company. " +
                 "Company chats and files were erased from this device." +
                 "\n\nSign in as a different person?",
-                primary: "Sign in");
+                yesText: "Sign in");
             if (!signIn)
             {
                 _desktop?.Shutdown(0);
@@ -98,7 +98,7 @@ public class App : Application
         // login window — AcquireTokenSilentAsync does not validate.
         // "Access removed" (= account deleted) is enforced; network
         // trouble is neither.
-        var accessResult = await _accessGuard.CheckAsync();
+        var accessResult = await _accessGuard.CheckAsync(null);
         // Only Removed triggers the wipe. Offline leads to a quit only once the offline limit has
         // passed; any other result continues to the lock and login.
         if (accessResult == AccessCheckResult.Removed)
@@ -192,7 +192,7 @@ public class App : Application
         await LegacyOutboxImporter.ImportPendingCacheMessagesAsync(
             services.GetRequiredService<IOutboxStore>(),
             session.CurrentUserId,
-            onInfo: m => Program.Log(m));
+            log: m => Program.Log(m));
 
         // Spec028: gate the sign-in — company deactivation refuses,
         // read-only restricts.

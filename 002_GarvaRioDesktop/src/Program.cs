@@ -38,7 +38,7 @@ internal static class Program
         // not end the process.
         AppDomain.CurrentDomain.UnhandledException += (_, e) => Log($"UNHANDLED {e.ExceptionObject}");
         GarvaRio.Core.Support.CrashReporter.Install(
-            Desktop.Services.DesktopServices.SupportDevice, appVersion: null);
+            Desktop.Services.DesktopServices.SupportDevice, file: null);
         TaskScheduler.UnobservedTaskException += (_, e) => Log($"UNOBSERVED {e.Exception}");
         try
         {

@@ -68,7 +68,7 @@ internal static unsafe partial class MacNative
         _touchId = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         // The native call reports back through OnTouchId; this task stays pending until that
         // callback fires.
-        Call(() => { var b = Utf8(reason); fixed (byte* p = b) mx_touchid_authenticate(p); }, "Touch ID");
+        Call(() => { var b = Utf8(reason); fixed (byte* p = b) mx_touchid_authenticate(p, &OnTouchId); }, "Touch ID");
         return _touchId.Task;
     }
 
@@ -208,6 +208,9 @@ internal static unsafe partial class MacNative
     [DllImport(Lib, EntryPoint = "mx_dock_bounce")] private static extern void mx_dock_bounce(int critical);
     [DllImport(Lib, EntryPoint = "mx_dock_badge")] private static extern unsafe void mx_dock_badge(byte* text);
     [DllImport(Lib, EntryPoint = "mx_touchid_available")] private static extern int mx_touchid_available();
+    [DllImport(Lib, EntryPoint = "mx_touchid_authenticate")] private static extern unsafe void mx_touchid_authenticate(byte* reason, delegate* unmanaged<int, void> done);
+    [DllImport(Lib, EntryPoint = "mx_microphone_permission")] private static extern unsafe void mx_microphone_permission(delegate* unmanaged<int, void> done);
+    [DllImport(Lib, EntryPoint = "mx_microphone_start")] private static extern unsafe bool mx_microphone_start(delegate* unmanaged<short*, int, void> onPcm);
     [DllImport(Lib, EntryPoint = "mx_speak")] private static extern unsafe void mx_speak(byte* text, byte* language);
     [DllImport(Lib, EntryPoint = "mx_speak_stop")] private static extern void mx_speak_stop();
     [DllImport(Lib, EntryPoint = "mx_is_speaking")] private static extern int mx_is_speaking();

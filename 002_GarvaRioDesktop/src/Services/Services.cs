@@ -69,7 +69,7 @@ public sealed class AvaloniaDialogService : IDialogService
     public void ShowSignatureEditor() { }
 
     // Opens the user picker dialog on the UI thread.
-    public Task<(List<ChatUser> SelectedUsers, bool IncludeHistory)> SelectUsersAsync(
+    public Task<(List<ChatUser> SelectedUsers, bool AddToHistory)> SelectUsersAsync(
         string title, IEnumerable<ChatUser> availableUsers, bool showHistoryOption = false) =>
         Dispatcher.UIThread.InvokeAsync(() => UserPickerDialog.SelectAsync(title, availableUsers, showHistoryOption));
 }

@@ -123,7 +123,7 @@ public static class Conv
     /// <summary>Music icon for audio, video-file icon otherwise.</summary>
     public static readonly IValueConverter AttachmentIcon =
         new FuncValueConverter<bool, MaterialIconKind>(audio =>
-            audio ? MaterialIconKind.MusicNote : MaterialIconKind.FilePlay);
+            audio ? MaterialIconKind.MusicNote : MaterialIconKind.FileVideo);
     /// <summary>True when the given path is an existing local file (null path → false).</summary>
     public static readonly IValueConverter LocalFileExists =
         new FuncValueConverter<string?, bool>(p => !string.IsNullOrEmpty(p) && System.IO.File.Exists(p));

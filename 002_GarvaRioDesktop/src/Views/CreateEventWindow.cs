@@ -21,6 +21,64 @@ public sealed partial class CreateEventWindow : MeetingDialogWindow
 
     public CreateEventWindow() : this(editing: null) { }
 
+    /// <summary>
+    /// A new event, or with <paramref name="editing"/> the event message to change, its fields
+    /// filled in from the event as it stands.
+    /// </summary>
+    public CreateEventWindow(ChatMessage? editing)
+        : base(editing is null ? "Create event" : "Edit event", 460, 660)
+    {
+        _editing = editing;
+        _nameBox = new TextBox { PlaceholderText = "Event name", FontSize = 14, MaxLength = 200 };
+        _descriptionBox = new TextBox { PlaceholderText = "What is it about? (optional)", AcceptsReturn = true, TextWrapping = Avalonia.Media.TextWrapping.Wrap, Height = 80 };
+        _locationBox = new TextBox { PlaceholderText = "Where? (optional)" };
+        _dateBox = DatePickerBox("Date");
+        _startBox = TimePickerBox();
+        _endBox = TimePickerBox();
+        _callBox = new CheckBox { Content = "Add a Telnotor call" }.Themed(ForegroundProperty, "TextPrimaryBrush");
+        _status = StatusLine();
+        _saveButton = PrimaryButton(editing is null ? "Create" : "Save");
+        _saveButton.Click += async (_, _) => await SaveAsync();
+
+        if (editing?.EventView is { } view)
+        {
+            var start = view.StartUtc.ToLocalTime();
+            _nameBox.Text = view.Title;
+            _descriptionBox.Text = view.Description;
+            _locationBox.Text = view.Location;
+            _dateBox.SelectedDate = start.Date;
+            _startBox.SelectedTime = start.TimeOfDay;
+            _endBox.SelectedTime = view.EndUtc.ToLocalTime().TimeOfDay;
+            _callBox.IsChecked = view.HasCall;
+        }
+        else
+        {
+            // A new event starts at the next full hour and lasts an hour.
+            var next = DateTime.Now.Date.AddHours(DateTime.Now.Hour + 1);
+            _dateBox.SelectedDate = next.Date;
+            _startBox.SelectedTime = next.TimeOfDay;
+            _endBox.SelectedTime = next.AddHours(1).TimeOfDay;
+        }
+        // The call is set up only with a new event; an edit keeps it as it was.
+        _callBox.IsEnabled = editing is null;
+
+        var form = new StackPanel { Spacing = 12, Margin = new Thickness(0, 14, 0, 0) };
+        form.Children.Add(Labelled("NAME", _nameBox));
+        form.Children.Add(Labelled("DATE", _dateBox));
+        form.Children.Add(Columns(Labelled("STARTS", _startBox), Labelled("ENDS", _endBox)));
+        form.Children.Add(Labelled("LOCATION", _locationBox));
+        form.Children.Add(Labelled("DESCRIPTION", _descriptionBox));
+        form.Children.Add(_callBox);
+        form.Children.Add(_status);
+
+        Content = Layout(
+            IconHeading(Material.Icons.MaterialIconKind.CalendarPlus, editing is null ? "Create event" : "Edit event",
+                "Everyone in this chat sees it and can say whether they are going."),
+            new ScrollViewer { Content = form },
+            Footer(_saveButton));
+        Opened += (_, _) => _nameBox.Focus();
+    }
+
     private static StackPanel Labelled(string label, Control control)
     {
         var p = new StackPanel();

@@ -2,6 +2,8 @@ using Avalonia.Controls;
 using Avalonia.Threading;
 using GarvaRio.Core.Interfaces;
 using GarvaRio.Desktop.Services;
+using Telnotor.Common.enums;
+using Telnotor.Common.Models;
 
 namespace GarvaRio.Desktop.Views;
 

@@ -1,11 +1,8 @@
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
-using GarvaRio.Core.Features.Attachments;
-using GarvaRio.Core.Features.Chat;
-using GarvaRio.Core.Features.Composer;
 using GarvaRio.Core.ViewModels;
-using GarvaRio.Desktop.Controls;
 using Telnotor.Common.Models;
 
 namespace GarvaRio.Desktop.Views;

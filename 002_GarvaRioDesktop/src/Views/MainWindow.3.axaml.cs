@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
@@ -8,6 +9,7 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using Telnotor.Common.Models;
 using Material.Icons.Avalonia;
+using GarvaRio.Desktop.Ui;
 
 namespace GarvaRio.Desktop.Views;
 
@@ -47,9 +49,9 @@ public partial class MainWindow : Window
         // A resource observable re-applies the brush when the theme resource changes, which a
         // one-time lookup would not.
         replyBorder.Bind(Border.BorderBrushProperty, replyBorder.GetResourceObservable("ThemePrimaryBrush"));
-        // Visibility depends on ReplyToId being set, not on ReplyTo. The quote frame appears even
-        // when ReplyTo is null, with the text left to the converter.
-        replyBorder.Bind(Visual.IsVisibleProperty, new Binding("ReplyToId") { Converter = ObjectConverters.IsNotNull });
+        // Visibility depends on ReplyToMessageId being set, not on ReplyToContentPreview. The quote
+        // frame appears even when ReplyToContentPreview is null, with the text left to the converter.
+        replyBorder.Bind(Visual.IsVisibleProperty, new Binding("ReplyToMessageId") { Converter = ObjectConverters.IsNotNull });
         var replyText = new TextBlock
         {
             FontSize = 12,
@@ -58,7 +60,7 @@ public partial class MainWindow : Window
             MaxLines = 2,
             TextWrapping = TextWrapping.Wrap
         };
-        replyText.Bind(TextBlock.TextProperty, new Binding("ReplyTo") { Converter = Conv.ReplyPreview });
+        replyText.Bind(TextBlock.TextProperty, new Binding("ReplyToContentPreview") { Converter = Conv.ReplyPreview });
         replyBorder.Child = replyText;
         content.Children.Add(replyBorder);
 
@@ -66,7 +68,7 @@ public partial class MainWindow : Window
         var imageButton = new Button { Padding = new Thickness(0) };
         imageButton.Classes.Add("attachment");
         imageButton.Bind(Visual.IsVisibleProperty, new Binding("IsImage"));
-        imageButton.Bind(Button.CommandProperty, WindowCommand("OpenAttachmentCommand"));
+        imageButton.Bind(Button.CommandProperty, WindowCommand("OpenFileCommand"));
         // An empty Binding passes the message itself, so the shared chat command knows which
         // message was clicked.
         imageButton.Bind(Button.CommandParameterProperty, new Binding());
@@ -88,7 +90,7 @@ public partial class MainWindow : Window
             ColumnDefinitions = new ColumnDefinitions("Auto,*"),
             Width = 260
         };
-        voiceGrid.Bind(Visual.IsVisibleProperty, new Binding("IsVoiceMessage"));
+        voiceGrid.Bind(Visual.IsVisibleProperty, new Binding("IsAudio"));
         var playButton = new Button
         {
             Width = 36,
@@ -100,12 +102,12 @@ public partial class MainWindow : Window
         };
         playButton.Bind(TemplatedControl.BackgroundProperty, playButton.GetResourceObservable("ThemePrimaryBrush"));
         ToolTip.SetTip(playButton, "Play voice message");
-        playButton.Bind(Button.CommandProperty, WindowCommand("PlayVoiceMessageCommand"));
+        playButton.Bind(Button.CommandProperty, WindowCommand("PlayAudioCommand"));
         playButton.Bind(Button.CommandParameterProperty, new Binding());
         var playIcon = new MaterialIcon { Width = 20, Height = 20 };
-        // The icon switches between play and pause as IsVoicePlaying changes, and the button runs
+        // The icon switches between play and pause as IsPlaying changes, and the button runs
         // one command for both states.
-        playIcon.Bind(MaterialIcon.KindProperty, new Binding("IsVoicePlaying") { Converter = Conv.PlayPauseIcon });
+        playIcon.Bind(MaterialIcon.KindProperty, new Binding("IsPlaying") { Converter = Conv.PlayPauseIcon });
         playIcon.Bind(TemplatedControl.ForegroundProperty, playIcon.GetResourceObservable("OnPrimaryBrush"));
         playButton.Content = playIcon;
         voiceGrid.Children.Add(playButton);
@@ -120,15 +122,15 @@ public partial class MainWindow : Window
         Grid.SetColumn(voiceProgress, 1);
         // Maximum and Value must share a unit (seconds here). The bar fills in proportion to
         // position over duration, so 15 of 60 seconds shows a quarter.
-        voiceProgress.Bind(Avalonia.Controls.Primitives.RangeBase.MaximumProperty, new Binding("VoiceDurationSeconds"));
-        voiceProgress.Bind(Avalonia.Controls.Primitives.RangeBase.ValueProperty, new Binding("VoicePositionSeconds"));
+        voiceProgress.Bind(Avalonia.Controls.Primitives.RangeBase.MaximumProperty, new Binding("AudioMaximum"));
+        voiceProgress.Bind(Avalonia.Controls.Primitives.RangeBase.ValueProperty, new Binding("AudioProgress"));
         voiceGrid.Children.Add(voiceProgress);
         content.Children.Add(voiceGrid);
 
         // File attachment
         var fileButton = new Button { Padding = new Thickness(10, 6, 10, 6) };
         fileButton.Classes.Add("attachment");
-        fileButton.Bind(Button.CommandProperty, WindowCommand("OpenAttachmentCommand"));
+        fileButton.Bind(Button.CommandProperty, WindowCommand("OpenFileCommand"));
         fileButton.Bind(Button.CommandParameterProperty, new Binding());
         // Shown only for a non-empty attachment name that is neither an image nor a voice message.
         // Together with the image and voice bindings, at most one attachment view is visible.
@@ -137,14 +139,14 @@ public partial class MainWindow : Window
             Converter = BoolConverters.And,
             Bindings =
             {
-                new Binding("AttachmentName") { Converter = StringConverters.IsNotNullOrEmpty },
+                new Binding("AttachmentFileName") { Converter = StringConverters.IsNotNullOrEmpty },
                 new Binding("!IsImage"),
-                new Binding("!IsVoiceMessage")
+                new Binding("!IsAudio")
             }
         });
         var filePanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         var fileIcon = new MaterialIcon { Width = 22, Height = 22 };
-        fileIcon.Bind(MaterialIcon.KindProperty, new Binding("IsVoiceMessage") { Converter = Conv.AttachmentIcon });
+        fileIcon.Bind(MaterialIcon.KindProperty, new Binding("IsAudio") { Converter = Conv.AttachmentIcon });
         fileIcon.Bind(TemplatedControl.ForegroundProperty, fileIcon.GetResourceObservable("AccentTextBrush"));
         filePanel.Children.Add(fileIcon);
         var fileName = new TextBlock
@@ -153,7 +155,7 @@ public partial class MainWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis,
             MaxWidth = 360
         };
-        fileName.Bind(TextBlock.TextProperty, new Binding("AttachmentName"));
+        fileName.Bind(TextBlock.TextProperty, new Binding("AttachmentFileName"));
         filePanel.Children.Add(fileName);
         fileButton.Content = filePanel;
         content.Children.Add(fileButton);
@@ -197,12 +199,12 @@ public partial class MainWindow : Window
             Content = "Show full message ▾"
         };
         showMoreButton.Classes.Add("attachment");
-        // The two toggle buttons follow separate IsCollapsed and IsExpanded flags. When neither
+        // The two toggle buttons follow separate IsCollapsed and IsExpandedByUser flags. When neither
         // flag is set, as for short text, neither button shows.
         showMoreButton.Bind(Visual.IsVisibleProperty, new Binding("IsCollapsed"));
         // Both buttons call the same toggle command, which flips the message between collapsed and
         // expanded.
-        showMoreButton.Bind(Button.CommandProperty, WindowCommand("ToggleMessageExpandedCommand"));
+        showMoreButton.Bind(Button.CommandProperty, WindowCommand("ToggleFullMessageCommand"));
         showMoreButton.Bind(Button.CommandParameterProperty, new Binding());
         content.Children.Add(showMoreButton);
 
@@ -216,8 +218,8 @@ public partial class MainWindow : Window
             Content = "Show less ▴"
         };
         showLessButton.Classes.Add("attachment");
-        showLessButton.Bind(Visual.IsVisibleProperty, new Binding("IsExpanded"));
-        showLessButton.Bind(Button.CommandProperty, WindowCommand("ToggleMessageExpandedCommand"));
+        showLessButton.Bind(Visual.IsVisibleProperty, new Binding("IsExpandedByUser"));
+        showLessButton.Bind(Button.CommandProperty, WindowCommand("ToggleFullMessageCommand"));
         showLessButton.Bind(Button.CommandParameterProperty, new Binding());
         content.Children.Add(showLessButton);
 
@@ -240,10 +242,10 @@ public partial class MainWindow : Window
         var readTicks = new TextBlock { FontSize = 11 };
         // Read ticks only make sense for messages the user sent, so they are hidden on others'
         // messages.
-        readTicks.Bind(Visual.IsVisibleProperty, new Binding("IsOwnMessage"));
-        readTicks.Bind(TextBlock.TextProperty, new Binding("ReadState") { Converter = Conv.ReadTicks });
-        readTicks.Bind(TextBlock.ForegroundProperty, new Binding("ReadState") { Converter = Conv.ReadTickBrush });
-        readTicks.Bind(ToolTip.TipProperty, new Binding("ReadState") { Converter = Conv.ReadTickTip });
+        readTicks.Bind(Visual.IsVisibleProperty, new Binding("IsMe"));
+        readTicks.Bind(TextBlock.TextProperty, new Binding("IsRead") { Converter = Conv.ReadTicks });
+        readTicks.Bind(TextBlock.ForegroundProperty, new Binding("IsRead") { Converter = Conv.ReadTickBrush });
+        readTicks.Bind(ToolTip.TipProperty, new Binding("IsRead") { Converter = Conv.ReadTickTip });
         statusPanel.Children.Add(readTicks);
         content.Children.Add(statusPanel);
 
@@ -253,7 +255,7 @@ public partial class MainWindow : Window
             ItemsPanel = new FuncTemplate<Panel?>(BuildReactionsPanel),
             ItemTemplate = new FuncDataTemplate<ReactionGroup>((_, _) => BuildReactionChip())
         };
-        reactions.Bind(ItemsControl.ItemsSourceProperty, new Binding("Reactions"));
+        reactions.Bind(ItemsControl.ItemsSourceProperty, new Binding("GroupedReactions"));
         reactions.Bind(Visual.IsVisibleProperty, new Binding("!IsDeleted"));
         // Reactions sit on root rather than in content, so they need their own IsDeleted binding
         // to hide with the content.
@@ -262,10 +264,49 @@ public partial class MainWindow : Window
         return root;
     }
 
+    /// <summary>The message list's body template: <see cref="BuildMessageBody"/> per message.</summary>
+    public static IDataTemplate MessageBodyTemplate { get; } =
+        new FuncDataTemplate<ChatMessage>((_, _) => BuildMessageBody());
+
+    /// <summary>Reaction chips wrap under the message.</summary>
+    private static Panel BuildReactionsPanel() => new WrapPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 2, 0, 0) };
+
+    /// <summary>
+    /// One reaction: the emoji and how many chose it, outlined in the primary colour when the user
+    /// is among them. A click adds or takes back the user's own reaction.
+    /// </summary>
+    private static Control BuildReactionChip()
+    {
+        var chip = new Button
+        {
+            Padding = new Thickness(6, 1, 6, 1),
+            Margin = new Thickness(0, 0, 4, 4),
+            MinHeight = 0,
+            FontSize = 12,
+            CornerRadius = new CornerRadius(10),
+            BorderThickness = new Thickness(1),
+        };
+        chip.Bind(TemplatedControl.BackgroundProperty, chip.GetResourceObservable("SelectedBackgroundBrush"));
+        chip.Bind(TemplatedControl.BorderBrushProperty, new Binding("ReactedByMe")
+        {
+            Converter = new FuncValueConverter<bool, IBrush>(mine => mine ? ThemeExtensions.Brush("ThemePrimaryBrush") : Brushes.Transparent)
+        });
+        chip.Bind(Button.CommandProperty, WindowCommand("ReactToChipCommand"));
+        chip.Bind(Button.CommandParameterProperty, new Binding());
+        var text = new TextBlock();
+        text.Bind(TextBlock.TextProperty, new MultiBinding
+        {
+            StringFormat = "{0} {1}",
+            Bindings = { new Binding("Emoji"), new Binding("Count") }
+        });
+        chip.Content = text;
+        return chip;
+    }
+
     /// <summary>Binds to a command on the current chat of the window's
     /// view-model.</summary>
     private static Binding WindowCommand(string commandName) =>
-        new("DataContext.CurrentChat." + commandName)
+        new("DataContext.ChatVm." + commandName)
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
         };

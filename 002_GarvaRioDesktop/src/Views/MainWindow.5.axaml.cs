@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Input;
 using Avalonia.Markup.Xaml.MarkupExtensions;
@@ -16,6 +17,10 @@ namespace GarvaRio.Desktop.Views;
 
 public partial class MainWindow : Window
 {
+    /// <summary>The shared-files list's item template: <see cref="BuildAttachmentButton"/> per file.</summary>
+    public static IDataTemplate AttachmentTemplate { get; } =
+        new FuncDataTemplate<Telnotor.Common.Models.ChatMessage>((_, _) => BuildAttachmentButton());
+
     /// <summary>
     /// Builds one attachment button; every binding is relative, so the same control works for any
     /// attachment set as its DataContext.
@@ -32,7 +37,7 @@ public partial class MainWindow : Window
         ToolTip.SetTip(button, "Go to message");
 
         // The command lives on the window's view model; the attachment itself is the parameter.
-        button.Bind(Button.CommandProperty, new Binding($"{nameof(DataContext)}.Chat.GoToMessageCommand")
+        button.Bind(Button.CommandProperty, new Binding($"{nameof(DataContext)}.ChatVm.GoToMessageCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
@@ -55,7 +60,7 @@ public partial class MainWindow : Window
             Width = 18,
             Height = 18
         };
-        icon.Bind(MaterialIcon.KindProperty, new Binding("ContentType")
+        icon.Bind(MaterialIcon.KindProperty, new Binding("IsAudio")
         {
             Converter = Conv.AttachmentIcon
         });

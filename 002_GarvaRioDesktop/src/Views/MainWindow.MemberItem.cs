@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -10,6 +11,9 @@ namespace GarvaRio.Desktop.Views;
 
 public partial class MainWindow : Window
 {
+    /// <summary>The member list's item template: <see cref="BuildMemberItem"/> per member.</summary>
+    public IDataTemplate MemberItemTemplate => new FuncDataTemplate<Telnotor.Common.Models.ChatUser>((_, _) => BuildMemberItem());
+
     /// <summary>
     /// Builds one member row. Its bindings resolve against the member object set as the row's
     /// DataContext.
@@ -90,14 +94,14 @@ public partial class MainWindow : Window
         // Added after the initials circle so it draws on top; when the file is missing it is
         // hidden and the initials show through.
         avatar.Children.Add(pictureCircle);
-        pictureCircle.Bind(Visual.IsVisibleProperty, new Binding("AvatarPath") { Converter = Conv.LocalFileExists });
+        pictureCircle.Bind(Visual.IsVisibleProperty, new Binding("FullProfilePictureUrl") { Converter = Conv.LocalFileExists });
 
         var picture = new Image
         {
             Stretch = Stretch.UniformToFill,
         };
         pictureCircle.Child = picture;
-        picture.Bind(Image.SourceProperty, new Binding("AvatarPath") { Converter = Conv.LocalBitmap });
+        picture.Bind(Image.SourceProperty, new Binding("FullProfilePictureUrl") { Converter = Conv.LocalBitmap });
 
         var nameText = new TextBlock
         {
@@ -121,7 +125,7 @@ public partial class MainWindow : Window
         // The item's own DataContext is the member, so the command is looked up on the owning
         // Window's DataContext instead. If the item is not inside a Window, the binding finds
         // nothing and the button has no command.
-        removeButton.Bind(Button.CommandProperty, new Binding("DataContext.Members.RemoveMemberCommand")
+        removeButton.Bind(Button.CommandProperty, new Binding("DataContext.ChatVm.RemoveMemberCommand")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) },
         });

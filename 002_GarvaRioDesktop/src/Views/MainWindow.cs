@@ -10,7 +10,6 @@ using System.Text.RegularExpressions;
 using System.Net;
 using Avalonia.Threading;
 using Telnotor.Common.enums;
-using Telnotor.Common.Logging;
 using Telnotor.Common.Models;
 using GarvaRio.Core.Interfaces;
 using GarvaRio.Core.Services;
@@ -18,7 +17,6 @@ using GarvaRio.Core.ViewModels;
 using Material.Icons;
 using Microsoft.Extensions.DependencyInjection;
 using GarvaRio.Desktop.Services;
-using GarvaRio.Desktop.Sounds;
 using Avalonia.Controls.Primitives;
 
 namespace GarvaRio.Desktop.Views;
@@ -46,7 +44,7 @@ public partial class MainWindow : Window
 
         Activated += (_, _) => MarkReadIfWindowActive();
 
-        DataContextChanged += (_, _) => RebindMessages();
+        DataContextChanged += (_, _) => HookChat((DataContext as MainWindowViewModel)?.ChatVm);
     }
 
     private void OnHappeningNowJoinClick(object? sender, RoutedEventArgs e)
@@ -292,7 +290,7 @@ public partial class MainWindow : Window
         // Cards can be created only while a conversation is open.
         if (_chat is not { SelectedChatUser: not null }) return;
         new WpfMenu(180)
-            .Item("Poll",  MaterialIconKind.PollOutline, () => new CreatePollWindow().ShowOverAsync(this))
+            .Item("Poll",  MaterialIconKind.PollBoxOutline, () => new CreatePollWindow().ShowOverAsync(this))
             .Item("Event", MaterialIconKind.CalendarPlus, () => new CreateEventWindow().ShowOverAsync(this))
             .ShowAt(sender as Control, PlacementMode.TopEdgeAlignedLeft);
     }

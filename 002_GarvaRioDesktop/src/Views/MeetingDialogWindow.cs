@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
-using GarvaRio.Desktop.Themes;
 
 namespace GarvaRio.Desktop.Views;
 

@@ -8,6 +8,7 @@ using System.Text.Json;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
+using Avalonia.Input.Platform;
 using Avalonia.Layout;
 using Avalonia.Media;
 using GarvaRio.Core.Auth;
@@ -218,14 +219,14 @@ public sealed class MeetingIntelligenceWindow : Window
         _content.Children.Add(TranscriptSection());
 
         Button askTelnotor = MeetingUi.Chip("✨ Ask", () => new AskTelnotorWindow().Show(this),
-            pillBrush: "AccentTextBrush", hoverBrush: "SelectedBackgroundBrush", horizontalPadding: 10, verticalPadding: 3);
+            foreground: "AccentTextBrush", background: "SelectedBackgroundBrush", hPad: 10, vPad: 3);
         askTelnotor.Margin = new Thickness(0, 0, 8, 0);
         askTelnotor.IsVisible = false;
         Avalonia.Controls.ToolTip.SetTip(askTelnotor, "Ask TelnoTor — a question answered from your filed records");
         _askTelnotor = askTelnotor;
 
-        Button fileMeeting = MeetingUi.Chip("🗄 File meeting", OpenFileMeeting, pillBrush: "AccentTextBrush",
-            hoverBrush: "SelectedBackgroundBrush", horizontalPadding: 10, verticalPadding: 3);
+        Button fileMeeting = MeetingUi.Chip("🗄 File meeting", OpenFileMeeting, foreground: "AccentTextBrush",
+            background: "SelectedBackgroundBrush", hPad: 10, vPad: 3);
         fileMeeting.Margin = new Thickness(0, 0, 8, 0);
         fileMeeting.IsVisible = false;
         _fileMeeting = fileMeeting;
@@ -286,8 +287,8 @@ public sealed class MeetingIntelligenceWindow : Window
 
     private Avalonia.Controls.Control ActionsSection()
     {
-        Button followUp = MeetingUi.Chip("Draft follow-up", () => _ = FollowUpAsync(), pillBrush: "AccentTextBrush",
-            hoverBrush: "SelectedBackgroundBrush", horizontalPadding: 10, verticalPadding: 3);
+        Button followUp = MeetingUi.Chip("Draft follow-up", () => _ = FollowUpAsync(), foreground: "AccentTextBrush",
+            background: "SelectedBackgroundBrush", hPad: 10, vPad: 3);
         Grid header = new()
         {
             ColumnDefinitions = new ColumnDefinitions("*,Auto"),
@@ -412,7 +413,7 @@ public sealed class MeetingIntelligenceWindow : Window
         foreach (string prompt in view.SuggestedPrompts)
         {
             Button chip = MeetingUi.Chip(prompt, () => _ = AskAsync(prompt),
-                pillBrush: "AccentTextBrush", hoverBrush: "SelectedBackgroundBrush", horizontalPadding: 10, verticalPadding: 4);
+                foreground: "AccentTextBrush", background: "SelectedBackgroundBrush", hPad: 10, vPad: 4);
             chip.Margin = new Thickness(0, 0, 6, 6);
             _prompts.Children.Add(chip);
         }
@@ -492,8 +493,8 @@ public sealed class MeetingIntelligenceWindow : Window
                 {
                     ScrollTranscriptTo(ordinal);
                 }
-            }, pillBrush: "TextPrimaryBrush", hoverBrush: "SelectedBackgroundBrush",
-                horizontalPadding: 7, verticalPadding: 2);
+            }, foreground: "TextPrimaryBrush", background: "SelectedBackgroundBrush",
+                hPad: 7, vPad: 2);
             playTo.Margin = new Thickness(0, 0, 6, 0);
             meta.Children.Add(playTo);
         }
@@ -519,16 +520,16 @@ public sealed class MeetingIntelligenceWindow : Window
             actions.Children.Add(WithGap(MeetingUi.FixedChip("Confirm", () => _ = PatchActionAsync(item,
                 new { status = "Confirmed" }), "#1A73E8", "#FFFFFF")));
             actions.Children.Add(MeetingUi.Chip("Reject", () => _ = PatchActionAsync(item,
-                new { status = "Rejected" }), pillBrush: "TextSecondaryBrush", hoverBrush: "HoverBackgroundBrush",
-                horizontalPadding: 10, verticalPadding: 3));
+                new { status = "Rejected" }), foreground: "TextSecondaryBrush", background: "HoverBackgroundBrush",
+                hPad: 10, vPad: 3));
         }
         else
         {
             actions.Children.Add(WithGap(MeetingUi.Chip("Assign to me", () => _ = AssignToMeAsync(item),
-                pillBrush: "TextPrimaryBrush", hoverBrush: "HoverBackgroundBrush", horizontalPadding: 10, verticalPadding: 3)));
+                foreground: "TextPrimaryBrush", background: "HoverBackgroundBrush", hPad: 10, vPad: 3)));
             actions.Children.Add(WithGap(MeetingUi.Chip("Due in a week", () => _ = PatchActionAsync(item,
-                new { dueDate = DateTime.UtcNow.Date.AddDays(7) }), pillBrush: "TextPrimaryBrush",
-                hoverBrush: "HoverBackgroundBrush", horizontalPadding: 10, verticalPadding: 3)));
+                new { dueDate = DateTime.UtcNow.Date.AddDays(7) }), foreground: "TextPrimaryBrush",
+                background: "HoverBackgroundBrush", hPad: 10, vPad: 3)));
             actions.Children.Add(MeetingUi.FixedChip("Mark done", () => _ = PatchActionAsync(item,
                 new { status = "Done" }), "#E6F4EA", "#137333"));
         }
@@ -676,8 +677,8 @@ public sealed class MeetingIntelligenceWindow : Window
                 // Each citation chip jumps to its transcript line by ordinal and shows the cited
                 // text as its tooltip.
                 Button chip = MeetingUi.Chip(citation.Label, () => ScrollTranscriptTo(citation.Ordinal),
-                    pillBrush: "TextPrimaryBrush", hoverBrush: "SelectedBackgroundBrush",
-                    horizontalPadding: 8, verticalPadding: 3);
+                    foreground: "TextPrimaryBrush", background: "SelectedBackgroundBrush",
+                    hPad: 8, vPad: 3);
                 chip.Margin = new Thickness(0, 0, 6, 6);
                 Avalonia.Controls.ToolTip.SetTip(chip, citation.Text);
                 _citations.Children.Add(chip);

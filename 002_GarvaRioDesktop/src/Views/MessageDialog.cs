@@ -19,7 +19,7 @@ public static class MessageDialog
     public static Task<bool> ShowAsync(string title, string message, string yesText)
         => ShowAsync(title, message, yesText, null);
 
-    public static async Task<bool> ShowAsync(string title, string message, string? yesText, Window? owner)
+    public static async Task<bool> ShowAsync(string title, string message, string? yesText = null, Window? owner = null)
     {
         var result = false;
         var dialog = Build(title, out var body, out var buttons);

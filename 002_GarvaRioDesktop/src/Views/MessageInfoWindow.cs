@@ -39,7 +39,7 @@ public sealed class MessageInfoWindow : Window
         var plainText = RtfPlainText.ToPlainText(message.Content);
         var bubble = new Border
         {
-            Background = "SentBubbleBrush".Brush(),
+            Background = ThemeExtensions.Brush("SentBubbleBrush"),
             CornerRadius = new CornerRadius(10),
             Padding = new Thickness(12, 8),
             HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -49,7 +49,7 @@ public sealed class MessageInfoWindow : Window
                 TextWrapping = TextWrapping.Wrap,
                 MaxLines = 4,
                 TextTrimming = TextTrimming.CharacterEllipsis,
-                Foreground = "SentBubbleTextBrush".Brush()
+                Foreground = ThemeExtensions.Brush("SentBubbleTextBrush")
             }
         };
         var sent = new TextBlock
