@@ -290,7 +290,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private void OnLoaded(object? sender, EventArgs e)
+    private void OnLoaded(object? sender, RoutedEventArgs e)
     {
         // DataContext is set by the time the window is shown, hence Loaded not
         // the constructor.
