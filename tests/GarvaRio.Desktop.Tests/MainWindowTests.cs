@@ -10,6 +10,7 @@ using GarvaRio.Desktop.Views;
 using GarvaRio.Stubs.Servers;
 using Microsoft.Extensions.DependencyInjection;
 using Telnotor.Common.Models;
+using Xunit;
 
 namespace GarvaRio.Desktop.Tests;
 
@@ -25,8 +26,8 @@ public class MainWindowTests
     {
         // The app's own folders go to a scratch home, not the user's.
         var home = Directory.CreateTempSubdirectory("garvario-desktop-test").FullName;
-        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(home, "config"));
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(home, "data"));
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Directory.CreateDirectory(Path.Combine(home, "config")).FullName);
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(home, "data")).FullName);
         Environment.SetEnvironmentVariable("BROWSER", Repo("stubs", "browser", "follow-redirects"));
         await using var servers = await StubServers.StartAsync(new StubServerOptions());
         var me = servers.Identity.SignInAs;
@@ -51,11 +52,13 @@ public class MainWindowTests
         session.CurrentUserId = login.ResolvedUserId!;
         session.CurrentUserDisplayName = login.ResolvedDisplayName!;
         var vm = services.GetRequiredService<MainWindowViewModel>();
-        var others = servers.Users.Users.Where(u => u.Id != me.Id).Select(u => u.DisplayName).OrderBy(n => n).ToList();
+        // The chat server lists the user's groups and the people they have chatted with: here, the groups.
+        var chats = servers.Users.GroupsOf(me.Id).Select(g => g.Name).OrderBy(n => n).ToList();
+        Assert.NotEmpty(chats);
         var filled = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         void Check(object? s, NotifyCollectionChangedEventArgs e)
         {
-            if (others.All(n => vm.ChatVm.FilteredChats.Any(c => c.DisplayName == n))) filled.TrySetResult();
+            if (chats.All(n => vm.ChatVm.FilteredChats.Any(c => c.DisplayName == n))) filled.TrySetResult();
         }
         vm.ChatVm.FilteredChats.CollectionChanged += Check;
         Check(null, null!);
@@ -66,9 +69,12 @@ public class MainWindowTests
         Dispatcher.UIThread.RunJobs();
         var chatList = main.FindControl<ListBox>("ChatList")!;
         var shown = chatList.Items.OfType<ChatUser>().Select(c => c.DisplayName).OrderBy(n => n).ToList();
-        Assert.Equal(others, shown.Intersect(others).ToList());
+        Assert.Equal(chats, shown);
         Assert.NotNull(chatList.ContainerFromIndex(0));
         main.Close();
+        // The hub connections end before the stand-ins stop.
+        await services.GetRequiredService<IChatService>().DisconnectAsync();
+        await services.GetRequiredService<ICallService>().DisconnectAsync();
     }
 
     private static string Repo(params string[] parts)
