@@ -1,12 +1,10 @@
 using System;
-using System.ComponentModel;
 using System.IO;
 using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Threading;
 using GarvaRio.Core.Interfaces;
 using GarvaRio.Desktop.Services;
 using Material.Icons;
@@ -21,47 +19,15 @@ namespace GarvaRio.Desktop.Views;
 /// so far. Invitees answer Accept / Maybe / Decline; while the meeting is on, anyone joins the
 /// call; the organiser edits or cancels it before it starts. The card hides for other messages.
 /// </summary>
-public sealed class MeetingCard : UserControl
+public sealed class MeetingCard : MessageCard
 {
-    private ChatMessage? _message;
-
-    protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
-    {
-        base.OnAttachedToVisualTree(e);
-        Attach(DataContext as ChatMessage);
-    }
-
-    protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
-    {
-        base.OnDetachedFromVisualTree(e);
-        Attach(null);
-    }
-
-    protected override void OnDataContextChanged(EventArgs e)
-    {
-        base.OnDataContextChanged(e);
-        // A recycled row gets a new message while it stays in the tree.
-        if (TopLevel.GetTopLevel(this) is not null) Attach(DataContext as ChatMessage);
-    }
-
-    private void Attach(ChatMessage? message)
-    {
-        if (_message is not null) _message.PropertyChanged -= OnMessageChanged;
-        _message = message;
-        if (_message is not null) _message.PropertyChanged += OnMessageChanged;
-        Render();
-    }
-
-    private void OnMessageChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName is "MeetingInfo" or "Content" or "Type" or "IsDeleted") Dispatcher.UIThread.Post(Render);
-    }
+    protected override bool Redraws(string? propertyName) => propertyName is "MeetingInfo" or "Content" or "Type" or "IsDeleted";
 
     private Window? OwnerWindow => TopLevel.GetTopLevel(this) as Window;
 
-    private void Render()
+    protected override void Render()
     {
-        var message = _message;
+        var message = Message;
         if (message is not { IsMeetingInvite: true, MeetingInfo: { } info })
         {
             IsVisible = false;

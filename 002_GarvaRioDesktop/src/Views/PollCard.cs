@@ -1,10 +1,8 @@
 using System;
-using System.ComponentModel;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
-using Avalonia.Threading;
 using GarvaRio.Core.ViewModels;
 using GarvaRio.Desktop.Services;
 using Material.Icons;
@@ -19,47 +17,15 @@ namespace GarvaRio.Desktop.Views;
 /// a row votes or takes the vote back), the summary line and, for its creator, Close poll. The
 /// card follows the message's <see cref="ChatMessage.PollView"/> and hides for other messages.
 /// </summary>
-public sealed class PollCard : UserControl
+public sealed class PollCard : MessageCard
 {
-    private ChatMessage? _message;
-
-    protected override void OnAttachedToVisualTree(VisualTreeAttachmentEventArgs e)
-    {
-        base.OnAttachedToVisualTree(e);
-        Attach(DataContext as ChatMessage);
-    }
-
-    protected override void OnDetachedFromVisualTree(VisualTreeAttachmentEventArgs e)
-    {
-        base.OnDetachedFromVisualTree(e);
-        Attach(null);
-    }
-
-    protected override void OnDataContextChanged(EventArgs e)
-    {
-        base.OnDataContextChanged(e);
-        // A recycled row gets a new message while it stays in the tree.
-        if (TopLevel.GetTopLevel(this) is not null) Attach(DataContext as ChatMessage);
-    }
-
-    private void Attach(ChatMessage? message)
-    {
-        if (_message is not null) _message.PropertyChanged -= OnMessageChanged;
-        _message = message;
-        if (_message is not null) _message.PropertyChanged += OnMessageChanged;
-        Render();
-    }
-
-    private void OnMessageChanged(object? sender, PropertyChangedEventArgs e)
-    {
-        if (e.PropertyName is "PollView" or "Type" or "IsDeleted") Dispatcher.UIThread.Post(Render);
-    }
+    protected override bool Redraws(string? propertyName) => propertyName is "PollView" or "Type" or "IsDeleted";
 
     private static ChatViewModel Chat => DesktopServices.Services.GetRequiredService<ChatViewModel>();
 
-    private void Render()
+    protected override void Render()
     {
-        var message = _message;
+        var message = Message;
         if (message is not { IsPoll: true })
         {
             IsVisible = false;
