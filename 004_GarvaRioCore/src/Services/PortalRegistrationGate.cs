@@ -33,32 +33,109 @@ public sealed class PortalRegistrationGate
         "Your Telnotor subscription has ended and this app is no longer available. Renew in the Telnotor Portal to restore access.";
 
     private readonly PortalApiService _portal;
+    private readonly GarvaRio.Core.Security.IAccessRecordStore? _record;
+    private readonly Action<string>? _log;
 
     public PortalRegistrationGate(PortalApiService portal)
     {
         _portal = portal;
     }
 
+    /// <param name="record">Where the last verdict the portal confirmed is kept
+    /// (<see cref="LastVerifiedRegistration"/>); a refusal removes it.</param>
+    /// <param name="log">Receives one line per change of the record.</param>
+    public PortalRegistrationGate(PortalApiService portal, GarvaRio.Core.Security.IAccessRecordStore record, Action<string> log)
+        : this(portal)
+    {
+        _record = record;
+        _log = log;
+    }
+
+    /// <summary>
+    /// True while a registration awaits a recheck; <see cref="RecheckIfPendingAsync"/> then asks
+    /// again. The gate fails closed, so nothing is admitted pending an answer.
+    /// </summary>
+    public bool RecheckPending { get; private set; }
+
     /// <summary>Evaluates the gate against the current Daltavan token the supplied portal client carries.</summary>
     public async Task<LoginGateResult> EvaluateAsync(CancellationToken cancellationToken = default)
+        => (await CheckAsync(cancellationToken)).Result;
+
+    /// <summary>
+    /// Evaluates the gate for <paramref name="subject"/> by the same rules (an unanswered check
+    /// refuses), recording an allowed answer for this subject.
+    /// </summary>
+    public async Task<LoginGateResult> EvaluateAsync(string subject)
+    {
+        var (outcome, result) = await CheckAsync(CancellationToken.None);
+        if (outcome != PortalCheckOutcome.Unreachable)
+            Settle(subject, outcome, result);
+        return result;
+    }
+
+    /// <summary>
+    /// While <see cref="RecheckPending"/>, asks the portal again. Null when nothing is pending or
+    /// the portal still does not answer; otherwise its answer, which ends the pending state.
+    /// </summary>
+    public async Task<LoginGateResult?> RecheckIfPendingAsync(string? subject)
+    {
+        if (!RecheckPending)
+            return null;
+        var (outcome, result) = await CheckAsync(CancellationToken.None);
+        if (outcome == PortalCheckOutcome.Unreachable)
+            return null;
+        Settle(subject, outcome, result);
+        return result;
+    }
+
+    /// <summary>The gate's rules over one live read of the seat.</summary>
+    private async Task<(PortalCheckOutcome Outcome, LoginGateResult Result)> CheckAsync(CancellationToken cancellationToken)
     {
         // A null status covers any failure to fetch it. The gate fails closed and attaches no
         // status.
         var status = await _portal.GetRegistrationStatusAsync(cancellationToken);
         if (status is null)
-            return new LoginGateResult(false, CouldNotVerifyMessage, null);
+            return (PortalCheckOutcome.Unreachable, new LoginGateResult(false, CouldNotVerifyMessage, null));
 
         // This is checked before the access level, so a deactivated seat gets the not-registered
         // message even when its access is also None.
         if (!status.IsRegistered || !status.IsActive)
-            return new LoginGateResult(false, NotRegisteredMessage, status);
+            return (PortalCheckOutcome.SignInRefused, new LoginGateResult(false, NotRegisteredMessage, status));
 
         // Only an exact None denies here, and every other access level passes.
         if (status.EffectiveAccessLevel == PortalAccessLevelRules.None)
-            return new LoginGateResult(false, SubscriptionEndedMessage, status);
+            return (PortalCheckOutcome.SignInRefused, new LoginGateResult(false, SubscriptionEndedMessage, status));
 
         // Status is returned on every outcome except the unverifiable one, so callers can still
         // inspect it after a denial.
-        return new LoginGateResult(true, null, status);
+        return (PortalCheckOutcome.Answered, new LoginGateResult(true, null, status));
+    }
+
+    /// <summary>
+    /// Records an allowed answer for <paramref name="subject"/>, and forgets the record on a
+    /// refusal.
+    /// </summary>
+    private void Settle(string? subject, PortalCheckOutcome outcome, LoginGateResult result)
+    {
+        RecheckPending = false;
+        if (_record is null)
+            return;
+        try
+        {
+            if (outcome == PortalCheckOutcome.Answered && result.Status is { } s && !string.IsNullOrWhiteSpace(subject))
+            {
+                _record.Write(System.Text.Json.JsonSerializer.Serialize(new LastVerifiedRegistration(
+                    subject, s.IsRegistered, s.IsActive, s.EffectiveAccessLevel, s.ReadOnlyUntil, DateTime.UtcNow)));
+            }
+            else if (outcome == PortalCheckOutcome.SignInRefused)
+            {
+                _record.Delete();
+                _log?.Invoke("[RegistrationGate] portal refused the seat; the last verified registration was removed");
+            }
+        }
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        {
+            _log?.Invoke("[RegistrationGate] registration record not updated: " + ex.GetType().Name);
+        }
     }
 }
