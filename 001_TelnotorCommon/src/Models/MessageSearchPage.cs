@@ -15,4 +15,11 @@ public class MessageSearchHit
 {
     public Guid MessageId { get; set; }
     public string TargetId { get; set; } = string.Empty;
+    public string ChatName { get; set; } = string.Empty;
+    public string SenderName { get; set; } = string.Empty;
+    public DateTime Timestamp { get; set; }
+    /// <summary>The attachment's name when the hit is a file, else null.</summary>
+    public string? FileName { get; set; }
+    /// <summary>The matched text around the query.</summary>
+    public string Snippet { get; set; } = string.Empty;
 }

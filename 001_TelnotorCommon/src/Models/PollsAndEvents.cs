@@ -174,6 +174,9 @@ namespace Telnotor.Common.Models
         /// <summary>Only the organiser may edit or cancel, and only while it matters.</summary>
         public bool CanManage => IsMine && !Cancelled && !IsPast;
 
+        /// <summary>An event with a call joins through its calendar entry until it ends.</summary>
+        public bool CanJoin => HasCall && CalendarEventId.HasValue && !Cancelled && !IsPast;
+
         /// <summary>"Cancelled" / "Ended", or an empty string for a live event.</summary>
         public string StatusText => Cancelled ? "Cancelled" : IsPast ? "Ended" : string.Empty;
 

@@ -8,4 +8,8 @@ public class SavedMessageInfo
 {
     public Guid MessageId { get; set; }
     public string ConversationId { get; set; } = string.Empty;
+    public string ConversationTitle { get; set; } = string.Empty;
+    public string SenderName { get; set; } = string.Empty;
+    public DateTime SentAtUtc { get; set; }
+    public string Preview { get; set; } = string.Empty;
 }
