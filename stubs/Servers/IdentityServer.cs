@@ -5,7 +5,8 @@
 //
 // Routes (all under the authority):
 //   GET  /.well-known/openid-configuration        discovery
-//   GET  /.well-known/openid-configuration/jwks   the RSA key made at start (tokens are RS256)
+//   GET  /.well-known/openid-configuration/jwks   the RSA key (tokens are RS256): made at start, or kept
+//                                                 in Identity:SigningKeyFile between runs
 //   GET  /connect/authorize                       code flow with PKCE S256, redirects to redirect_uri
 //   POST /connect/token                           authorization_code (code_verifier checked), refresh_token (rotated)
 //   GET  /connect/userinfo                        bearer
@@ -52,11 +53,24 @@ public sealed class IdentityServer
     private readonly ConcurrentDictionary<Guid, byte[]> _photos = new();
     private readonly ConcurrentQueue<WipeReport> _wipeReports = new();
 
-    public IdentityServer(UserDirectory users, StubUser signInAs)
+    /// <param name="signingKeyFile">
+    /// Where the signing key is kept between runs, so tokens a client saved stay valid after a
+    /// restart, as a real server's do; null: a new key for this run only.
+    /// </param>
+    public IdentityServer(UserDirectory users, StubUser signInAs, string? signingKeyFile = null)
     {
         _users = users;
         SignInAs = signInAs;
-        _key = new RsaSecurityKey(RSA.Create(2048)) { KeyId = Base64UrlEncoder.Encode(RandomNumberGenerator.GetBytes(8)) };
+        var rsa = RSA.Create(2048);
+        if (signingKeyFile is not null && File.Exists(signingKeyFile))
+            rsa.ImportFromPem(File.ReadAllText(signingKeyFile));
+        else if (signingKeyFile is not null)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(signingKeyFile))!);
+            File.WriteAllText(signingKeyFile, rsa.ExportRSAPrivateKeyPem());
+        }
+        // The key id follows the key, so a kept key keeps its id.
+        _key = new RsaSecurityKey(rsa) { KeyId = Base64UrlEncoder.Encode(SHA256.HashData(rsa.ExportRSAPublicKey())[..8]) };
     }
 
     /// <summary>

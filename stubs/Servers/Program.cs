@@ -18,6 +18,9 @@ await using var servers = await StubServers.StartAsync(new StubServerOptions
     AiGatewayUrl = settings["AiGatewayUrl"],
     PortalApiUrl = settings["PortalApiUrl"],
     SignInAs = settings["Identity:SignInAs"],
+    // Kept per user, so the tokens the app saved survive a restart of the stand-ins.
+    SigningKeyFile = settings["Identity:SigningKeyFile"] ?? Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarvaRio.Stubs", "identity-signing-key.pem"),
     UsersFile = settings["UsersFile"],
 });
 

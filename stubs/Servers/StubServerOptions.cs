@@ -20,6 +20,9 @@ public sealed class StubServerOptions
     /// <summary>The user the identity stand-in signs in, by id or email (Identity:SignInAs); null: the first user.</summary>
     public string? SignInAs { get; set; }
 
+    /// <summary>Where the identity stand-in keeps its signing key between runs; null: a new key per run.</summary>
+    public string? SigningKeyFile { get; set; }
+
     /// <summary>The users file; null: users.json beside the program.</summary>
     public string? UsersFile { get; set; }
 }

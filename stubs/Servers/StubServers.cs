@@ -23,7 +23,7 @@ public static class StubServers
         var signInAs = string.IsNullOrWhiteSpace(options.SignInAs)
             ? users.Users[0]
             : users.FindByIdOrEmail(options.SignInAs) ?? throw new ArgumentException($"SignInAs names no user: {options.SignInAs}");
-        var identity = new IdentityServer(users, signInAs);
+        var identity = new IdentityServer(users, signInAs, options.SigningKeyFile);
         var store = new ChatStore();
         var apps = new List<WebApplication>();
         try
