@@ -23,7 +23,7 @@ public static class StubServers
         var signInAs = string.IsNullOrWhiteSpace(options.SignInAs)
             ? users.Users[0]
             : users.FindByIdOrEmail(options.SignInAs) ?? throw new ArgumentException($"SignInAs names no user: {options.SignInAs}");
-        var identity = new IdentityServer(users, signInAs);
+        var identity = new IdentityServer(users, signInAs, options.SigningKeyFile);
         var store = new ChatStore();
         // The vault and the billing answer are shared: the chat server files into the one and asks the other.
         var records = new RecordsStore(Path.Combine(AppContext.BaseDirectory, "records.json"));
