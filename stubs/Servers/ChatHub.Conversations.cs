@@ -12,7 +12,7 @@
 //   GetScheduledMessages(conversationId) -> List<ScheduledMessageInfo>   the caller's, still waiting
 //   CancelScheduledMessage(id) -> MessageActionResult      (the message goes at its time as a normal message)
 //   SaveMessage(messageId) / UnsaveMessage(messageId) -> MessageActionResult
-//   GetSavedMessages() -> List<SavedMessageInfo>           the latest saved first
+//   GetSavedMessages() -> List<SavedMessageInfo>           the latest saved first, with chat, sender, time and preview
 //   GetChatRetention() -> ChatRetentionInfo                the retention of the caller's groups that have one
 //   ForwardMessage(messageId, targets) -> List<ForwardResult>   a copy to each target (a user id or "group:{id}")
 //   Typing(conversationId)                                 Typing(conversationId, senderName) to the others in it
@@ -161,7 +161,11 @@ public sealed partial class ChatHub
         return Conversations.Saved(me.Id)
             .Select(s => _store.Find(s.MessageId))
             .Where(m => m is not null && Takes(m.ConversationId, me) && Conversations.IsVisible(m, me.Id))
-            .Select(m => new SavedMessageInfo { MessageId = m!.Id, ConversationId = m.ConversationId })
+            .Select(m => new SavedMessageInfo
+            {
+                MessageId = m!.Id, ConversationId = m.ConversationId, ConversationTitle = ChatName(m.ConversationId, me.Id, _users),
+                SenderName = m.SenderName, SentAtUtc = m.Timestamp, Preview = Preview(m),
+            })
             .ToList();
     }
 
@@ -230,6 +234,12 @@ public sealed partial class ChatHub
     private string ConversationOf(string targetId, bool isGroup, StubUser me) => isGroup
         ? MemberGroup(targetId, me).Id.ToString()
         : ChatStore.DirectConversationId(me.Id, (_users.Find(targetId) ?? throw new HubException("Unknown user.")).Id);
+
+    /// <summary>A conversation's name as the viewer's chat list shows it: the group's, or the other person's.</summary>
+    internal static string ChatName(string conversationId, Guid viewer, UserDirectory users) =>
+        ChatStore.DirectParticipants(conversationId) is { } pair
+            ? users.Find((pair.Item1 == viewer ? pair.Item2 : pair.Item1).ToString())?.DisplayName ?? string.Empty
+            : users.FindGroup(conversationId)?.Name ?? string.Empty;
 
     /// <summary>A line that stands for the message in lists: its text, cut short, or what it carries.</summary>
     internal static string Preview(ChatMessage message) => message.Type switch

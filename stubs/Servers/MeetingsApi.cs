@@ -13,7 +13,8 @@
 //   POST   api/meetings/{eventId}/session?userId=   -> a LiveKit session in the meeting's room; 404 once cancelled or over
 //   GET    api/meetings/calendar?userId=&startUtc=&endUtc=   the caller's meetings and leave in the range
 //   DELETE api/meetings/calendar-entry/{eventId}?userId=     takes leave, or a meeting, off the caller's calendar
-//   POST   api/meetings/availability                MeetingAvailabilityRequest -> who is in a meeting or away then
+//   POST   api/meetings/availability                MeetingAvailabilityRequest -> who is in a meeting or away then,
+//                                                   whether all are free and the names of the busy
 //   GET    api/meetings/holidays?userId=&year=      the company holidays of the year
 //   POST   api/meetings/holidays                    CreateHolidayRequest -> HolidayDto (a company holiday)
 //   DELETE api/meetings/holidays/{holidayId}?userId=         (whoever added it)
@@ -35,10 +36,6 @@ public static class MeetingsApi
 {
     /// <summary>How long after its end a meeting can still be joined (the client's calendar offers Join as long).</summary>
     private static readonly TimeSpan JoinAfterEnd = TimeSpan.FromMinutes(15);
-
-    /// <summary>An entry of a calendar as the client's calendar windows read it; EventType 0 call, 2 leave, 3 break, 4 away.</summary>
-    private sealed record CalendarEntry(long EventId, string Title, string? Description, DateTime StartUtc, DateTime EndUtc,
-        bool IsAllDay, int EventType, string? RoomName, bool IsOrganizer);
 
     public static void AddServices(WebApplicationBuilder builder) =>
         builder.Services.AddSingleton(services => new MeetingStore(Path.Combine(AppContext.BaseDirectory, "calendar.json"),
@@ -183,12 +180,19 @@ public static class MeetingsApi
             var (from, to) = (ChatHub.AsUtc(startUtc), ChatHub.AsUtc(endUtc));
             lock (meetings.Gate)
             {
+                // EventType: a meeting is a call (0, it has a room); leave 2, a break 3, time away 4.
                 var entries = meetings.MeetingsOf(me.Id).Where(m => m.StartUtc < to && from < m.EndUtc)
-                    .Select(m => new CalendarEntry(m.EventId, m.Title, m.Description, m.StartUtc, m.EndUtc, false, 0, m.RoomName,
-                        m.OrganizerId == me.Id))
+                    .Select(m => new CalendarEntryDto
+                    {
+                        EventId = m.EventId, Title = m.Title, Description = m.Description, StartUtc = m.StartUtc, EndUtc = m.EndUtc,
+                        RoomName = m.RoomName, IsOrganizer = m.OrganizerId == me.Id, EventType = 0,
+                    })
                     .Concat(meetings.LeaveOf(me.Id).Where(l => l.StartUtc < to && from < l.EndUtc)
-                        .Select(l => new CalendarEntry(l.EventId, l.Title, l.Note, l.StartUtc, l.EndUtc, true,
-                            l.LeaveType switch { "Break" => 3, "Away" => 4, _ => 2 }, null, true)))
+                        .Select(l => new CalendarEntryDto
+                        {
+                            EventId = l.EventId, Title = l.Title, Description = l.Note, StartUtc = l.StartUtc, EndUtc = l.EndUtc,
+                            IsOrganizer = true, IsAllDay = true, EventType = l.LeaveType switch { "Break" => 3, "Away" => 4, _ => 2 },
+                        }))
                     .OrderBy(e => e.StartUtc)
                     .ToList();
                 return Results.Json(entries);
@@ -215,11 +219,15 @@ public static class MeetingsApi
             var asked = request.AttendeeIds.Count > 0
                 ? request.AttendeeIds.Select(users.Find).OfType<StubUser>().Select(u => u.Id)
                 : ChatHub.PeopleOf(conversationId, users).Where(id => id != me.Id);
+            List<MemberAvailability> members;
             lock (meetings.Gate)
-                return Results.Json(new MeetingAvailabilityResponse
-                {
-                    Members = asked.Distinct().Select(id => new MemberAvailability { UserId = id.ToString(), IsBusy = meetings.IsBusy(id, start, end) }).ToList(),
-                });
+                members = asked.Distinct().Select(id => new MemberAvailability { UserId = id.ToString(), IsBusy = meetings.IsBusy(id, start, end) }).ToList();
+            return Results.Json(new MeetingAvailabilityResponse
+            {
+                Members = members,
+                AllAvailable = members.All(m => !m.IsBusy),
+                BusyNames = members.Where(m => m.IsBusy).Select(m => users.Find(m.UserId)?.DisplayName ?? m.UserId).ToList(),
+            });
         });
 
         api.MapGet("/holidays", (int year, ClaimsPrincipal principal) =>

@@ -5,8 +5,9 @@
 //   GET api/chat/messages/{messageId}/seen-by      MessageSeenBy: who of the conversation has read up to the message;
 //                                                  a reader without read receipts counts as not seen, and a caller
 //                                                  without them sees no one (SuppressedByPrivacy)
-//   GET api/Chat/search?q=&conversationId=&before= MessageSearchPage: text matches newest first, 20 a page, NextBefore
-//                                                  the cursor of the next page
+//   GET api/Chat/search?q=&conversationId=&before= MessageSearchPage: text and file-name matches newest first, 20 a
+//                                                  page, each with its chat, sender, time and the text around the
+//                                                  match; NextBefore the cursor of the next page
 //   GET api/messages/{conversationId}/media        the conversation's images and files, newest first
 //   GET api/chat/profile                           {sendReadReceipts}
 //   PUT api/chat/profile/read-receipts             {sendReadReceipts} -> the same, as stored
@@ -20,6 +21,7 @@ namespace GarvaRio.Stubs.Servers;
 public static class MessagesApi
 {
     public const int SearchPageSize = 20;
+    private const int SnippetReach = 40;
 
     private sealed record ReadReceiptsBody(bool SendReadReceipts);
 
@@ -76,7 +78,12 @@ public static class MessagesApi
             var page = hits.Take(SearchPageSize).ToList();
             return Results.Json(new MessageSearchPage
             {
-                Hits = page.Select(m => new MessageSearchHit { MessageId = m.Id, TargetId = TargetOf(m.ConversationId, me.Id) }).ToList(),
+                Hits = page.Select(m => new MessageSearchHit
+                {
+                    MessageId = m.Id, TargetId = TargetOf(m.ConversationId, me.Id), ChatName = ChatHub.ChatName(m.ConversationId, me.Id, users),
+                    SenderName = m.SenderName, Timestamp = m.Timestamp, FileName = m.Type == MessageType.Text ? null : m.AttachmentFileName,
+                    Snippet = Snippet(m.Content, q),
+                }).ToList(),
                 NextBefore = hits.Count > SearchPageSize ? page[^1].Timestamp : null,
             });
         });
@@ -102,6 +109,18 @@ public static class MessagesApi
             profiles.SetReadReceipts(me.Id, body.SendReadReceipts);
             return Results.Json(new { sendReadReceipts = profiles.SendsReadReceipts(me.Id) });
         });
+    }
+
+    /// <summary>
+    /// The text around the first match of <paramref name="query"/>, up to <see cref="SnippetReach"/>
+    /// characters each side, "…" where it is cut; the text's start when only the file name matched.
+    /// </summary>
+    private static string Snippet(string content, string query)
+    {
+        int at = content.IndexOf(query, StringComparison.OrdinalIgnoreCase);
+        int start = Math.Max(0, at < 0 ? 0 : at - SnippetReach);
+        int end = Math.Min(content.Length, (at < 0 ? 0 : at + query.Length) + SnippetReach);
+        return (start > 0 ? "…" : string.Empty) + content[start..end].Trim() + (end < content.Length ? "…" : string.Empty);
     }
 
     /// <summary>Whether the user is in the message's conversation and has not cleared it since.</summary>

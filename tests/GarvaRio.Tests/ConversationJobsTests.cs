@@ -101,7 +101,8 @@ public sealed class ConversationJobsTests : StandInTests
         var pin = Assert.Single(pins);
         Assert.Equal((first.ConversationId, first.Id, "Budget line 0", S.Asha.DisplayName), (conversation, pin.MessageId, pin.Preview, pin.PinnedByName));
         Assert.True((await ashaChat.SaveMessageAsync(first.Id))!.Ok);
-        Assert.Equal(first.Id, Assert.Single((await ashaChat.GetSavedMessagesAsync())!).MessageId);
+        var saved = Assert.Single((await ashaChat.GetSavedMessagesAsync())!);
+        Assert.Equal((first.Id, S.Ben.DisplayName, "Budget line 0"), (saved.MessageId, saved.ConversationTitle, saved.Preview));
         Assert.Empty((await benChat.GetSavedMessagesAsync())!);
 
         var search = new MessageSearchViewModel(ashaChat, Fake.InlineDispatcher()) { Query = "budget" };
@@ -109,7 +110,8 @@ public sealed class ConversationJobsTests : StandInTests
         Assert.Equal((MessagesApi.SearchPageSize, true), (search.Results.Count, search.HasMore));
         await search.MoreCommand.ExecuteAsync(null);
         Assert.Equal((MessagesApi.SearchPageSize + 1, false), (search.Results.Select(h => h.MessageId).Distinct().Count(), search.HasMore));
-        Assert.All(search.Results, hit => Assert.Equal(S.Ben.Id.ToString(), hit.TargetId));
+        Assert.All(search.Results, hit => Assert.Equal((S.Ben.Id.ToString(), S.Ben.DisplayName, S.Ben.DisplayName, true),
+            (hit.TargetId, hit.ChatName, hit.SenderName, hit.Snippet.StartsWith("Budget line"))));
     }
 
     [Fact]

@@ -44,6 +44,7 @@ public sealed class MeetingsTests : StandInTests
             OrganizerId = S.Asha.Id.ToString(), TargetId = S.Ben.Id.ToString(), StartUtc = start.AddMinutes(30), EndUtc = start.AddMinutes(90),
         });
         Assert.Equal((S.Ben.Id.ToString(), true), (Assert.Single(availability.Members).UserId, availability.Members[0].IsBusy));
+        Assert.Equal((false, S.Ben.DisplayName), (availability.AllAvailable, Assert.Single(availability.BusyNames)));
 
         var cancelled = StandIns.Next<MeetingNotification>(h => benChat.MeetingCancelled += h);
         await asha.CancelMeetingAsync(entry.EventId, S.Asha.Id.ToString());
@@ -90,7 +91,8 @@ public sealed class MeetingsTests : StandInTests
         var after = (await ben.GetLeaveBalanceAsync())!.Items.Single(i => i.LeaveType == "Sick");
         Assert.Equal((sick.UsedDays + 2, sick.RemainingDays - 2), (after.UsedDays, after.RemainingDays));
         var day = DateTime.SpecifyKind(monday, DateTimeKind.Utc);
-        Assert.Equal("Sick Leave", Assert.Single(await ben.GetCalendarAsync(S.Ben.Id.ToString(), day, day.AddDays(7))).Title);
+        var leave = Assert.Single(await ben.GetCalendarAsync(S.Ben.Id.ToString(), day, day.AddDays(7)));
+        Assert.Equal(("Sick Leave", 2, true, day, day.AddDays(2)), (leave.Title, leave.EventType, leave.IsAllDay, leave.StartUtc, leave.EndUtc));
 
         var holiday = await ben.CreateHolidayAsync(new CreateHolidayRequest
         {
