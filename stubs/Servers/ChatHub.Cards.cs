@@ -92,7 +92,8 @@ public sealed partial class ChatHub
             {
                 call = new MeetingStore.Meeting
                 {
-                    EventId = Meetings.NextId(), OrganizerId = me.Id, OrganizerName = me.DisplayName, ConversationId = conversationId,
+                    EventId = Meetings.NextId(), EventMessageId = message.Id, OrganizerId = me.Id, OrganizerName = me.DisplayName,
+                    ConversationId = conversationId,
                     Attendees = PeopleOf(conversationId, _users).Where(p => p != me.Id).ToHashSet(),
                     Title = title, Description = description, StartUtc = start, EndUtc = end,
                 };

@@ -32,6 +32,8 @@ public sealed class MeetingStore : IDisposable
         public List<MeetingAttachment> Attachments { get; init; } = new();
         /// <summary>The invite card in the conversation; null for the call of an event card.</summary>
         public Guid? InviteMessageId { get; set; }
+        /// <summary>The event card whose call this is; null for a booked meeting.</summary>
+        public Guid? EventMessageId { get; init; }
         public bool Cancelled { get; set; }
         public List<MeetingInviteResponse> Responses { get; } = new();
         /// <summary>The key of the guest link, when guests were invited.</summary>

@@ -8,6 +8,8 @@
 //                                                   e-mails get a guest link (no e-mail is sent)
 //   PUT    api/meetings/{eventId}                   UpdateMeetingRequest (organizer): card edited, MeetingUpdated
 //   DELETE api/meetings/{eventId}?organizerId=      (organizer) card marked cancelled, MeetingCancelled
+//                                                   (the call of an event card: the event moves or is cancelled with it,
+//                                                   EventUpdated)
 //   POST   api/meetings/{eventId}/respond           {status: accept|maybe|decline} (attendee) -> the invite card, its
 //                                                   Responses updated (MessageEdited to the conversation)
 //   POST   api/meetings/{eventId}/session?userId=   -> a LiveKit session in the meeting's room; 404 once cancelled or over
@@ -44,6 +46,7 @@ public static class MeetingsApi
     public static void Map(WebApplication app)
     {
         var meetings = app.Services.GetRequiredService<MeetingStore>();
+        var cards = app.Services.GetRequiredService<CardStore>();
         var store = app.Services.GetRequiredService<ChatStore>();
         var users = app.Services.GetRequiredService<UserDirectory>();
         var liveKit = app.Services.GetRequiredService<LiveKitTokens>();
@@ -112,7 +115,9 @@ public static class MeetingsApi
                 (meeting!.Title, meeting.Description) = (request.Title.Trim(), request.Description);
                 meetings.Reschedule(meeting, start, end);
             }
-            await ShowChangeAsync(meeting!, "MeetingUpdated", meetings, store, hub);
+            if (OpenEventOf(meeting, cards) is { } ev)
+                await ShowEventAsync(cards.Edit(ev.MessageId, me.Id, meeting.Title, meeting.Description, start, end, ev.Location), hub);
+            await ShowChangeAsync(meeting, "MeetingUpdated", meetings, store, hub);
             return Results.NoContent();
         });
 
@@ -126,6 +131,7 @@ public static class MeetingsApi
                 if (Refusal(meeting, me, organizerOnly: true) is { } refused) return refused;
                 meetings.Cancel(meeting!);
             }
+            if (OpenEventOf(meeting!, cards) is { } ev) await ShowEventAsync(cards.Cancel(ev.MessageId, me.Id), hub);
             await ShowChangeAsync(meeting!, "MeetingCancelled", meetings, store, hub);
             return Results.NoContent();
         });
@@ -366,6 +372,13 @@ public static class MeetingsApi
         if (notification is not null) await hub.Clients.Groups(attendees).SendAsync(notification, note);
         return invite;
     }
+
+    /// <summary>The event card whose call the meeting is, while the event is neither cancelled nor over.</summary>
+    private static ChatEventDto? OpenEventOf(MeetingStore.Meeting meeting, CardStore cards) =>
+        meeting.EventMessageId is { } card && cards.FindEvent(card) is { Cancelled: false } ev && ev.EndUtc > DateTime.UtcNow ? ev : null;
+
+    private static Task ShowEventAsync(ChatEventDto ev, IHubContext<ChatHub> hub) =>
+        ChatHub.Audience(hub.Clients, ev.ConversationId).SendAsync("EventUpdated", ev);
 
     /// <summary>The weekdays of [startUtc, endUtc) that fall in <paramref name="year"/>.</summary>
     private static int WeekdaysIn(DateTime startUtc, DateTime endUtc, int year) =>

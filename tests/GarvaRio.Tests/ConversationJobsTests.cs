@@ -41,9 +41,9 @@ public sealed class ConversationJobsTests : StandInTests
     }
 
     [Fact]
-    public async Task AnEventWithACall_IsAnswered_AndItsCallIsOnTheGuestsCalendarToJoin()
+    public async Task AnEventWithACall_IsAnswered_ItsCallIsOnTheGuestsCalendarToJoin_AndCancellingTheCallCancelsIt()
     {
-        var (ashaChat, _) = await S.ConnectAsync(S.Asha);
+        var (ashaChat, ashaTokens) = await S.ConnectAsync(S.Asha);
         var (benChat, benTokens) = await S.ConnectAsync(S.Ben);
         var arrived = StandIns.Next<ChatMessage>(h => benChat.MessageReceived += h);
         var start = DateTime.UtcNow.AddHours(1);
@@ -63,6 +63,10 @@ public sealed class ConversationJobsTests : StandInTests
         Assert.Equal((card.EventView!.CalendarEventId, "Design review"), (entry.EventId, entry.Title));
         var session = await meetings.GetMeetingSessionAsync(entry.EventId, S.Ben.Id.ToString());
         Assert.Equal((entry.RoomName, S.Ben.Id.ToString()), (session.RoomName, session.ParticipantIdentity));
+
+        var cancelled = StandIns.Until(benCard, () => benCard.EventView?.Cancelled == true);
+        await new MeetingService(ashaTokens).CancelMeetingAsync(entry.EventId, S.Asha.Id.ToString());
+        await cancelled;
     }
 
     [Fact]
