@@ -6,10 +6,12 @@
 //   media, profile), MeetingsApi (meetings, calendar, leave, holidays, a meeting's guest lobby),
 //   RecordsApi (filing), IntelligenceApi (meeting intelligence and search) and RecordingApi (recording,
 //   live transcription); each file lists its routes, the hub's partial files (ChatHub*.cs) its methods.
+// A change of a user's plan at the portal stand-in goes to their devices as FeaturesChanged.
 // Routes match case-insensitively, as the client spells some of them with capitals.
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Http.Features;
 using Microsoft.AspNetCore.Server.Kestrel.Core;
+using Microsoft.AspNetCore.SignalR;
 
 namespace GarvaRio.Stubs.Servers;
 
@@ -55,6 +57,9 @@ public static partial class ChatApi
         app.UseAuthentication();
         app.UseAuthorization();
         app.MapHub<ChatHub>("/chathub");
+        var hub = app.Services.GetRequiredService<IHubContext<ChatHub>>();
+        app.Services.GetRequiredService<PortalServer>().PlanChanged += userId =>
+            _ = hub.Clients.Group(ChatHub.UserGroup(userId)).SendAsync("FeaturesChanged");
         CallsApi.Map(app);
         MessagesApi.Map(app);
         MeetingsApi.Map(app);

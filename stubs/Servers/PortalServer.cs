@@ -51,7 +51,14 @@ public sealed partial class PortalServer
     public IReadOnlyCollection<JsonElement> Crashes => _crashes.ToArray();
 
     /// <summary>Switches the user's workspace to the paid plan <paramref name="planName"/>. Tests only.</summary>
-    public void MarkPaid(Guid userId, string planName) => _paidPlans[userId] = planName;
+    public void MarkPaid(Guid userId, string planName)
+    {
+        _paidPlans[userId] = planName;
+        PlanChanged?.Invoke(userId);
+    }
+
+    /// <summary>Raised with the user whose plan changed; the chat stand-in tells their devices (FeaturesChanged).</summary>
+    public event Action<Guid>? PlanChanged;
 
     /// <summary>Whether a test switched the user's workspace to a paid plan; the other hosts' stand-ins ask this.</summary>
     public bool IsPaid(Guid userId) => _paidPlans.ContainsKey(userId);

@@ -7,14 +7,14 @@ namespace GarvaRio.Tests;
 /// <summary>
 /// The plan-bound features through the client's own clients (MeetingFilingClient, PortalApiService,
 /// LiveCaptionClient) against the chat and portal stand-ins: refused while the billing stand-in answers
-/// unpaid, and, once the test switches the seat to paid, a chat window filed into the vault, found
-/// and linked.
+/// unpaid, and, once the test switches the seat to paid (FeaturesChanged reaches the user), a chat
+/// window filed into the vault, found and linked.
 /// </summary>
 [Collection(StubServersCollection.Name)]
 public sealed class RecordsAndCaptionsTests : StandInTests
 {
     [Fact]
-    public async Task AChatWindow_IsRefusedUnpaid_ThenFiledWhereChosen_FoundInTheVault_AndLinked()
+    public async Task AChatWindow_IsRefusedUnpaid_ThenFiledOnceThePlanChangeReachesTheUser_FoundInTheVault_AndLinked()
     {
         var (ashaChat, tokens) = await S.ConnectAsync(S.Asha);
         await ashaChat.SendDirectMessageAsync(S.Asha.Id.ToString(), S.Ben.Id.ToString(), "Contract terms agreed");
@@ -29,7 +29,9 @@ public sealed class RecordsAndCaptionsTests : StandInTests
         Assert.Null(refused);
         Assert.Contains("plan", reason);
 
+        var featuresChanged = StandIns.Next<bool>(h => ashaChat.FeaturesChanged += () => h(true));
         S.Servers.Portal.MarkPaid(S.Asha.Id, "Business");
+        Assert.True(await featuresChanged);
         var changed = StandIns.Next<FilingStatusChangedDto>(h => ashaChat.FilingStatusChanged += h);
         var (filed, error) = await filing.FileChatAsync(conversation, from, to, workspace.Id, folder.Id, null, "Internal");
         Assert.Null(error);
