@@ -22,8 +22,8 @@ namespace GarvaRio.Tests;
 /// The chat as the apps start it after sign-in: ChatViewModel resolved from a container registered
 /// like theirs (the real SignalRChatService, LocalDatabaseService, OutboxStore, TelnotorAuthClient,
 /// SignalRCallService, UserSession), with small stand-ins for what the platform supplies, against
-/// the chat stand-in. The local cache lives under LocalApplicationData, pointed at a temp folder
-/// for this process.
+/// the chat stand-in. The local cache lives under LocalApplicationData, which the collection
+/// points at a temp folder (<see cref="ScratchDataHome"/>).
 /// </summary>
 [Collection(StubServersCollection.Name)]
 public sealed class ChatViewModelTests : IAsyncLifetime
@@ -32,13 +32,6 @@ public sealed class ChatViewModelTests : IAsyncLifetime
     private readonly UiThread _ui = new();
     private readonly List<Func<Task>> _stops = new();
     private RunningStubServers _servers = null!;
-
-    static ChatViewModelTests()
-    {
-        var dataHome = Directory.CreateTempSubdirectory("garvario-chat-").FullName;
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => Directory.Delete(dataHome, recursive: true);
-    }
 
     public async Task InitializeAsync()
     {
