@@ -1,5 +1,5 @@
 // Stands in for the chat server's database: messages, attachments, read marks and who is connected,
-// all in memory for the life of the program. Used by ChatHub and ChatApi.
+// all in memory for the life of the program. Used by the hub (ChatHub*.cs) and the chat routes.
 using Telnotor.Common.Models;
 
 namespace GarvaRio.Stubs.Servers;
