@@ -91,6 +91,7 @@ public sealed class CallWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
 
         _web = new NativeWebView();
+        WebBridge.UseInstalledEngine(_web);
         _outboxTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
 
         // A waiting room's owner sees who is waiting and can admit them — a banner above the call.

@@ -98,6 +98,17 @@ public sealed class RichComposer : UserControl
     /// </summary>
     private bool _ready;
 
+    public RichComposer()
+    {
+        _web = new NativeWebView();
+        _bridge = new WebBridge(_web, OnMessage);
+        Content = _web;
+        // One line until the page reports its height.
+        Height = 36;
+        AttachedToVisualTree += OnAttachedToTree;
+        DetachedFromVisualTree += OnDetachedFromTree;
+    }
+
     /// <summary>Raised on Enter (shift-enter adds a line break).</summary>
     public event Action? SendRequested;
 

@@ -36,6 +36,7 @@ public sealed class WebBridge : IDisposable
 	{
 		_web = web;
 		_onMessage = onMessage;
+		UseInstalledEngine(web);
 
 		_web.WebMessageReceived += (_, e) => _onMessage(e.Body ?? string.Empty);
 		_timer.Tick += async (_, _) => await DrainAsync();
@@ -43,6 +44,17 @@ public sealed class WebBridge : IDisposable
 		// completion.
 		_web.NavigationCompleted += (_, _) => _timer.Start(); // resume after each page load only
 	}
+
+	/// <summary>
+	/// On Linux the web view wants WPE WebKit 2, which many distributions do not ship; WebKitGTK,
+	/// which they do, is taken instead.
+	/// </summary>
+	public static void UseInstalledEngine(NativeWebView web) =>
+		web.EnvironmentRequested += (_, e) =>
+		{
+			if (e is Avalonia.Platform.LinuxWpeWebViewEnvironmentRequestedEventArgs wpe)
+				wpe.PreferWebKitGtkInstead = true;
+		};
 
 	public void Load(string html)
 	{
