@@ -78,7 +78,7 @@ public class SecurityAndCardsTests
         Assert.False(SafeAttachment.IsRunnable("invoice.pdf"));
 
         var path = SafeAttachment.TempPathFor("abc123", "..\\..\\Startup/evil:run.bat");
-        var folder = Path.Combine(Path.GetTempPath(), "rnchat_files", "abc123");
+        var folder = Path.Combine(Path.GetTempPath(), "telnotor-attachments", "abc123");
         Assert.Equal(Path.Combine(folder, "evil_run.bat"), path);
     }
 

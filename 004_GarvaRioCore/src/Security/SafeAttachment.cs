@@ -54,12 +54,13 @@ public static class SafeAttachment
 
     /// <summary>
     /// A temp path for opening an attachment: one folder per id, the sanitised name inside it (the
-    /// id itself when the name sanitises to nothing). The caller creates the folder.
+    /// id itself when the name sanitises to nothing), under the temp folder the device erase
+    /// clears (<see cref="CoreDataLocations"/>). The caller creates the folder.
     /// </summary>
     public static string TempPathFor(string id, string? fileName)
     {
         var folder = AttachmentLocalFile.SafeFileName(id, "attachment");
-        return Path.Combine(Path.GetTempPath(), "rnchat_files", folder,
+        return Path.Combine(Path.GetTempPath(), "telnotor-attachments", folder,
             AttachmentLocalFile.SafeFileName(fileName ?? string.Empty, folder));
     }
 
