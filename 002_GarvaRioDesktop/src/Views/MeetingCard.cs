@@ -21,7 +21,8 @@ namespace GarvaRio.Desktop.Views;
 /// </summary>
 public sealed class MeetingCard : MessageCard
 {
-    protected override bool Redraws(string? propertyName) => propertyName is "MeetingInfo" or "Content" or "Type" or "IsDeleted";
+    /// <summary>An invite's new content is announced as MeetingInfo too, so Content is not listed.</summary>
+    protected override bool Redraws(string? propertyName) => propertyName is "MeetingInfo" or "Type" or "IsDeleted";
 
     private Window? OwnerWindow => TopLevel.GetTopLevel(this) as Window;
 
