@@ -25,7 +25,7 @@ public sealed class MacTextToSpeech : ITextToSpeechService
         var mine = Interlocked.Increment(ref _utterance);
         MacNative.StopSpeaking();
         // An unknown or missing language is spoken in English.
-        MacNative.Speak(text, VoiceLanguage.Normalize(languageCode) ?? "en-IN");
+        MacNative.Speak(text, VoiceLanguage.Normalize(languageCode) ?? VoiceLanguage.English);
         try
         {
             using var timer = new PeriodicTimer(Poll);
