@@ -98,9 +98,7 @@ public sealed partial class ChatHub : Hub
     public List<ChatMessage> GetConversationHistory(string currentUserId, string targetId, bool isGroup, DateTime? since)
     {
         var me = Me;
-        string conversationId = isGroup
-            ? MemberGroup(targetId, me).Id.ToString()
-            : ChatStore.DirectConversationId(me.Id, (_users.Find(targetId) ?? throw new HubException("Unknown user.")).Id);
+        string conversationId = ConversationOf(targetId, isGroup, me);
         // Nothing from before the caller cleared the conversation, or joined a group without its history.
         var from = Conversations.VisibleFrom(conversationId, me.Id);
         return _store.History(conversationId, from is { } f && (since is null || f > since) ? f : since);
