@@ -388,15 +388,11 @@ public sealed partial class ChatHub
         return LiveKit.Session(user, call.RoomName, identity, call.IsVideo, call.CallId, call.OwnerId == user.Id);
     }
 
-    /// <summary>Everyone who sees the call: the group's joined connections, or the two people.</summary>
-    private IClientProxy CallAudience(CallStore.Call call) =>
-        call.Group is { } g ? Clients.Group(g.Id.ToString()) : Clients.Groups(UserGroup(call.OwnerId), UserGroup(call.PeerId!.Value));
-
     private async Task PushActiveAsync(CallStore.Call call)
     {
         ActiveCallDto dto;
         lock (Calls.Gate) dto = CallsApi.ToActiveCall(call, _users);
-        await CallAudience(call).SendAsync("ActiveCallChanged", dto);
+        await Audience(call.ConversationId).SendAsync("ActiveCallChanged", dto);
     }
 
     /// <summary>Ends the call: stops the rings, writes everyone's history and tells the conversation.</summary>
@@ -436,7 +432,7 @@ public sealed partial class ChatHub
         }
 
         await Clients.Groups(rung.Select(UserGroup).ToList()).SendAsync("CallCancelled", call.CallId);
-        await CallAudience(call).SendAsync("ActiveCallEnded", call.CallKey);
+        await Audience(call.ConversationId).SendAsync("ActiveCallEnded", call.CallKey);
     }
 
     #endregion
