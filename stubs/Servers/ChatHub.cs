@@ -221,10 +221,7 @@ public sealed partial class ChatHub : Hub
         return group.Members.Contains(me.Id) ? group : throw new HubException("You are not a member of this group.");
     }
 
-    private bool Takes(string conversationId, StubUser me) =>
-        ChatStore.DirectParticipants(conversationId) is { } pair
-            ? pair.Item1 == me.Id || pair.Item2 == me.Id
-            : _users.FindGroup(conversationId)?.Members.Contains(me.Id) == true;
+    private bool Takes(string conversationId, StubUser me) => PeopleOf(conversationId, _users).Contains(me.Id);
 
     private ChatMessage VisibleMessage(Guid messageId, StubUser me) =>
         _store.Find(messageId) is { } message && Takes(message.ConversationId, me)
