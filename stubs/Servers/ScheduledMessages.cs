@@ -80,8 +80,7 @@ public sealed class ScheduledMessages : IDisposable
                 return;
             }
             var sender = _users.Find(row.SenderId.ToString());
-            var group = ChatStore.DirectParticipants(row.ConversationId) is null ? _users.FindGroup(row.ConversationId) : null;
-            if (sender is null || (group is not null && !group.CanPost(sender.Id)))
+            if (sender is null || (_users.FindGroup(row.ConversationId) is { } group && !group.CanPost(sender.Id)))
             {
                 row.Status = ScheduledMessageStatus.Failed;
                 row.Problem = "The sender can no longer post in this conversation.";
