@@ -117,10 +117,7 @@ public sealed class ChatViewModelTests : IAsyncLifetime
     private async Task<(ServiceProvider Services, ChatViewModel Chat)> StartChatAsync(StubUser user)
     {
         var services = Register().BuildServiceProvider();
-        _servers.Identity.SignInAs = user;
-        var result = await services.GetRequiredService<TelnotorAuthClient>()
-            .LoginAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
-        Assert.False(result.IsError, result.Error);
+        var result = await StubSignIn.LoginAsync(_servers, services.GetRequiredService<TelnotorAuthClient>(), user);
         var session = services.GetRequiredService<IUserSession>();
         session.CurrentUserId = result.User.FindFirst("sub")!.Value;
         session.CurrentUserDisplayName = result.User.Identity?.Name;
@@ -152,7 +149,7 @@ public sealed class ChatViewModelTests : IAsyncLifetime
         services.AddSingleton(Fake.Of<INotificationService>().Proxy);
         services.AddSingleton<ICallService, SignalRCallService>();
         services.AddSingleton(new RnIdentityOptions { Authority = _servers.IdentityAuthority });
-        services.AddSingleton(MemoryTokenStore());
+        services.AddSingleton<ITokenStore>(new StubSignIn.MemoryTokenStore());
         services.AddSingleton(_ => new LoopbackSystemBrowser("GarvaRio"));
         services.AddSingleton(sp => new TelnotorAuthClient(
             sp.GetRequiredService<RnIdentityOptions>(),
@@ -215,15 +212,6 @@ public sealed class ChatViewModelTests : IAsyncLifetime
             return ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)chat.SendMessageCommand).ExecutionTask!;
         });
         await sending.WaitAsync(Bound);
-    }
-
-    private static ITokenStore MemoryTokenStore()
-    {
-        TokenBundle? saved = null;
-        return Fake.Of<ITokenStore>()
-            .On(nameof(ITokenStore.SaveAsync), args => { saved = (TokenBundle)args[0]!; return Task.CompletedTask; })
-            .On(nameof(ITokenStore.LoadAsync), _ => Task.FromResult(saved))
-            .On(nameof(ITokenStore.ClearAsync), _ => { saved = null; return Task.CompletedTask; }).Proxy;
     }
 
     /// <summary>Waits, within the bound, until the view model's state (read on its UI thread) holds.</summary>

@@ -1,13 +1,8 @@
 using GarvaRio.Core.Auth;
-using GarvaRio.Core.Interfaces;
 using GarvaRio.Core.Services;
 using GarvaRio.Stubs.Servers;
-using GarvaRio.WPF.Security;
-using Microsoft.Extensions.Logging.Abstractions;
 using Telnotor.Common.enums;
 using Telnotor.Common.Models;
-using Telnotor.Identity.Client;
-using Telnotor.Identity.Client.Wpf;
 using Xunit;
 
 namespace GarvaRio.Tests;
@@ -25,7 +20,7 @@ public class SignInAndChatTests : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Environment.SetEnvironmentVariable("BROWSER", FollowRedirectsScript());
+        StubSignIn.UseFollowRedirectsBrowser();
         _servers = await StubServers.StartAsync(new StubServerOptions());
     }
 
@@ -35,13 +30,11 @@ public class SignInAndChatTests : IAsyncLifetime
     public async Task SignIn_ThroughTheSystemBrowser_GivesTheUsersTokens()
     {
         var ben = _servers.Users.Users[1];
-        _servers.Identity.SignInAs = ben;
-        var store = new MemoryTokenStore();
-        var auth = NewAuthClient(store);
+        var store = new StubSignIn.MemoryTokenStore();
+        var auth = StubSignIn.NewClient(_servers, store);
 
-        var result = await auth.LoginAsync(Bounded());
+        var result = await StubSignIn.LoginAsync(_servers, auth, ben);
 
-        Assert.False(result.IsError, result.Error);
         Assert.Equal(ben.Id.ToString(), result.User.FindFirst("sub")?.Value);
         Assert.Equal(ben.DisplayName, result.User.Identity?.Name);
         Assert.False(string.IsNullOrEmpty(result.RefreshToken));
@@ -54,8 +47,8 @@ public class SignInAndChatTests : IAsyncLifetime
     {
         var (asha, ben) = (_servers.Users.Users[0], _servers.Users.Users[1]);
         SignalRChatService.ApiBaseUrl = _servers.ApiBaseUrl;
-        var ashaChat = new SignalRChatService(await SignInAsync(asha));
-        var benChat = new SignalRChatService(await SignInAsync(ben));
+        var ashaChat = new SignalRChatService(await StubSignIn.AsAsync(_servers, asha));
+        var benChat = new SignalRChatService(await StubSignIn.AsAsync(_servers, ben));
         try
         {
             Assert.Equal(asha.Id.ToString(), await ashaChat.ConnectAsync(asha.Id.ToString()));
@@ -94,7 +87,7 @@ public class SignInAndChatTests : IAsyncLifetime
     public async Task RegistrationGate_RefusesTheUnpaidSeat_AndAllowsItOnceTheTestSwitchesItToPaid()
     {
         var chiara = _servers.Users.Users[2];
-        var gate = new PortalRegistrationGate(new PortalApiService(_servers.PortalApiUrl, await SignInAsync(chiara), new NullLogger()));
+        var gate = new PortalRegistrationGate(new PortalApiService(_servers.PortalApiUrl, await StubSignIn.AsAsync(_servers, chiara)));
 
         var unpaid = await gate.EvaluateAsync();
         Assert.False(unpaid.Allowed);
@@ -104,50 +97,5 @@ public class SignInAndChatTests : IAsyncLifetime
         var paid = await gate.EvaluateAsync();
         Assert.True(paid.Allowed);
         Assert.Equal(PortalAccessLevel.Full, paid.Status!.EffectiveAccessLevel);
-    }
-
-    private TelnotorAuthClient NewAuthClient(ITokenStore store)
-    {
-        var browser = new LoopbackSystemBrowser("GarvaRio");
-        return new TelnotorAuthClient(new RnIdentityOptions { Authority = _servers.IdentityAuthority }, store, browser,
-            NullLogger<TelnotorAuthClient>.Instance, browser.RedirectUri);
-    }
-
-    /// <summary>Signs the user in and hands out their tokens the way the apps do.</summary>
-    private async Task<IAccessTokenProvider> SignInAsync(StubUser user)
-    {
-        _servers.Identity.SignInAs = user;
-        var auth = NewAuthClient(new MemoryTokenStore());
-        var result = await auth.LoginAsync(Bounded());
-        Assert.False(result.IsError, result.Error);
-        return new TelnotorAuthAccessTokenProvider(auth, new NullLogger());
-    }
-
-    /// <summary>A browser that never comes back ends the sign-in here, not after its 5 minutes.</summary>
-    private static CancellationToken Bounded() => new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token;
-
-    private static string FollowRedirectsScript()
-    {
-        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); dir is not null; dir = dir.Parent)
-        {
-            var script = Path.Combine(dir.FullName, "stubs", "browser", "follow-redirects");
-            if (File.Exists(script)) return script;
-        }
-        throw new FileNotFoundException("stubs/browser/follow-redirects");
-    }
-
-    private sealed class MemoryTokenStore : ITokenStore
-    {
-        public TokenBundle? Saved { get; private set; }
-        public Task<TokenBundle?> LoadAsync(CancellationToken ct = default) => Task.FromResult(Saved);
-        public Task SaveAsync(TokenBundle tokens, CancellationToken ct = default) { Saved = tokens; return Task.CompletedTask; }
-        public Task ClearAsync(CancellationToken ct = default) { Saved = null; return Task.CompletedTask; }
-    }
-
-    private sealed class NullLogger : ILoggerService
-    {
-        public void LogInformation(string message) { }
-        public void LogWarning(string message) { }
-        public void LogError(string message, Exception? ex = null) { }
     }
 }

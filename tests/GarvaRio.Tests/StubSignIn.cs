@@ -2,6 +2,7 @@ using GarvaRio.Core.Auth;
 using GarvaRio.Core.Interfaces;
 using GarvaRio.Stubs.Servers;
 using GarvaRio.WPF.Security;
+using IdentityModel.OidcClient;
 using Microsoft.Extensions.Logging.Abstractions;
 using Telnotor.Identity.Client;
 using Telnotor.Identity.Client.Wpf;
@@ -31,22 +32,36 @@ internal static class StubSignIn
 
     public static async Task<IAccessTokenProvider> AsAsync(RunningStubServers servers, StubUser user)
     {
-        servers.Identity.SignInAs = user;
-        var browser = new LoopbackSystemBrowser("GarvaRio");
-        var auth = new TelnotorAuthClient(new RnIdentityOptions { Authority = servers.IdentityAuthority }, new MemoryTokenStore(),
-            browser, NullLogger<TelnotorAuthClient>.Instance, browser.RedirectUri);
-        // A browser that never comes back ends the sign-in here, not after its 5 minutes.
-        var result = await auth.LoginAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
-        Assert.False(result.IsError, result.Error);
+        var auth = NewClient(servers, new MemoryTokenStore());
+        await LoginAsync(servers, auth, user);
         return new TelnotorAuthAccessTokenProvider(auth, new QuietLogger());
     }
 
-    private sealed class MemoryTokenStore : ITokenStore
+    /// <summary>The apps' OIDC client at the identity stand-in, keeping its tokens in <paramref name="store"/>.</summary>
+    public static TelnotorAuthClient NewClient(RunningStubServers servers, ITokenStore store)
     {
-        private TokenBundle? _saved;
-        public Task<TokenBundle?> LoadAsync(CancellationToken ct = default) => Task.FromResult(_saved);
-        public Task SaveAsync(TokenBundle tokens, CancellationToken ct = default) { _saved = tokens; return Task.CompletedTask; }
-        public Task ClearAsync(CancellationToken ct = default) { _saved = null; return Task.CompletedTask; }
+        var browser = new LoopbackSystemBrowser("GarvaRio");
+        return new TelnotorAuthClient(new RnIdentityOptions { Authority = servers.IdentityAuthority }, store,
+            browser, NullLogger<TelnotorAuthClient>.Instance, browser.RedirectUri);
+    }
+
+    /// <summary>Signs <paramref name="user"/> in through <paramref name="auth"/>; the sign-in must succeed.</summary>
+    public static async Task<LoginResult> LoginAsync(RunningStubServers servers, TelnotorAuthClient auth, StubUser user)
+    {
+        servers.Identity.SignInAs = user;
+        // A browser that never comes back ends the sign-in here, not after its 5 minutes.
+        var result = await auth.LoginAsync(new CancellationTokenSource(TimeSpan.FromSeconds(30)).Token);
+        Assert.False(result.IsError, result.Error);
+        return result;
+    }
+
+    /// <summary>Tokens kept in memory; <see cref="Saved"/> is what the client saved last.</summary>
+    public sealed class MemoryTokenStore : ITokenStore
+    {
+        public TokenBundle? Saved { get; private set; }
+        public Task<TokenBundle?> LoadAsync(CancellationToken ct = default) => Task.FromResult(Saved);
+        public Task SaveAsync(TokenBundle tokens, CancellationToken ct = default) { Saved = tokens; return Task.CompletedTask; }
+        public Task ClearAsync(CancellationToken ct = default) { Saved = null; return Task.CompletedTask; }
     }
 
     private sealed class QuietLogger : ILoggerService
