@@ -22,24 +22,14 @@ namespace GarvaRio.Tests;
 /// bill, and the team inbox feed.
 /// </summary>
 [Collection(StubServersCollection.Name)]
-public sealed class AccountJobsTests : IAsyncLifetime
+public sealed class AccountJobsTests : StandInTests
 {
-    private static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
     private static readonly ILoggerService Logger = Fake.Of<ILoggerService>().Proxy;
-    private RunningStubServers _servers = null!;
-
-    public async Task InitializeAsync()
-    {
-        StubSignIn.UseFollowRedirectsBrowser();
-        _servers = await StubServers.StartAsync(new StubServerOptions());
-    }
-
-    public async Task DisposeAsync() => await _servers.DisposeAsync();
 
     [Fact]
     public async Task ReportAProblem_CreatesTheTicketWithItsFiles_AndMyReportsListsItOpensItAndAddsAReply()
     {
-        var asha = _servers.Users.Users[0];
+        var asha = S.Asha;
         var logs = Directory.CreateTempSubdirectory("garvario-logs-").FullName;
         try
         {
@@ -79,10 +69,10 @@ public sealed class AccountJobsTests : IAsyncLifetime
         catch (InvalidOperationException ex) { CrashReporter.Record(ex); }
         var saved = CrashReporter.Read(SupportPaths.PendingCrashFile);
 
-        var support = await SupportAsync(_servers.Users.Users[1], device);
-        await support.GetRequiredService<SupportBackgroundSender>().Start().WaitAsync(Bound);
+        var support = await SupportAsync(S.Ben, device);
+        await support.GetRequiredService<SupportBackgroundSender>().Start().WaitAsync(StandIns.Bound);
 
-        var crash = Assert.Single(_servers.Portal.Crashes);
+        var crash = Assert.Single(S.Servers.Portal.Crashes);
         Assert.Equal((typeof(InvalidOperationException).FullName, saved!.Hash, "1.0"),
             (crash.GetProperty("exceptionType").GetString(), crash.GetProperty("hash").GetString(), crash.GetProperty("appVersion").GetString()));
         Assert.False(File.Exists(SupportPaths.PendingCrashFile));
@@ -91,9 +81,9 @@ public sealed class AccountJobsTests : IAsyncLifetime
     [Fact]
     public async Task AProfilePhotoUploadedByOneUser_IsDownloadedByAnother()
     {
-        var (asha, ben) = (_servers.Users.Users[0], _servers.Users.Users[1]);
-        var ashaPhotos = PhotoCache(await StubSignIn.AsAsync(_servers, asha));
-        var benPhotos = PhotoCache(await StubSignIn.AsAsync(_servers, ben));
+        var (asha, ben) = (S.Asha, S.Ben);
+        var ashaPhotos = PhotoCache(await StubSignIn.AsAsync(S.Servers, asha));
+        var benPhotos = PhotoCache(await StubSignIn.AsAsync(S.Servers, ben));
         Assert.Null(await benPhotos.RefreshAsync(asha.Id));
 
         byte[] jpeg = { 0xFF, 0xD8, 0xFF, 0xE0, 1, 2, 3, 0xFF, 0xD9 };
@@ -109,7 +99,7 @@ public sealed class AccountJobsTests : IAsyncLifetime
     [Fact]
     public async Task TheAccessCheck_FindsAccessNotRemoved_AndAWipeIsReportedToTheIdentityServer()
     {
-        var daniel = _servers.Users.Users[3];
+        var daniel = S.Daniel;
         var root = Directory.CreateTempSubdirectory("garvario-guard-").FullName;
         try
         {
@@ -119,7 +109,7 @@ public sealed class AccountJobsTests : IAsyncLifetime
                 .On("get_Directories", _ => new[] { data })
                 .On("get_Files", _ => Array.Empty<string>()).Proxy;
             var guard = new AccessGuard(locations, new FileAccessRecordStore(Path.Combine(root, "status", "access-check.dat")),
-                _servers.IdentityAuthority, Path.Combine(root, "status"));
+                S.Servers.IdentityAuthority, Path.Combine(root, "status"));
 
             Assert.Equal(AccessCheckResult.Ok, await guard.CheckAsync(daniel.Id.ToString()));
             Assert.Equal(daniel.Id.ToString(), guard.StoredSubject);
@@ -129,7 +119,7 @@ public sealed class AccountJobsTests : IAsyncLifetime
             Assert.False(Directory.Exists(data));
             Assert.True(guard.RemovedMarkerPresent);
             Assert.Equal(new IdentityServer.WipeReport(daniel.Id.ToString(), "Chat", "Mac", "test-mac", true),
-                Assert.Single(_servers.Identity.WipeReports));
+                Assert.Single(S.Servers.Identity.WipeReports));
         }
         finally { Directory.Delete(root, recursive: true); }
     }
@@ -137,8 +127,8 @@ public sealed class AccountJobsTests : IAsyncLifetime
     [Fact]
     public async Task TheUnpaidPlan_EnablesNoPaidFeatureAndShowsNoPlan_UntilThePortalCountsItPaid()
     {
-        var chiara = _servers.Users.Users[2];
-        var portal = new PortalApiService(_servers.PortalApiUrl, await StubSignIn.AsAsync(_servers, chiara), Logger);
+        var chiara = S.Chiara;
+        var portal = new PortalApiService(S.Servers.PortalApiUrl, await StubSignIn.AsAsync(S.Servers, chiara), Logger);
         var features = new FeatureAccessService(portal, Logger);
 
         await features.RefreshAsync();
@@ -148,7 +138,7 @@ public sealed class AccountJobsTests : IAsyncLifetime
         Assert.Null(await portal.GetMySubscriptionAsync());
         Assert.Null(await portal.GetMyBillingSummaryAsync());
 
-        _servers.Portal.MarkPaid(chiara.Id, "Business");
+        S.Servers.Portal.MarkPaid(chiara.Id, "Business");
         var changed = false;
         features.FeaturesChanged += () => changed = true;
         await features.RefreshAsync();
@@ -163,7 +153,7 @@ public sealed class AccountJobsTests : IAsyncLifetime
     [Fact]
     public async Task TeamInboxNotices_StopBeingAskedFor_OnceThePortalAnswersItHasNone()
     {
-        var portal = new PortalApiService(_servers.PortalApiUrl, await StubSignIn.AsAsync(_servers, _servers.Users.Users[0]), Logger);
+        var portal = new PortalApiService(S.Servers.PortalApiUrl, await StubSignIn.AsAsync(S.Servers, S.Asha), Logger);
         var polls = 0;
         var preferences = Fake.Of<ITeamInboxPreferences>()
             .On("get_TeamInboxNotifications", _ => { polls++; return true; })
@@ -182,11 +172,11 @@ public sealed class AccountJobsTests : IAsyncLifetime
     /// </summary>
     private async Task<ServiceProvider> SupportAsync(StubUser user, SupportDeviceInfo device)
     {
-        var tokens = await StubSignIn.AsAsync(_servers, user);
+        var tokens = await StubSignIn.AsAsync(S.Servers, user);
         var screenshot = new SupportFile("screen.png", "image/png", new byte[] { 0x89, 0x50, 0x4E, 0x47 });
         var services = new ServiceCollection();
         services.AddSingleton(Logger);
-        services.AddSingleton(sp => new PortalApiService(_servers.PortalApiUrl, tokens, sp.GetRequiredService<ILoggerService>()));
+        services.AddSingleton(sp => new PortalApiService(S.Servers.PortalApiUrl, tokens, sp.GetRequiredService<ILoggerService>()));
         services.AddSingleton(Fake.Of<ISupportAttachmentSource>()
             .On(nameof(ISupportAttachmentSource.GetScreenshotAsync), _ => Task.FromResult(screenshot)).Proxy);
         services.AddChatSupport(device);
@@ -195,13 +185,13 @@ public sealed class AccountJobsTests : IAsyncLifetime
 
     /// <summary>The photo cache as the apps build it, for one signed-in user.</summary>
     private PhotoCacheService PhotoCache(IAccessTokenProvider tokens) =>
-        new(new IdentityPhotoApiService(_servers.IdentityAuthority, tokens, Logger), new WpfPhotoCacheStore(), Logger);
+        new(new IdentityPhotoApiService(S.Servers.IdentityAuthority, tokens, Logger), new WpfPhotoCacheStore(), Logger);
 
     /// <summary>Runs the command as a click does, once it is enabled, and waits for it to finish.</summary>
     private static Task RunAsync(ICommand command, object? parameter = null)
     {
         Assert.True(command.CanExecute(parameter));
         command.Execute(parameter);
-        return ((IAsyncRelayCommand)command).ExecutionTask!.WaitAsync(Bound);
+        return ((IAsyncRelayCommand)command).ExecutionTask!.WaitAsync(StandIns.Bound);
     }
 }

@@ -13,31 +13,15 @@ namespace GarvaRio.Tests;
 /// PIN lock's attempt rules.
 /// </summary>
 [Collection(StubServersCollection.Name)]
-public class CallsAndLockTests : IAsyncLifetime
+public class CallsAndLockTests : StandInTests
 {
-    private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
-    private RunningStubServers _servers = null!;
-    private readonly List<SignalRChatService> _connections = new();
-
-    public async Task InitializeAsync()
-    {
-        StubSignIn.UseFollowRedirectsBrowser();
-        _servers = await StubServers.StartAsync(new StubServerOptions());
-        SignalRChatService.ApiBaseUrl = _servers.ApiBaseUrl;
-    }
-
-    public async Task DisposeAsync()
-    {
-        foreach (var chat in _connections) await chat.DisconnectAsync();
-        await _servers.DisposeAsync();
-    }
-
     [Fact]
     public async Task DirectCall_RingsTheCallee_TheAcceptReachesTheCaller_AndTheFinishedCallIsInBothHistories()
     {
-        var (asha, ben) = (_servers.Users.Users[0], _servers.Users.Users[1]);
-        var ashaCalls = new LiveKitCallService(await ConnectAsync(asha));
-        var benCalls = new LiveKitCallService(await ConnectAsync(ben));
+        var (asha, ben) = (S.Asha, S.Ben);
+        var (ashaChat, ashaTokens) = await S.ConnectAsync(asha);
+        var (benChat, benTokens) = await S.ConnectAsync(ben);
+        var (ashaCalls, benCalls) = (new LiveKitCallService(ashaChat), new LiveKitCallService(benChat));
         var rung = new TaskCompletionSource<CallInvite>(TaskCreationOptions.RunContinuationsAsynchronously);
         var accepted = new TaskCompletionSource<(string CallId, string UserId, string Name)>(TaskCreationOptions.RunContinuationsAsynchronously);
         benCalls.IncomingCall += invite => rung.TrySetResult(invite);
@@ -46,18 +30,18 @@ public class CallsAndLockTests : IAsyncLifetime
         var callerSession = await ashaCalls.InviteAsync(ben.Id.ToString(), isGroup: false, isVideo: true);
         Assert.NotNull(callerSession);
         Assert.True(callerSession.IsCallOwner);
-        var invite = await rung.Task.WaitAsync(Wait);
+        var invite = await rung.Task.WaitAsync(StandIns.Bound);
         Assert.Equal((callerSession.CallId, asha.Id.ToString(), callerSession.RoomName), (invite.CallId, invite.CallerId, invite.RoomName));
 
         var calleeSession = await benCalls.AcceptAsync(invite.CallId);
         Assert.Equal((callerSession.RoomName, ben.Id.ToString()), (calleeSession!.RoomName, calleeSession.ParticipantIdentity));
-        Assert.Equal((invite.CallId, ben.Id.ToString(), ben.DisplayName), await accepted.Task.WaitAsync(Wait));
+        Assert.Equal((invite.CallId, ben.Id.ToString(), ben.DisplayName), await accepted.Task.WaitAsync(StandIns.Bound));
 
         await benCalls.LeaveCallOnDeviceAsync(null, calleeSession.RoomName, calleeSession.ParticipantIdentity);
         await ashaCalls.LeaveCallOnDeviceAsync(null, callerSession.RoomName, callerSession.ParticipantIdentity);
 
-        var ashaHistory = await new CallHistoryService(await StubSignIn.AsAsync(_servers, asha)).GetCallHistoryAsync(asha.Id.ToString());
-        var benHistory = await new CallHistoryService(await StubSignIn.AsAsync(_servers, ben)).GetCallHistoryAsync(ben.Id.ToString());
+        var ashaHistory = await new CallHistoryService(ashaTokens).GetCallHistoryAsync(asha.Id.ToString());
+        var benHistory = await new CallHistoryService(benTokens).GetCallHistoryAsync(ben.Id.ToString());
         var outgoing = Assert.Single(ashaHistory);
         var incoming = Assert.Single(benHistory);
         Assert.Equal((ben.Id.ToString(), true, CallStatus.Completed, true), (outgoing.TargetId, outgoing.IsOutgoing, outgoing.Status, outgoing.IsVideo));
@@ -67,26 +51,26 @@ public class CallsAndLockTests : IAsyncLifetime
     [Fact]
     public async Task JoinRequest_ToTheGroupCallsOwner_IsApproved_AndTheRequesterGetsASession()
     {
-        var (asha, ben) = (_servers.Users.Users[0], _servers.Users.Users[1]);
-        var group = _servers.Users.Groups[0];
-        var ashaCalls = new LiveKitCallService(await ConnectAsync(asha));
-        var benCalls = new LiveKitCallService(await ConnectAsync(ben));
+        var (asha, ben) = (S.Asha, S.Ben);
+        var group = S.TeamId;
+        var ashaCalls = new LiveKitCallService((await S.ConnectAsync(asha)).Chat);
+        var benCalls = new LiveKitCallService((await S.ConnectAsync(ben)).Chat);
         var asked = new TaskCompletionSource<JoinCallRequest>(TaskCreationOptions.RunContinuationsAsynchronously);
         var resolved = new TaskCompletionSource<(string, bool, LiveKitSessionResponse?)>(TaskCreationOptions.RunContinuationsAsynchronously);
         ashaCalls.JoinRequested += request => asked.TrySetResult(request);
         benCalls.JoinRequestResolved += (id, approved, session) => resolved.TrySetResult((id, approved, session));
 
-        var ownerSession = await ashaCalls.InviteAsync(group.Id.ToString(), isGroup: true, isVideo: false);
-        var ack = await benCalls.RequestJoinAsync(group.Id.ToString());
+        var ownerSession = await ashaCalls.InviteAsync(group, isGroup: true, isVideo: false);
+        var ack = await benCalls.RequestJoinAsync(group);
         Assert.Equal(JoinCallRequestResult.WaitingForApproval, ack!.Result);
-        var request = await asked.Task.WaitAsync(Wait);
+        var request = await asked.Task.WaitAsync(StandIns.Bound);
         Assert.Equal((ack.RequestId, ben.Id.ToString(), ownerSession!.RoomName), (request.RequestId, request.RequesterId, request.RoomName));
 
         await ashaCalls.RespondToJoinRequestAsync(request.RequestId, approve: true);
 
-        var (requestId, approved, session) = await resolved.Task.WaitAsync(Wait);
+        var (requestId, approved, session) = await resolved.Task.WaitAsync(StandIns.Bound);
         Assert.Equal((ack.RequestId, true), (requestId, approved));
-        Assert.Equal(("rnchat-group-" + group.Id, ben.Id.ToString(), ownerSession.CallId),
+        Assert.Equal(("rnchat-group-" + group, ben.Id.ToString(), ownerSession.CallId),
             (session!.RoomName, session.ParticipantIdentity, session.CallId));
         Assert.False(string.IsNullOrEmpty(session.Token));
     }
@@ -94,9 +78,9 @@ public class CallsAndLockTests : IAsyncLifetime
     [Fact]
     public async Task CallOffer_OnTheCallHubConnection_ReachesTheTargetUser()
     {
-        var (asha, ben) = (_servers.Users.Users[0], _servers.Users.Users[1]);
-        var ashaHub = new SignalRCallService(await StubSignIn.AsAsync(_servers, asha));
-        var benHub = new SignalRCallService(await StubSignIn.AsAsync(_servers, ben));
+        var (asha, ben) = (S.Asha, S.Ben);
+        var ashaHub = new SignalRCallService(await StubSignIn.AsAsync(S.Servers, asha));
+        var benHub = new SignalRCallService(await StubSignIn.AsAsync(S.Servers, ben));
         var offered = new TaskCompletionSource<(string, string, string, bool)>(TaskCreationOptions.RunContinuationsAsynchronously);
         benHub.OnIncomingCallReceived += (callerId, name, payload, isVideo) => offered.TrySetResult((callerId, name, payload, isVideo));
         try
@@ -106,7 +90,7 @@ public class CallsAndLockTests : IAsyncLifetime
 
             await ashaHub.SendCallOfferAsync(ben.Id.ToString(), "LIVEKIT", isVideoCall: true);
 
-            Assert.Equal((asha.Id.ToString(), asha.DisplayName, "LIVEKIT", true), await offered.Task.WaitAsync(Wait));
+            Assert.Equal((asha.Id.ToString(), asha.DisplayName, "LIVEKIT", true), await offered.Task.WaitAsync(StandIns.Bound));
         }
         finally
         {
@@ -118,9 +102,9 @@ public class CallsAndLockTests : IAsyncLifetime
     [Fact]
     public async Task GuestInvite_IsCreated_Listed_AndRevoked()
     {
-        var asha = _servers.Users.Users[0];
-        var group = _servers.Users.Groups[0].Id.ToString();
-        var guests = new ChatGuestService(await StubSignIn.AsAsync(_servers, asha));
+        var asha = S.Asha;
+        var group = S.TeamId;
+        var guests = new ChatGuestService(await StubSignIn.AsAsync(S.Servers, asha));
 
         var created = await guests.CreateInviteAsync(group, new CreateChatGuestInviteRequest(asha.Id.ToString(), "Maya Guest", "maya@example.org", 3));
         Assert.StartsWith("http", created.GuestLink);
@@ -177,14 +161,6 @@ public class CallsAndLockTests : IAsyncLifetime
     }
 
     private static (bool, TimeSpan?) Outcome(AppLockResult result) => (result.Success, result.RetryAfter);
-
-    private async Task<SignalRChatService> ConnectAsync(StubUser user)
-    {
-        var chat = new SignalRChatService(await StubSignIn.AsAsync(_servers, user));
-        _connections.Add(chat);
-        Assert.Equal(user.Id.ToString(), await chat.ConnectAsync(user.Id.ToString()));
-        return chat;
-    }
 
     private sealed class MemoryLockStore : IAppLockStore
     {

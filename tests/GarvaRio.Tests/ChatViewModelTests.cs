@@ -26,34 +26,30 @@ namespace GarvaRio.Tests;
 /// points at a temp folder (<see cref="ScratchDataHome"/>).
 /// </summary>
 [Collection(StubServersCollection.Name)]
-public sealed class ChatViewModelTests : IAsyncLifetime
+public sealed class ChatViewModelTests : StandInTests
 {
-    private static readonly TimeSpan Bound = TimeSpan.FromSeconds(10);
     private readonly UiThread _ui = new();
     private readonly List<Func<Task>> _stops = new();
-    private RunningStubServers _servers = null!;
 
-    public async Task InitializeAsync()
+    public override async Task InitializeAsync()
     {
-        StubSignIn.UseFollowRedirectsBrowser();
-        _servers = await StubServers.StartAsync(new StubServerOptions());
-        SignalRChatService.ApiBaseUrl = _servers.ApiBaseUrl;
-        ChatMessage.ApiBaseUrl = _servers.ApiBaseUrl;
+        await base.InitializeAsync();
+        ChatMessage.ApiBaseUrl = S.Servers.ApiBaseUrl;
     }
 
-    public async Task DisposeAsync()
+    public override async Task DisposeAsync()
     {
         foreach (var stop in _stops) await stop();
-        await _servers.DisposeAsync();
+        await base.DisposeAsync();
         _ui.Dispose();
     }
 
     [Fact]
     public async Task TheChat_LoadsAfterConnecting_SendsToTheOtherUser_AndShowsOrCountsWhatArrives()
     {
-        var (asha, ben, chiara) = (_servers.Users.Users[0], _servers.Users.Users[1], _servers.Users.Users[2]);
-        var benChat = await ConnectAsync(ben);
-        var chiaraChat = await ConnectAsync(chiara);
+        var (asha, ben, chiara) = (S.Asha, S.Ben, S.Chiara);
+        var (benChat, _) = await S.ConnectAsync(ben);
+        var (chiaraChat, _) = await S.ConnectAsync(chiara);
         await benChat.SendDirectMessageAsync(ben.Id.ToString(), asha.Id.ToString(), "Morning, Asha");
         await chiaraChat.SendDirectMessageAsync(chiara.Id.ToString(), asha.Id.ToString(), "Hi from Chiara");
         var benGot = new TaskCompletionSource<ChatMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
@@ -66,7 +62,7 @@ public sealed class ChatViewModelTests : IAsyncLifetime
         var chiaraRow = await _ui.Read(() => chat.FilteredChats.Single(c => c.StringId == chiara.Id.ToString()));
 
         await SendAsync(chat, "Hello Ben");
-        var sent = await benGot.Task.WaitAsync(Bound);
+        var sent = await benGot.Task.WaitAsync(StandIns.Bound);
         Assert.Equal((asha.Id, "Hello Ben"), (sent.SenderId, sent.Content));
         var stored = (await services.GetRequiredService<ILocalDatabaseService>().GetMessagesAsync(sent.ConversationId))
             .Single(m => m.Id == sent.Id);
@@ -84,8 +80,8 @@ public sealed class ChatViewModelTests : IAsyncLifetime
     [Fact]
     public async Task AFailedSend_IsKeptInTheOutbox_AndSentWhenTheChatStartsAgain()
     {
-        var (asha, ben) = (_servers.Users.Users[0], _servers.Users.Users[1]);
-        var benChat = await ConnectAsync(ben);
+        var (asha, ben) = (S.Asha, S.Ben);
+        var (benChat, _) = await S.ConnectAsync(ben);
         await benChat.SendDirectMessageAsync(ben.Id.ToString(), asha.Id.ToString(), "Ping");
         var benGot = new TaskCompletionSource<ChatMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
         benChat.MessageReceived += m => benGot.TrySetResult(m);
@@ -103,7 +99,7 @@ public sealed class ChatViewModelTests : IAsyncLifetime
 
         // The next start drains the outbox: the same message reaches Ben, and the local copy is no longer pending.
         var (restarted, _) = await StartChatAsync(asha);
-        var resent = await benGot.Task.WaitAsync(Bound);
+        var resent = await benGot.Task.WaitAsync(StandIns.Bound);
         Assert.Equal((queued.MessageId, "Sent while the hub was down"), (resent.Id, resent.Content));
         await EventuallyAsync(async () => await restarted.GetRequiredService<IOutboxStore>().CountAsync() == 0
             && !(await localDb.GetMessagesAsync(queued.ConversationId)).Single(m => m.Id == queued.MessageId).IsSyncPending);
@@ -117,11 +113,11 @@ public sealed class ChatViewModelTests : IAsyncLifetime
     private async Task<(ServiceProvider Services, ChatViewModel Chat)> StartChatAsync(StubUser user)
     {
         var services = Register().BuildServiceProvider();
-        var result = await StubSignIn.LoginAsync(_servers, services.GetRequiredService<TelnotorAuthClient>(), user);
+        var result = await StubSignIn.LoginAsync(S.Servers, services.GetRequiredService<TelnotorAuthClient>(), user);
         var session = services.GetRequiredService<IUserSession>();
         session.CurrentUserId = result.User.FindFirst("sub")!.Value;
         session.CurrentUserDisplayName = result.User.Identity?.Name;
-        _servers.Portal.MarkPaid(user.Id, "Business");
+        S.Servers.Portal.MarkPaid(user.Id, "Business");
         var status = (await services.GetRequiredService<PortalRegistrationGate>().EvaluateAsync()).Status!;
         session.SetRegistrationStatus(status.IsRegistered, status.IsActive, status.EffectiveAccessLevel, status.ReadOnlyUntil);
 
@@ -148,7 +144,7 @@ public sealed class ChatViewModelTests : IAsyncLifetime
         services.AddSingleton(Fake.Of<IAudioService>().Proxy);
         services.AddSingleton(Fake.Of<INotificationService>().Proxy);
         services.AddSingleton<ICallService, SignalRCallService>();
-        services.AddSingleton(new RnIdentityOptions { Authority = _servers.IdentityAuthority });
+        services.AddSingleton(new RnIdentityOptions { Authority = S.Servers.IdentityAuthority });
         services.AddSingleton<ITokenStore>(new StubSignIn.MemoryTokenStore());
         services.AddSingleton(_ => new LoopbackSystemBrowser("GarvaRio"));
         services.AddSingleton(sp => new TelnotorAuthClient(
@@ -158,12 +154,12 @@ public sealed class ChatViewModelTests : IAsyncLifetime
             NullLogger<TelnotorAuthClient>.Instance,
             sp.GetRequiredService<LoopbackSystemBrowser>().RedirectUri));
         services.AddSingleton<IAccessTokenProvider, TelnotorAuthAccessTokenProvider>();
-        services.AddSingleton(sp => new PortalApiService(_servers.PortalApiUrl,
+        services.AddSingleton(sp => new PortalApiService(S.Servers.PortalApiUrl,
             sp.GetRequiredService<IAccessTokenProvider>(), sp.GetRequiredService<ILoggerService>()));
         services.AddSingleton(sp => new PortalRegistrationGate(sp.GetRequiredService<PortalApiService>()));
         services.AddSingleton(sp => new FeatureAccessService(
             sp.GetRequiredService<PortalApiService>(), sp.GetRequiredService<ILoggerService>()));
-        services.AddSingleton(sp => new IdentityPhotoApiService(_servers.IdentityAuthority,
+        services.AddSingleton(sp => new IdentityPhotoApiService(S.Servers.IdentityAuthority,
             sp.GetRequiredService<IAccessTokenProvider>(), sp.GetRequiredService<ILoggerService>()));
         services.AddSingleton<IPhotoCacheStore, WpfPhotoCacheStore>();
         services.AddSingleton<PhotoCacheService>();
@@ -182,22 +178,13 @@ public sealed class ChatViewModelTests : IAsyncLifetime
         return services;
     }
 
-    /// <summary>Another user's client, signed in and connected to the hub.</summary>
-    private async Task<SignalRChatService> ConnectAsync(StubUser user)
-    {
-        var client = new SignalRChatService(await StubSignIn.AsAsync(_servers, user));
-        Assert.Equal(user.Id.ToString(), await client.ConnectAsync(user.Id.ToString()));
-        _stops.Add(client.DisconnectAsync);
-        return client;
-    }
-
     /// <summary>
     /// Waits for the hub's chat list (the people given and the group; an older cache lists others),
     /// then opens the chat with <paramref name="open"/> and waits for its history from the server.
     /// </summary>
     private async Task OpenAsync(ChatViewModel chat, StubUser open, string lastMessage, params StubUser[] people)
     {
-        var expected = people.Select(p => p.Id.ToString()).Append(_servers.Users.Groups[0].Id.ToString()).Order().ToList();
+        var expected = people.Select(p => p.Id.ToString()).Append(S.TeamId).Order().ToList();
         await Eventually(() => chat.FilteredChats.Select(c => c.StringId).Order().SequenceEqual(expected));
         await _ui.InvokeAsync(() => chat.SelectedChatUser = chat.FilteredChats.Single(c => c.StringId == open.Id.ToString()));
         await Eventually(() => chat.CurrentMessages.Any(m => m.Content == lastMessage));
@@ -211,7 +198,7 @@ public sealed class ChatViewModelTests : IAsyncLifetime
             chat.SendMessageCommand.Execute(null);
             return ((CommunityToolkit.Mvvm.Input.IAsyncRelayCommand)chat.SendMessageCommand).ExecutionTask!;
         });
-        await sending.WaitAsync(Bound);
+        await sending.WaitAsync(StandIns.Bound);
     }
 
     /// <summary>Waits, within the bound, until the view model's state (read on its UI thread) holds.</summary>
@@ -219,7 +206,7 @@ public sealed class ChatViewModelTests : IAsyncLifetime
 
     private static async Task EventuallyAsync(Func<Task<bool>> condition)
     {
-        var deadline = DateTime.UtcNow + Bound;
+        var deadline = DateTime.UtcNow + StandIns.Bound;
         while (!await condition())
         {
             Assert.True(DateTime.UtcNow < deadline, "The condition did not hold in time.");

@@ -9,27 +9,18 @@ namespace GarvaRio.Tests;
 /// The registration gate's fuller form (with the registration record) against the portal stand-in:
 /// it fails closed like the short form, even for a person the portal confirmed before.
 /// </summary>
-public class RegistrationRecordTests : IAsyncLifetime
+[Collection(StubServersCollection.Name)]
+public class RegistrationRecordTests : StandInTests
 {
-    private RunningStubServers _servers = null!;
-
-    public async Task InitializeAsync()
-    {
-        StubSignIn.UseFollowRedirectsBrowser();
-        _servers = await StubServers.StartAsync(new StubServerOptions());
-    }
-
-    public async Task DisposeAsync() => await _servers.DisposeAsync();
-
     [Fact]
     public async Task UnreachablePortal_RefusesEvenAPersonItConfirmedBefore()
     {
-        var daniel = _servers.Users.Users[3];
-        var tokens = await StubSignIn.AsAsync(_servers, daniel);
+        var daniel = S.Daniel;
+        var tokens = await StubSignIn.AsAsync(S.Servers, daniel);
         var record = new MemoryRecord();
         var subject = daniel.Id.ToString();
-        _servers.Portal.MarkPaid(daniel.Id, "Business");
-        var online = new PortalRegistrationGate(new PortalApiService(_servers.PortalApiUrl, tokens), record, _ => { });
+        S.Servers.Portal.MarkPaid(daniel.Id, "Business");
+        var online = new PortalRegistrationGate(new PortalApiService(S.Servers.PortalApiUrl, tokens), record, _ => { });
         Assert.True((await online.EvaluateAsync(subject)).Allowed);
         Assert.NotNull(record.Read());
 

@@ -24,6 +24,7 @@ internal sealed class StandIns : IAsyncDisposable
     public StubUser Asha => Servers.Users.Users[0];
     public StubUser Ben => Servers.Users.Users[1];
     public StubUser Chiara => Servers.Users.Users[2];
+    public StubUser Daniel => Servers.Users.Users[3];
     public string TeamId => Servers.Users.Groups[0].Id.ToString();
 
     public static async Task<StandIns> StartAsync()
@@ -84,7 +85,7 @@ public abstract class StandInTests : IAsyncLifetime
 {
     internal StandIns S { get; private set; } = null!;
 
-    public async Task InitializeAsync() => S = await StandIns.StartAsync();
+    public virtual async Task InitializeAsync() => S = await StandIns.StartAsync();
 
-    public async Task DisposeAsync() => await S.DisposeAsync();
+    public virtual async Task DisposeAsync() => await S.DisposeAsync();
 }
