@@ -52,9 +52,7 @@ public class SignInAndChatTests : StandInTests
             "notes.txt", serverId, clientMessageId: clientId);
 
         var message = await received.Task.WaitAsync(StandIns.Bound);
-        string[] pair = { asha.Id.ToString(), ben.Id.ToString() };
-        Array.Sort(pair, string.CompareOrdinal);
-        Assert.Equal((clientId, asha.Id, "Notes attached", string.Join("_", pair)),
+        Assert.Equal((clientId, asha.Id, "Notes attached", ConversationJobsTests.Direct(asha, ben)),
             (message.Id, message.SenderId, message.Content, message.ConversationId));
         Assert.Equal("minutes of Monday", System.Text.Encoding.UTF8.GetString(await benChat.DownloadAttachmentAsync(message.AttachmentUrl!)));
 
