@@ -113,10 +113,7 @@ public sealed class MeetingsTests : StandInTests
         var created = await new MeetingService(ashaTokens).CreateMeetingAsync(booking);
         Assert.False(created.GuestEmailsSent);
         var room = created.Message.MeetingInfo!.RoomName;
-        var dispatcher = Fake.Of<IDispatcherService>()
-            .On("Invoke", args => { ((Action)args[0]!)(); return null; })
-            .On("InvokeAsync", args => { ((Action)args[0]!)(); return Task.CompletedTask; }).Proxy;
-        using var lobby = new MeetingLobbyViewModel(ashaChat, dispatcher, room);
+        using var lobby = new MeetingLobbyViewModel(ashaChat, Fake.InlineDispatcher(), room);
         var waiting = StandIns.Until(lobby, () => lobby.HasWaiting);
 
         using var guest = new HttpClient();

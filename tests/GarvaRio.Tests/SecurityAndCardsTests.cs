@@ -202,7 +202,9 @@ public class SecurityAndCardsTests
         public static Fake<T> Of<T>() where T : class => new(DispatchProxy.Create<T, Fake>());
 
         public static IDispatcherService InlineDispatcher()
-            => Of<IDispatcherService>().On("Invoke", args => { ((Action)args[0]!)(); return null; }).Proxy;
+            => Of<IDispatcherService>()
+                .On("Invoke", args => { ((Action)args[0]!)(); return null; })
+                .On("InvokeAsync", args => { ((Action)args[0]!)(); return Task.CompletedTask; }).Proxy;
 
         internal void Set(string method, Func<object?[], object?> handler) => _handlers[method] = handler;
 
