@@ -7,6 +7,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 using Telnotor.Identity.Client;
 using Telnotor.Identity.Client.Wpf;
 using Xunit;
+using Fake = GarvaRio.Tests.SecurityAndCardsTests.Fake;
 
 namespace GarvaRio.Tests;
 
@@ -34,7 +35,7 @@ internal static class StubSignIn
     {
         var auth = NewClient(servers, new MemoryTokenStore());
         await LoginAsync(servers, auth, user);
-        return new TelnotorAuthAccessTokenProvider(auth, new QuietLogger());
+        return new TelnotorAuthAccessTokenProvider(auth, Fake.Of<ILoggerService>().Proxy);
     }
 
     /// <summary>The apps' OIDC client at the identity stand-in, keeping its tokens in <paramref name="store"/>.</summary>
@@ -62,12 +63,5 @@ internal static class StubSignIn
         public Task<TokenBundle?> LoadAsync(CancellationToken ct = default) => Task.FromResult(Saved);
         public Task SaveAsync(TokenBundle tokens, CancellationToken ct = default) { Saved = tokens; return Task.CompletedTask; }
         public Task ClearAsync(CancellationToken ct = default) { Saved = null; return Task.CompletedTask; }
-    }
-
-    private sealed class QuietLogger : ILoggerService
-    {
-        public void LogInformation(string message) { }
-        public void LogWarning(string message) { }
-        public void LogError(string message, Exception? ex = null) { }
     }
 }

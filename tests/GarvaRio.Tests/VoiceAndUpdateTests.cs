@@ -10,6 +10,7 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.Crypto.Signers;
 using Org.BouncyCastle.Security;
 using Xunit;
+using Fake = GarvaRio.Tests.SecurityAndCardsTests.Fake;
 
 namespace GarvaRio.Tests;
 
@@ -39,7 +40,7 @@ public sealed class VoiceAndUpdateTests : IDisposable
         };
         var served = new List<Uri>();
         using var http = new HttpClient(new ServeBytes(Installer, served));
-        using var service = new UpdateCheckService(new FakePlatform(_dir), new NullLogger(),
+        using var service = new UpdateCheckService(new FakePlatform(_dir), Fake.Of<ILoggerService>().Proxy,
             new UpdateCheckOptions
             {
                 Product = "chat", ProductDisplayName = "GarvaRio", DownloadBaseUrl = new Uri("http://localhost/downloads/"),
@@ -73,7 +74,7 @@ public sealed class VoiceAndUpdateTests : IDisposable
             Size = Installer.Length, Sha256 = Convert.ToHexStringLower(SHA256.HashData(Installer)),
         };
         using var http = new HttpClient(new ServeBytes(null, new List<Uri>()));
-        using var service = new UpdateCheckService(new FakePlatform(_dir), new NullLogger(),
+        using var service = new UpdateCheckService(new FakePlatform(_dir), Fake.Of<ILoggerService>().Proxy,
             UpdateCheckOptions.ForThisApp(), http);
 
         var result = await service.DownloadAsync(release, null);
@@ -244,12 +245,5 @@ public sealed class VoiceAndUpdateTests : IDisposable
         public string CurrentVersion => "1.0.0";
         public string DownloadDirectory => dir;
         public Task<string> OpenInstallerAsync(string path) => Task.FromResult<string>(null!);
-    }
-
-    private sealed class NullLogger : ILoggerService
-    {
-        public void LogInformation(string message) { }
-        public void LogWarning(string message) { }
-        public void LogError(string message, Exception? ex = null) { }
     }
 }
