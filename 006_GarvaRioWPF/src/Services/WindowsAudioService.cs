@@ -21,8 +21,6 @@ namespace GarvaRio.WPF.Services
         private TaskCompletionSource? _recordingStopped;
 
         private WaveOut? _player;
-        private AudioFileReader? _playerReader;
-        private Timer? _progressTimer;
 
         private WaveOut? _ringer;
 
@@ -81,19 +79,14 @@ namespace GarvaRio.WPF.Services
             var reader = new AudioFileReader(filePath);
             var player = new WaveOut();
             player.Init(reader);
-            player.PlaybackStopped += (_, _) => OnPlaybackStopped(player);
-
-            lock (_gate)
+            var progress = new Timer(_ =>
             {
-                _playerReader = reader;
-                _player = player;
-                _progressTimer = new Timer(_ =>
-                {
-                    // The reader may be gone by the time a queued tick runs.
-                    try { PlaybackProgressChanged?.Invoke(this, reader.CurrentTime.TotalSeconds); }
-                    catch (ObjectDisposedException) { }
-                }, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(250));
-            }
+                // The reader may be gone by the time a queued tick runs.
+                try { PlaybackProgressChanged?.Invoke(this, reader.CurrentTime.TotalSeconds); }
+                catch (ObjectDisposedException) { }
+            }, null, TimeSpan.Zero, TimeSpan.FromMilliseconds(250));
+            player.PlaybackStopped += (_, _) => OnPlaybackStopped(player, reader, progress);
+            lock (_gate) _player = player;
 
             PlaybackDurationAvailable?.Invoke(this, reader.TotalTime.TotalSeconds);
             player.Play();
@@ -107,20 +100,22 @@ namespace GarvaRio.WPF.Services
             player?.Stop();
         }
 
-        private void OnPlaybackStopped(WaveOut player)
+        /// <summary>
+        /// Stop reports the end later, often after a newer clip has taken over: each player releases
+        /// its own file and progress timer here, and only the current one reports the stop.
+        /// </summary>
+        private void OnPlaybackStopped(WaveOut player, AudioFileReader reader, Timer progress)
         {
+            bool current;
             lock (_gate)
             {
-                // A player replaced by a newer clip has already been released.
-                if (!ReferenceEquals(player, _player)) return;
-                _progressTimer?.Dispose();
-                _progressTimer = null;
-                _player = null;
-                _playerReader?.Dispose();
-                _playerReader = null;
+                current = ReferenceEquals(player, _player);
+                if (current) _player = null;
             }
+            progress.Dispose();
+            reader.Dispose();
             player.Dispose();
-            PlaybackStopped?.Invoke(this, EventArgs.Empty);
+            if (current) PlaybackStopped?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>Rings until <see cref="StopRingtone"/>: two short bursts of a 440+480 Hz tone every three seconds.</summary>
