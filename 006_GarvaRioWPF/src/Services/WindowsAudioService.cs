@@ -17,7 +17,6 @@ namespace GarvaRio.WPF.Services
 
         private readonly object _gate = new();
         private WaveIn? _recorder;
-        private WaveFileWriter? _writer;
         private TaskCompletionSource? _recordingStopped;
 
         private WaveOut? _player;
@@ -52,7 +51,6 @@ namespace GarvaRio.WPF.Services
                     stopped.TrySetResult();
                 };
 
-                _writer = writer;
                 _recorder = recorder;
                 _recordingStopped = stopped;
                 recorder.StartRecording();
@@ -67,7 +65,6 @@ namespace GarvaRio.WPF.Services
                 stopped = _recordingStopped;
                 _recorder?.StopRecording();
                 _recorder = null;
-                _writer = null;
                 _recordingStopped = null;
             }
             return stopped?.Task ?? Task.CompletedTask;
