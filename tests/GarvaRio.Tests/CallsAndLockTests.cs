@@ -1,6 +1,5 @@
 using GarvaRio.Core.Security;
 using GarvaRio.Core.Services;
-using GarvaRio.Stubs.Servers;
 using Telnotor.Common.enums;
 using Telnotor.Common.Models;
 using Xunit;

@@ -1,6 +1,4 @@
-using GarvaRio.Core.Auth;
 using GarvaRio.Core.Services;
-using GarvaRio.Stubs.Servers;
 using Telnotor.Common.enums;
 using Telnotor.Common.Models;
 using Xunit;
