@@ -21,20 +21,18 @@ public class CallsAndLockTests : StandInTests
         var (ashaChat, ashaTokens) = await S.ConnectAsync(asha);
         var (benChat, benTokens) = await S.ConnectAsync(ben);
         var (ashaCalls, benCalls) = (new LiveKitCallService(ashaChat), new LiveKitCallService(benChat));
-        var rung = new TaskCompletionSource<CallInvite>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var accepted = new TaskCompletionSource<(string CallId, string UserId, string Name)>(TaskCreationOptions.RunContinuationsAsynchronously);
-        benCalls.IncomingCall += invite => rung.TrySetResult(invite);
-        ashaCalls.CallAccepted += (callId, userId, name) => accepted.TrySetResult((callId, userId, name));
+        var rung = StandIns.Next<CallInvite>(h => benCalls.IncomingCall += h);
+        var accepted = StandIns.Next<(string CallId, string UserId, string Name)>(h => ashaCalls.CallAccepted += (c, u, n) => h((c, u, n)));
 
         var callerSession = await ashaCalls.InviteAsync(ben.Id.ToString(), isGroup: false, isVideo: true);
         Assert.NotNull(callerSession);
         Assert.True(callerSession.IsCallOwner);
-        var invite = await rung.Task.WaitAsync(StandIns.Bound);
+        var invite = await rung;
         Assert.Equal((callerSession.CallId, asha.Id.ToString(), callerSession.RoomName), (invite.CallId, invite.CallerId, invite.RoomName));
 
         var calleeSession = await benCalls.AcceptAsync(invite.CallId);
         Assert.Equal((callerSession.RoomName, ben.Id.ToString()), (calleeSession!.RoomName, calleeSession.ParticipantIdentity));
-        Assert.Equal((invite.CallId, ben.Id.ToString(), ben.DisplayName), await accepted.Task.WaitAsync(StandIns.Bound));
+        Assert.Equal((invite.CallId, ben.Id.ToString(), ben.DisplayName), await accepted);
 
         await benCalls.LeaveCallOnDeviceAsync(null, calleeSession.RoomName, calleeSession.ParticipantIdentity);
         await ashaCalls.LeaveCallOnDeviceAsync(null, callerSession.RoomName, callerSession.ParticipantIdentity);
@@ -54,20 +52,18 @@ public class CallsAndLockTests : StandInTests
         var group = S.TeamId;
         var ashaCalls = new LiveKitCallService((await S.ConnectAsync(asha)).Chat);
         var benCalls = new LiveKitCallService((await S.ConnectAsync(ben)).Chat);
-        var asked = new TaskCompletionSource<JoinCallRequest>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var resolved = new TaskCompletionSource<(string, bool, LiveKitSessionResponse?)>(TaskCreationOptions.RunContinuationsAsynchronously);
-        ashaCalls.JoinRequested += request => asked.TrySetResult(request);
-        benCalls.JoinRequestResolved += (id, approved, session) => resolved.TrySetResult((id, approved, session));
+        var asked = StandIns.Next<JoinCallRequest>(h => ashaCalls.JoinRequested += h);
+        var resolved = StandIns.Next<(string, bool, LiveKitSessionResponse?)>(h => benCalls.JoinRequestResolved += (i, a, s) => h((i, a, s)));
 
         var ownerSession = await ashaCalls.InviteAsync(group, isGroup: true, isVideo: false);
         var ack = await benCalls.RequestJoinAsync(group);
         Assert.Equal(JoinCallRequestResult.WaitingForApproval, ack!.Result);
-        var request = await asked.Task.WaitAsync(StandIns.Bound);
+        var request = await asked;
         Assert.Equal((ack.RequestId, ben.Id.ToString(), ownerSession!.RoomName), (request.RequestId, request.RequesterId, request.RoomName));
 
         await ashaCalls.RespondToJoinRequestAsync(request.RequestId, approve: true);
 
-        var (requestId, approved, session) = await resolved.Task.WaitAsync(StandIns.Bound);
+        var (requestId, approved, session) = await resolved;
         Assert.Equal((ack.RequestId, true), (requestId, approved));
         Assert.Equal(("rnchat-group-" + group, ben.Id.ToString(), ownerSession.CallId),
             (session!.RoomName, session.ParticipantIdentity, session.CallId));
@@ -80,8 +76,7 @@ public class CallsAndLockTests : StandInTests
         var (asha, ben) = (S.Asha, S.Ben);
         var ashaHub = new SignalRCallService(await StubSignIn.AsAsync(S.Servers, asha));
         var benHub = new SignalRCallService(await StubSignIn.AsAsync(S.Servers, ben));
-        var offered = new TaskCompletionSource<(string, string, string, bool)>(TaskCreationOptions.RunContinuationsAsynchronously);
-        benHub.OnIncomingCallReceived += (callerId, name, payload, isVideo) => offered.TrySetResult((callerId, name, payload, isVideo));
+        var offered = StandIns.Next<(string, string, string, bool)>(h => benHub.OnIncomingCallReceived += (c, n, p, v) => h((c, n, p, v)));
         try
         {
             await ashaHub.ConnectAsync(asha.Id.ToString());
@@ -89,7 +84,7 @@ public class CallsAndLockTests : StandInTests
 
             await ashaHub.SendCallOfferAsync(ben.Id.ToString(), "LIVEKIT", isVideoCall: true);
 
-            Assert.Equal((asha.Id.ToString(), asha.DisplayName, "LIVEKIT", true), await offered.Task.WaitAsync(StandIns.Bound));
+            Assert.Equal((asha.Id.ToString(), asha.DisplayName, "LIVEKIT", true), await offered);
         }
         finally
         {

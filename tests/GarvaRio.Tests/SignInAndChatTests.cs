@@ -36,8 +36,7 @@ public class SignInAndChatTests : StandInTests
         var (asha, ben) = (S.Asha, S.Ben);
         var (ashaChat, _) = await S.ConnectAsync(asha);
         var (benChat, _) = await S.ConnectAsync(ben);
-        var received = new TaskCompletionSource<ChatMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
-        benChat.MessageReceived += m => received.TrySetResult(m);
+        var received = StandIns.Next<ChatMessage>(h => benChat.MessageReceived += h);
 
         var file = Path.Combine(Path.GetTempPath(), $"notes-{Guid.NewGuid():N}.txt");
         await File.WriteAllTextAsync(file, "minutes of Monday");
@@ -49,7 +48,7 @@ public class SignInAndChatTests : StandInTests
         await ashaChat.SendDirectMessageAsync(asha.Id.ToString(), ben.Id.ToString(), "Notes attached", MessageType.File,
             "notes.txt", serverId, clientMessageId: clientId);
 
-        var message = await received.Task.WaitAsync(StandIns.Bound);
+        var message = await received;
         Assert.Equal((clientId, asha.Id, "Notes attached", ConversationJobsTests.Direct(asha, ben)),
             (message.Id, message.SenderId, message.Content, message.ConversationId));
         Assert.Equal("minutes of Monday", System.Text.Encoding.UTF8.GetString(await benChat.DownloadAttachmentAsync(message.AttachmentUrl!)));
