@@ -11,7 +11,7 @@
 //   POST /connect/token                           authorization_code (code_verifier checked), refresh_token (rotated)
 //   GET  /connect/userinfo                        bearer
 //   GET  /connect/endsession                      ends the session of id_token_hint, redirects to post_logout_redirect_uri
-//   GET  /access-status/{sub}                     {removed:false}: access is never removed here
+//   GET  /access-status/{sub}                     {removed}: true for a subject not in the user directory
 //   POST /access-status/{sub}/wiped               the device's wipe report, kept
 //   GET|PUT /connect/profile/photo, GET /connect/profile/photo/{userId}   {photoBase64}, bearer
 using System.Collections.Concurrent;
@@ -118,7 +118,7 @@ public sealed class IdentityServer
         app.MapPost("/connect/token", TokenAsync);
         app.MapGet("/connect/userinfo", UserInfo).RequireAuthorization();
         app.MapGet("/connect/endsession", EndSessionAsync);
-        app.MapGet("/access-status/{sub}", (string sub) => Results.Json(new { removed = false }));
+        app.MapGet("/access-status/{sub}", (string sub) => Results.Json(new { removed = _users.Find(sub) is null }));
         app.MapPost("/access-status/{sub}/wiped", WipedAsync);
         app.MapGet("/connect/profile/photo", (ClaimsPrincipal user) => Photo(SubjectOf(user))).RequireAuthorization();
         app.MapPut("/connect/profile/photo", PutPhotoAsync).RequireAuthorization();

@@ -125,6 +125,21 @@ public sealed class AccountJobsTests : StandInTests
     }
 
     [Fact]
+    public async Task TheAccessCheck_OfASubjectNotInTheDirectory_SaysRemoved_AndConfirmsNothing()
+    {
+        var root = Directory.CreateTempSubdirectory("garvario-guard-").FullName;
+        try
+        {
+            var guard = new AccessGuard(Fake.Of<IDeviceDataLocations>().Proxy,
+                new FileAccessRecordStore(Path.Combine(root, "status", "access-check.dat")), S.Servers.IdentityAuthority, Path.Combine(root, "status"));
+
+            Assert.Equal(AccessCheckResult.Removed, await guard.CheckAsync(Guid.NewGuid().ToString()));
+            Assert.Null(guard.StoredSubject);
+        }
+        finally { Directory.Delete(root, recursive: true); }
+    }
+
+    [Fact]
     public async Task TheUnpaidPlan_EnablesNoPaidFeatureAndShowsNoPlan_UntilThePortalCountsItPaid()
     {
         var chiara = S.Chiara;
