@@ -47,7 +47,7 @@ public static class StubServers
             var aiBuilder = CreateBuilder(options.AiGatewayUrl);
             AiGateway.AddServices(aiBuilder, identity);
             var aiApp = aiBuilder.Build();
-            AiGateway.Map(aiApp);
+            AiGateway.Map(aiApp, portal);
             string aiGatewayUrl = await StartAsync(aiApp, apps, options.AiGatewayUrl, ct);
 
             var portalBuilder = CreateBuilder(options.PortalApiUrl);
