@@ -4,7 +4,8 @@
 //   GET  api/me/registration           {isRegistered:true, isActive:true, effectiveAccessLevel:"blocked"}
 //                                      - access "none": the app's registration gate refuses sign-in
 //   GET  api/me/features               every feature "upsell": no paid feature is enabled
-//   GET  api/me/subscription           404: no plan
+//   GET  api/me/subscription           {planName:"Subscription ended", renewalDate:null, tenantState:"Ended"}
+//                                      - the plan as the registration gate sees it
 //   GET  api/me/billing-summary        404: nothing is billed
 //   GET  api/team-inbox/notices        404: this deployment has no team inbox
 // Only a test's own call switches a user to paid (MarkPaid, in process; no route does it): then the
@@ -86,7 +87,7 @@ public sealed partial class PortalServer
         });
         api.MapGet("/me/subscription", (HttpContext http) => PaidPlan(http) is { } plan
             ? Results.Json(new { planName = plan, renewalDate = (DateTimeOffset?)null, tenantState = "Active" }, Json)
-            : Results.NotFound());
+            : Results.Json(new { planName = "Subscription ended", renewalDate = (DateTimeOffset?)null, tenantState = "Ended" }, Json));
         api.MapGet("/me/billing-summary", (HttpContext http) => PaidPlan(http) is null
             ? Results.NotFound()
             : Results.Json(new
