@@ -1,7 +1,7 @@
 // Stands in for the chat server's group and channel methods on the hub ({ApiBaseUrl}/chathub), as the
 // client's SignalRChatService and ChannelsViewModel call them; the groups live in UserDirectory. A
 // channel is a group flagged IsChannel that anyone in the company may join; in an announcement channel
-// only its creator posts.
+// only its creator posts. A channel that holds everyone of the directory is a company channel.
 //
 //   CreateGroup(groupName, creatorUserId, memberUserIds) -> ChatGroup   GroupCreated(row) to each member
 //   GetGroupMembers(groupId) -> List<ChatUser>                          members only
@@ -80,7 +80,7 @@ public sealed partial class ChatHub
                 .Select(g => new ChannelInfo
                 {
                     Id = g.Id, Name = g.Name, Description = g.Description, IsAnnouncement = g.IsAnnouncement,
-                    IsCompanyChannel = true, MemberCount = g.Members.Count, IsMember = g.Members.Contains(me.Id),
+                    IsCompanyChannel = _users.Users.All(u => g.Members.Contains(u.Id)), MemberCount = g.Members.Count, IsMember = g.Members.Contains(me.Id),
                 })
                 .ToList(),
             CanCreate = true,

@@ -50,7 +50,7 @@ public sealed class GroupsAndPresenceTests : StandInTests
         var ashaChannels = new ChannelsViewModel(ashaChat) { NewName = " # news ", NewIsAnnouncement = true };
         await ashaChannels.CreateCommand.ExecuteAsync(null);
         var created = Assert.Single(ashaChannels.Channels);
-        Assert.Equal(("news", true, true), (created.Name, created.IsMember, created.IsAnnouncement));
+        Assert.Equal(("news", true, true, false), (created.Name, created.IsMember, created.IsAnnouncement, created.IsCompanyChannel));
 
         var benChannels = new ChannelsViewModel(benChat);
         await benChannels.LoadAsync();
