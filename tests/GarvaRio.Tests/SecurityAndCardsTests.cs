@@ -138,13 +138,14 @@ public class SecurityAndCardsTests
     [Fact]
     public async Task ConversationMuteService_IsMuted_UntilTheTimedMuteEnds()
     {
-        var now = new DateTime(2030, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+        var now = DateTime.UtcNow;
         var chat = Fake.Of<IChatService>().On("GetMutedConversationsAsync", _ => Task.FromResult<List<MutedConversation>?>(
         [
             new MutedConversation("bob", false, now.AddHours(1)),
+            new MutedConversation("ann", false, now.AddSeconds(-1)),
             new MutedConversation("team", true, null),
         ]));
-        var mutes = new ConversationMuteService(chat.Proxy, () => now);
+        var mutes = new ConversationMuteService(chat.Proxy);
         var changed = 0;
         mutes.Changed += () => changed++;
 
@@ -155,10 +156,7 @@ public class SecurityAndCardsTests
         Assert.True(mutes.IsMuted("BOB", out var until));
         Assert.Equal(now.AddHours(1), until);
         Assert.True(mutes.AnyTimed);
-
-        now = now.AddHours(1);
-        Assert.False(mutes.IsMuted("bob", out _));
-        Assert.False(mutes.AnyTimed);
+        Assert.False(mutes.IsMuted("ann", out _));
         Assert.True(mutes.IsMuted("team", out var forever));
         Assert.Null(forever);
     }

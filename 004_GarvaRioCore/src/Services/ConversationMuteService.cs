@@ -16,16 +16,14 @@ namespace GarvaRio.Core.Services;
 public sealed class ConversationMuteService
 {
     private readonly IChatService _chat;
-    private readonly Func<DateTime> _clock;
     private readonly object _lock = new();
     /// <summary>Target id (user or group) to the end of its mute; null for "until unmuted".</summary>
     private readonly Dictionary<string, DateTime?> _mutes = new(StringComparer.OrdinalIgnoreCase);
     private bool _supported;
 
-    public ConversationMuteService(IChatService chat, Func<DateTime>? clock = null)
+    public ConversationMuteService(IChatService chat)
     {
         _chat = chat;
-        _clock = clock ?? (() => DateTime.UtcNow);
         _chat.ConversationMuteChanged += OnMuteChanged;
     }
 
@@ -45,7 +43,7 @@ public sealed class ConversationMuteService
     {
         get
         {
-            var now = _clock();
+            var now = DateTime.UtcNow;
             lock (_lock)
                 return _mutes.Values.Any(until => until is { } end && end > now);
         }
@@ -85,7 +83,7 @@ public sealed class ConversationMuteService
         DateTime? until;
         lock (_lock)
             if (!_mutes.TryGetValue(targetId, out until)) return false;
-        if (until is { } end && end <= _clock()) return false;
+        if (until is { } end && end <= DateTime.UtcNow) return false;
         untilUtc = until;
         return true;
     }
@@ -93,7 +91,7 @@ public sealed class ConversationMuteService
     /// <summary>Mutes for <paramref name="duration"/>, or until unmuted when null. Throws when the server does not.</summary>
     public async Task MuteAsync(string targetId, bool isGroup, TimeSpan? duration)
     {
-        DateTime? untilUtc = duration is { } d ? _clock() + d : null;
+        DateTime? untilUtc = duration is { } d ? DateTime.UtcNow + d : null;
         var muted = await _chat.MuteConversationAsync(targetId, isGroup, untilUtc)
                     ?? throw new InvalidOperationException("The server did not mute the conversation.");
         _supported = true;
