@@ -273,11 +273,6 @@ public sealed partial class UpdateCheckService : IDisposable
                 _logger.LogWarning($"[Update] download of {release.FileName}: HTTP {(int)response.StatusCode}");
                 return UpdateDownload.Failure("The update could not be downloaded. Please try again later.");
             }
-            if (response.Content.Headers.ContentLength is long declared && declared != release.Size)
-            {
-                _logger.LogWarning($"[Update] {release.FileName} is {declared} bytes, the manifest says {release.Size}");
-                return UpdateDownload.Failure("The downloaded file is not the published update, so it was not run.");
-            }
 
             await using (var source = await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false))
             await using (var file = new FileStream(partial, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
@@ -289,8 +284,6 @@ public sealed partial class UpdateCheckService : IDisposable
                 while ((n = await source.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
                 {
                     received += n;
-                    // More bytes than signed for can never pass the check; stop reading.
-                    if (received > release.Size) break;
                     await file.WriteAsync(buffer.AsMemory(0, n), ct).ConfigureAwait(false);
                     progress?.Report((double)received / release.Size);
                 }
