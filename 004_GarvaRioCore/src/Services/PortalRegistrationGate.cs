@@ -120,22 +120,15 @@ public sealed class PortalRegistrationGate
         RecheckPending = false;
         if (_record is null)
             return;
-        try
+        if (outcome == PortalCheckOutcome.Answered && result.Status is { } s && !string.IsNullOrWhiteSpace(subject))
         {
-            if (outcome == PortalCheckOutcome.Answered && result.Status is { } s && !string.IsNullOrWhiteSpace(subject))
-            {
-                _record.Write(System.Text.Json.JsonSerializer.Serialize(new LastVerifiedRegistration(
-                    subject, s.IsRegistered, s.IsActive, s.EffectiveAccessLevel, s.ReadOnlyUntil, DateTime.UtcNow)));
-            }
-            else if (outcome == PortalCheckOutcome.SignInRefused)
-            {
-                _record.Delete();
-                _log?.Invoke("[RegistrationGate] portal refused the seat; the last verified registration was removed");
-            }
+            _record.Write(System.Text.Json.JsonSerializer.Serialize(new LastVerifiedRegistration(
+                subject, s.IsRegistered, s.IsActive, s.EffectiveAccessLevel, s.ReadOnlyUntil, DateTime.UtcNow)));
         }
-        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        else if (outcome == PortalCheckOutcome.SignInRefused)
         {
-            _log?.Invoke("[RegistrationGate] registration record not updated: " + ex.GetType().Name);
+            _record.Delete();
+            _log?.Invoke("[RegistrationGate] portal refused the seat; the last verified registration was removed");
         }
     }
 }
