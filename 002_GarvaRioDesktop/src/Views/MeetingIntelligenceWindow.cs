@@ -397,7 +397,7 @@ public sealed class MeetingIntelligenceWindow : Window
         _title.Text = string.IsNullOrWhiteSpace(view.Title) ? "Meeting" : view.Title;
         FeatureAccessService access = DesktopServices.Services.GetRequiredService<FeatureAccessService>();
         _fileMeeting.IsVisible = access.CanFileMeetings;
-        // Ask TelnoTor is shown only with enterprise records mode and AI recommendation access;
+        // Ask TelnoTor is shown only with records enabled and AI recommendation access;
         // file meeting needs only filing access.
         _askTelnotor.IsVisible = access.Records == FeatureMode.Enabled && access.CanRecommendWithAi;
         string participants = view.Participants.Count > 0 ? " · " + string.Join(", ", view.Participants) : "";

@@ -15,7 +15,7 @@ namespace GarvaRio.Core.Security;
 ///         PIN is checked while a wait runs, and the wait is stored, so a restart does not end it.</item>
 ///   <item>The <see cref="WipeAfter"/>th wrong PIN erases this device's local data (the lockout
 ///         callback) and clears the lock, so the person signs in again.</item>
-///   <item>A tampered record (<see cref="AppLockTamper.Unopenable"/>) opens with no PIN; its
+///   <item>No PIN opens a tampered record (<see cref="AppLockTamper.Unopenable"/>); its
 ///         attempts count the same way, so the wipe is the way out.</item>
 ///   <item>A right PIN or a biometric unlock clears the count.</item>
 /// </list>

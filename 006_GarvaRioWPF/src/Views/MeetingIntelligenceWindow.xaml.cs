@@ -119,7 +119,7 @@ namespace GarvaRio.WPF.Views
             FileMeetingButton.Visibility = access.CanFileMeetings
                 ? Visibility.Visible
                 : Visibility.Collapsed;
-            // Ask Telnotor needs both the full-workspace records mode and AI recommendations.
+            // Ask Telnotor needs both records enabled and AI recommendations.
             AskTelnotorButton.Visibility = access.Records == FeatureMode.Enabled &&
                                              access.CanRecommendWithAi
                 ? Visibility.Visible
