@@ -13,7 +13,7 @@ namespace GarvaRio.Tests;
 /// What people do inside a conversation, through the client's own services (SignalRChatService,
 /// PollEventService, ConversationMuteService, MessageSearchViewModel, ProfilePreferencesService,
 /// MeetingService) against the chat stand-in: cards, scheduled messages, pins, saved messages,
-/// search, mutes, clearing, forwarding, read receipts and shared media.
+/// search, mutes, clearing, forwarding and read receipts.
 /// </summary>
 [Collection(StubServersCollection.Name)]
 public sealed class ConversationJobsTests : StandInTests
@@ -186,22 +186,6 @@ public sealed class ConversationJobsTests : StandInTests
         var hidden = await ashaChat.GetSeenByAsync(message.Id);
         Assert.Empty(hidden!.Seen);
         Assert.True(hidden.SuppressedByPrivacy);
-    }
-
-    [Fact]
-    public async Task ASentFile_IsAmongTheConversationsSharedMedia()
-    {
-        var (ashaChat, _) = await S.ConnectAsync(S.Asha);
-        var file = Path.Combine(Path.GetTempPath(), $"plan-{Guid.NewGuid():N}.pdf");
-        await File.WriteAllTextAsync(file, "%PDF-1.4");
-        string serverId;
-        try { serverId = await ashaChat.UploadAttachmentAsync(file); }
-        finally { File.Delete(file); }
-        await ashaChat.SendDirectMessageAsync(S.Asha.Id.ToString(), S.Ben.Id.ToString(), "The plan", MessageType.File, "plan.pdf", serverId);
-        await ashaChat.SendDirectMessageAsync(S.Asha.Id.ToString(), S.Ben.Id.ToString(), "Just text");
-
-        var media = Assert.Single(await ashaChat.GetSharedMediaAsync(Direct(S.Asha, S.Ben)));
-        Assert.Equal(("plan.pdf", serverId), (media.AttachmentFileName, media.AttachmentUrl));
     }
 
     private static PollEventService Cards(SignalRChatService chat, StubUser user) =>

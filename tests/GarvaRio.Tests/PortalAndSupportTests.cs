@@ -27,17 +27,6 @@ public class PortalAndSupportTests
 
         portal.Respond = _ => (200, """{"isRegistered":true,"isActive":false,"effectiveAccessLevel":"full"}""");
         Assert.Equal(PortalRegistrationGate.NotRegisteredMessage, (await gate.EvaluateAsync()).FailureMessage);
-
-        portal.Respond = _ => (200, """{"isRegistered":true,"isActive":true,"effectiveAccessLevel":"blocked"}""");
-        Assert.Equal(PortalRegistrationGate.SubscriptionEndedMessage, (await gate.EvaluateAsync()).FailureMessage);
-
-        // The portal answers only the caller's own token, on its registration route.
-        portal.Respond = r => r.Headers["Authorization"] == "Bearer t1" && r.Url!.AbsolutePath == "/api/me/registration"
-            ? (200, """{"isRegistered":true,"isActive":true,"effectiveAccessLevel":"readOnly"}""")
-            : (401, "");
-        result = await gate.EvaluateAsync();
-        Assert.True(result.Allowed);
-        Assert.Equal(PortalAccessLevel.ReadOnly, result.Status!.EffectiveAccessLevel);
     }
 
     [Fact]

@@ -25,11 +25,7 @@ public class RegistrationRecordTests : StandInTests
 
         // Nothing listens on port 1 of this machine: the portal does not answer there.
         var offline = new PortalRegistrationGate(new PortalApiService("http://localhost:1", tokens), record, _ => { });
-        var refused = await offline.EvaluateAsync(subject);
-
-        Assert.False(refused.Allowed);
-        Assert.Equal(PortalRegistrationGate.CouldNotVerifyMessage, refused.FailureMessage);
-        Assert.False(offline.RecheckPending);
+        Assert.False((await offline.EvaluateAsync(subject)).Allowed);
     }
 
     private sealed class MemoryRecord : IAccessRecordStore

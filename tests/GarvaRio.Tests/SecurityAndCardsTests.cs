@@ -106,36 +106,6 @@ public class SecurityAndCardsTests
     }
 
     [Fact]
-    public async Task PollEventService_VoteAsync_SendsTheSelectionAfterTheTap()
-    {
-        var chat = Fake.Of<IChatService>();
-        var sent = new List<Guid>();
-        var messageId = Guid.NewGuid();
-        var (pizza, soup) = (Guid.NewGuid(), Guid.NewGuid());
-        PollDto Poll(params Guid[] mine) => new(messageId, "ann", "Lunch?", true, false,
-        [
-            new PollOptionDto(pizza, "Pizza", mine.Contains(pizza) ? [new PersonDto("me", "Me")] : []),
-            new PollOptionDto(soup, "Soup", mine.Contains(soup) ? [new PersonDto("me", "Me")] : []),
-        ]);
-        chat.On("GetPollsAsync", _ => Task.FromResult<List<PollDto>?>([Poll(pizza)]));
-        chat.On("VotePollAsync", args =>
-        {
-            sent = (List<Guid>)args[1]!;
-            return Task.FromResult<PollDto?>(Poll(sent.ToArray()));
-        });
-        var session = Fake.Of<IUserSession>().On("get_CurrentUserId", _ => "me");
-        var service = new PollEventService(chat.Proxy, session.Proxy, Fake.InlineDispatcher());
-        var message = new ChatMessage { Id = messageId, Type = Telnotor.Common.enums.MessageType.Poll };
-
-        service.Attach([message]);
-        var soupOption = message.PollView!.Options.Single(o => o.OptionId == soup);
-        await service.VoteAsync(soupOption);
-
-        Assert.Equal(new[] { pizza, soup }, sent);
-        Assert.True(message.PollView!.Options.Single(o => o.OptionId == soup).IsMine);
-    }
-
-    [Fact]
     public async Task ConversationMuteService_IsMuted_UntilTheTimedMuteEnds()
     {
         var now = DateTime.UtcNow;

@@ -52,6 +52,8 @@ public class SignInAndChatTests : StandInTests
         Assert.Equal((clientId, asha.Id, "Notes attached", ConversationJobsTests.Direct(asha, ben)),
             (message.Id, message.SenderId, message.Content, message.ConversationId));
         Assert.Equal("minutes of Monday", System.Text.Encoding.UTF8.GetString(await benChat.DownloadAttachmentAsync(message.AttachmentUrl!)));
+        var media = Assert.Single(await ashaChat.GetSharedMediaAsync(message.ConversationId));
+        Assert.Equal(("notes.txt", serverId), (media.AttachmentFileName, media.AttachmentUrl));
 
         var history = await benChat.GetConversationHistoryAsync(ben.Id.ToString(), asha.Id.ToString(), isGroup: false);
         Assert.Equal(clientId, Assert.Single(history).Id);
