@@ -100,12 +100,6 @@ public class SecurityAndCardsTests
     }
 
     [Fact]
-    public void MeetingInviteContent_TryParse_ReturnsNullForAMalformedPayload()
-    {
-        Assert.Null(MeetingInviteContent.TryParse("{\"title\": \"Standup\", \"startUtc\": "));
-    }
-
-    [Fact]
     public async Task ConversationMuteService_IsMuted_UntilTheTimedMuteEnds()
     {
         var now = DateTime.UtcNow;

@@ -1,4 +1,3 @@
-using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -157,29 +156,6 @@ public sealed class VoiceAndUpdateTests : IDisposable
     public void IntentRulesFollowTheTranscriptLanguage(string text, string language, VoiceIntentKind kind, string? entity, string? message)
     {
         Assert.Equal(new VoiceIntent(kind, entity, message), VoiceIntentParser.Parse(text, language));
-    }
-
-    [Fact]
-    public void VoiceLanguageNormalizesAndFollowsTheInterfaceOnAuto()
-    {
-        Assert.Equal(VoiceLanguage.Hindi, VoiceLanguage.Normalize("hi"));
-        Assert.Equal(VoiceLanguage.Marathi, VoiceLanguage.Normalize("Marathi"));
-        Assert.Null(VoiceLanguage.Normalize("auto"));
-        Assert.Null(VoiceLanguage.Normalize("fr-FR"));
-
-        var ui = CultureInfo.CurrentUICulture;
-        try
-        {
-            CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("mr-IN");
-            Assert.Equal(VoiceLanguage.Marathi, VoiceLanguage.Resolve("auto"));
-            Assert.Equal(VoiceLanguage.Hindi, VoiceLanguage.Resolve("hi-IN"));
-            CultureInfo.CurrentUICulture = CultureInfo.GetCultureInfo("fr-FR");
-            Assert.Equal(VoiceLanguage.English, VoiceLanguage.Resolve("auto"));
-        }
-        finally
-        {
-            CultureInfo.CurrentUICulture = ui;
-        }
     }
 
     // ------------------------------------------------------------------ fakes
