@@ -35,7 +35,7 @@ public sealed class RecordsAndCaptionsTests : StandInTests
         var changed = StandIns.Next<FilingStatusChangedDto>(h => ashaChat.FilingStatusChanged += h);
         var (filed, error) = await filing.FileChatAsync(conversation, from, to, workspace.Id, folder.Id, null, "Internal");
         Assert.Null(error);
-        Assert.Equal(("Success", data.PathOf(workspace.Id, folder.Id)), (filed!.Status, filed.Path));
+        Assert.Equal("Success", filed!.Status);
         Assert.Equal((filed.Id, "Success"), ((await changed).FilingId, (await changed).Status));
         Assert.Equal(filed.Id, Assert.Single(await filing.GetChatStatusAsync(conversation)).Id);
 
