@@ -50,14 +50,17 @@ public class SecurityAndCardsTests
             {
                 raw.Open();
                 var read = raw.CreateCommand();
-                read.CommandText = "SELECT Content FROM Messages WHERE ConversationId = 'new'";
+                read.CommandText = "SELECT Content FROM Messages WHERE ConversationId = $id";
+                read.Parameters.AddWithValue("$id", "new");
                 var onDisk = (string)read.ExecuteScalar()!;
                 Assert.True(FieldCipher.IsEncrypted(onDisk));
                 Assert.DoesNotContain("salary", onDisk);
 
                 // A row from before the key existed holds plain text.
                 var write = raw.CreateCommand();
-                write.CommandText = "UPDATE Messages SET Content = 'written before encryption' WHERE ConversationId = 'legacy'";
+                write.CommandText = "UPDATE Messages SET Content = $content WHERE ConversationId = $id";
+                write.Parameters.AddWithValue("$content", "written before encryption");
+                write.Parameters.AddWithValue("$id", "legacy");
                 write.ExecuteNonQuery();
             }
 
