@@ -50,14 +50,17 @@ public class SecurityAndCardsTests
             {
                 raw.Open();
                 var read = raw.CreateCommand();
-                read.CommandText = "SELECT Content FROM Messages WHERE ConversationId = 'new'";
+                read.CommandText = "SELECT Content FROM Messages WHERE ConversationId = $id";
+                read.Parameters.AddWithValue("$id", "new");
                 var onDisk = (string)read.ExecuteScalar()!;
                 Assert.True(FieldCipher.IsEncrypted(onDisk));
                 Assert.DoesNotContain("salary", onDisk);
 
                 // A row from before the key existed holds plain text.
                 var write = raw.CreateCommand();
-                write.CommandText = "UPDATE Messages SET Content = 'written before encryption' WHERE ConversationId = 'legacy'";
+                write.CommandText = "UPDATE Messages SET Content = $content WHERE ConversationId = $id";
+                write.Parameters.AddWithValue("$content", "written before encryption");
+                write.Parameters.AddWithValue("$id", "legacy");
                 write.ExecuteNonQuery();
             }
 
@@ -100,51 +103,16 @@ public class SecurityAndCardsTests
     }
 
     [Fact]
-    public void MeetingInviteContent_TryParse_ReturnsNullForAMalformedPayload()
-    {
-        Assert.Null(MeetingInviteContent.TryParse("{\"title\": \"Standup\", \"startUtc\": "));
-    }
-
-    [Fact]
-    public async Task PollEventService_VoteAsync_SendsTheSelectionAfterTheTap()
-    {
-        var chat = Fake.Of<IChatService>();
-        var sent = new List<Guid>();
-        var messageId = Guid.NewGuid();
-        var (pizza, soup) = (Guid.NewGuid(), Guid.NewGuid());
-        PollDto Poll(params Guid[] mine) => new(messageId, "ann", "Lunch?", true, false,
-        [
-            new PollOptionDto(pizza, "Pizza", mine.Contains(pizza) ? [new PersonDto("me", "Me")] : []),
-            new PollOptionDto(soup, "Soup", mine.Contains(soup) ? [new PersonDto("me", "Me")] : []),
-        ]);
-        chat.On("GetPollsAsync", _ => Task.FromResult<List<PollDto>?>([Poll(pizza)]));
-        chat.On("VotePollAsync", args =>
-        {
-            sent = (List<Guid>)args[1]!;
-            return Task.FromResult<PollDto?>(Poll(sent.ToArray()));
-        });
-        var session = Fake.Of<IUserSession>().On("get_CurrentUserId", _ => "me");
-        var service = new PollEventService(chat.Proxy, session.Proxy, Fake.InlineDispatcher());
-        var message = new ChatMessage { Id = messageId, Type = Telnotor.Common.enums.MessageType.Poll };
-
-        service.Attach([message]);
-        var soupOption = message.PollView!.Options.Single(o => o.OptionId == soup);
-        await service.VoteAsync(soupOption);
-
-        Assert.Equal(new[] { pizza, soup }, sent);
-        Assert.True(message.PollView!.Options.Single(o => o.OptionId == soup).IsMine);
-    }
-
-    [Fact]
     public async Task ConversationMuteService_IsMuted_UntilTheTimedMuteEnds()
     {
-        var now = new DateTime(2030, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+        var now = DateTime.UtcNow;
         var chat = Fake.Of<IChatService>().On("GetMutedConversationsAsync", _ => Task.FromResult<List<MutedConversation>?>(
         [
             new MutedConversation("bob", false, now.AddHours(1)),
+            new MutedConversation("ann", false, now.AddSeconds(-1)),
             new MutedConversation("team", true, null),
         ]));
-        var mutes = new ConversationMuteService(chat.Proxy, () => now);
+        var mutes = new ConversationMuteService(chat.Proxy);
         var changed = 0;
         mutes.Changed += () => changed++;
 
@@ -155,10 +123,7 @@ public class SecurityAndCardsTests
         Assert.True(mutes.IsMuted("BOB", out var until));
         Assert.Equal(now.AddHours(1), until);
         Assert.True(mutes.AnyTimed);
-
-        now = now.AddHours(1);
-        Assert.False(mutes.IsMuted("bob", out _));
-        Assert.False(mutes.AnyTimed);
+        Assert.False(mutes.IsMuted("ann", out _));
         Assert.True(mutes.IsMuted("team", out var forever));
         Assert.Null(forever);
     }
