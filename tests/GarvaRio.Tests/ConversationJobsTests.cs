@@ -137,7 +137,7 @@ public sealed class ConversationJobsTests : StandInTests
     }
 
     [Fact]
-    public async Task ClearingAChat_EmptiesItForTheOneWhoCleared_AndNotForTheOther()
+    public async Task ClearingAChat_EmptiesItForTheOneWhoCleared_AndKeepsWhatArrivesAfterwards()
     {
         var (ashaChat, _) = await S.ConnectAsync(S.Asha);
         var (benChat, _) = await S.ConnectAsync(S.Ben);
@@ -169,7 +169,7 @@ public sealed class ConversationJobsTests : StandInTests
     }
 
     [Fact]
-    public async Task SeenBy_ShowsTheReader_UntilTheyTurnReadReceiptsOff()
+    public async Task SeenBy_ShowsTheReader_WhoCanThenTurnReadReceiptsOff()
     {
         var (ashaChat, _) = await S.ConnectAsync(S.Asha);
         var (benChat, benTokens) = await S.ConnectAsync(S.Ben);

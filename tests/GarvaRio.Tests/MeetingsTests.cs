@@ -73,7 +73,7 @@ public sealed class MeetingsTests : StandInTests
     }
 
     [Fact]
-    public async Task SickLeave_IsOnTheCalendarAndTakenFromTheBalance_AndACompanyHolidayIsEveryonesButTheAdders()
+    public async Task SickLeave_IsOnTheCalendarBesideItsBalance_AndACompanyHolidayIsEveryonesUntilTheAdderDeletesIt()
     {
         var (_, benTokens) = await S.ConnectAsync(S.Ben);
         var (_, ashaTokens) = await S.ConnectAsync(S.Asha);
