@@ -233,6 +233,8 @@ public partial class MainWindow : Window
             });
         if (!string.IsNullOrEmpty(message.AttachmentFileName))
             menu.Item("Open", MaterialIconKind.OpenInNew, chat.OpenFileCommand, message);
+        if (message.Type == MessageType.File)
+            menu.Item("Download", MaterialIconKind.Download, chat.DownloadFileCommand, message);
         menu.Item(chat.IsPinned(message.Id) ? "Unpin" : "Pin to the top", MaterialIconKind.PinOutline,
             chat.TogglePinCommand, message)
             .Item(chat.IsSaved(message.Id) ? "Remove from Saved" : "Save message",
