@@ -245,6 +245,9 @@ public class App : Application
         main.Show();
         Program.Log("main window shown");
 
+        // The update check starts with the chat; its banner sits above the messages.
+        services.GetRequiredService<MainWindowViewModel>().ChatVm.UpdateBar.Start();
+
         SetUpMenuBar(main, services.GetRequiredService<IDesktopPreferences>());
 
         // Spec035 R3: listen for the wake phrase once sign-in is done.
