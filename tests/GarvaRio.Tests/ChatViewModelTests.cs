@@ -106,6 +106,58 @@ public sealed class ChatViewModelTests : StandInTests
         Assert.Empty(_ui.Faults);
     }
 
+    [Fact]
+    public async Task NewGroup_TakesANameAndMembers_CreatesItOnTheServer_AndOpensItOnce()
+    {
+        var (asha, ben) = (S.Asha, S.Ben);
+        var (benChat, _) = await S.ConnectAsync(ben);
+        await benChat.SendDirectMessageAsync(ben.Id.ToString(), asha.Id.ToString(), "Hi");
+        var benHears = StandIns.Next<ChatUser>(h => benChat.GroupCreated += h);
+        var (services, chat) = await StartChatAsync(asha);
+        await OpenAsync(chat, ben, "Hi", ben);
+        Dialogs(services)
+            .On("GetInputAsync", _ => Task.FromResult("Launch"))
+            .On("SelectUsersAsync", a => Task.FromResult((((IEnumerable<ChatUser>)a[1]!).Where(u => u.Id == ben.Id).ToList(), false)));
+
+        await _ui.InvokeAsync(() => chat.CreateGroupCommand.Execute(null));
+
+        var group = await benHears;
+        Assert.Equal("Launch", group.DisplayName);
+        await Eventually(() => chat.SelectedChatUser?.Id == group.Id);
+        Assert.Single(await _ui.Read(() => chat.FilteredChats.ToList()), c => c.Id == group.Id);
+        Assert.Equal(2, (await benChat.GetGroupMembersAsync(group.StringId)).Count);
+        Assert.Empty(_ui.Faults);
+    }
+
+    [Fact]
+    public async Task AMessageSentLater_ShowsInTheScheduledStrip_AndCancellingItThereTakesItOffTheServer()
+    {
+        var (asha, ben) = (S.Asha, S.Ben);
+        var (benChat, _) = await S.ConnectAsync(ben);
+        await benChat.SendDirectMessageAsync(ben.Id.ToString(), asha.Id.ToString(), "Hi");
+        var (services, chat) = await StartChatAsync(asha);
+        await OpenAsync(chat, ben, "Hi", ben);
+        Dialogs(services)
+            .On("PickDateTimeAsync", _ => Task.FromResult<DateTime?>(DateTime.Now.AddHours(2)))
+            .On("AskQuestionAsync", _ => Task.FromResult(true));
+
+        var scheduling = await _ui.Read(() =>
+        {
+            chat.MessageText = "Later, Ben";
+            return chat.ScheduleSendCommand.ExecuteAsync(null);
+        });
+        await scheduling.WaitAsync(StandIns.Bound);
+        await Eventually(() => chat.HasScheduledInChat && chat.ShowScheduled);
+        var waiting = await _ui.Read(() => chat.ScheduledInChat.Single());
+        Assert.Equal("Later, Ben", waiting.Preview);
+
+        var cancelling = await _ui.Read(() => chat.CancelScheduledCommand.ExecuteAsync(waiting));
+        await cancelling.WaitAsync(StandIns.Bound);
+        // The strip is reloaded from the server: nothing waits there any more.
+        await Eventually(() => !chat.HasScheduledInChat && !chat.ShowScheduled);
+        Assert.Empty(_ui.Faults);
+    }
+
     /// <summary>
     /// What the apps do once the sign-in is through: sign in, put the user in the session, pass the
     /// registration gate (the billing stand-in switched to paid by this test), resolve the chat.
@@ -200,6 +252,10 @@ public sealed class ChatViewModelTests : StandInTests
         });
         await sending.WaitAsync(StandIns.Bound);
     }
+
+    /// <summary>The answers of the dialogs the chat asks (the registered stand-in).</summary>
+    private static SecurityAndCardsTests.Fake<IDialogService> Dialogs(ServiceProvider services)
+        => new(services.GetRequiredService<IDialogService>());
 
     /// <summary>Waits, within the bound, until the view model's state (read on its UI thread) holds.</summary>
     private Task Eventually(Func<bool> condition) => EventuallyAsync(() => _ui.Read(condition));
