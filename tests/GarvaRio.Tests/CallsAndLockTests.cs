@@ -1,8 +1,11 @@
+using GarvaRio.Core.Interfaces;
 using GarvaRio.Core.Security;
 using GarvaRio.Core.Services;
+using GarvaRio.Core.ViewModels;
 using Telnotor.Common.enums;
 using Telnotor.Common.Models;
 using Xunit;
+using Fake = GarvaRio.Tests.SecurityAndCardsTests.Fake;
 
 namespace GarvaRio.Tests;
 
@@ -68,6 +71,24 @@ public class CallsAndLockTests : StandInTests
         Assert.Equal(("rnchat-group-" + group, ben.Id.ToString(), ownerSession.CallId),
             (session!.RoomName, session.ParticipantIdentity, session.CallId));
         Assert.False(string.IsNullOrEmpty(session.Token));
+    }
+
+    [Fact]
+    public async Task JoinOnARunningGroupCall_AsksTheCallsOwner()
+    {
+        var (asha, ben) = (S.Asha, S.Ben);
+        var ashaChat = (await S.ConnectAsync(asha)).Chat;
+        var benCalls = new LiveKitCallService((await S.ConnectAsync(ben)).Chat);
+        var asked = StandIns.Next<JoinCallRequest>(h => benCalls.JoinRequested += h);
+        await benCalls.InviteAsync(S.TeamId, isGroup: true, isVideo: false);
+        var main = new MainWindowViewModel(null!, null!, new LiveKitCallService(ashaChat), Fake.Of<ILiveKitCallLauncher>().Proxy,
+            null!, Fake.Of<IUserSession>().Proxy, Fake.Of<IUserDialogService>().Proxy, Fake.Of<IAudioService>().Proxy,
+            Fake.InlineDispatcher(), Fake.Of<IConnectivityService>().On("get_IsOnline", _ => true).Proxy);
+
+        await main.JoinActiveCallAsync(Assert.Single((await ashaChat.GetActiveCallsAsync())!));
+
+        var request = await asked;
+        Assert.Equal((asha.Id.ToString(), S.TeamId), (request.RequesterId, request.GroupId));
     }
 
     [Fact]

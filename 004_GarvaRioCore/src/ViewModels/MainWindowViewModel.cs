@@ -123,8 +123,8 @@ namespace GarvaRio.Core.ViewModels
 
         /// <summary>
         /// The offline check runs before IsJoining is set. Meetings join through the meeting
-        /// service, and DM calls through a join request. Any other kind, or a meeting without an
-        /// event id or meeting service, does nothing. IsJoining is always reset in finally.
+        /// service, and DM and group calls through a join request. A meeting without an event id
+        /// or meeting service does nothing. IsJoining is always reset in finally.
         /// </summary>
         public async Task JoinActiveCallAsync(ActiveCallDto call)
         {
@@ -144,7 +144,7 @@ namespace GarvaRio.Core.ViewModels
                     return;
                 }
 
-                if (call.Kind == ActiveCallKind.Dm && !string.IsNullOrWhiteSpace(call.ConversationId))
+                if (call.Kind is ActiveCallKind.Dm or ActiveCallKind.GroupCall && !string.IsNullOrWhiteSpace(call.ConversationId))
                 {
                     var ack = await _liveKitCallService.RequestJoinAsync(call.ConversationId);
                     // False means the ack result was not one of the handled outcomes. It is
