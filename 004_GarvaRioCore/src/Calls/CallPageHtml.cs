@@ -88,6 +88,8 @@ public static class CallPageHtml
     #toast { position:fixed; left:50%; top:56px; transform:translateX(-50%); background:rgba(20,20,20,.92); padding:8px 14px; border-radius:10px; display:none; z-index:80; }
     #ended { position:fixed; inset:0; display:none; align-items:center; justify-content:center; background:rgba(0,0,0,.8); font-size:18px; z-index:90; }
   </style>
+  <!-- The library script holds up the page; what the host sends meanwhile (its FEATURES on load) waits here for onHost. -->
+  <script>var hostEarly = []; try { window.chrome.webview.addEventListener('message', e => hostEarly && hostEarly.push(e.data)); } catch (_) {}</script>
   {{PinnedScripts.LiveKitScriptTag}}
 </head>
 <body>
@@ -369,11 +371,12 @@ public static class CallPageHtml
       if (m.type === 'BREAKOUT_RESULT') { if (!m.ok) toast(m.error || 'Breakout rooms did not change.'); showBreakouts(m.state); return; }
       switch (m.action) {
         case 'FEATURES':
-          features = m;
-          $('recbtn').style.display = m.capability === 'Hidden' ? 'none' : '';
-          $('tab-transcript').style.display = (m.transcription === 'Hidden' && m.captions === 'Hidden') ? 'none' : '';
+          // The Windows host names them capability/hint/captions, the desktop host recording/recordingHint/liveCaptions.
+          features = Object.assign({ capability: m.recording, hint: m.recordingHint, captions: m.liveCaptions }, m);
+          $('recbtn').style.display = features.capability === 'Hidden' ? 'none' : '';
+          $('tab-transcript').style.display = (features.transcription === 'Hidden' && features.captions === 'Hidden') ? 'none' : '';
           paint(); break;
-        case 'CHAT_MESSAGE_EVENT': addChat(m.senderName || 'Someone', m.message, m.timestamp); break;
+        case 'CHAT_MESSAGE_EVENT': addChat(m.senderName || 'Someone', m.message || m.text, m.timestamp || m.sentAt); break;
         case 'PARTICIPANT_JOINING_EVENT': toast((m.name || 'Someone') + ' is joining…'); status('Connected'); break;
         case 'RECORDING_INITIALIZED_EVENT': recording = true; recFile = m.fileName || recFile; toast('Recording started.'); paint(); break;
         case 'RECORDING_ERROR': recording = false; toast(m.message || 'Recording failed.'); paint(); break;
@@ -391,6 +394,7 @@ public static class CallPageHtml
       }
     }
     try { window.chrome.webview.addEventListener('message', e => onHost(e.data)); } catch (_) { log('no host bridge'); }
+    hostEarly.forEach(onHost); hostEarly = null;
 
     // ── leaving ──────────────────────────────────────────────────────────────────────────────
     async function endCall() {
