@@ -67,6 +67,8 @@ namespace GarvaRio.WPF.Services
                 _exiting = true;
                 // Hidden now so no ghost icon stays in the tray after exit.
                 _icon.Visible = false;
+                // ShutdownMode is OnExplicitShutdown, so closing the last window alone ends nothing.
+                Application.Current.Shutdown();
                 return; // normal close = app exit
             }
 
