@@ -100,6 +100,8 @@ public static class AppServices
                 }));
 
         services.AddSingleton<IAudioService, WindowsAudioService>();
+        // Remote control: the monitors and the controller's injected input (user32), read by RemoteControlHost.
+        services.AddSingleton<IRemoteInputService, GarvaRio.WPF.Services.RemoteControl.WindowsRemoteInputService>();
         services.AddSingleton<IDesktopPreferences, WpfDesktopPreferences>();
 
 
