@@ -819,8 +819,9 @@ public partial class ChatMainView : UserControl
 
     private void EmojiToggleButton_Click(object sender, RoutedEventArgs e)
     {
-        // Only focuses the composer, so an emoji chosen next is inserted at its caret.
+        // The composer is focused first, so the emoji picker inserts at its caret.
         MessageInputBox.Focus();
+        if (DataContext is ChatViewModel vm) vm.ShowEmojiPickerCommand.Execute(null);
     }
 
     // Enter sends; Shift+Enter falls through to the default newline behaviour.
