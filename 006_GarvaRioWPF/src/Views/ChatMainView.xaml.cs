@@ -544,6 +544,23 @@ public partial class ChatMainView : UserControl
         menu.IsOpen = true;
     }
 
+    // ---- Message menu items that are not one command with the message as parameter ----
+    // The item's DataContext is the bubble's message; the emoji is the item's header.
+    private void ReactMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        if (DataContext is not ChatViewModel vm || sender is not MenuItem { Header: string emoji, DataContext: ChatMessage msg }) return;
+        var args = new ReactionCommandArgs(msg, emoji);
+        if (vm.ReactCommand.CanExecute(args)) vm.ReactCommand.Execute(args);
+    }
+
+    private void CopyMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as FrameworkElement)?.DataContext is not ChatMessage msg) return;
+        // Formatted messages are RTF on the wire; the clipboard gets their plain text.
+        var text = GarvaRio.Core.Services.RtfPlainText.ToPlainText(msg.Content, keepLineBreaks: true);
+        if (!string.IsNullOrWhiteSpace(text)) Clipboard.SetText(text);
+    }
+
     private void ViewPollVotesButton_Click(object sender, RoutedEventArgs e)
     {
         if ((sender as FrameworkElement)?.DataContext is not ChatMessage { PollView: { } poll }) return;
