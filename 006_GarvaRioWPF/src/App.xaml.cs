@@ -338,6 +338,8 @@ public partial class App : Application
             var mainWindow = new MainWindow { DataContext = mainVm };
             System.Windows.Application.Current.MainWindow = mainWindow;
             mainWindow.Show();
+            // The update banner's release check starts once, with the window that shows it.
+            mainVm.ChatVm.UpdateBar.Start();
 
             // Start the voice assistant's background listening once the window is up
             // (it owns the mic only while no call is running — see VoiceAssistantViewModel).
