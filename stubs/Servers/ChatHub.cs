@@ -68,22 +68,12 @@ public sealed partial class ChatHub : Hub
 
     #region Directory
 
-    /// <summary>The chat list: the caller, the people they have direct messages with, their groups.</summary>
+    /// <summary>The chat list: the caller, everyone else in the directory, the caller's groups.</summary>
     public List<ChatUser> GetChatUsers(string currentUserId)
     {
         var me = Me;
-        var partners = _store.ConversationIds()
-            .Select(ChatStore.DirectParticipants)
-            .OfType<(Guid A, Guid B)>()
-            .Where(p => p.A == me.Id || p.B == me.Id)
-            .Select(p => p.A == me.Id ? p.B : p.A)
-            .Where(id => id != me.Id)
-            .Distinct()
-            .Select(id => _users.Find(id.ToString()))
-            .OfType<StubUser>();
-
         var rows = new List<ChatUser> { WithPresence(me) };
-        rows.AddRange(partners.Select(WithPresence));
+        rows.AddRange(_users.Users.Where(u => u.Id != me.Id).Select(WithPresence));
         rows.AddRange(_users.GroupsOf(me.Id).Select(g => UserDirectory.ToChatUser(g, me.Id)));
         return rows;
     }

@@ -52,8 +52,9 @@ public class MainWindowTests
         session.CurrentUserId = login.ResolvedUserId!;
         session.CurrentUserDisplayName = login.ResolvedDisplayName!;
         var vm = services.GetRequiredService<MainWindowViewModel>();
-        // The chat server lists the user's groups and the people they have chatted with: here, the groups.
-        var chats = servers.Users.GroupsOf(me.Id).Select(g => g.Name).OrderBy(n => n).ToList();
+        // The chat server lists everyone else in the directory and the user's groups.
+        var chats = servers.Users.Users.Where(u => u.Id != me.Id).Select(u => u.DisplayName)
+            .Concat(servers.Users.GroupsOf(me.Id).Select(g => g.Name)).OrderBy(n => n).ToList();
         Assert.NotEmpty(chats);
         var filled = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         void Check(object? s, NotifyCollectionChangedEventArgs e)

@@ -47,19 +47,18 @@ public sealed class ChatViewModelTests : StandInTests
     [Fact]
     public async Task TheChat_LoadsAfterConnecting_SendsToTheOtherUser_AndShowsOrCountsWhatArrives()
     {
-        var (asha, ben, chiara) = (S.Asha, S.Ben, S.Chiara);
+        var (asha, ben, daniel) = (S.Asha, S.Ben, S.Daniel);
         var (benChat, _) = await S.ConnectAsync(ben);
-        var (chiaraChat, _) = await S.ConnectAsync(chiara);
+        var (danielChat, _) = await S.ConnectAsync(daniel);
         await benChat.SendDirectMessageAsync(ben.Id.ToString(), asha.Id.ToString(), "Morning, Asha");
-        await chiaraChat.SendDirectMessageAsync(chiara.Id.ToString(), asha.Id.ToString(), "Hi from Chiara");
         var benGot = new TaskCompletionSource<ChatMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
         benChat.MessageReceived += m => benGot.TrySetResult(m);
 
         var (services, chat) = await StartChatAsync(asha);
 
-        // The list comes from the hub: both people who wrote, the group, never Asha herself.
-        await OpenAsync(chat, ben, "Morning, Asha", ben, chiara);
-        var chiaraRow = await _ui.Read(() => chat.FilteredChats.Single(c => c.StringId == chiara.Id.ToString()));
+        // The list comes from the hub: everyone in the directory, the group, never Asha herself.
+        await OpenAsync(chat, ben, "Morning, Asha");
+        var danielRow = await _ui.Read(() => chat.FilteredChats.Single(c => c.StringId == daniel.Id.ToString()));
 
         await SendAsync(chat, "Hello Ben");
         var sent = await benGot.Task.WaitAsync(StandIns.Bound);
@@ -71,8 +70,9 @@ public sealed class ChatViewModelTests : StandInTests
 
         await benChat.SendDirectMessageAsync(ben.Id.ToString(), asha.Id.ToString(), "Are you there?");
         await Eventually(() => chat.CurrentMessages.Any(m => m.Content == "Are you there?"));
-        await chiaraChat.SendDirectMessageAsync(chiara.Id.ToString(), asha.Id.ToString(), "Lunch at one?");
-        await Eventually(() => chiaraRow.UnreadCount == 1);
+        // Daniel never wrote to Asha before: his first message is counted on his row.
+        await danielChat.SendDirectMessageAsync(daniel.Id.ToString(), asha.Id.ToString(), "Lunch at one?");
+        await Eventually(() => danielRow.UnreadCount == 1);
         Assert.DoesNotContain(await _ui.Read(() => chat.CurrentMessages.ToList()), m => m.Content == "Lunch at one?");
         Assert.Empty(_ui.Faults);
     }
@@ -87,7 +87,7 @@ public sealed class ChatViewModelTests : StandInTests
         benChat.MessageReceived += m => benGot.TrySetResult(m);
 
         var (services, chat) = await StartChatAsync(asha);
-        await OpenAsync(chat, ben, "Ping", ben);
+        await OpenAsync(chat, ben, "Ping");
         await services.GetRequiredService<IChatService>().DisconnectAsync();
 
         await SendAsync(chat, "Sent while the hub was down");
@@ -179,13 +179,16 @@ public sealed class ChatViewModelTests : StandInTests
     }
 
     /// <summary>
-    /// Waits for the hub's chat list (the people given and the group; an older cache lists others),
-    /// then opens the chat with <paramref name="open"/> and waits for its history from the server.
+    /// Waits for the hub's chat list (everyone but Asha, and the group, whose row carries this stand-in's
+    /// creation time where an older cache's row does not), then opens the chat with
+    /// <paramref name="open"/> and waits for its history from the server.
     /// </summary>
-    private async Task OpenAsync(ChatViewModel chat, StubUser open, string lastMessage, params StubUser[] people)
+    private async Task OpenAsync(ChatViewModel chat, StubUser open, string lastMessage)
     {
-        var expected = people.Select(p => p.Id.ToString()).Append(S.TeamId).Order().ToList();
-        await Eventually(() => chat.FilteredChats.Select(c => c.StringId).Order().SequenceEqual(expected));
+        var team = S.Servers.Users.Groups[0];
+        var expected = S.Servers.Users.Users.Where(u => u != S.Asha).Select(p => p.Id.ToString()).Append(S.TeamId).Order().ToList();
+        await Eventually(() => chat.FilteredChats.Select(c => c.StringId).Order().SequenceEqual(expected)
+            && chat.FilteredChats.Any(c => c.Id == team.Id && c.CreatedAt == team.CreatedAt));
         await _ui.InvokeAsync(() => chat.SelectedChatUser = chat.FilteredChats.Single(c => c.StringId == open.Id.ToString()));
         await Eventually(() => chat.CurrentMessages.Any(m => m.Content == lastMessage));
     }
