@@ -106,6 +106,31 @@ public sealed class ChatViewModelTests : StandInTests
         Assert.Empty(_ui.Faults);
     }
 
+    [Fact]
+    public async Task AMeetingBookedFromTheChat_ShowsOneCard_AndItsTitleAsTheRowsPreview()
+    {
+        var (asha, ben) = (S.Asha, S.Ben);
+        var (benChat, _) = await S.ConnectAsync(ben);
+        await benChat.SendDirectMessageAsync(ben.Id.ToString(), asha.Id.ToString(), "Ping");
+        var (services, chat) = await StartChatAsync(asha);
+        await OpenAsync(chat, ben, "Ping");
+        var benRow = await _ui.Read(() => chat.SelectedChatUser!);
+
+        // As the chat header's "Schedule meeting" does: book, then hand the booked card to the chat.
+        var start = DateTime.UtcNow.AddDays(1);
+        var created = (await services.GetRequiredService<IMeetingService>().CreateMeetingAsync(new CreateMeetingRequest
+        {
+            OrganizerId = asha.Id.ToString(), TargetId = ben.Id.ToString(), Title = "Quarterly plan",
+            StartUtc = start, EndUtc = start.AddHours(1), AttendeeIds = new() { ben.Id.ToString() },
+        }))!;
+        // The hub's OwnMessageSent brings the card first.
+        await Eventually(() => benRow.SubTitle == "Quarterly plan");
+        await chat.AppendMeetingMessageAsync(created.Message);
+
+        Assert.Single(await _ui.Read(() => chat.CurrentMessages.Where(m => m.Id == created.Message.Id).ToList()));
+        Assert.Empty(_ui.Faults);
+    }
+
     /// <summary>
     /// What the apps do once the sign-in is through: sign in, put the user in the session, pass the
     /// registration gate (the billing stand-in switched to paid by this test), resolve the chat.
@@ -164,6 +189,7 @@ public sealed class ChatViewModelTests : StandInTests
         services.AddSingleton<IPhotoCacheStore, WpfPhotoCacheStore>();
         services.AddSingleton<PhotoCacheService>();
         services.AddSingleton<IChatService, SignalRChatService>();
+        services.AddSingleton<IMeetingService, MeetingService>();
         services.AddSingleton<ILocalDatabaseService, LocalDatabaseService>();
         services.AddSingleton(Fake.Of<IConnectivityService>().On("get_IsOnline", _ => true).Proxy);
         services.AddSingleton(Fake.Of<IAppLifecycleService>().Proxy);

@@ -1034,6 +1034,7 @@ public partial class ChatViewModel : ViewModelBase
 
     private void AddOwnCardMessage(ChatMessage message)
     {
+        message.IsMe = true;
         _dispatcher.Invoke(() =>
         {
             if (CurrentMessages.Any(m => m.Id == message.Id)) return;
@@ -1612,9 +1613,11 @@ public partial class ChatViewModel : ViewModelBase
         {
             // Matches a group by id, or a direct conversation whose id contains the open chat
             // user's id.
+            // The card may already be shown: the hub's OwnMessageSent brings the same message.
             if (SelectedChatUser != null && message.ConversationId != null &&
                 (message.ConversationId == SelectedChatUser.StringId ||
-                 message.ConversationId.Contains(SelectedChatUser.StringId)))
+                 message.ConversationId.Contains(SelectedChatUser.StringId))
+                && !CurrentMessages.Any(m => m.Id == message.Id))
             {
                 CurrentMessages.Add(message);
             }
@@ -2241,7 +2244,7 @@ public partial class ChatViewModel : ViewModelBase
     {
         if (last == null) return string.Empty;
 
-        var text = TruncatePreview(ExtractPlainText(last.Content), 60);
+        var text = TruncatePreview(last.IsMeetingInvite ? last.MeetingTitle : ExtractPlainText(last.Content), 60);
         if (string.IsNullOrWhiteSpace(text) && !string.IsNullOrEmpty(last.AttachmentFileName))
             text = last.AttachmentFileName!;
 
@@ -3235,7 +3238,7 @@ public partial class ChatViewModel : ViewModelBase
                 u.IsGroup ? string.Equals(u.StringId, msg.ConversationId, StringComparison.OrdinalIgnoreCase)
                           : !string.IsNullOrEmpty(msg.ConversationId)
                             && msg.ConversationId.Split('_').Any(p => string.Equals(p, u.StringId, StringComparison.OrdinalIgnoreCase)));
-            var text = TruncatePreview(ExtractPlainText(msg.Content ?? string.Empty), 60);
+            var text = TruncatePreview(msg.IsMeetingInvite ? msg.MeetingTitle : ExtractPlainText(msg.Content ?? string.Empty), 60);
             if (string.IsNullOrWhiteSpace(text)) text = msg.AttachmentFileName ?? string.Empty;
             if (row != null && !string.IsNullOrWhiteSpace(text))
                 row.SubTitle = row.IsGroup ? "You: " + text : text;
