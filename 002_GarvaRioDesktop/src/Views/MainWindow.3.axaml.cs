@@ -175,7 +175,7 @@ public partial class MainWindow : Window
         // The collapsed height only truncates visibly because ClipToBounds is set above. Without
         // it, the text would draw past the limit.
         messageText.Bind(Layoutable.MaxHeightProperty, new Binding("IsCollapsed") { Converter = Conv.CollapsedHeight });
-        // Meeting invites and polls show their text on their own cards, so the plain text is
+        // Meeting invites, polls and events show their text on their own cards, so the plain text is
         // hidden for them. It is also hidden when the converter finds no text.
         messageText.Bind(Visual.IsVisibleProperty, new MultiBinding
         {
@@ -184,7 +184,8 @@ public partial class MainWindow : Window
             {
                 new Binding("Content") { Converter = Conv.HasText },
                 new Binding("!IsMeetingInvite"),
-                new Binding("!IsPoll")
+                new Binding("!IsPoll"),
+                new Binding("!IsEvent")
             }
         });
         content.Children.Add(messageText);
