@@ -169,7 +169,9 @@ public partial class MainWindow : Window
         {
             TextWrapping = TextWrapping.Wrap,
             FontSize = 14,
-            ClipToBounds = true
+            ClipToBounds = true,
+            // Without the text's own Copy menu, a right-click reaches the message menu (which copies too).
+            ContextFlyout = null
         };
         messageText.Bind(RichTextView.ContentProperty, new Binding("Content"));
         // The collapsed height only truncates visibly because ClipToBounds is set above. Without
