@@ -132,6 +132,11 @@ public partial class MainWindow : Window
         fileButton.Classes.Add("attachment");
         fileButton.Bind(Button.CommandProperty, WindowCommand("OpenFileCommand"));
         fileButton.Bind(Button.CommandParameterProperty, new Binding());
+        // On my own bubble the accent is the bubble's colour, so the icon and name take its text colour.
+        fileButton.Bind(TemplatedControl.ForegroundProperty, new Binding("IsMe")
+        {
+            Converter = new FuncValueConverter<bool, IBrush>(mine => ThemeExtensions.Brush(mine ? "SentBubbleTextBrush" : "AccentTextBrush"))
+        });
         // Shown only for a non-empty attachment name that is neither an image nor a voice message.
         // Together with the image and voice bindings, at most one attachment view is visible.
         fileButton.Bind(Visual.IsVisibleProperty, new MultiBinding
@@ -147,7 +152,6 @@ public partial class MainWindow : Window
         var filePanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         var fileIcon = new MaterialIcon { Width = 22, Height = 22 };
         fileIcon.Bind(MaterialIcon.KindProperty, new Binding("IsAudio") { Converter = Conv.AttachmentIcon });
-        fileIcon.Bind(TemplatedControl.ForegroundProperty, fileIcon.GetResourceObservable("AccentTextBrush"));
         filePanel.Children.Add(fileIcon);
         var fileName = new TextBlock
         {
