@@ -28,7 +28,9 @@ internal static class ParityUi
     {
         // The "attachment" style class supplies the button's look; when colour is null the text
         // keeps the theme's foreground.
-        var button = new Button { Classes = { "attachment" }, Padding = new Avalonia.Thickness(8, 2), Content = new TextBlock { Text = text, FontSize = 12, FontWeight = FontWeight.SemiBold, Foreground = colour } };
+        var label = new TextBlock { Text = text, FontSize = 12, FontWeight = FontWeight.SemiBold };
+        if (colour is not null) label.Foreground = colour;
+        var button = new Button { Classes = { "attachment" }, Padding = new Avalonia.Thickness(8, 2), Content = label };
         button.Click += (_, _) => click();
         return button;
     }
