@@ -611,7 +611,9 @@ public sealed class CalendarWindow : Window
     {
         try
         {
-            var people = (await _chatService.GetChatUsersAsync(_user.CurrentUserId ?? string.Empty)).ToList();
+            // The hub's list includes the user themself, whom the chat list leaves out too.
+            var people = (await _chatService.GetChatUsersAsync(_user.CurrentUserId ?? string.Empty))
+                .Where(u => u.StringId != _user.CurrentUserId).ToList();
             var booked = await new ScheduleMeetingWindow(people, slotLocal).ShowOverAsync(this);
             if (booked) await ReloadAsync();
         }
