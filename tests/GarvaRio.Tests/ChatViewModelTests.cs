@@ -159,10 +159,10 @@ public sealed class ChatViewModelTests : StandInTests
     }
 
     [Fact]
-    public async Task AMeetingBookedFromTheChat_ShowsOneCard_AndItsTitleAsTheRowsPreview()
+    public async Task AMeetingBookedFromTheChat_ShowsOneCard_AndItsTitleAsTheRowsPreview_AsAReceivedInviteDoes()
     {
         var (asha, ben) = (S.Asha, S.Ben);
-        var (benChat, _) = await S.ConnectAsync(ben);
+        var (benChat, benTokens) = await S.ConnectAsync(ben);
         await benChat.SendDirectMessageAsync(ben.Id.ToString(), asha.Id.ToString(), "Ping");
         var (services, chat) = await StartChatAsync(asha);
         await OpenAsync(chat, ben, "Ping");
@@ -180,6 +180,15 @@ public sealed class ChatViewModelTests : StandInTests
         await chat.AppendMeetingMessageAsync(created.Message);
 
         Assert.Single(await _ui.Read(() => chat.CurrentMessages.Where(m => m.Id == created.Message.Id).ToList()));
+
+        // Ben's invite to Asha, while another chat is open, is counted on his row under its title.
+        await _ui.InvokeAsync(() => chat.SelectedChatUser = chat.FilteredChats.Single(c => c.StringId == S.TeamId));
+        await new MeetingService(benTokens).CreateMeetingAsync(new CreateMeetingRequest
+        {
+            OrganizerId = ben.Id.ToString(), TargetId = asha.Id.ToString(), Title = "Budget review",
+            StartUtc = start, EndUtc = start.AddHours(1), AttendeeIds = new() { asha.Id.ToString() },
+        });
+        await Eventually(() => benRow.UnreadCount == 1 && benRow.SubTitle == "Budget review");
         Assert.Empty(_ui.Faults);
     }
 

@@ -602,7 +602,7 @@ public partial class ChatViewModel : ViewModelBase
                     if (group != null)
                     {
                         group.UnreadCount++;
-                        var plainPreview = ExtractPlainText(msg.Content);
+                        var plainPreview = PreviewText(msg);
                         group.SubTitle = (msg.SenderDisplayName ?? "Someone") + ": " + TruncatePreview(plainPreview, 60);
                         // Raise the badge colour even over a mute: the mute mutes
                         // the noise, not the awareness — WhatsApp's rule.
@@ -1351,7 +1351,7 @@ public partial class ChatViewModel : ViewModelBase
                 if (sender != null)
                 {
                     sender.UnreadCount++;
-                    var plainPreview = ExtractPlainText(msg.Content);
+                    var plainPreview = PreviewText(msg);
                     sender.SubTitle = TruncatePreview(plainPreview, 60);
                     if (!sender.IsMuteActive)
                     {
@@ -1375,6 +1375,10 @@ public partial class ChatViewModel : ViewModelBase
     {
         return GarvaRio.Core.Services.RtfPlainText.ToPlainText(content);
     }
+
+    /// <summary>A message's preview line: a meeting invite's title, else its plain text.</summary>
+    private static string PreviewText(ChatMessage message) =>
+        message.IsMeetingInvite ? message.MeetingTitle : ExtractPlainText(message.Content ?? string.Empty);
 
     private async Task SendMessageAsync(object? parameter)
     {
@@ -2244,7 +2248,7 @@ public partial class ChatViewModel : ViewModelBase
     {
         if (last == null) return string.Empty;
 
-        var text = TruncatePreview(last.IsMeetingInvite ? last.MeetingTitle : ExtractPlainText(last.Content), 60);
+        var text = TruncatePreview(PreviewText(last), 60);
         if (string.IsNullOrWhiteSpace(text) && !string.IsNullOrEmpty(last.AttachmentFileName))
             text = last.AttachmentFileName!;
 
@@ -3238,7 +3242,7 @@ public partial class ChatViewModel : ViewModelBase
                 u.IsGroup ? string.Equals(u.StringId, msg.ConversationId, StringComparison.OrdinalIgnoreCase)
                           : !string.IsNullOrEmpty(msg.ConversationId)
                             && msg.ConversationId.Split('_').Any(p => string.Equals(p, u.StringId, StringComparison.OrdinalIgnoreCase)));
-            var text = TruncatePreview(msg.IsMeetingInvite ? msg.MeetingTitle : ExtractPlainText(msg.Content ?? string.Empty), 60);
+            var text = TruncatePreview(PreviewText(msg), 60);
             if (string.IsNullOrWhiteSpace(text)) text = msg.AttachmentFileName ?? string.Empty;
             if (row != null && !string.IsNullOrWhiteSpace(text))
                 row.SubTitle = row.IsGroup ? "You: " + text : text;

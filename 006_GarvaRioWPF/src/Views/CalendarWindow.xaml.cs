@@ -682,8 +682,9 @@ public partial class CalendarWindow : Window
         try
         {
             // The chat users are loaded before the scheduler opens, because its constructor takes
-            // the list.
-            var users = (await _chatService.GetChatUsersAsync(_userSession.CurrentUserId ?? string.Empty)).ToList();
+            // the list. The hub's list includes the user themself, whom the chat list leaves out too.
+            var users = (await _chatService.GetChatUsersAsync(_userSession.CurrentUserId ?? string.Empty))
+                .Where(u => u.StringId != _userSession.CurrentUserId).ToList();
             var win = new ScheduleMeetingWindow(users, slotLocal) { Owner = this };
             if (win.ShowDialog() == true)
                 await ReloadAsync();
