@@ -159,7 +159,7 @@ public sealed class ChatViewModelTests : StandInTests
     }
 
     [Fact]
-    public async Task AMeetingBookedFromTheChat_ShowsOneCard_AndItsTitleAsTheRowsPreview_AsAReceivedInviteDoes()
+    public async Task AMeetingBookedFromTheChat_ShowsOneCard_AndItsTitleAsTheRowsPreview_AsReceivedCardsDo()
     {
         var (asha, ben) = (S.Asha, S.Ben);
         var (benChat, benTokens) = await S.ConnectAsync(ben);
@@ -181,6 +181,10 @@ public sealed class ChatViewModelTests : StandInTests
 
         Assert.Single(await _ui.Read(() => chat.CurrentMessages.Where(m => m.Id == created.Message.Id).ToList()));
 
+        // A card from someone else previews its title too: Ben's poll on the Team row, his invite on his.
+        var teamRow = await _ui.Read(() => chat.FilteredChats.Single(c => c.StringId == S.TeamId));
+        await benChat.CreatePollAsync(S.TeamId, true, "Pizza on Friday?", new() { "Yes", "No" }, false);
+        await Eventually(() => teamRow.SubTitle == ben.DisplayName + ": Pizza on Friday?");
         // Ben's invite to Asha, while another chat is open, is counted on his row under its title.
         await _ui.InvokeAsync(() => chat.SelectedChatUser = chat.FilteredChats.Single(c => c.StringId == S.TeamId));
         await new MeetingService(benTokens).CreateMeetingAsync(new CreateMeetingRequest

@@ -1376,9 +1376,22 @@ public partial class ChatViewModel : ViewModelBase
         return GarvaRio.Core.Services.RtfPlainText.ToPlainText(content);
     }
 
-    /// <summary>A message's preview line: a meeting invite's title, else its plain text.</summary>
-    private static string PreviewText(ChatMessage message) =>
-        message.IsMeetingInvite ? message.MeetingTitle : ExtractPlainText(message.Content ?? string.Empty);
+    /// <summary>
+    /// A message's preview line: a meeting invite's title, a poll's question and an event's title
+    /// (the cards' JSON bodies), else its plain text.
+    /// </summary>
+    private static string PreviewText(ChatMessage message)
+    {
+        if (message.IsMeetingInvite) return message.MeetingTitle;
+        try
+        {
+            var web = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+            if (message.IsPoll) return JsonSerializer.Deserialize<PollDto>(message.Content, web)?.Question ?? string.Empty;
+            if (message.IsEvent) return JsonSerializer.Deserialize<ChatEventDto>(message.Content, web)?.Title ?? string.Empty;
+        }
+        catch (JsonException) { }
+        return ExtractPlainText(message.Content ?? string.Empty);
+    }
 
     private async Task SendMessageAsync(object? parameter)
     {
