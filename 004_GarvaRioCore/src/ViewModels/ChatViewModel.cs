@@ -914,7 +914,7 @@ public partial class ChatViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            _dialogService.ShowError("Failed to create group: " + ex.Message, "Error");
+            _dialogService.ShowError("Error", "Failed to create group: " + ex.Message);
         }
     }
 
@@ -936,8 +936,7 @@ public partial class ChatViewModel : ViewModelBase
         catch (Exception ex)
         {
             Log.Warning(ex, "[Polls/Events] action failed");
-            _dialogService.ShowError(GarvaRio.Core.Services.PollEventService.FriendlyError(ex, fallback),
-                "GarvaRio");
+            _dialogService.ShowError("GarvaRio", GarvaRio.Core.Services.PollEventService.FriendlyError(ex, fallback));
         }
     }
 
@@ -985,9 +984,8 @@ public partial class ChatViewModel : ViewModelBase
         catch (Exception ex)
         {
             Log.Warning(ex, "[Polls] create failed");
-            _dialogService.ShowError(GarvaRio.Core.Services.PollEventService.FriendlyError(ex,
-                    "The poll could not be created. Check your connection and try again."),
-                "Create poll");
+            _dialogService.ShowError("Create poll", GarvaRio.Core.Services.PollEventService.FriendlyError(ex,
+                    "The poll could not be created. Check your connection and try again."));
             return false;
         }
     }
@@ -1006,9 +1004,8 @@ public partial class ChatViewModel : ViewModelBase
         catch (Exception ex)
         {
             Log.Warning(ex, "[Events] create failed");
-            _dialogService.ShowError(GarvaRio.Core.Services.PollEventService.FriendlyError(ex,
-                    "The event could not be created. Check your connection and try again."),
-                "Create event");
+            _dialogService.ShowError("Create event", GarvaRio.Core.Services.PollEventService.FriendlyError(ex,
+                    "The event could not be created. Check your connection and try again."));
             return false;
         }
     }
@@ -1025,9 +1022,8 @@ public partial class ChatViewModel : ViewModelBase
         catch (Exception ex)
         {
             Log.Warning(ex, "[Events] edit failed");
-            _dialogService.ShowError(GarvaRio.Core.Services.PollEventService.FriendlyError(ex,
-                    "The event could not be changed."),
-                "Edit event");
+            _dialogService.ShowError("Edit event", GarvaRio.Core.Services.PollEventService.FriendlyError(ex,
+                    "The event could not be changed."));
             return false;
         }
     }
@@ -1090,9 +1086,9 @@ public partial class ChatViewModel : ViewModelBase
         catch (Exception ex)
         {
             Serilog.Log.Warning(ex, "[Mute] mute failed for {Chat}", chat.StringId);
-            _dialogService.ShowError(_chatService.IsConnected
+            _dialogService.ShowError("Mute", _chatService.IsConnected
                 ? "Muting isn't available yet — the server needs an update. Please try again later."
-                : "You're offline. Connect to the internet to mute this chat.", "Mute");
+                : "You're offline. Connect to the internet to mute this chat.");
         }
     }
 
@@ -1104,7 +1100,7 @@ public partial class ChatViewModel : ViewModelBase
         catch (Exception ex)
         {
             Serilog.Log.Warning(ex, "[Mute] unmute failed for {Chat}", chat.StringId);
-            _dialogService.ShowError("Couldn't unmute this chat. Check your connection and try again.", "Unmute");
+            _dialogService.ShowError("Unmute", "Couldn't unmute this chat. Check your connection and try again.");
         }
     }
 
@@ -1175,8 +1171,7 @@ public partial class ChatViewModel : ViewModelBase
         if (size is { } bytes && GarvaRio.Core.Services.AttachmentLimits.IsTooLarge(bytes))
         {
             _dialogService.ShowError(
-                GarvaRio.Core.Services.AttachmentLimits.TooLargeMessage(bytes),
-                "File too large");
+                "File too large", GarvaRio.Core.Services.AttachmentLimits.TooLargeMessage(bytes));
             return;
         }
 
@@ -1292,7 +1287,7 @@ public partial class ChatViewModel : ViewModelBase
         if (SelectedChatUser == null || !SelectedChatUser.IsGroup) return;
         var currentMemberIds = new HashSet<string>(GroupMembers.Select(m => m.StringId));
         var availableUsers = _allChats.Where(u => !u.IsGroup && !currentMemberIds.Contains(u.StringId)).ToList();
-        if (availableUsers.Count == 0) { _dialogService.ShowMessage("No more users available to add.", "Add Member"); return; }
+        if (availableUsers.Count == 0) { _dialogService.ShowMessage("Add Member", "No more users available to add."); return; }
 
         var (selectedUsers, canSeeHistory) = await _dialogService.SelectUsersAsync("Add Members", availableUsers, true);
         if (selectedUsers == null || selectedUsers.Count == 0) return;
@@ -1307,7 +1302,7 @@ public partial class ChatViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            _dialogService.ShowError("Failed to add member: " + ex.Message, "Error");
+            _dialogService.ShowError("Error", "Failed to add member: " + ex.Message);
         }
     }
 
@@ -1325,7 +1320,7 @@ public partial class ChatViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            _dialogService.ShowError("Failed to remove member: " + ex.Message, "Error");
+            _dialogService.ShowError("Error", "Failed to remove member: " + ex.Message);
         }
     }
 
@@ -1405,8 +1400,7 @@ public partial class ChatViewModel : ViewModelBase
         {
             if (IsEditing)
             {
-                _dialogService.ShowError($"This message is too long ({messageLines} lines; the limit is 100). Please shorten it.",
-                    "Message too long");
+                _dialogService.ShowError("Message too long", $"This message is too long ({messageLines} lines; the limit is 100). Please shorten it.");
                 return;
             }
 
@@ -1416,7 +1410,7 @@ public partial class ChatViewModel : ViewModelBase
 
             if (IsFileAttached)
             {
-                _dialogService.ShowError("Remove the attached file first, then send the long text as a file.", "Message too long");
+                _dialogService.ShowError("Message too long", "Remove the attached file first, then send the long text as a file.");
                 return;
             }
 
@@ -1473,8 +1467,7 @@ public partial class ChatViewModel : ViewModelBase
             if (!_connectivity.IsOnline)
             {
                 _dialogService.ShowError(
-                    "You're offline — file attachments require an internet connection.",
-                    "Offline");
+                    "Offline", "You're offline — file attachments require an internet connection.");
                 return;
             }
 
@@ -1485,8 +1478,7 @@ public partial class ChatViewModel : ViewModelBase
                 GarvaRio.Core.Services.AttachmentLimits.IsTooLarge(checkedBytes))
             {
                 _dialogService.ShowError(
-                    GarvaRio.Core.Services.AttachmentLimits.TooLargeMessage(checkedBytes),
-                    "File too large");
+                    "File too large", GarvaRio.Core.Services.AttachmentLimits.TooLargeMessage(checkedBytes));
                 return;
             }
 
@@ -1497,20 +1489,20 @@ public partial class ChatViewModel : ViewModelBase
                 serverUrl = await _chatService.UploadAttachmentAsync(AttachedFilePath);
                 if (string.IsNullOrEmpty(serverUrl))
                 {
-                    _dialogService.ShowError("The file could not be sent. Please check your connection and try again.", "File not sent");
+                    _dialogService.ShowError("File not sent", "The file could not be sent. Please check your connection and try again.");
                     return;
                 }
             }
             catch (AttachmentUploadException uploadRefused)
             {
                 // The server refused this file — its own reason is already actionable.
-                _dialogService.ShowError(uploadRefused.Message, "File not sent");
+                _dialogService.ShowError("File not sent", uploadRefused.Message);
                 return;
             }
             catch (Exception ex)
             {
                 Log.Warning(ex, "[Upload] attachment upload failed");
-                _dialogService.ShowError("The file could not be sent. Please check your connection and try again.", "File not sent");
+                _dialogService.ShowError("File not sent", "The file could not be sent. Please check your connection and try again.");
                 return;
             }
         }
@@ -2012,7 +2004,7 @@ public partial class ChatViewModel : ViewModelBase
 
         if (!_connectivity.IsOnline)
         {
-            _dialogService.ShowError("You're offline — downloading files requires an internet connection.", "Offline");
+            _dialogService.ShowError("Offline", "You're offline — downloading files requires an internet connection.");
             return;
         }
 
@@ -2025,11 +2017,11 @@ public partial class ChatViewModel : ViewModelBase
         {
             byte[] fileBytes = await _chatService.DownloadAttachmentAsync(clickedMessage.AttachmentUrl);
             await File.WriteAllBytesAsync(savePath, fileBytes);
-            _dialogService.ShowMessage("File downloaded successfully to:\n" + savePath, "Download Complete");
+            _dialogService.ShowMessage("Download Complete", "File downloaded successfully to:\n" + savePath);
         }
         catch (Exception ex)
         {
-            _dialogService.ShowError("Error downloading file: " + ex.Message, "Download Error");
+            _dialogService.ShowError("Download Error", "Error downloading file: " + ex.Message);
         }
     }
 
@@ -2048,7 +2040,7 @@ public partial class ChatViewModel : ViewModelBase
         catch (Exception ex)
         {
             Log.Error(ex, "[Delete] failed for message {Id}", msg.Id);
-            _dialogService.ShowError("The message could not be deleted: " + ex.Message, "Delete Message");
+            _dialogService.ShowError("Delete Message", "The message could not be deleted: " + ex.Message);
         }
     }
 
@@ -2371,8 +2363,7 @@ public partial class ChatViewModel : ViewModelBase
                     var text = ExtractPlainText(msg.Content);
                     var name = text.Length > 60 ? text.Substring(0, 60) + "…" : text;
                     _dialogService.ShowError(
-                        $"A message you wrote while offline could not be sent:\n\n\"{name}\"\n\n{reason}",
-                        "Message not sent");
+                        "Message not sent", $"A message you wrote while offline could not be sent:\n\n\"{name}\"\n\n{reason}");
                 });
             }
             catch
@@ -2415,7 +2406,7 @@ public partial class ChatViewModel : ViewModelBase
         if (!info.Exists || info.Length <= 44)
         {
             _currentAudioFilePath = null;
-            _dialogService.ShowError("No audio was recorded. Please check microphone permission/input and try again.", "Recording Error");
+            _dialogService.ShowError("Recording Error", "No audio was recorded. Please check microphone permission/input and try again.");
             return;
         }
 
@@ -2473,7 +2464,7 @@ public partial class ChatViewModel : ViewModelBase
     {
         if (message == null || string.IsNullOrEmpty(message.AttachmentUrl))
         {
-            _dialogService.ShowError("This audio clip has no download URL and cannot be played.", "Playback Error");
+            _dialogService.ShowError("Playback Error", "This audio clip has no download URL and cannot be played.");
             return;
         }
 
@@ -2525,7 +2516,7 @@ public partial class ChatViewModel : ViewModelBase
             // not update it.
             message.IsPlaying = false;
             _currentlyPlayingMessage = null;
-            _dialogService.ShowError("Could not play audio: " + ex.Message, "Playback Error");
+            _dialogService.ShowError("Playback Error", "Could not play audio: " + ex.Message);
         }
     }
 
@@ -2560,7 +2551,7 @@ public partial class ChatViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            _dialogService.ShowError("Could not open file: " + ex.Message, "Error");
+            _dialogService.ShowError("Error", "Could not open file: " + ex.Message);
         }
     }
 
@@ -2920,7 +2911,7 @@ public partial class ChatViewModel : ViewModelBase
 
             if (bytes == null)
             {
-                _dialogService.ShowError("Could not read that image.", "Error");
+                _dialogService.ShowError("Error", "Could not read that image.");
                 return;
             }
 
@@ -2928,7 +2919,7 @@ public partial class ChatViewModel : ViewModelBase
 
             if (!await _photoCache.UploadSelfAsync(selfId, bytes))
             {
-                _dialogService.ShowError("Failed to upload profile picture.", "Error");
+                _dialogService.ShowError("Error", "Failed to upload profile picture.");
                 return;
             }
 
@@ -2948,7 +2939,7 @@ public partial class ChatViewModel : ViewModelBase
         }
         catch (Exception ex)
         {
-            _dialogService.ShowError("Failed to update profile picture: " + ex.Message, "Error");
+            _dialogService.ShowError("Error", "Failed to update profile picture: " + ex.Message);
         }
     }
 
@@ -3192,7 +3183,7 @@ public partial class ChatViewModel : ViewModelBase
         }
         catch (Exception)
         {
-            _dialogService.ShowError("The message could not be scheduled. Check the connection and try again.", "Schedule");
+            _dialogService.ShowError("Schedule", "The message could not be scheduled. Check the connection and try again.");
         }
     }
 
@@ -3331,7 +3322,7 @@ public partial class ChatViewModel : ViewModelBase
         }
         catch (Exception)
         {
-            _dialogService.ShowError("The message could not be saved. Check the connection and try again.", "Saved messages");
+            _dialogService.ShowError("Saved messages", "The message could not be saved. Check the connection and try again.");
         }
     }
 
