@@ -149,7 +149,8 @@ public static class CallPageHtml
     const seen = new Map();
     const isOwner = !!session.IsCallOwner;
 
-    $('title').textContent = session.BreakoutName ? session.BreakoutName : (session.ParticipantName ? 'Call — ' + session.ParticipantName : 'Call');
+    // ParticipantName is this user's own name (the local tile's), not the call's.
+    $('title').textContent = session.BreakoutName || 'Call';
     document.querySelectorAll('.owner-only').forEach(e => e.style.display = isOwner ? '' : 'none');
 
     function toast(m) { const t = $('toast'); t.textContent = m; t.style.display = 'block'; clearTimeout(toast.t); toast.t = setTimeout(() => t.style.display = 'none', 3500); }
