@@ -1371,6 +1371,8 @@ public partial class ChatViewModel : ViewModelBase
         return GarvaRio.Core.Services.RtfPlainText.ToPlainText(content);
     }
 
+    private static readonly JsonSerializerOptions CardJson = new(JsonSerializerDefaults.Web);
+
     /// <summary>
     /// A message's preview line: a meeting invite's title, a poll's question and an event's title
     /// (the cards' JSON bodies), else its plain text.
@@ -1380,9 +1382,8 @@ public partial class ChatViewModel : ViewModelBase
         if (message.IsMeetingInvite) return message.MeetingTitle;
         try
         {
-            var web = new JsonSerializerOptions(JsonSerializerDefaults.Web);
-            if (message.IsPoll) return JsonSerializer.Deserialize<PollDto>(message.Content, web)?.Question ?? string.Empty;
-            if (message.IsEvent) return JsonSerializer.Deserialize<ChatEventDto>(message.Content, web)?.Title ?? string.Empty;
+            if (message.IsPoll) return JsonSerializer.Deserialize<PollDto>(message.Content, CardJson)?.Question ?? string.Empty;
+            if (message.IsEvent) return JsonSerializer.Deserialize<ChatEventDto>(message.Content, CardJson)?.Title ?? string.Empty;
         }
         catch (JsonException) { }
         return ExtractPlainText(message.Content ?? string.Empty);
