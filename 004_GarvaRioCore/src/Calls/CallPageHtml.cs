@@ -286,6 +286,8 @@ public static class CallPageHtml
       return btoa(bin);
     }
     async function startTranscript() {
+      if (features.transcription === 'Hidden') return;
+      if (features.transcription === 'Upsell') { toast(features.transcriptionHint || 'Live transcript is not included in your plan.'); return; }
       const pub = room.localParticipant.getTrackPublication(LK.Track.Source.Microphone);
       const mst = pub && pub.track && pub.track.mediaStreamTrack;
       if (!mst) { toast('Turn your microphone on first.'); return; }
