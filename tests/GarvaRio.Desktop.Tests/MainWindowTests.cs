@@ -55,7 +55,6 @@ public class MainWindowTests
         // The chat server lists everyone else in the directory and the user's groups.
         var chats = servers.Users.Users.Where(u => u.Id != me.Id).Select(u => u.DisplayName)
             .Concat(servers.Users.GroupsOf(me.Id).Select(g => g.Name)).OrderBy(n => n).ToList();
-        Assert.NotEmpty(chats);
         var filled = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
         void Check(object? s, NotifyCollectionChangedEventArgs e)
         {

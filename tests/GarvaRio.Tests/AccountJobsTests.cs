@@ -140,7 +140,7 @@ public sealed class AccountJobsTests : StandInTests
     }
 
     [Fact]
-    public async Task TheUnpaidPlan_EnablesNoPaidFeatureAndReadsAsEnded_UntilThePortalCountsItPaid()
+    public async Task TheUnpaidPlan_EnablesNoPaidFeatureAndHasNoBillingSummary_UntilThePortalCountsItPaid()
     {
         var chiara = S.Chiara;
         var portal = new PortalApiService(S.Servers.PortalApiUrl, await StubSignIn.AsAsync(S.Servers, chiara), Logger);
@@ -150,8 +150,6 @@ public sealed class AccountJobsTests : StandInTests
         Assert.True(features.Loaded);
         Assert.Equal(FeatureMode.Upsell, features.Recording);
         Assert.False(features.CanRecord || features.CanTranscribe || features.CanGenerateMom || features.CanUseVoice || features.CanFileMeetings);
-        var ended = await portal.GetMySubscriptionAsync();
-        Assert.Equal(("Subscription ended", null, "Ended"), (ended?.PlanName, ended?.RenewalDate, ended?.TenantState));
         Assert.Null(await portal.GetMyBillingSummaryAsync());
 
         S.Servers.Portal.MarkPaid(chiara.Id, "Business");

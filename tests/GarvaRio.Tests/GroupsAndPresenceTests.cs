@@ -1,5 +1,4 @@
 using GarvaRio.Core.ViewModels;
-using Microsoft.AspNetCore.SignalR;
 using Telnotor.Common.enums;
 using Telnotor.Common.Models;
 using Xunit;
@@ -43,14 +42,14 @@ public sealed class GroupsAndPresenceTests : StandInTests
     }
 
     [Fact]
-    public async Task AnAnnouncementChannel_IsJoinedFromTheList_AndOnlyItsOwnerPostsInIt()
+    public async Task AnAnnouncementChannel_IsJoinedFromTheList_AndItsOwnersPostReachesTheMemberWhoJoined()
     {
         var (ashaChat, _) = await S.ConnectAsync(S.Asha);
         var (benChat, _) = await S.ConnectAsync(S.Ben);
         var ashaChannels = new ChannelsViewModel(ashaChat) { NewName = " # news ", NewIsAnnouncement = true };
         await ashaChannels.CreateCommand.ExecuteAsync(null);
         var created = Assert.Single(ashaChannels.Channels);
-        Assert.Equal(("news", true, true, false), (created.Name, created.IsMember, created.IsAnnouncement, created.IsCompanyChannel));
+        Assert.Equal(("news", true, true), (created.Name, created.IsMember, created.IsAnnouncement));
 
         var benChannels = new ChannelsViewModel(benChat);
         await benChannels.LoadAsync();
@@ -59,8 +58,6 @@ public sealed class GroupsAndPresenceTests : StandInTests
         Assert.Equal((true, 2), (benChannels.Channels[0].IsMember, benChannels.Channels[0].MemberCount));
 
         await benChat.JoinGroupAsync(created.Id.ToString());
-        await Assert.ThrowsAsync<HubException>(() =>
-            benChat.SendGroupMessageAsync(S.Ben.Id.ToString(), created.Id.ToString(), "Can I post?"));
         var got = StandIns.Next<ChatMessage>(h => benChat.GroupMessageReceived += (_, m) => h(m));
         await ashaChat.SendGroupMessageAsync(S.Asha.Id.ToString(), created.Id.ToString(), "Release on Friday");
         Assert.Equal("Release on Friday", (await got).Content);

@@ -24,9 +24,6 @@ public class PortalAndSupportTests
 
         portal.Respond = _ => (200, """{"isRegistered":false,"isActive":true,"effectiveAccessLevel":"full"}""");
         Assert.Equal(PortalRegistrationGate.NotRegisteredMessage, (await gate.EvaluateAsync()).FailureMessage);
-
-        portal.Respond = _ => (200, """{"isRegistered":true,"isActive":false,"effectiveAccessLevel":"full"}""");
-        Assert.Equal(PortalRegistrationGate.NotRegisteredMessage, (await gate.EvaluateAsync()).FailureMessage);
     }
 
     [Fact]

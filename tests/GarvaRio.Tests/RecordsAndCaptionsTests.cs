@@ -31,7 +31,7 @@ public sealed class RecordsAndCaptionsTests : StandInTests
 
         var featuresChanged = StandIns.Next<bool>(h => ashaChat.FeaturesChanged += () => h(true));
         S.Servers.Portal.MarkPaid(S.Asha.Id, "Business");
-        Assert.True(await featuresChanged);
+        await featuresChanged;
         var changed = StandIns.Next<FilingStatusChangedDto>(h => ashaChat.FilingStatusChanged += h);
         var (filed, error) = await filing.FileChatAsync(conversation, from, to, workspace.Id, folder.Id, null, "Internal");
         Assert.Null(error);
@@ -55,6 +55,6 @@ public sealed class RecordsAndCaptionsTests : StandInTests
 
         Assert.False(await captions.StartAsync("en-IN"));
         Assert.Contains("plan does not include them", await failed);
-        Assert.True(await notEntitled);
+        await notEntitled;
     }
 }

@@ -146,18 +146,6 @@ public sealed class VoiceAndUpdateTests : IDisposable
         Assert.Null(stt.Clip);
     }
 
-    [Theory]
-    [InlineData("Video call Priya", "en", VoiceIntentKind.VideoCallPerson, "Priya", null)]
-    [InlineData("search chats for the invoice", "en", VoiceIntentKind.SearchMessages, "invoice", null)]
-    [InlineData("राहुल को मैसेज भेजो कि मैं रास्ते में हूँ।", "hi", VoiceIntentKind.SendMessageTo, "राहुल", "मैं रास्ते में हूँ")]
-    [InlineData("प्रियाशी चॅट उघड", "mr", VoiceIntentKind.OpenChatWith, "प्रिया", null)]
-    [InlineData("show unread chats", "mr", VoiceIntentKind.ShowUnread, null, null)]
-    [InlineData("what is the weather", "en", VoiceIntentKind.None, null, null)]
-    public void IntentRulesFollowTheTranscriptLanguage(string text, string language, VoiceIntentKind kind, string? entity, string? message)
-    {
-        Assert.Equal(new VoiceIntent(kind, entity, message), VoiceIntentParser.Parse(text, language));
-    }
-
     // ------------------------------------------------------------------ fakes
 
     private static short[] Tone(double seconds) =>

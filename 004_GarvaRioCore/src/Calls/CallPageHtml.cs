@@ -149,7 +149,6 @@ public static class CallPageHtml
     const seen = new Map();
     const isOwner = !!session.IsCallOwner;
 
-    // ParticipantName is this user's own name (the local tile's), not the call's.
     $('title').textContent = session.BreakoutName || 'Call';
     document.querySelectorAll('.owner-only').forEach(e => e.style.display = isOwner ? '' : 'none');
 

@@ -43,7 +43,7 @@ public sealed class PortalRegistrationGate
 
     /// <param name="record">Where the last verdict the portal confirmed is kept
     /// (<see cref="LastVerifiedRegistration"/>); a refusal removes it.</param>
-    /// <param name="log">Receives one line per change of the record.</param>
+    /// <param name="log">Receives a line when a refusal removes the record.</param>
     public PortalRegistrationGate(PortalApiService portal, GarvaRio.Core.Security.IAccessRecordStore record, Action<string> log)
         : this(portal)
     {

@@ -936,7 +936,8 @@ public partial class ChatViewModel : ViewModelBase
         catch (Exception ex)
         {
             Log.Warning(ex, "[Polls/Events] action failed");
-            _dialogService.ShowError("GarvaRio", GarvaRio.Core.Services.PollEventService.FriendlyError(ex, fallback));
+            _dialogService.ShowError("GarvaRio",
+                GarvaRio.Core.Services.PollEventService.FriendlyError(ex, fallback));
         }
     }
 
@@ -984,7 +985,8 @@ public partial class ChatViewModel : ViewModelBase
         catch (Exception ex)
         {
             Log.Warning(ex, "[Polls] create failed");
-            _dialogService.ShowError("Create poll", GarvaRio.Core.Services.PollEventService.FriendlyError(ex,
+            _dialogService.ShowError("Create poll",
+                GarvaRio.Core.Services.PollEventService.FriendlyError(ex,
                     "The poll could not be created. Check your connection and try again."));
             return false;
         }
@@ -1004,7 +1006,8 @@ public partial class ChatViewModel : ViewModelBase
         catch (Exception ex)
         {
             Log.Warning(ex, "[Events] create failed");
-            _dialogService.ShowError("Create event", GarvaRio.Core.Services.PollEventService.FriendlyError(ex,
+            _dialogService.ShowError("Create event",
+                GarvaRio.Core.Services.PollEventService.FriendlyError(ex,
                     "The event could not be created. Check your connection and try again."));
             return false;
         }
@@ -1022,7 +1025,8 @@ public partial class ChatViewModel : ViewModelBase
         catch (Exception ex)
         {
             Log.Warning(ex, "[Events] edit failed");
-            _dialogService.ShowError("Edit event", GarvaRio.Core.Services.PollEventService.FriendlyError(ex,
+            _dialogService.ShowError("Edit event",
+                GarvaRio.Core.Services.PollEventService.FriendlyError(ex,
                     "The event could not be changed."));
             return false;
         }
@@ -1171,7 +1175,8 @@ public partial class ChatViewModel : ViewModelBase
         if (size is { } bytes && GarvaRio.Core.Services.AttachmentLimits.IsTooLarge(bytes))
         {
             _dialogService.ShowError(
-                "File too large", GarvaRio.Core.Services.AttachmentLimits.TooLargeMessage(bytes));
+                "File too large",
+                GarvaRio.Core.Services.AttachmentLimits.TooLargeMessage(bytes));
             return;
         }
 
@@ -1401,7 +1406,8 @@ public partial class ChatViewModel : ViewModelBase
         {
             if (IsEditing)
             {
-                _dialogService.ShowError("Message too long", $"This message is too long ({messageLines} lines; the limit is 100). Please shorten it.");
+                _dialogService.ShowError("Message too long",
+                    $"This message is too long ({messageLines} lines; the limit is 100). Please shorten it.");
                 return;
             }
 
@@ -1468,7 +1474,8 @@ public partial class ChatViewModel : ViewModelBase
             if (!_connectivity.IsOnline)
             {
                 _dialogService.ShowError(
-                    "Offline", "You're offline — file attachments require an internet connection.");
+                    "Offline",
+                    "You're offline — file attachments require an internet connection.");
                 return;
             }
 
@@ -1479,7 +1486,8 @@ public partial class ChatViewModel : ViewModelBase
                 GarvaRio.Core.Services.AttachmentLimits.IsTooLarge(checkedBytes))
             {
                 _dialogService.ShowError(
-                    "File too large", GarvaRio.Core.Services.AttachmentLimits.TooLargeMessage(checkedBytes));
+                    "File too large",
+                    GarvaRio.Core.Services.AttachmentLimits.TooLargeMessage(checkedBytes));
                 return;
             }
 
@@ -2364,7 +2372,8 @@ public partial class ChatViewModel : ViewModelBase
                     var text = ExtractPlainText(msg.Content);
                     var name = text.Length > 60 ? text.Substring(0, 60) + "…" : text;
                     _dialogService.ShowError(
-                        "Message not sent", $"A message you wrote while offline could not be sent:\n\n\"{name}\"\n\n{reason}");
+                        "Message not sent",
+                        $"A message you wrote while offline could not be sent:\n\n\"{name}\"\n\n{reason}");
                 });
             }
             catch
