@@ -1302,7 +1302,7 @@ public partial class ChatViewModel : ViewModelBase
             foreach (var user in selectedUsers)
             {
                 await _chatService.AddMemberToGroupAsync(SelectedChatUser.StringId, user.StringId, canSeeHistory);
-                _dispatcher.Invoke(() => { if (!GroupMembers.Any(m => m.Id == user.Id)) GroupMembers.Add(user); });
+                OnMemberAdded(SelectedChatUser.StringId, user);
             }
         }
         catch (Exception ex)
