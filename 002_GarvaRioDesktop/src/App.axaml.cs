@@ -48,7 +48,12 @@ public class App : Application
                 if (DesktopServices.Services.GetRequiredService<IThemeService>() is
                         AvaloniaThemeService themes)
                     themes.ApplyChatTheme(themes.Saved(), persist: false);
-                _ = StartAsync();
+                _ = StartAsync().ContinueWith(t =>
+                    Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+                    {
+                        Program.Log($"startup failed: {t.Exception}");
+                        lifetime.Shutdown(1);
+                    }), System.Threading.Tasks.TaskContinuationOptions.OnlyOnFaulted);
             }
             catch (Exception ex)
             {
@@ -294,6 +299,7 @@ public class App : Application
                 "Connect to the internet",
                 "Connect to the internet to keep using Telnotor. For security, " +
                 "stored chats are hidden after 24 hours without a connection.");
+            _quitting = true;
             _desktop?.Shutdown(0);
         }
     }
