@@ -67,8 +67,13 @@ internal static unsafe partial class MacNative
         // the earlier caller's task never completes.
         _touchId = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         // The native call reports back through OnTouchId; this task stays pending until that
-        // callback fires.
-        Call(() => { var b = Utf8(reason); fixed (byte* p = b) mx_touchid_authenticate(p, &OnTouchId); }, "Touch ID");
+        // callback fires, or ends false when the call itself fails.
+        try { var b = Utf8(reason); fixed (byte* p = b) mx_touchid_authenticate(p, &OnTouchId); }
+        catch (Exception ex)
+        {
+            Program.Log("[Native] Touch ID failed: " + ex.Message);
+            _touchId.TrySetResult(false);
+        }
         return _touchId.Task;
     }
 
@@ -93,7 +98,12 @@ internal static unsafe partial class MacNative
         _micPermission = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Passes OnMicPermission as an unmanaged function pointer, which needs its
         // UnmanagedCallersOnly attribute.
-        Call(() => mx_microphone_permission(&OnMicPermission), "microphone permission");
+        try { mx_microphone_permission(&OnMicPermission); }
+        catch (Exception ex)
+        {
+            Program.Log("[Native] microphone permission failed: " + ex.Message);
+            _micPermission.TrySetResult(false);
+        }
         return _micPermission.Task;
     }
 
