@@ -154,7 +154,7 @@ public sealed class AddLeaveWindow : MeetingDialogWindow
                         : ReferenceEquals(selected, _personalLeaveItem) ? "Personal"
                         : null;
         // Only Sick and Personal draw on a balance; Break and Away never trigger the confirmation.
-        var balanceRow = balanceType is null ? null : _balance?.Items.FirstOrDefault(i => i.LeaveType == balanceType);
+        var balanceRow = balanceType is null ? null : _balance?.Items?.FirstOrDefault(i => i.LeaveType == balanceType);
         // The check only applies when the range starts in the balance year; a range starting in
         // another year is saved without confirmation.
         if (balanceRow is not null && from.Year == _balance!.Year)
