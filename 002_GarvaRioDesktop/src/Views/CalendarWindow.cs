@@ -43,6 +43,7 @@ public sealed class CalendarWindow : Window
     private DateTime _anchor = DateTime.Today;
     private List<CalendarEntryDto> _entries = new();
     private List<HolidayDto> _holidays = new();
+    private Vector? _keepOffset;
 
     private readonly TextBlock _rangeTitle;
     private readonly TextBlock _summary;
@@ -141,7 +142,12 @@ public sealed class CalendarWindow : Window
         {
             // Month view has no now-line, so re-rendering it every minute would do nothing but
             // rebuild the grid.
-            if (_view != "month" && IsVisible) Render();
+            if (_view != "month" && IsVisible)
+            {
+                _keepOffset = (_body.Children.FirstOrDefault() as ScrollViewer)?.Offset;
+                Render();
+                _keepOffset = null;
+            }
         };
         nowTimer.Start();
         Closed += (_, _) => nowTimer.Stop();
@@ -498,7 +504,8 @@ public sealed class CalendarWindow : Window
         var scroll = new ScrollViewer { Content = grid, VerticalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto };
         // Posted at background priority so the offset is applied after layout has measured the
         // grid. This opens the view scrolled to 07:00, the start of the unshaded hours.
-        Dispatcher.UIThread.Post(() => scroll.Offset = new Vector(0, 7 * HourHeight), DispatcherPriority.Background);
+        var offset = _keepOffset ?? new Vector(0, 7 * HourHeight);
+        Dispatcher.UIThread.Post(() => scroll.Offset = offset, DispatcherPriority.Background);
         return scroll;
     }
 
