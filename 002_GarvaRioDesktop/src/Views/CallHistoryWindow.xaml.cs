@@ -157,7 +157,7 @@ public sealed class CallHistoryWindow : Window
             ? local.ToString("HH:mm", System.Globalization.CultureInfo.CurrentCulture)
             : local.ToString("dd MMM, HH:mm", System.Globalization.CultureInfo.CurrentCulture);
         var detail = e.StatusText + " · " + time +
-                     (e.DurationSeconds > 0 ? $" · {TimeSpan.FromSeconds(e.DurationSeconds):m\\:ss}" : "");
+                     (e.DurationSeconds > 0 ? (e.DurationSeconds >= 3600 ? $" · {(int)TimeSpan.FromSeconds(e.DurationSeconds).TotalHours}:{TimeSpan.FromSeconds(e.DurationSeconds):mm\\:ss}" : $" · {TimeSpan.FromSeconds(e.DurationSeconds):m\\:ss}") : "");
         var info = new StackPanel
         {
             Margin = new Thickness(12, 0),
