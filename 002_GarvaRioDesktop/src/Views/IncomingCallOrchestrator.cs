@@ -79,13 +79,16 @@ public sealed class IncomingCallOrchestrator
         {
             // Another invite might still be ringing – only stop when this was the
             // last screen.
-            if (_open.Count <= 1)
+            if (_open.Values.All(w => ReferenceEquals(w, window)))
             {
                 try { _audio.StopRingtone(); } catch { }
             }
         }
         // Removed only after the ringtone check, which relies on this call still being counted.
-        _open.Remove(invite.CallId);
+        if (_open.TryGetValue(invite.CallId, out var current) && ReferenceEquals(current, window))
+        {
+            _open.Remove(invite.CallId);
+        }
 
         try
         {
