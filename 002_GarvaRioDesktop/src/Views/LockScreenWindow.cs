@@ -90,7 +90,7 @@ public sealed class LockScreenWindow : Window
     {
         // Blocks an empty PIN and any attempt during a lockout, including Enter presses while the
         // countdown runs.
-        if (_retryAt is not null || string.IsNullOrEmpty(_pin.Text)) return;
+        if (_retryAt is not null || !_unlock.IsEnabled || string.IsNullOrEmpty(_pin.Text)) return;
         _unlock.IsEnabled = false;
         try
         {
