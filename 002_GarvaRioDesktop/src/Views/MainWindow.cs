@@ -439,7 +439,11 @@ public partial class MainWindow : Window
 
         // Line breaks and closing div or p tags become newlines before the other tags are
         // stripped. Stripping first would merge the lines, so "a<br>b" must come out as "a\nb".
-        var text = Regex.Replace(html, @"<br\s*/?>|</div>|</p>", "\n", RegexOptions.IgnoreCase);
+        // A line break just before a closing div or p only holds the block open, so the pair
+        // counts as one newline: an empty line, "<div><br></div>", is one line, not two.
+        var text = Regex.Replace(html, @"(<br\s*/?>)?</(div|p)>|<br\s*/?>", "\n", RegexOptions.IgnoreCase);
+        // An opening div or p tag that follows text on the same line also starts a new line.
+        text = Regex.Replace(text, @"(?<!\n|^)<(div|p)\b[^>]*>", "\n", RegexOptions.IgnoreCase);
         text = Regex.Replace(text, "<[^>]+>", string.Empty);
         // Entities are decoded after tag removal, so an encoded "&lt;b&gt;" survives as literal
         // text. Non-breaking spaces become ordinary spaces, and only leading and trailing newlines
