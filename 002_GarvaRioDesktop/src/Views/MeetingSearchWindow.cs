@@ -32,7 +32,7 @@ public sealed class MsCitation {
     /// The offset is milliseconds into the meeting. For example, 125000 shows as "2:05". Minutes
     /// are not capped at 59, so an offset past an hour still reads as minutes, such as "75:00".
     /// </summary>
-    public string SourceLabel => $"{MeetingTitle} · {MeetingStartUtc.ToLocalTime():d MMM} · {TimeSpan.FromMilliseconds(StartOffsetMs):m\\:ss}";
+    public string SourceLabel => $"{MeetingTitle} · {MeetingStartUtc.ToLocalTime():d MMM} · {StartOffsetMs / 60000}:{StartOffsetMs / 1000 % 60:00}";
 }
 public sealed class MsMetrics {
     public int MeetingsWithTranscript { get; set; } public double SummaryOpenedPercent { get; set; } public double AskUsedPercent { get; set; }
