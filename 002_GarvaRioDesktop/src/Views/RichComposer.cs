@@ -75,6 +75,7 @@ public sealed class RichComposer : UserControl
     const s = window.getSelection(); s.removeAllRanges(); s.addRange(r); saved = r.cloneRange();
   }
   report();
+  mxSend('ready');
 </script>
 </body>
 </html>";
@@ -125,6 +126,11 @@ public sealed class RichComposer : UserControl
             if (message == "send")
             {
                 SendRequested?.Invoke();
+                return;
+            }
+            if (message == "ready")
+            {
+                OnPageReady();
                 return;
             }
             // The page already clamps the height to 36..140 and only reports it when it changes,
@@ -218,18 +224,19 @@ public sealed class RichComposer : UserControl
         _loaded = true;
         // The bridge is loaded only once per control.
         _bridge.Load(Page);
-        // Waits a fixed 600 ms after loading before treating the page as ready.
-        DispatcherTimer.RunOnce(() =>
-        {
-            // While _ready is still false this goes into the queue, so the theme runs after the
-            // commands queued earlier.
-            ApplyTheme();
-            foreach (var script in _pending) _ = Run(script);
-            _pending.Clear();
-            // Set only after the queue is empty, so later Exec calls run immediately and do not
-            // interleave with the replay.
-            _ready = true;
-        }, TimeSpan.FromMilliseconds(600));
+        // The page reports "ready" once its script has run; the queue is flushed then.
+    }
+
+    private void OnPageReady()
+    {
+        // While _ready is still false this goes into the queue, so the theme runs after the
+        // commands queued earlier.
+        ApplyTheme();
+        foreach (var script in _pending) _ = Run(script);
+        _pending.Clear();
+        // Set only after the queue is empty, so later Exec calls run immediately and do not
+        // interleave with the replay.
+        _ready = true;
     }
 
     private void OnDetachedFromTree(object? sender, VisualTreeAttachmentEventArgs e)
