@@ -7,6 +7,7 @@ using GarvaRio.Core.Services;
 using GarvaRio.Core.ViewModels;
 using Microsoft.Data.Sqlite;
 using Telnotor.Common.Models;
+using Telnotor.Logging;
 using Xunit;
 
 namespace GarvaRio.Tests;
@@ -68,6 +69,25 @@ public class SecurityAndCardsTests
             SqliteConnection.ClearAllPools();
             folder.Delete(recursive: true);
         }
+    }
+
+    [Fact]
+    public void TheAppLog_MasksAPasswordInJson_AndASecretMemberOfALoggedObject()
+    {
+        var folder = Directory.CreateTempSubdirectory("garvario-log-");
+        try
+        {
+            TelnoTorLogging.ConfigureClient("tests", folder.FullName);
+            Serilog.Log.Information("Sign-in body {Body}", "{\"user\":\"asha\",\"password\":\"hunter2\"}");
+            Serilog.Log.Information("Sign-in {@Request}", new { User = "asha", ApiKey = "k-7731" });
+            Serilog.Log.CloseAndFlush();
+
+            var log = string.Concat(folder.GetFiles("app_log_*.txt").Select(f => File.ReadAllText(f.FullName)));
+            Assert.Contains("asha", log);
+            Assert.DoesNotContain("hunter2", log);
+            Assert.DoesNotContain("k-7731", log);
+        }
+        finally { folder.Delete(true); }
     }
 
     [Fact]

@@ -16,8 +16,8 @@ public sealed class SecretMaskingEnricher : ILogEventEnricher
     private static readonly Regex[] Patterns =
     [
         new Regex(@"(?i)(authorization\s*[:=]\s*)(?:bearer|basic)\s+[A-Za-z0-9._\-+/=]+", RegexOptions.Compiled | RegexOptions.CultureInvariant),
-        new Regex(@"(?i)(password|pwd|passwd)(\s*[:=]\s*)""?[^""\s,&}]+""?", RegexOptions.Compiled | RegexOptions.CultureInvariant),
-        new Regex(@"(?i)(access_token|refresh_token|id_token|client_secret|api[_-]?key|x-api-key|secret)(\s*[:=]\s*)""?[A-Za-z0-9._\-+/=]+""?", RegexOptions.Compiled | RegexOptions.CultureInvariant),
+        new Regex(@"(?i)(password|pwd|passwd)(""?\s*[:=]\s*)""?[^""\s,&}]+""?", RegexOptions.Compiled | RegexOptions.CultureInvariant),
+        new Regex(@"(?i)(access_token|refresh_token|id_token|client_secret|api[_-]?key|x-api-key|secret)(""?\s*[:=]\s*)""?[A-Za-z0-9._\-+/=]+""?", RegexOptions.Compiled | RegexOptions.CultureInvariant),
         new Regex(@"eyJ[A-Za-z0-9_\-]+\.[A-Za-z0-9_\-]+\.[A-Za-z0-9_\-]+", RegexOptions.Compiled | RegexOptions.CultureInvariant),
         new Regex(@"(?i)(api-subscription-key|x-service-token|x-goog-api-key)(\s*[:=]\s*)""?[A-Za-z0-9._\-+/=]+""?", RegexOptions.Compiled | RegexOptions.CultureInvariant),
         new Regex(@"(?i)([?&](?:key|apikey|token|sig)=)[^&\s""]+", RegexOptions.Compiled | RegexOptions.CultureInvariant),
@@ -34,6 +34,12 @@ public sealed class SecretMaskingEnricher : ILogEventEnricher
     private static readonly FieldInfo? ExceptionField = typeof(LogEvent)
         .GetField("<Exception>k__BackingField", BindingFlags.Instance | BindingFlags.NonPublic);
 
+    private static readonly Regex SecretNameRegex = new(
+        @"(?i)^(password|pwd|passwd|access_token|refresh_token|id_token|client_secret|api[_-]?key|x-api-key|secret|api-subscription-key|x-service-token|x-goog-api-key)$",
+        RegexOptions.Compiled | RegexOptions.CultureInvariant);
+
+    private static bool IsSecretName(string name) => SecretNameRegex.IsMatch(name);
+
     private static readonly Regex EmailRegex = new(
         @"(?i)\b([A-Z0-9._%+-])[A-Z0-9._%+-]*(@[A-Z0-9.-]+\.[A-Z]{2,})\b",
         RegexOptions.Compiled | RegexOptions.CultureInvariant);
@@ -46,7 +52,7 @@ public sealed class SecretMaskingEnricher : ILogEventEnricher
         // collection while it is being walked.
         foreach (var property in logEvent.Properties.ToList())
         {
-            var scrubbed = Scrub(property.Value);
+            var scrubbed = IsSecretName(property.Key) ? new ScalarValue("***") : Scrub(property.Value);
             // Scrub returns the same instance only for non-string scalars; any string, sequence or
             // structure comes back as a new object and is always replaced, even when nothing was
             // masked.
@@ -88,7 +94,7 @@ public sealed class SecretMaskingEnricher : ILogEventEnricher
         {
             ScalarValue { Value: string s } => new ScalarValue(MaskString(s)),
             SequenceValue sequence => new SequenceValue(sequence.Elements.Select(Scrub)),
-            StructureValue structure => new StructureValue(structure.Properties.Select(p => new LogEventProperty(p.Name, Scrub(p.Value))), structure.TypeTag),
+            StructureValue structure => new StructureValue(structure.Properties.Select(p => new LogEventProperty(p.Name, IsSecretName(p.Name) ? new ScalarValue("***") : Scrub(p.Value))), structure.TypeTag),
             DictionaryValue dictionary => new DictionaryValue(dictionary.Elements.Select(kv => new KeyValuePair<ScalarValue, LogEventPropertyValue>(kv.Key, Scrub(kv.Value)))),
             _ => value,
         };
