@@ -65,7 +65,7 @@ public static class BreakoutBridge
                     Rooms = message.TryGetProperty("rooms", out var roomsEl) && roomsEl.ValueKind == JsonValueKind.Array
                         ? JsonSerializer.Deserialize<List<BreakoutRoomInfo>>(roomsEl, Camel) ?? []
                         : [],
-                    Minutes = message.TryGetProperty("minutes", out var minEl) && minEl.TryGetInt32(out var m) ? m : 0
+                    Minutes = message.TryGetProperty("minutes", out var minEl) && minEl.ValueKind == JsonValueKind.Number && minEl.TryGetInt32(out var m) ? m : 0
                 };
                 return Result(op, await calls.OpenBreakoutRoomsAsync(plan));
             }
