@@ -121,12 +121,12 @@ public static class SelfTestPageHtml
       // room.disconnect() when it fires, regardless of the disconnectOnPageLeave option.
       // WebView2 can dispatch ""freeze"" for an occluded/background window even while the
       // window is visible to the user, which was causing the call to disconnect a few
-      // seconds after connecting. Register our listener first so stopImmediatePropagation()
-      // prevents livekit-client's handler (registered later, inside room.connect()) from running.
+      // seconds after connecting. Listen on window in the capture phase so stopImmediatePropagation()
+      // stops the event before livekit-client's handler (registered inside room.connect()) runs.
       window.addEventListener('freeze', (e) => {{
         postLog('Ignoring page ""freeze"" event (would otherwise disconnect the room)');
         e.stopImmediatePropagation();
-      }});
+      }}, true);
 
       (function patchWebSocket() {{
         const NativeWebSocket = window.WebSocket;
