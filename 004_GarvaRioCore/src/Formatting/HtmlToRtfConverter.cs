@@ -99,7 +99,7 @@ public static class HtmlToRtfConverter
                         if (isClosing) rtfContent.Append(@"\par ");
                         break;
                     case "br":
-                        rtfContent.Append(@"\line ");
+                        if (!isSelfClosing) rtfContent.Append(@"\line ");
                         break;
                 }
                 if (isSelfClosing && tagName == "br") rtfContent.Append(@"\line ");
