@@ -182,7 +182,7 @@ public static class MeetingRecommendation
             // A folder from another workspace is dropped, so the answer falls back to the
             // workspace root instead of being rejected.
             if (folder != null && folder.WorkspaceId != ws.Id) folder = null;
-            var reason = root.TryGetProperty("reason", out var r) ? r.GetString() : null;
+            var reason = root.TryGetProperty("reason", out var r) && r.ValueKind == System.Text.Json.JsonValueKind.String ? r.GetString() : null;
             // A missing, blank or over-300-character reason is replaced with a generic one.
             if (string.IsNullOrWhiteSpace(reason) || reason.Length > 300) reason = "Looks like a " + ws.Name + " meeting.";
             return new Result { WorkspaceId = ws.Id, FolderId = folder?.Id, MatchCount = 0, Reason = reason! };
