@@ -462,6 +462,7 @@ public static class RemoteControlScript
         function wireCapture(layer, typer) {
           const stop = e => { e.preventDefault(); e.stopPropagation(); };
           const button = e => rightClickNext ? 2 : (e.button === 1 ? 1 : e.button === 2 ? 2 : 0);
+          let lastP = null;   // last pointer position that was on the picture
 
           // Zoomed in, nudging the pointer against the window edge slides the picture, so every corner stays reachable.
           const edgeNudge = e => {
@@ -473,14 +474,14 @@ public static class RemoteControlScript
           };
           layer.addEventListener('mousemove', e => { if (!mySession) return;
             if (panning) { view.tx += e.clientX - panning.x; view.ty += e.clientY - panning.y; panning.x = e.clientX; panning.y = e.clientY; applyView(); return; }
-            edgeNudge(e); const p = fraction(e.clientX, e.clientY); if (p) queueMove(p); });
+            edgeNudge(e); const p = fraction(e.clientX, e.clientY); if (p) { lastP = p; queueMove(p); } });
           layer.addEventListener('mousedown', e => { if (!mySession) return; stop(e); layer.focus();
             if (view.pan || e.button === 1) { panning = { x: e.clientX, y: e.clientY }; layer.style.cursor = 'grabbing'; return; }   // middle button or Move: look around, do not click
             const p = fraction(e.clientX, e.clientY);
-            if (p) sendNow([{ t: 'd', b: button(e), x: p.x, y: p.y }]); });
+            if (p) { lastP = p; sendNow([{ t: 'd', b: button(e), x: p.x, y: p.y }]); } });
           layer.addEventListener('mouseup', e => { if (!mySession) return; stop(e);
             if (panning) { panning = null; layer.style.cursor = view.pan ? 'grab' : 'crosshair'; return; }
-            const p = fraction(e.clientX, e.clientY) || { x: 0.5, y: 0.5 };
+            const p = fraction(e.clientX, e.clientY) || lastP || { x: 0.5, y: 0.5 };
             sendNow([{ t: 'u', b: button(e), x: p.x, y: p.y }]);
             if (rightClickNext) { rightClickNext = false; if (ui) ui.right.style.background = '#3a4150'; } });
           layer.addEventListener('wheel', e => { if (!mySession) return; stop(e);
