@@ -41,12 +41,11 @@ public static class OutboxFailure
         }
 
         var message = hubEx.Message ?? string.Empty;
-        // The last fragment also covers the first, so any hub error whose text contains "does not
-        // exist" is kept queued and replayed.
+        // Only the method-missing fragments are matched, so any other hub error whose text contains
+        // "does not exist" is still treated as a rejection.
         var isMissingMethod =
             message.Contains("Method does not exist", StringComparison.OrdinalIgnoreCase)
-            || message.Contains("Unknown hub method", StringComparison.OrdinalIgnoreCase)
-            || message.Contains("does not exist", StringComparison.OrdinalIgnoreCase);
+            || message.Contains("Unknown hub method", StringComparison.OrdinalIgnoreCase);
 
         return !isMissingMethod;
     }
