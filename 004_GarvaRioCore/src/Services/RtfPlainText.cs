@@ -224,7 +224,8 @@ public static class RtfPlainText
                 continue;
             }
 
-            if (destinationStack.Count == 0 || !destinationStack.Peek())
+            // Raw line breaks in the source are not text in RTF.
+            if ((destinationStack.Count == 0 || !destinationStack.Peek()) && c != '\r' && c != '\n')
                 sb.Append(c);
 
             i++;
