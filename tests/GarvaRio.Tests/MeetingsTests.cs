@@ -124,6 +124,11 @@ public sealed class MeetingsTests : StandInTests
             S.Servers.ApiBaseUrl + "guest/lobby/" + knock.RootElement.GetProperty("requestId").GetString()));
         Assert.Equal("admitted", status.RootElement.GetProperty("status").GetString());
         Assert.Equal(room, status.RootElement.GetProperty("session").GetProperty("roomName").GetString());
+
+        // With the connection gone, a decision that cannot be sent shows an error instead of escaping the command.
+        await ashaChat.DisconnectAsync();
+        await lobby.DenyCommand.ExecuteAsync(new MeetingLobbyGuest { RequestId = knock.RootElement.GetProperty("requestId").GetString()! });
+        Assert.Equal("The decision could not be sent.", lobby.Error);
     }
 
     private CreateMeetingRequest Booking(DateTime startUtc) => new()

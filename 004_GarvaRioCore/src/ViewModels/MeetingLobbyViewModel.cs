@@ -25,6 +25,7 @@ public sealed class MeetingLobbyViewModel : ViewModelBase, IDisposable
     private readonly string _roomName;
     private readonly Timer _refreshWhileWaiting;
     private int _loading;
+    private int _refreshAgain;
     private bool _disposed;
     private string? _error;
 
@@ -106,8 +107,8 @@ public sealed class MeetingLobbyViewModel : ViewModelBase, IDisposable
     public async Task RefreshAsync()
     {
         // Only one refresh runs at a time. A call that arrives while another is in flight returns
-        // at once and is not queued, so that trigger is dropped and a later event or tick catches
-        // up.
+        // at once, but leaves a mark so the running refresh goes round once more when it ends.
+        Interlocked.Exchange(ref _refreshAgain, 1);
         if (_disposed || Interlocked.Exchange(ref _loading, 1) == 1)
         {
             return;
@@ -115,6 +116,7 @@ public sealed class MeetingLobbyViewModel : ViewModelBase, IDisposable
 
         try
         {
+            Interlocked.Exchange(ref _refreshAgain, 0);
             // A null from the service counts as an empty lobby, so Apply removes everyone.
             var list = await _chat.GetMeetingLobbyAsync(_roomName) ?? [];
             // Apply changes the collection the view is bound to, so it runs on the dispatcher.
@@ -130,6 +132,10 @@ public sealed class MeetingLobbyViewModel : ViewModelBase, IDisposable
         {
             // This is released in finally, so a failed fetch cannot block every refresh after it.
             Interlocked.Exchange(ref _loading, 0);
+            if (Volatile.Read(ref _refreshAgain) == 1)
+            {
+                _ = RefreshAsync();
+            }
         }
     }
 
@@ -169,7 +175,17 @@ public sealed class MeetingLobbyViewModel : ViewModelBase, IDisposable
 
         Error = null;
         // A null result sets no error, and the refresh below still runs.
-        LobbyDecisionResult? result = await _chat.DecideMeetingGuestAsync(_roomName, guest.RequestId, admit);
+        LobbyDecisionResult? result;
+        try
+        {
+            result = await _chat.DecideMeetingGuestAsync(_roomName, guest.RequestId, admit);
+        }
+        catch (Exception ex)
+        {
+            Log.Warning("[Lobby] decision failed for {Room}: {Type}", _roomName, ex.GetType().Name);
+            Error = "The decision could not be sent.";
+            result = null;
+        }
         if (result is not null && !result.Ok)
         {
             // «No longer waiting» is the benign, common case — the guest left,
@@ -198,7 +214,15 @@ public sealed class MeetingLobbyViewModel : ViewModelBase, IDisposable
         {
             // Each result is ignored. A guest who already left simply stays off the refreshed
             // list.
-            await _chat.DecideMeetingGuestAsync(_roomName, guest.RequestId, admit: true);
+            try
+            {
+                await _chat.DecideMeetingGuestAsync(_roomName, guest.RequestId, admit: true);
+            }
+            catch (Exception ex)
+            {
+                Log.Warning("[Lobby] decision failed for {Room}: {Type}", _roomName, ex.GetType().Name);
+                Error = "The decision could not be sent.";
+            }
         }
 
         await RefreshAsync();
