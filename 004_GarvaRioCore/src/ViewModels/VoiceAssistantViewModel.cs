@@ -197,10 +197,18 @@ public sealed class VoiceAssistantViewModel : ViewModelBase
             await UpdateWakeListeningAsync();   // stops the mic capture
             return;
         }
-        WakeChime?.Invoke();
-        await RunVoiceFlowAsync();
-        // Gates may have changed while the session ran, so listening is re-checked afterwards.
-        await UpdateWakeListeningAsync();
+        // The session takes the mic from wake-word listening instead of competing for it.
+        if (_wakeMonitor is not null) await _wakeMonitor.StopAsync();
+        try
+        {
+            WakeChime?.Invoke();
+            await RunVoiceFlowAsync();
+        }
+        finally
+        {
+            // Gates may have changed while the session ran, so listening is re-checked afterwards.
+            await UpdateWakeListeningAsync();
+        }
     }
 
     /// <summary>Drives the UI from session state.</summary>
