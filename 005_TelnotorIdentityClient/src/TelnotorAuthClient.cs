@@ -169,11 +169,11 @@ public sealed class TelnotorAuthClient
                 return !string.IsNullOrEmpty(bundle.AccessToken) ? bundle.AccessToken : null;
             }
 
-            // The refresh token is stored exactly as the response carries it.
+            // The refresh token is stored as the response carries it, or kept when the response omits it.
             await RememberAsync(new TokenBundle(
                 refresh.AccessToken,
                 refresh.IdentityToken,
-                refresh.RefreshToken,          // IdentityModel returns the rotated one; null if provider omits
+                string.IsNullOrEmpty(refresh.RefreshToken) ? bundle.RefreshToken : refresh.RefreshToken, // rotated one, else the one just used
                 refresh.AccessTokenExpiration));
 
             return refresh.AccessToken;
