@@ -19,10 +19,11 @@ namespace GarvaRio.WPF.Services
             // Starting a new utterance cancels any that is still queued or playing. An earlier
             // caller's task then finishes when its SpeakCompleted arrives.
             _synth.SpeakAsyncCancelAll();
-            // The handler removes itself after the first completion it receives. Cancelling an
-            // earlier prompt can raise that completion, so this task may finish early.
+            // The handler ignores completions of other prompts and removes itself once this
+            // prompt completes.
+            var prompt = new Prompt(text);
             _synth.SpeakCompleted += onDone;
-            var prompt = _synth.SpeakAsync(text);
+            _synth.SpeakAsync(prompt);
 
             // Cancelling finishes the task normally rather than as cancelled. The registration is
             // never disposed.
@@ -36,6 +37,7 @@ namespace GarvaRio.WPF.Services
 
             void onDone(object? s, SpeakCompletedEventArgs e)
             {
+                if (!ReferenceEquals(e.Prompt, prompt)) return;
                 _synth.SpeakCompleted -= onDone;
                 tcs.TrySetResult();
             }
