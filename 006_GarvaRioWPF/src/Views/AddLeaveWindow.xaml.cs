@@ -28,7 +28,11 @@ public partial class AddLeaveWindow : Window
 
         // The balance is fetched after the window shows, so saving before it arrives skips the
         // over-balance warning.
-        Loaded += async (_, _) => await LoadBalanceAsync();
+        Loaded += async (_, _) =>
+        {
+            try { await LoadBalanceAsync(); }
+            catch (Exception) { /* balance text stays hidden */ }
+        };
     }
 
     private async Task LoadBalanceAsync()
@@ -70,7 +74,7 @@ public partial class AddLeaveWindow : Window
 
         // Warn when the request eats into more than the year's balance. Weekends don't count.
         var balanceType = type == SickLeaveItem ? "Sick" : type == PersonalLeaveItem ? "Personal" : null;
-        var entry = balanceType is null ? null : _balance?.Items.FirstOrDefault(i => i.LeaveType == balanceType);
+        var entry = balanceType is null ? null : _balance?.Items?.FirstOrDefault(i => i.LeaveType == balanceType);
         // Only requests starting in the balance's year are checked, so a range crossing into next
         // year counts all its weekdays against this year.
         if (entry is not null && from.Year == _balance!.Year)
