@@ -69,7 +69,15 @@ public partial class CalendarWindow : Window
         var nowTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
         // The now-line only exists in the day and week views, so the month view is not redrawn.
         // Render rebuilds from cached entries without refetching.
-        nowTimer.Tick += (_, _) => { if (_view != "month" && IsVisible) Render(); };
+        nowTimer.Tick += (_, _) =>
+        {
+            if (_view != "month" && IsVisible)
+            {
+                var offset = TimeGridScrollViewer.VerticalOffset;
+                Render();
+                TimeGridScrollViewer.ScrollToVerticalOffset(offset);
+            }
+        };
         nowTimer.Start();
         // Stops the timer when the window closes so its ticks no longer redraw the closed window.
         Closed += (_, _) => nowTimer.Stop();
@@ -114,6 +122,7 @@ public partial class CalendarWindow : Window
     private async System.Threading.Tasks.Task ReloadAsync()
     {
         LoadingText.Visibility = Visibility.Visible;
+        string? loadError = null;
         try
         {
             // The range is computed in local time and converted to UTC only at the service
@@ -126,7 +135,8 @@ public partial class CalendarWindow : Window
         catch (Exception ex)
         {
             _entries = new();
-            SummaryText.Text = $"Calendar unavailable: {ex.Message}";
+            loadError = $"Calendar unavailable: {ex.Message}";
+            SummaryText.Text = loadError;
         }
 
         // Holidays for the years the visible range touches — fetched separately so a
@@ -155,6 +165,7 @@ public partial class CalendarWindow : Window
 
         LoadingText.Visibility = Visibility.Collapsed;
         Render();
+        if (loadError != null) SummaryText.Text = loadError;
     }
 
     private void Render()
