@@ -25,6 +25,15 @@ public partial class ChatMainView : UserControl
     private bool _scrollAndReadPending;
     private bool _listAtBottom = true;
     private bool _bottomKeeperHooked;
+    private System.Collections.Specialized.INotifyCollectionChanged? _hookedMessages;
+
+    // Moves the collection handler from the previously hooked message collection to the view model's current one.
+    private void HookMessages(ChatViewModel? vm)
+    {
+        if (_hookedMessages is not null) _hookedMessages.CollectionChanged -= Messages_CollectionChanged;
+        _hookedMessages = vm?.CurrentMessages;
+        if (_hookedMessages is not null) _hookedMessages.CollectionChanged += Messages_CollectionChanged;
+    }
 
     public ChatMainView()
     {
@@ -623,9 +632,9 @@ public partial class ChatMainView : UserControl
         {
             oldVm.ScrollToMessageRequested -= ViewModel_ScrollToMessageRequested;
             oldVm.PropertyChanged -= ViewModel_PropertyChanged;
-            // The collection handler is attached to the CurrentMessages instance present at this
-            // moment.
-            oldVm.CurrentMessages.CollectionChanged -= Messages_CollectionChanged;
+            // The collection handler is removed from the CurrentMessages instance it was attached
+            // to.
+            HookMessages(null);
             oldVm.MessageInfoRequested -= ViewModel_MessageInfoRequested;
             oldVm.RequestFileChat -= ViewModel_RequestFileChat;
         }
@@ -634,7 +643,7 @@ public partial class ChatMainView : UserControl
         {
             newVm.ScrollToMessageRequested += ViewModel_ScrollToMessageRequested;
             newVm.PropertyChanged += ViewModel_PropertyChanged;
-            newVm.CurrentMessages.CollectionChanged += Messages_CollectionChanged;
+            HookMessages(newVm);
             newVm.MessageInfoRequested += ViewModel_MessageInfoRequested;
             newVm.RequestFileChat += ViewModel_RequestFileChat;
         }
@@ -659,6 +668,7 @@ public partial class ChatMainView : UserControl
         // generated.
         if (e.PropertyName is nameof(ChatViewModel.SelectedChatUser) or nameof(ChatViewModel.CurrentMessages))
         {
+            if (e.PropertyName == nameof(ChatViewModel.CurrentMessages)) HookMessages(sender as ChatViewModel);
             // Scroll once the newly shown messages have been loaded into the view.
             Dispatcher.BeginInvoke(new Action(ScrollToBottom), DispatcherPriority.Loaded);
             // Switching chats counts as opening the conversation, so it is marked read when the
@@ -969,13 +979,9 @@ public partial class ChatMainView : UserControl
             // With nothing selected, nothing changes.
             if (!MessageInputBox.Selection.IsEmpty)
             {
-                // UnsetValue removes the local values, so the text falls back to the box's default
+                // Clearing removes the local values, so the text falls back to the box's default
                 // styling.
-                MessageInputBox.Selection.ApplyPropertyValue(TextElement.ForegroundProperty, DependencyProperty.UnsetValue);
-                MessageInputBox.Selection.ApplyPropertyValue(TextElement.BackgroundProperty, DependencyProperty.UnsetValue);
-                MessageInputBox.Selection.ApplyPropertyValue(TextElement.FontWeightProperty, DependencyProperty.UnsetValue);
-                MessageInputBox.Selection.ApplyPropertyValue(TextElement.FontStyleProperty, DependencyProperty.UnsetValue);
-                MessageInputBox.Selection.ApplyPropertyValue(Inline.TextDecorationsProperty, DependencyProperty.UnsetValue);
+                MessageInputBox.Selection.ClearAllProperties();
                 MessageInputBox.Focus();
             }
         }
