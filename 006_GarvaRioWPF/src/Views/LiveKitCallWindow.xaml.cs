@@ -59,6 +59,8 @@ public partial class LiveKitCallWindow : Window
     private string? _sttSessionId;          // STT billing session (Transcribe page)
     private DateTimeOffset? _sttStartedUtc;
     private CancellationTokenSource? _liveTranscriptCts;
+    // Only one send may be pending on the live transcript socket at a time.
+    private readonly SemaphoreSlim _liveTranscriptSendLock = new SemaphoreSlim(1, 1);
     // ----------------------------------------------------------
     // Page origin: the call page is a real file in a folder served through a virtual host
     // (app.telnotor.local) rather than a data: URL, which gives the page a normal origin.
@@ -823,7 +825,15 @@ public partial class LiveKitCallWindow : Window
             });
 
             var bytes = Encoding.UTF8.GetBytes(payload);
-            await _liveTranscriptWs.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, _liveTranscriptCts?.Token ?? CancellationToken.None);
+            await _liveTranscriptSendLock.WaitAsync();
+            try
+            {
+                await _liveTranscriptWs.SendAsync(new ArraySegment<byte>(bytes), WebSocketMessageType.Text, true, _liveTranscriptCts?.Token ?? CancellationToken.None);
+            }
+            finally
+            {
+                _liveTranscriptSendLock.Release();
+            }
         }
         catch
         {
