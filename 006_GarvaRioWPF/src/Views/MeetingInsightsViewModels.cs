@@ -8,9 +8,9 @@ public sealed class MiTranscriptLine
     public int    Ordinal        { get; set; }
     public int    StartOffsetMs  { get; set; }
     /// <summary>
-    /// The "m:ss" format drops hours, so 3,725,000 ms (1:02:05) shows as "2:05".
+    /// Offsets of an hour or more use "h:mm:ss", so 3,725,000 ms shows as "1:02:05".
     /// </summary>
-    public string TimeLabel      => TimeSpan.FromMilliseconds(StartOffsetMs).ToString(@"m\:ss");
+    public string TimeLabel      => TimeSpan.FromMilliseconds(StartOffsetMs).ToString(StartOffsetMs >= 3_600_000 ? @"h\:mm\:ss" : @"m\:ss");
     public string SpeakerLabel   { get; set; } = "";
     public string Text           { get; set; } = "";
 }
@@ -22,9 +22,9 @@ public sealed class MiCitation
     public string SpeakerLabel  { get; set; } = "";
     public string Text          { get; set; } = "";
     /// <summary>
-    /// Same "m:ss" rule as transcript lines: 90,500 ms gives "1:30 - " followed by the speaker.
+    /// Same rule as transcript lines: 90,500 ms gives "1:30 - " followed by the speaker.
     /// </summary>
-    public string Label         => $"{TimeSpan.FromMilliseconds(StartOffsetMs):m\\:ss} - {SpeakerLabel}";
+    public string Label         => $"{TimeSpan.FromMilliseconds(StartOffsetMs).ToString(StartOffsetMs >= 3_600_000 ? @"h\:mm\:ss" : @"m\:ss")} - {SpeakerLabel}";
 }
 
 public sealed class MiAnswer
@@ -58,7 +58,7 @@ public sealed class MiActionItem
     /// Null when there is no source offset; TimestampVisibility collapses the label in that case.
     /// </summary>
     public string?  TimestampLabel       => SourceStartOffsetMs is { } ms
-        ? TimeSpan.FromMilliseconds(ms).ToString(@"m\:ss")
+        ? TimeSpan.FromMilliseconds(ms).ToString(ms >= 3_600_000 ? @"h\:mm\:ss" : @"m\:ss")
         : null;
     public Visibility TimestampVisibility =>
         SourceStartOffsetMs is not null ? Visibility.Visible : Visibility.Collapsed;
