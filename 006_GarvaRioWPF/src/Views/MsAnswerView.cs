@@ -21,9 +21,9 @@ namespace GarvaRio.WPF.Views
         public string Text { get; set; } = "";
         /// <summary>
         /// Example: a citation at 83,500 ms into a meeting on 4 Mar reads "Title · 4 Mar · 1:23".
-        /// Minutes are not capped at 59, so 65 minutes shows as "5:00".
+        /// Minutes are not capped at 59, so 65 minutes shows as "65:00".
         /// </summary>
-        public string SourceLabel => $"{MeetingTitle} · {MeetingStartUtc.ToLocalTime():d MMM} · {TimeSpan.FromMilliseconds(StartOffsetMs):m\\:ss}";
+        public string SourceLabel => $"{MeetingTitle} · {MeetingStartUtc.ToLocalTime():d MMM} · {StartOffsetMs / 60000}:{StartOffsetMs / 1000 % 60:00}";
     }
 
     /// The answering backend's reply to a grounded question.
