@@ -40,10 +40,12 @@ public partial class RichDialogWindow : Window
 
     private void Window_KeyDown(object sender, KeyEventArgs e)
     {
-        // Enter runs the cancel command, the same as the close button.
+        // Enter accepts an input dialog and keeps the entered value; in any other dialog it runs
+        // the cancel command, the same as the close button.
         if (e.Key == Key.Enter)
         {
-            ViewModel.CancelCommand.Execute(null);
+            if (ViewModel.IsInputVisible) ViewModel.OkCommand.Execute(null);
+            else ViewModel.CancelCommand.Execute(null);
         }
     }
 }
