@@ -26,6 +26,7 @@ namespace GarvaRio.WPF.Views
         private readonly IChatService _chatService;
         private readonly System.Windows.Threading.DispatcherTimer _debounce;
         private bool _loaded;
+        private int _loadGeneration;
 
         public ScheduleMeetingWindow(ChatUser target) : this(target, null, null) { }
 
@@ -120,6 +121,7 @@ namespace GarvaRio.WPF.Views
         /// participants (or the members of a group conversation) preselected.</summary>
         private async Task LoadAttendeesAsync()
         {
+            var generation = ++_loadGeneration;
             try
             {
                 // Ids are compared case-insensitively here and in every later lookup. The current
@@ -145,6 +147,8 @@ namespace GarvaRio.WPF.Views
                     .OrderBy(u => u.DisplayName)
                     .ToList();
 
+                // A newer load has started since this one began awaiting; it owns the lists.
+                if (generation != _loadGeneration) return;
                 _allRows.Clear();
                 foreach (var u in users)
                 {
