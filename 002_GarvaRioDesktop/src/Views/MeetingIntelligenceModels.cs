@@ -9,10 +9,10 @@ public sealed class MiTranscriptLine
     public int Ordinal { get; set; }
     public int StartOffsetMs { get; set; }
     /// <summary>
-    /// A minute-and-second label, so 75000 ms shows as "1:15"; the hour part is dropped, so
-    /// 3,725,000 ms also shows as "2:05".
+    /// A minute-and-second label, so 75000 ms shows as "1:15"; offsets of an hour or more use
+    /// "h:mm:ss", so 3,725,000 ms shows as "1:02:05".
     /// </summary>
-    public string TimeLabel => TimeSpan.FromMilliseconds(StartOffsetMs).ToString(@"m\:ss");
+    public string TimeLabel => TimeSpan.FromMilliseconds(StartOffsetMs).ToString(StartOffsetMs >= 3_600_000 ? @"h\:mm\:ss" : @"m\:ss");
     public string SpeakerLabel { get; set; } = "";
     public string Text { get; set; } = "";
 }
@@ -26,10 +26,10 @@ public sealed class MiCitation
     public string Text { get; set; } = "";
 
     /// <summary>
-    /// Same m:ss form as the transcript, followed by the speaker, so 75000 ms from a speaker "A"
+    /// Same form as the transcript, followed by the speaker, so 75000 ms from a speaker "A"
     /// reads "1:15 - A".
     /// </summary>
-    public string Label => $"{TimeSpan.FromMilliseconds(StartOffsetMs):m\\:ss} - {SpeakerLabel}";
+    public string Label => $"{TimeSpan.FromMilliseconds(StartOffsetMs).ToString(StartOffsetMs >= 3_600_000 ? @"h\:mm\:ss" : @"m\:ss")} - {SpeakerLabel}";
 }
 
 /// <summary>An answer with its supporting citations.</summary>
@@ -73,7 +73,7 @@ public sealed class MiActionItem
     /// Null when there is no source offset, so the view can tell "no timestamp" apart from "0:00".
     /// </summary>
     public string? TimestampLabel => SourceStartOffsetMs.HasValue
-        ? TimeSpan.FromMilliseconds(SourceStartOffsetMs.Value).ToString(@"m\:ss")
+        ? TimeSpan.FromMilliseconds(SourceStartOffsetMs.Value).ToString(SourceStartOffsetMs.Value >= 3_600_000 ? @"h\:mm\:ss" : @"m\:ss")
         : null;
 }
 
