@@ -271,7 +271,7 @@ namespace GarvaRio.Core.ViewModels
             var elapsed = DateTime.UtcNow - _callStartTime;
             _dispatcher.Invoke(() =>
             {
-                CallDuration = elapsed.ToString(@"mm\:ss");
+                CallDuration = elapsed.ToString(elapsed.TotalHours >= 1 ? @"h\:mm\:ss" : @"mm\:ss");
                 CallStatus = $"Connected  {CallDuration}";
             });
         }
