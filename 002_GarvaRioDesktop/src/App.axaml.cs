@@ -70,7 +70,7 @@ public class App : Application
             DesktopServices.Configuration["Identity:Authority"]
             ?? "https://identity.telnotor.example/");
 
-        // Spec044: if the last run ended before its removal wipe
+        // If the last run ended before its removal wipe
         // finished, erase first — before anything reads company data.
         if (_accessGuard.WipePending)
         {
@@ -79,7 +79,7 @@ public class App : Application
             await _accessGuard.WipeAsync("Chat", "Mac", Environment.MachineName);
         }
 
-        // Spec044: a previous removal shows once — on the next launch
+        // A previous removal shows once — on the next launch
         // the user signs in as a different person or leaves.
         if (_accessGuard.RemovedMarkerPresent)
         {
@@ -99,7 +99,7 @@ public class App : Application
             _accessGuard.ClearRemovedMarker();
         }
 
-        // Spec044: verify the stored account still exists BEFORE the
+        // Verify the stored account still exists BEFORE the
         // login window — AcquireTokenSilentAsync does not validate.
         // "Access removed" (= account deleted) is enforced; network
         // trouble is neither.
@@ -122,7 +122,7 @@ public class App : Application
             return;
         }
 
-        // Spec028-R4: lock only protects an existing signed-in app. A
+        // Lock only protects an existing signed-in app. A
         // fresh Mac, or one that never signed in, reaches login.
         var appLock = DesktopServices.Services.GetRequiredService<AppLockService>();
         var lockEnabled = await appLock.IsEnabledAsync();
@@ -199,7 +199,7 @@ public class App : Application
             session.CurrentUserId,
             log: m => Program.Log(m));
 
-        // Spec028: gate the sign-in — company deactivation refuses,
+        // Gate the sign-in — company deactivation refuses,
         // read-only restricts.
         var gate = await services.GetRequiredService<PortalRegistrationGate>()
             .EvaluateAsync();
@@ -225,17 +225,17 @@ public class App : Application
         // shows the ringing window on whichever screen it is on.
         services.GetRequiredService<IncomingCallOrchestrator>();
 
-        // Spec038-R7: answer requests from people joining group chats.
+        // Answer requests from people joining group chats.
         services.GetRequiredService<MacJoinRequestOrchestrator>();
 
-        // Spec040: meeting notices (starting-soon reminder, cancellation)
+        // Meeting notices (starting-soon reminder, cancellation)
         // reach the user as macOS notifications.
         services.GetRequiredService<Core.Services.MeetingToastOrchestrator>();
 
-        // Spec036 R7: Team and group messages arrive as macOS notices.
+        // Team and group messages arrive as macOS notices.
         services.GetRequiredService<TeamInboxNoticeService>().Start();
 
-        // Spec045: send bug reports prepared on the previous run, and
+        // Send bug reports prepared on the previous run, and
         // write a restart breadcrumb in case this run crashes too.
         services.GetRequiredService<SupportBackgroundSender>().Start();
 
@@ -255,21 +255,21 @@ public class App : Application
 
         SetUpMenuBar(main, services.GetRequiredService<IDesktopPreferences>());
 
-        // Spec035 R3: listen for the wake phrase once sign-in is done.
+        // Listen for the wake phrase once sign-in is done.
         services.GetService<GarvaRio.Core.ViewModels.VoiceAssistantViewModel>()?
             .UpdateWakeListeningAsync();
 
         // Ask once for permission to show notifications.
         MacNative.RequestNotifications();
 
-        // Spec044: the orchestrator announced a removal (admin removed
+        // The orchestrator announced a removal (admin removed
         // the member, or the company deleted the account) — erase now
         // even if the periodic check has not noticed yet.
         AccessRemovedSignal.Raised += () => Avalonia.Threading.Dispatcher.UIThread.Post(
             async () => await WipeAndQuitAsync(main));
 
-        // Spec044: the running app re-checks account existence
-        // periodically (R2).
+        // The running app re-checks account existence
+        // periodically.
         _accessTimer = new Avalonia.Threading.DispatcherTimer { Interval = AccessGuard.CheckInterval };
         // The handler is async void through the timer, so an exception in RecheckAccessAsync is
         // not caught here.
@@ -277,8 +277,8 @@ public class App : Application
         _accessTimer.Start();
     }
 
-    /// <summary>Spec044 R2: the periodic re-check; token renewal is the
-    /// second, independent pass (R3).</summary>
+    /// <summary>The periodic re-check; token renewal is the
+    /// second, independent pass.</summary>
     private async System.Threading.Tasks.Task RecheckAccessAsync(Window main)
     {
         var subject = DesktopServices.Services.GetService<IUserSession>()?.CurrentUserId;
@@ -304,7 +304,7 @@ public class App : Application
         }
     }
 
-    /// <summary>Spec044: erase local data, then stop — logging out is
+    /// <summary>Erase local data, then stop — logging out is
     /// implied, so the next start lands on the login window.</summary>
     private async System.Threading.Tasks.Task WipeAndQuitAsync(Window? main)
     {
@@ -313,7 +313,7 @@ public class App : Application
         // reset, since the app shuts down afterwards.
         if (Interlocked.Exchange(ref _wipeStarted, 1) != 0) return;
         _accessTimer?.Stop();
-        Program.Log("[Spec044] access removed by the company — erasing local data");
+        Program.Log("[Access] access removed by the company — erasing local data");
         main?.Hide();
         try
         {
@@ -323,7 +323,7 @@ public class App : Application
         catch (Exception ex)
         {
             // The wipe goes ahead even if disconnecting failed.
-            Program.Log($"[Spec044] disconnect failed: {ex.GetType().Name}");
+            Program.Log($"[Access] disconnect failed: {ex.GetType().Name}");
         }
         // The wipe runs after the disconnect attempt whether or not the disconnect succeeded; a
         // failed disconnect is only logged.
@@ -338,7 +338,7 @@ public class App : Application
         _desktop?.Shutdown(0);
     }
 
-    /// <summary>R7: after five minutes without keyboard or mouse input
+    /// <summary>After five minutes without keyboard or mouse input
     /// with the app OPEN, the lock screen returns (checked every 30 s).
     /// Never over a live call; a rejected unlock quits.</summary>
     private void StartIdleLock(MainWindow main, Action showMain, Action quit)
@@ -396,7 +396,7 @@ public class App : Application
             // without a menu-bar item.
             var tray = new TrayIcon
             {
-                // Spec036 r4: the menu-bar item uses the Landing page's
+                // The menu-bar item uses the Landing page's
                 // round mark, like the windows do.
                 Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://GarvaRio.Desktop/Assets/iconpng.png"))),
                 ToolTipText = "GarvaRio",
@@ -429,7 +429,7 @@ public class App : Application
             }
         };
 
-        // R7: locked after five minutes without input (open app only).
+        // Locked after five minutes without input (open app only).
         StartIdleLock(main, ShowMain, Quit);
 
         if (TryGetFeature(typeof(IActivatableLifetime)) is IActivatableLifetime activatable)

@@ -22,7 +22,7 @@ namespace GarvaRio.Desktop;
 internal static class Program
 {
     // Console.WriteLine is silent when the app is launched by double-click.
-    // V14 Spec04 R3 — diagnostic log into the UserProfile (single source of truth,
+    // Diagnostic log into the UserProfile (single source of truth,
     // the path does not depend on the cwd or the .app location).
     internal static readonly string LogPath = Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.UserProfile),

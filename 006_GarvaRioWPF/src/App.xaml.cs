@@ -28,17 +28,17 @@ public partial class App : Application
     // Identity of the signed-in person — used to finish the registration gate later.
     private string? _signedInSubject;
 
-    // Spec 044 — the device's access record, the re-check timer and the wipe guard.
+    // The device's access record, the re-check timer and the wipe guard.
     private Core.Security.AccessGuard? _accessGuard;
     private System.Windows.Threading.DispatcherTimer? _accessTimer;
     private int _wipeStarted;
 
-    // Spec 044 US2 — the PIN lock gate and the idle timer.
+    // The PIN lock gate and the idle timer.
     private Views.LockScreenWindow? _lockScreen;
     private System.Windows.Threading.DispatcherTimer? _idleTimer;
 
     /// <summary>
-    /// Spec 009 US2 — registration gate after a confirmed server login: register the
+    /// Registration gate after a confirmed server login: register the
     /// signed-in person with the portal and load the feature list BEFORE the main
     /// window opens, so no gated screen flashes at a non-registered person.
     /// </summary>
@@ -70,7 +70,7 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Spec 009 US2 (two surfaces, round 1): while This Device is parked as Pending,
+    /// While This Device is parked as Pending,
     /// recheck the portal at launch, on the periodic timer, and after a reconnect.
     /// When the admin has since approved it, the full online access is restored and
     /// the features reload — no restart and no resend of the request.
@@ -146,8 +146,8 @@ public partial class App : Application
         // the tray), NOT shut down automatically when the last window closes.
         ShutdownMode = ShutdownMode.OnExplicitShutdown;
 
-        // Step 1: a second launch of a running client must NOT start a second session
-        // (crypto/DB/mic race — issue #13): hand activation to the open instance and exit.
+        // A second launch of a running client must NOT start a second session
+        // (crypto/DB/mic race): hand activation to the open instance and exit.
         if (!GarvaRio.WPF.Services.SingleInstance.TryClaim(() =>
                 Dispatcher.BeginInvoke(() => GarvaRio.WPF.Services.SingleInstance.ActivateWindow(this))))
         {
@@ -155,10 +155,10 @@ public partial class App : Application
             return;
         }
 
-        // 009 US5 — finish logging wiring: POST every analysis-relevant line (Information
+        // Finish logging wiring: POST every analysis-relevant line (Information
         // and up) to Telnotor in the background, batched, never blocking the UI. No-op
         // until the developer turns log sending on in the Logging settings.
-        // 009 US10: every first-party client logs the same way — categorised,
+        // Every first-party client logs the same way — categorised,
         // redacted, failure-isolated — with its own per-client log folder.
         TelnoTorLogging.ConfigureClient(
             AppName,
@@ -169,18 +169,18 @@ public partial class App : Application
         // Finish the data-folder rename while no log file is open yet.
         MigrateLegacyDataFolder();
 
-        // Step 2: Setup exception handling
+        // Setup exception handling
         SetupExceptionHandling();
 
-        // 009 §5 performance: pay the one-time rich-text engine startup (MdXaml plus
+        // Performance: pay the one-time rich-text engine startup (MdXaml plus
         // the Emoji font fallback) on a background thread now, so the first message
         // bubble renders with it already warm instead of blocking the UI thread then.
         GarvaRio.WPF.Helpers.RichTextHelper.StartWarmUp();
 
-        // 009 US1 T019: configure API configuration and user session
+        // Configure API configuration and user session
         AppServices.Configure(null);
 
-        // Spec 044 — the computer's own record of its access. If a previous run's
+        // The computer's own record of its access. If a previous run's
         // wipe was interrupted, finish it right now, before anything else happens.
         _accessGuard = Security.WpfAccessGuard.Create(AppServices.Configuration["Identity:Authority"] ?? string.Empty);
         if (_accessGuard.WipePending)
@@ -232,7 +232,7 @@ public partial class App : Application
         var themes = new WpfThemeService();
         themes.ApplyChatTheme(themes.GetCurrentChatTheme(), persist: false);
 
-        // Spec 044 US2 — the app lock gate. Shown before sign-in, only when a PIN is
+        // The app lock gate. Shown before sign-in, only when a PIN is
         // enabled; a correct entry (or no PIN) lets startup continue.
         if (!await PassesAppLockAsync())
         {
@@ -240,7 +240,7 @@ public partial class App : Application
             return;
         }
 
-        // 009 US1 T019: Show login window first — no main window until login succeeds (FR-011)
+        // Show login window first — no main window until login succeeds
         var loginWindow = new LoginWindow();
         var loginResult = loginWindow.ShowDialog();
 
@@ -255,7 +255,7 @@ public partial class App : Application
 
             Core.ViewModels.MainWindowViewModel? mainVm = null;
 
-            // Spec 044 US1 — a different person signing in on this computer must
+            // A different person signing in on this computer must
             // not find the previous person's messages waiting on disk.
             if (!loginVm.DebugLocalLogin && _accessGuard.IsDifferentPerson(loginVm.ResolvedUserId))
             {
@@ -283,7 +283,7 @@ public partial class App : Application
             }
             _accessGuard.RememberSubject(loginVm.ResolvedUserId);
 
-            // Spec 044 — check access right after the login succeeds.
+            // Check access right after the login succeeds.
             var postLogin = await _accessGuard.CheckAsync(loginVm.ResolvedUserId);
             if (postLogin == Core.Security.AccessCheckResult.Removed)
             {
@@ -300,14 +300,14 @@ public partial class App : Application
             {
                 session.CurrentUserDisplayName = loginVm.ResolvedDisplayName;
 
-                // 009 US7: pull messages composed while offline into the server outbox
+                // Pull messages composed while offline into the server outbox
                 // exactly once, then the normal resend loop below sends them.
                 await LegacyOutboxImporter.ImportPendingCacheMessagesAsync(
                     AppServices.Services.GetRequiredService<IOutboxStore>(),
                     session.CurrentUserId,
                     m => {});
 
-                // Spec 009 US2 — register with the portal and load the feature
+                // Register with the portal and load the feature
                 // list BEFORE the main window opens, so no gated screen flashes
                 // at a non-registered person or a deactivated account.
                 _signedInSubject = loginVm.ResolvedUserId;
@@ -318,18 +318,18 @@ public partial class App : Application
                 }
             }
 
-            // 008 T001: instantiate call orchestrator so it can subscribe to IChatService.IncomingCall immediately.
-            // T032: also instantiate join request orchestrator for silent room admin notifications.
-            // 008 T007: instantiate meeting toast orchestrator for reminder/state toasts.
+            // Instantiate call orchestrator so it can subscribe to IChatService.IncomingCall immediately.
+            // Also instantiate join request orchestrator for silent room admin notifications.
+            // Instantiate meeting toast orchestrator for reminder/state toasts.
             _ = AppServices.Services.GetRequiredService<IncomingCallOrchestrator>();
             _ = AppServices.Services.GetRequiredService<JoinRequestOrchestrator>();
             _ = AppServices.Services.GetRequiredService<MeetingToastOrchestrator>();
 
-            // 009 US6: Inbox surface — toast on direct requests and guest questions (never
+            // Inbox surface — toast on direct requests and guest questions (never
             // auto-switches teams), plus an idle-only new-team-item notice on activation.
             AppServices.Services.GetRequiredService<TeamInboxNoticeService>().Start();
 
-            // 009 US1: keep sending Priority & Support tickets queued while offline —
+            // Keep sending Priority & Support tickets queued while offline —
             // the sender had to be running (and hold its connection) when the admin
             // signed in, otherwise the queued ticket waited for the NEXT sign-in.
             _ = AppServices.Services.GetRequiredService<SupportBackgroundSender>().Start();
@@ -351,22 +351,22 @@ public partial class App : Application
                 _ = voice.UpdateWakeListeningAsync();
             }
 
-            // Windows Shell native tray icon (Spec 009). Subscribes to window-close
+            // Windows Shell native tray icon. Subscribes to window-close
             // and IncomingCall to manage the tray's lifecycle and incoming call ring.
             AppServices.Services.GetRequiredService<TrayIconService>().AttachTo(mainWindow);
 
-            // Spec 044 US2 — the lock turns on when the app has been left alone for the
+            // The lock turns on when the app has been left alone for the
             // chosen time.
             StartAppLockWatcher();
 
-            // Spec 044 US3 — a signal raised anywhere runs the same wipe.
+            // A signal raised anywhere runs the same wipe.
             // SignalR's receive loop can raise this signal from a background thread —
             // hop to the dispatcher before touching the window hierarchy.
             Core.Security.AccessRemovedSignal.Raised += () =>
                 _ = Application.Current.Dispatcher.BeginInvoke(
                     async () => await WipeAndExitAsync());
 
-            // Spec 044 — recheck access regularly while the app is open.
+            // Recheck access regularly while the app is open.
             _accessTimer = new System.Windows.Threading.DispatcherTimer
             {
                 Interval = Core.Security.AccessGuard.CheckInterval
@@ -392,14 +392,14 @@ public partial class App : Application
         }
         else
         {
-            // Login cancelled or failed — exit before main window creation (FR-011)
+            // Login cancelled or failed — exit before main window creation
             System.Windows.Application.Current.Shutdown();
         }
     }
 
     private async Task RecheckAccessAsync()
     {
-        // Re-check the approval state too (Spec 009): revert this device to Pending
+        // Re-check the approval state too: revert this device to Pending
         // after a deregistration/ban, or reflect a downgrade/suspension.
         await RecheckRegistrationAsync();
 
@@ -431,7 +431,7 @@ public partial class App : Application
     {
         if (Interlocked.Exchange(ref _wipeStarted, 1) == 1) return;
         _accessTimer?.Stop();
-        Serilog.Log.Warning("[Spec044] Access removed by the company — erasing local data.");
+        Serilog.Log.Warning("[Access] Access removed by the company — erasing local data.");
 
         // Put every window away, then stop receiving into the database.
         foreach (var w in Application.Current.Windows.Cast<Window>().ToList())
@@ -446,7 +446,7 @@ public partial class App : Application
         }
         catch (Exception ex)
         {
-            Serilog.Log.Warning(ex, "[Spec044] disconnect failed");
+            Serilog.Log.Warning(ex, "[Access] disconnect failed");
         }
 
         // Only now is nothing left open. Release the bundle's log file too:
@@ -462,7 +462,7 @@ public partial class App : Application
         System.Windows.Application.Current.Shutdown();
     }
 
-    /// <summary>Spec 044 US2 — whether the PIN lock window is on screen(lets notifications strip message text only while it is up).</summary>
+    /// <summary>Whether the PIN lock window is on screen(lets notifications strip message text only while it is up).</summary>
     public static bool IsLockShowing =>
         (System.Windows.Application.Current as App)?._lockScreen is { } w && w.IsLoaded;
 
@@ -477,7 +477,7 @@ public partial class App : Application
     }
 
     /// <summary>
-    /// Spec 044 US2 — show the PIN lock window if a PIN is enabled and verify it.
+    /// Show the PIN lock window if a PIN is enabled and verify it.
     /// Returns true when startup may continue (no PIN, or the right PIN was given).
     /// </summary>
     private async Task<bool> PassesAppLockAsync()
@@ -498,7 +498,7 @@ public partial class App : Application
         }
     }
 
-    /// <summary>Spec 044 US2 — input-driven idle timer, session lock and power resume.</summary>
+    /// <summary>Input-driven idle timer, session lock and power resume.</summary>
     private DateTime _lastInputUtc = DateTime.UtcNow;
 
     private void StartAppLockWatcher()
@@ -527,7 +527,7 @@ public partial class App : Application
             if (e.Mode != Microsoft.Win32.PowerModes.Resume) return;
             Application.Current.Dispatcher.Invoke(() =>
             {
-                // Spec 044 auditor fix: SignalR's auto reconnect can fail multiple times
+                // SignalR's auto reconnect can fail multiple times
                 // during sleep and then give up; resume must force a fresh connection.
                 var chat = AppServices.Services.GetRequiredService<ChatViewModel>();
                 _ = chat.ReconnectAsync();
@@ -549,7 +549,7 @@ public partial class App : Application
         var appLock = AppServices.Services.GetRequiredService<Core.Security.AppLockService>();
         if (!await appLock.IsEnabledAsync()) return;
 
-        // Spec 044 US2 issue 3 — a live call is a legitimate reason to stay away
+        // A live call is a legitimate reason to stay away
         // from the keyboard, so a timed lock waits until the call is over.
         if (IsCallActive())
         {
@@ -565,7 +565,7 @@ public partial class App : Application
             .ToList();
         foreach (var w in toHide) w.Hide();
 
-        // Spec 044 US2 / Feature 004: for as long as the PIN lock is on screen,
+        // For as long as the PIN lock is on screen,
         // popup alerts show no message content.
         Core.Security.NotificationPrivacy.PinLockOn = true;
         Core.Security.NotificationPrivacy.OpenAndUnlocked = false;
@@ -597,7 +597,7 @@ public partial class App : Application
 
     private void SetupExceptionHandling()
     {
-        // FR-038/FR-040: Crash capture and non-blocking UI-error handling — shared POCs.
+        // Crash capture and non-blocking UI-error handling.
         CrashHandler.Install(AppName);
         CrashReporter.Install(SupportUi.Device);
         SupportUi.SaveLogsToFile = ExportDiagnosticsAsync;
@@ -609,11 +609,11 @@ public partial class App : Application
             e.Handled = true;
         };
 
-        // Spec 009 follow-up: exclude every window from remote-control capture automatically.
+        // Exclude every window from remote-control capture automatically.
         RemoteControlProtectedWindows.Register();
 
-        // Spec 009: Ctrl+Alt+L = Something's Odd -> Help & Support;
-        // Ctrl+Shift+A (Spec 010) = start/stop the voice assistant.
+        // Ctrl+Alt+L = Something's Odd -> Help & Support;
+        // Ctrl+Shift+A = start/stop the voice assistant.
         EventManager.RegisterClassHandler(typeof(Window), Keyboard.KeyDownEvent,
             new System.Windows.Input.KeyEventHandler(OnGlobalKeyDown));
     }
@@ -625,15 +625,14 @@ public partial class App : Application
             Keyboard.Modifiers.HasFlag(ModifierKeys.Alt))
         {
             e.Handled = true;
-            // Spec 009 follow-up: never open a window on top of a locked app (documented stopgap).
+            // Never open a window on top of a locked app.
             if (sender is GarvaRio.WPF.Views.LockScreenWindow || IsLockShowing) return;
-            // Spec 009 follow-up: if Support & Updates is already open, this pops it forward
+            // If Support & Updates is already open, this pops it forward
             // instead of opening a second window.
             SupportUi.OpenReport("problem", sender as Window, attachLogs: true);
         }
 
-        // Spec 010: Ctrl+Shift+A — the global voice shortcut (documented stopgap; the
-        // Windows global-hotkey API replaces it in the desktop Phase 2 production pass).
+        // Ctrl+Shift+A — the global voice shortcut.
         if (e.Key == Key.A &&
             Keyboard.Modifiers.HasFlag(ModifierKeys.Control) &&
             Keyboard.Modifiers.HasFlag(ModifierKeys.Shift))

@@ -15,10 +15,10 @@ public class GroupMember
     public DateTime JoinedAt { get; set; } = DateTime.UtcNow;
     public bool IsMuted { get; set; } = false;
 
-    [Obsolete("Superseded by ConversationRead (spec 025, FR-MSG-10). Never populated.")]
+    [Obsolete("Superseded by ConversationRead. Never populated.")]
     public Guid? LastReadMessageId { get; set; }
 
-    [Obsolete("Superseded by ConversationRead (spec 025, FR-MSG-10). Never populated.")]
+    [Obsolete("Superseded by ConversationRead. Never populated.")]
     public DateTime? LastReadAt { get; set; }
 
     /// <summary>

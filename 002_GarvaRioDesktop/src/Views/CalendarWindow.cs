@@ -15,7 +15,7 @@ using Microsoft.Extensions.DependencyInjection;
 namespace GarvaRio.Desktop.Views;
 
 /// <summary>
-/// Phase 4 #78 — the in-client calendar: day / week / month view of
+/// The in-client calendar: day / week / month view of
 /// calls, meetings, leave and holidays; tapping an entry opens its
 /// actions.
 /// </summary>
@@ -207,7 +207,7 @@ public sealed class CalendarWindow : Window
             error = "Calendar unavailable: " + ex.Message;
         }
 
-        // Phase 4 #95 — public holidays (every calendar year the
+        // Public holidays (every calendar year the
         // visible range touches) plus company holidays
         // (org-scoped).
         try
@@ -294,7 +294,7 @@ public sealed class CalendarWindow : Window
                 FontWeight = today ? FontWeight.Bold : FontWeight.Normal,
                 Foreground = today ? CallBrush : (inMonth ? ThemeExtensions.Brush("TextPrimaryBrush") : ThemeExtensions.Brush("TextDisabledBrush"))
             });
-            // Public holidays (#95): a chip, tappable for details.
+            // Public holidays: a chip, tappable for details.
             foreach (var holiday in dayHolidays)
                 dayStack.Children.Add(HolidayChip(holiday, 10));
             // At most three entries are shown per cell, and the rest are summed up in the "+N
@@ -429,7 +429,7 @@ public sealed class CalendarWindow : Window
                 canvas.Children.Add(dot);
             }
 
-            // Empty-slot booking (Issue #01): clicking a free slot on
+            // Empty-slot booking: clicking a free slot on
             // the day lanes opens the scheduler pre-filled there.
             // Events sit above and handle their own clicks; the
             // handler skips the scheduler for slots that have
@@ -576,7 +576,7 @@ public sealed class CalendarWindow : Window
 
         if (!isCall && entry.IsOrganizer)
         {
-            // Phase 4 #90: leave/break/away blocks are personal —
+            // Leave/break/away blocks are personal —
             // removable by their owner.
             menu.Item("Delete", MaterialIconKind.Delete, () => Run(() => DeleteBlockAsync(entry)), WpfMenu.Danger);
         }
@@ -605,14 +605,14 @@ public sealed class CalendarWindow : Window
         if (saved) await ReloadAsync();
     }
 
-    /// <summary>Phase 4 #95: a company holiday creation dialog.</summary>
+    /// <summary>A company holiday creation dialog.</summary>
     private async Task AddHolidayAsync()
     {
         var saved = await new AddHolidayWindow(_anchor).ShowOverAsync(this);
         if (saved) await ReloadAsync();
     }
 
-    /// <summary>Issue #01: an empty calendar slot books a meeting —
+    /// <summary>An empty calendar slot books a meeting —
     /// the scheduler opens pre-filled for that date and time.</summary>
     private async Task OpenSchedulerAtAsync(DateTime slotLocal)
     {
@@ -631,7 +631,7 @@ public sealed class CalendarWindow : Window
     }
 
     /// <summary>
-    /// Phase 4 #95: public holidays carry details and nothing else;
+    /// Public holidays carry details and nothing else;
     /// only company holidays can be deleted.
     /// </summary>
     private async Task OnHolidayClickedAsync(HolidayDto holiday)
@@ -667,7 +667,7 @@ public sealed class CalendarWindow : Window
         }
     }
 
-    /// <summary>Phase 4 #90: delete one of your own availability
+    /// <summary>Delete one of your own availability
     /// blocks.</summary>
     private async Task DeleteBlockAsync(CalendarEntryDto entry)
     {

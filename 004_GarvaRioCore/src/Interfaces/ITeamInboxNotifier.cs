@@ -9,7 +9,7 @@ public interface ITeamInboxNotifier
     /// <summary>
     /// Whether the Telnotor desktop (email) app process is running. The notifier yields to it: while
     /// the email app runs, it handles records notifications itself, so two apps don't both pop up — and so
-    /// the app can be closed without the team inbox going silent (#656). The chat app uses this to decide
+    /// the app can be closed without the team inbox going silent. The chat app uses this to decide
     /// whether to surface a notification; the email app always runs its own notifier.
     /// </summary>
     bool EmailAppIsRunning { get; }

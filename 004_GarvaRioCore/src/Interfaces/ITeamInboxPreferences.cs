@@ -1,7 +1,7 @@
 namespace GarvaRio.Core.Interfaces;
 
 /// <summary>
-/// Which records-team notifications the user has switched on, persisted on this device (#652). Read by
+/// Which records-team notifications the user has switched on, persisted on this device. Read by
 /// each platform's notifier that survives with its app closed.
 /// </summary>
 public interface ITeamInboxPreferences

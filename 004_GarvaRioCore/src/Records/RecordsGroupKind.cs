@@ -13,12 +13,12 @@ public enum RecordsGroupKind
     Archive,
     /// <summary>Whole-folder sync; reconciles only as far as an overlapping existing file.</summary>
     FolderSync,
-    /// <summary>Per-failed-message retry after a bulk file failure (#663); opening in Outlook reconnects it.</summary>
+    /// <summary>Per-failed-message retry after a bulk file failure; opening in Outlook reconnects it.</summary>
     Retry,
     /// <summary>Confirmation announcement for a bulk delete (already deleted at send time).</summary>
     Delete,
-    /// <summary>Admin result announcement for "Clean junk emails" (#672; already deleted at send time).</summary>
+    /// <summary>Admin result announcement for "Clean junk emails" (already deleted at send time).</summary>
     Clean,
-    /// <summary>Records-administrator announcement (#749) — typed UPPER-CASE, e.g. RETENTION UPDATED FOR 2026.</summary>
+    /// <summary>Records-administrator announcement — typed UPPER-CASE, e.g. RETENTION UPDATED FOR 2026.</summary>
     RecordsAdmin,
 }

@@ -19,9 +19,9 @@ namespace GarvaRio.Core.RemoteControl
         TimeLimit,
         /// <summary>A second controller asked, and the sharer chose to replace the first.</summary>
         Replaced,
-        /// <summary>The sharer locked or signed out of their computer (#677 Phase 2) — inputs are unroutable.</summary>
+        /// <summary>The sharer locked or signed out of their computer — inputs are unroutable.</summary>
         WindowsLocked,
-        /// <summary>The remote-controlled local call ended (#677 Phase 3) — nothing left to control.</summary>
+        /// <summary>The remote-controlled local call ended — nothing left to control.</summary>
         CallEnded,
     }
 }

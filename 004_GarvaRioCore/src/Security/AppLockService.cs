@@ -4,7 +4,7 @@ using System.Text.Json;
 namespace GarvaRio.Core.Security;
 
 /// <summary>
-/// The PIN lock in front of the app (Spec 044 US2), over a device-level <see cref="IAppLockStore"/>.
+/// The PIN lock in front of the app, over a device-level <see cref="IAppLockStore"/>.
 ///
 /// Rules:
 /// <list type="bullet">

@@ -11,7 +11,7 @@ using System.Threading.Tasks;
 namespace GarvaRio.Core.Support;
 
 /// <summary>
-/// The last-resort fingerprint of the session that died (decision D3, q4). The
+/// The last-resort fingerprint of the session that died. The
 /// stack is reduced to its frame signatures — methods and types only, never
 /// values, paths or messages — hashed into <see cref="SupportCrashReport.Hash"/>,
 /// and posted once, on the next launch (<see cref="SendPendingAsync"/>).
@@ -79,7 +79,7 @@ public static class CrashReporter
     /// <summary>
     /// Reduce an exception to its privacy-safe fingerprint: the exception type,
     /// the truncated message, and <b>frame signatures only</b> — no locals, no
-    /// file paths, no line numbers — hashed for deduplication (decision D3).
+    /// file paths, no line numbers — hashed for deduplication.
     /// No <c>Environment.StackTrace</c> path exists: frames are read from
     /// <c>Exception.StackTrace</c>, never captured afresh and persisted.
     /// </summary>
@@ -133,7 +133,7 @@ public static class CrashReporter
     /// <summary>
     /// <c>at Namespace.Type.Method(arg, …) in /abs/path:line 42</c> →
     /// <c>at Namespace.Type.Method(arg, …)</c>. The path and line are exactly
-    /// what D3 excludes.
+    /// what the fingerprint excludes.
     /// </summary>
     public static List<string> Frames(string stackTrace)
     {
@@ -156,7 +156,7 @@ public static class CrashReporter
         return output;
     }
 
-    /// <summary>SHA-256 over type + frames: same throw, same hash, one ticket per device (D3).</summary>
+    /// <summary>SHA-256 over type + frames: same throw, same hash, one ticket per device.</summary>
     public static string Hash(string exceptionType, IEnumerable<string> frames)
     {
         // The message is left out, so the same throw with different text still deduplicates. Type
@@ -170,8 +170,8 @@ public static class CrashReporter
     /// <summary>
     /// Post a saved fingerprint, if any, and forget it. Called once, on the next
     /// launch — the process that died cannot send it. Reports that are accepted,
-    /// unreadable, too old or permanently refused are deleted; D3 sends each
-    /// event once. Returns true when a report was accepted.
+    /// unreadable, too old or permanently refused are deleted; each event is
+    /// sent once. Returns true when a report was accepted.
     /// </summary>
     public static async Task<bool> SendPendingAsync(SupportClient client, string file = null, DateTimeOffset? now = null, CancellationToken ct = default)
     {

@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 namespace GarvaRio.Core.Support;
 
 /// <summary>
-/// Keeps an upload inside the support data boundary (D3, q10): logs are
+/// Keeps an upload inside the support data boundary: logs are
 /// contractually "debug logs, no PII", so the guarantee must exist in the
 /// sender as well as in whatever servers eventually read the file.
 ///

@@ -102,7 +102,7 @@ public sealed class PendingReportQueue
     /// Send now; queue the report when the Portal cannot be reached.
     /// <see cref="ReportSendOutcome.Sent"/> may still carry a
     /// <see cref="ReportSendResult.Warning"/> when the ticket exists but some
-    /// files did not get through. Report contents are never logged (decision D3).
+    /// files did not get through. Report contents are never logged.
     /// </summary>
     public async Task<ReportSendResult> SubmitAsync(SupportClient client, PendingReport report, CancellationToken ct = default)
     {

@@ -7,7 +7,7 @@ using Serilog;
 namespace GarvaRio.Core.ViewModels;
 
 /// <summary>
-/// A search box over the chat history (issue #97).
+/// A search box over the chat history.
 ///
 /// One query in and a list of hits out, with a further page to be had
 /// through <see cref="MoreCommand"/> rather than starting over.

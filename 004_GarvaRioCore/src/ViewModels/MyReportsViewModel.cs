@@ -9,8 +9,8 @@ namespace GarvaRio.Core.ViewModels;
 
 /// <summary>
 /// "My reports" — every problem report or question this user has sent,
-/// newest first (issue #121), plus the detail of one when it is opened
-/// (issue #124): its status and the conversation so far, with a box to
+/// newest first, plus the detail of one when it is opened:
+/// its status and the conversation so far, with a box to
 /// reply back and a button to attach a file.
 ///
 /// No listener of its own — the window re-syncs the list on every open.
@@ -320,7 +320,7 @@ public sealed class MyReportsViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Sends the reply (issue #124). Refuses without sending when there is
+    /// Sends the reply. Refuses without sending when there is
     /// nothing selected, nothing to send, or it is already in flight.
     /// </summary>
     public async Task SendReplyAsync()
@@ -395,8 +395,8 @@ public sealed class MyReportsViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Picks a file and posts it as an attachment labelled "file" (issue
-    /// #124). A failure while picking is caught here as its own friendly
+    /// Picks a file and posts it as an attachment labelled "file".
+    /// A failure while picking is caught here as its own friendly
     /// line, never a raw exception.
     /// </summary>
     public async Task AddFileAsync()
