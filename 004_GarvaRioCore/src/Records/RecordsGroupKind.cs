@@ -1,7 +1,7 @@
 namespace GarvaRio.Core.Records;
 
 /// <summary>
-/// Which kind of event a Records group message announces (§18). The switch both clients
+/// Which kind of event a Records group message announces. The switch both clients
 /// share; a group is linked to at most one workspace by its creator, so opening one knows
 /// which function to reconcile instead of guessing from what it finds there.
 /// </summary>

@@ -1,6 +1,6 @@
 namespace GarvaRio.Core.RemoteControl;
 
-/// <summary>The chat server's remote-control messages (CurrentProtocol §17.6).</summary>
+/// <summary>The chat server's remote-control messages.</summary>
 public enum RemoteInputKind { Move, ButtonDown, ButtonUp, Wheel, KeyDown, KeyUp, Text }
 
 /// <summary>

@@ -1,7 +1,7 @@
 namespace GarvaRio.Core.Security;
 
 /// <summary>
-/// The outcome of a periodic entitlement re-check (DD-1 §15.3).
+/// The outcome of a periodic entitlement re-check.
 /// Unreachable / Unknown never blocks the app — only a confirmed Removed does.
 /// </summary>
 public enum AccessCheckResult

@@ -2,7 +2,7 @@ namespace GarvaRio.Core.Security;
 
 /// <summary>
 /// Device-level (not per-profile) storage for the last known <see cref="AccessRecord"/>,
-/// read before login and while unauthenticated (DD-1 §26.3).
+/// read before login and while unauthenticated.
 /// </summary>
 public interface IAccessRecordStore
 {

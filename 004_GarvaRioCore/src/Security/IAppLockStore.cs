@@ -3,7 +3,7 @@ namespace GarvaRio.Core.Security;
 /// <summary>
 /// Device-level storage for the app-lock state (<see cref="AppLockState"/>).
 /// Survives logout, profile switch, update and restart; physically removed only
-/// by Unlink (DD-1 §24.3, §30). Like the device ID, this does NOT live in the
+/// by Unlink. Like the device ID, this does NOT live in the
 /// per-profile secure store.
 /// </summary>
 public interface IAppLockStore

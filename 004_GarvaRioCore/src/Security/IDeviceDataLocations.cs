@@ -1,7 +1,7 @@
 namespace GarvaRio.Core.Security;
 
 /// <summary>
-/// Where an app keeps the device data that a full Unlink must remove (DD-1 §30).
+/// Where an app keeps the device data that a full Unlink must remove.
 /// Each app implements this itself.
 /// </summary>
 public interface IDeviceDataLocations

@@ -1,6 +1,6 @@
 namespace GarvaRio.Core.Services;
 
-/// <summary>How a feature is presented (DD-1 §31).</summary>
+/// <summary>How a feature is presented.</summary>
 public enum FeatureMode
 {
     /// <summary>

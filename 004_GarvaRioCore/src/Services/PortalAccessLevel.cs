@@ -1,8 +1,8 @@
 namespace GarvaRio.Core.Services;
 
 /// <summary>
-/// How much of the portal the current account gets (DD-1 §16.2/§16.3), as the server grants
-/// it (§17.5.4).
+/// How much of the portal the current account gets, as the server grants
+/// it.
 /// </summary>
 public enum PortalAccessLevel
 {

@@ -1,7 +1,7 @@
 namespace GarvaRio.Core.Support;
 
 /// <summary>
-/// What reporting something to the owner actually did (DD-1 §13.5): it reached the owner,
+/// What reporting something to the owner actually did: it reached the owner,
 /// it was kept to be sent once connected, or it was refused — and the refusal is what the sender
 /// is told, since they may be a stranger.
 /// </summary>

@@ -1,6 +1,6 @@
 namespace GarvaRio.Core.Support;
 
-/// <summary>How often a <see cref="ManualDiagnostic"/> should be sent (DD-1 §13.5.2).</summary>
+/// <summary>How often a <see cref="ManualDiagnostic"/> should be sent.</summary>
 public static class SupportFrequency
 {
     /// <summary>

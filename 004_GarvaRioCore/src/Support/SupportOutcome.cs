@@ -1,9 +1,9 @@
 namespace GarvaRio.Core.Support;
 
 /// <summary>
-/// The outcome of a support or feedback submission (spec §22.2, §23.3). A submission
+/// The outcome of a support or feedback submission. A submission
 /// that did not reach the server is <see cref="Offline"/> and, for support, queued
-/// locally (Architecture §26, §27).
+/// locally.
 /// </summary>
 public enum SupportOutcome
 {

@@ -1,8 +1,7 @@
 namespace GarvaRio.Core.Updates;
 
 /// <summary>
-/// Differentiates "could not reach the server" from "server returned something unusable"
-/// (DD-1 §34.13).
+/// Differentiates "could not reach the server" from "server returned something unusable".
 /// </summary>
 public enum FetchOutcome
 {

@@ -2,7 +2,7 @@ namespace GarvaRio.Core.Updates;
 
 /// <summary>
 /// Why a manifest was or was not accepted. Recorded in the diagnostics log and
-/// shown nowhere as-is (DD-1 §31.3).
+/// shown nowhere as-is.
 /// </summary>
 public enum ManifestStatus
 {

@@ -2,7 +2,7 @@ namespace GarvaRio.Core.Updates;
 
 /// <summary>
 /// The identifier this product uses when asking the server for a signed
-/// release manifest (DD-1 §34.3).
+/// release manifest.
 /// </summary>
 public static class ThisProduct
 {

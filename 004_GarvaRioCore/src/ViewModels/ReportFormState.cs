@@ -1,8 +1,8 @@
 namespace GarvaRio.Core.ViewModels;
 
 /// <summary>
-/// Where a diagnostic report is in its life (DD-1 §13.5). A sent report and a queued one look
-/// the same on screen unless this says otherwise: they are not the same (§13.5.2).
+/// Where a diagnostic report is in its life. A sent report and a queued one look
+/// the same on screen unless this says otherwise: they are not the same.
 /// </summary>
 public enum ReportFormState
 {
@@ -17,7 +17,7 @@ public enum ReportFormState
 
     /// <summary>
     /// Kept in the outbox, not lost, and retried on the next connection. Shown as queued,
-    /// never as an error: the user did everything required and the product will report (§13.5.2).
+    /// never as an error: the user did everything required and the product will report.
     /// </summary>
     Queued,
 }

@@ -1,7 +1,7 @@
 namespace GarvaRio.Core.Voice;
 
 /// <summary>
-/// App-local call state, used to refuse a second call while one already exists (DD-1 §19.13).
+/// App-local call state, used to refuse a second call while one already exists.
 /// Registered by the head, which knows about its own call overlay.
 /// </summary>
 public interface ICallStateService

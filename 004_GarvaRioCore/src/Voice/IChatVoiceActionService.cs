@@ -1,7 +1,7 @@
 namespace GarvaRio.Core.Voice;
 
 /// <summary>
-/// Runs the understood commands against the chat app (DD-1 §19.10) and says whether each one
+/// Runs the understood commands against the chat app and says whether each one
 /// worked, without knowing how — calling the same code a tap would.
 /// </summary>
 public interface IChatVoiceActionService
@@ -22,8 +22,8 @@ public interface IChatVoiceActionService
     Task<VoiceActionResult> OpenCalendarAsync();
 
     /// <summary>
-    /// Starts an outgoing call. Never more than one at a time (§19.13); the UI still asks
-    /// before it actually dials (§19.8).
+    /// Starts an outgoing call. Never more than one at a time; the UI still asks
+    /// before it actually dials.
     /// </summary>
     Task<VoiceActionResult> StartCallAsync(string personQuery, bool video, string replyLanguage);
 }

@@ -1,7 +1,7 @@
 namespace GarvaRio.Core.Voice;
 
 /// <summary>
-/// Turns one captured command clip into text (DD-1 §19.3). The app ships no recognizer of its own;
+/// Turns one captured command clip into text. The app ships no recognizer of its own;
 /// the implementation forwards the clip to a service.
 /// </summary>
 public interface ISpeechToTextProvider

@@ -1,7 +1,7 @@
 namespace GarvaRio.Core.Voice;
 
 /// <summary>
-/// Turns PCM frames into speech / silence decisions (DD-1 §19.12). Confined to the voice
+/// Turns PCM frames into speech / silence decisions. Confined to the voice
 /// session host thread: stateful and deliberately not thread-safe, since a second thread
 /// would reorder its decisions.
 /// </summary>

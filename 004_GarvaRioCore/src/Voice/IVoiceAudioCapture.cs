@@ -1,7 +1,7 @@
 namespace GarvaRio.Core.Voice;
 
 /// <summary>
-/// Captures the microphone as 16 kHz mono PCM call frames (DD-1 §19.12.1).
+/// Captures the microphone as 16 kHz mono PCM call frames.
 /// </summary>
 public interface IVoiceAudioCapture
 {

@@ -1,7 +1,7 @@
 namespace GarvaRio.Core.Voice;
 
 /// <summary>
-/// The user's spoken-command settings (DD-1 §19.9). Per installation, not per profile, and
+/// The user's spoken-command settings. Per installation, not per profile, and
 /// never on any account or network.
 /// </summary>
 public interface IVoicePreferences
@@ -15,7 +15,7 @@ public interface IVoicePreferences
     /// <summary>Whether results are spoken aloud, on top of being shown.</summary>
     bool SpokenResponses { get; set; }
 
-    /// <summary>The listen-for-the-wake-word toggle (DD-1 §19.9.1).</summary>
+    /// <summary>The listen-for-the-wake-word toggle.</summary>
     bool WakeWordEnabled { get; set; }
 
     /// <summary>

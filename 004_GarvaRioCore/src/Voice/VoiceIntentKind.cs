@@ -1,9 +1,9 @@
 namespace GarvaRio.Core.Voice;
 
 /// <summary>
-/// The minimum command set the chat head must understand (DD-1 §19.10). Everything else is
+/// The minimum command set the chat head must understand. Everything else is
 /// <see cref="None"/> — a goodbye, a bare word, a request for something this app cannot do —
-/// and produces no action at all (§19.4 ambiguity rule, §19.10).
+/// and produces no action at all.
 /// </summary>
 public enum VoiceIntentKind
 {
@@ -12,7 +12,7 @@ public enum VoiceIntentKind
     /// </summary>
     None,
 
-    /// <summary>Stop the session. Also reachable by voice while recording (§19.8).</summary>
+    /// <summary>Stop the session. Also reachable by voice while recording.</summary>
     Cancel,
     OpenChatWith,
     ShowUnread,
@@ -25,15 +25,15 @@ public enum VoiceIntentKind
     /// </summary>
     Help,
 
-    /// <summary>The all-chats view, on demand (§19.10).</summary>
+    /// <summary>The all-chats view, on demand.</summary>
     ShowAllChats,
 
-    /// <summary>The calendar view, on demand (§19.10).</summary>
+    /// <summary>The calendar view, on demand.</summary>
     OpenCalendar,
 
-    /// <summary>Start an outgoing voice call with a named person (§19.10). Confirmed before dialling (§19.8).</summary>
+    /// <summary>Start an outgoing voice call with a named person. Confirmed before dialling.</summary>
     CallPerson,
 
-    /// <summary>Start an outgoing video call with a named person. Same confirmation rule (§19.8).</summary>
+    /// <summary>Start an outgoing video call with a named person. Same confirmation rule.</summary>
     VideoCallPerson,
 }

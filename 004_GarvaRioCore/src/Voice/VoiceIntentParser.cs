@@ -7,7 +7,7 @@ namespace GarvaRio.Core.Voice;
 /// Reads the command set of <see cref="VoiceIntentKind"/> out of a transcript, with the phrasings
 /// the help text teaches (<see cref="VoiceStrings"/> "Help") in English, Hindi and Marathi. The
 /// transcript's language picks the rules; Hindi and Marathi speakers may also use the English
-/// phrasing. Anything that matches no rule is <see cref="VoiceIntentKind.None"/> (§19.4).
+/// phrasing. Anything that matches no rule is <see cref="VoiceIntentKind.None"/>.
 /// </summary>
 public static class VoiceIntentParser
 {

@@ -1,9 +1,9 @@
 namespace GarvaRio.Core.Voice;
 
 /// <summary>
-/// How a listening turn ended (DD-1 §19.8), delivered through a local callback. The
+/// How a listening turn ended, delivered through a local callback. The
 /// recognizer decides Command versus NotUnderstood, because the input language is not known
-/// until it has listened (§19.3) and the command words have to be that language's.
+/// until it has listened and the command words have to be that language's.
 /// </summary>
 public enum VoiceOutcomeKind
 {

@@ -1,7 +1,7 @@
 namespace GarvaRio.Core.Voice;
 
 /// <summary>
-/// Runs one spoken-command turn (DD-1 §19.2): opens the microphone, lets the voice-activity
+/// Runs one spoken-command turn: opens the microphone, lets the voice-activity
 /// detector decide when the user has finished, sends the clip as <c>audio/wav</c> to the
 /// speech-to-text provider and reads the command out of the transcript
 /// (<see cref="VoiceIntentParser"/>). One session at a time; every audio callback checks the

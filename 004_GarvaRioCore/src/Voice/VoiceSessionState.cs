@@ -2,7 +2,7 @@ namespace GarvaRio.Core.Voice;
 
 /// <summary>
 /// Only these states exist, and only a session that is actually listening may be told
-/// about speech (DD-1 §19.2, §19.14). Every audio, network and recognition completion
+/// about speech. Every audio, network and recognition completion
 /// re-checks the current state plus a session id before it does anything, so an event
 /// from a session that already ended is ignored.
 /// </summary>

@@ -1,10 +1,10 @@
 namespace GarvaRio.Core.Voice;
 
 /// <summary>
-/// Session mode, chosen by the caller and never by Whisper (DD-1 §20.4). A session in
+/// Session mode, chosen by the caller and never by Whisper. A session in
 /// <see cref="Transcribe"/> cannot become a session in <see cref="Translate"/>, and vice
 /// versa — there is no code path that reads a detected language and switches mode.
-/// Translation is English-only (§20.1).
+/// Translation is English-only.
 /// </summary>
 public enum VoiceSttMode
 {
