@@ -45,8 +45,8 @@ public static class HtmlToRtfConverter
             {
                 // Trimming '/' as well lets "</b>" and "<br/>" yield the bare name. Everything
                 // after the first space is attributes.
-                var tagMatch = part.Trim('<', '>', '/').Split(new[] { ' ' }, 2);
-                var tagName = tagMatch[0].ToLowerInvariant();
+                var tagParts = part.Trim('<', '>', '/').Split(new[] { ' ' }, 2);
+                var tagName = tagParts[0].ToLowerInvariant();
                 bool isClosing = part.StartsWith("</", StringComparison.Ordinal);
                 bool isSelfClosing = part.EndsWith("/>", StringComparison.Ordinal);
 

@@ -119,7 +119,7 @@ public interface IChatService
     event Action<MeetingNotification> MeetingCancelled;
 
     // ---- Profile pictures (tier 3) ----
-    event Action<string, string> ProfilePictureUpdated; // userId, pictureUrl
+    event Action<string, string> ProfilePictureUpdated; // userId, changedAtUtc
     Task<bool> UpdateProfilePictureAsync(string userId);
 
     // User status management

@@ -212,9 +212,9 @@ public partial class SignalRChatService : IChatService
         _connection.On<ActiveCallDto>("ActiveCallChanged", call => ActiveCallChanged?.Invoke(call));
         _connection.On<string>("ActiveCallEnded", callKey => ActiveCallEnded?.Invoke(callKey));
 
-        _connection.On<string, string>("ProfilePictureUpdated", (userId, profilePictureFileName) =>
+        _connection.On<string, string>("ProfilePictureUpdated", (userId, changedAtUtc) =>
         {
-            ProfilePictureUpdated?.Invoke(userId, profilePictureFileName);
+            ProfilePictureUpdated?.Invoke(userId, changedAtUtc);
         });
 
         _connection.On<string, string, string>("UserStatusMessageChanged", (userId, message, expiryUtc) =>
