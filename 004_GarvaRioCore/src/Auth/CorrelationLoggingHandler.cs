@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using GarvaRio.Core.Diagnostics;
 using Serilog;
+using Telnotor.Logging;
 
 namespace GarvaRio.Core.Auth;
 
@@ -20,8 +21,8 @@ public sealed class CorrelationLoggingHandler : DelegatingHandler
         // The ID is taken even when the caller already set the header, so the logged cid can
         // differ from the one sent.
         var cid = Correlation.CurrentOrNew("http");
-        if (!request.Headers.Contains("X-Correlation-Id"))
-            request.Headers.TryAddWithoutValidation("X-Correlation-Id", cid);
+        if (!request.Headers.Contains(LogConstants.CorrelationIdHeader))
+            request.Headers.TryAddWithoutValidation(LogConstants.CorrelationIdHeader, cid);
 
         // Only host and path are logged, never the query string.
         var target = request.RequestUri is { } uri ? uri.Host + uri.AbsolutePath : "?";

@@ -1,4 +1,5 @@
 using Serilog.Context;
+using Telnotor.Logging;
 
 namespace GarvaRio.Core.Diagnostics
 {
@@ -39,7 +40,7 @@ namespace GarvaRio.Core.Diagnostics
             // it.
             Volatile.Write(ref _last, id);
             // Every Serilog.Log line inside the scope carries it (the AsyncLocal flows down the awaits).
-            var pushed = LogContext.PushProperty("CorrelationId", id);
+            var pushed = LogContext.PushProperty(LogConstants.CorrelationIdProperty, id);
             return new Scope(previous, pushed);
         }
 

@@ -134,14 +134,14 @@ public partial class SignalRChatService
             // TaskCanceledException.
             Log.Warning("[Upload] timed out after {Timeout} ({Bytes} bytes)", AttachmentLimits.UploadTimeout, fileStream.Length);
             throw new AttachmentUploadException(
-                "The upload took too long and was stopped. Check your connection, or send a smaller file.",
+                AttachmentLimits.TimedOutMessage,
                 inner: ex);
         }
         catch (HttpRequestException ex)
         {
             Log.Warning(ex, "[Upload] could not reach the server ({Bytes} bytes)", fileStream.Length);
             throw new AttachmentUploadException(
-                "The file could not be sent. Please check your connection and try again.",
+                AttachmentLimits.ConnectionMessage,
                 inner: ex);
         }
 

@@ -28,7 +28,7 @@ public sealed class UpdateCheckOptions
 
     /// <summary>Options for this program: the Chat feed and Chat's name.</summary>
     public static UpdateCheckOptions ForThisApp() =>
-        new() { Product = "chat", ProductDisplayName = "GarvaRio" };
+        new() { Product = ThisProduct.Name, ProductDisplayName = ThisProduct.DisplayName };
 
     /// <summary>Location of the signed release manifest.</summary>
     public Uri ManifestUrl { get; init; } = new(DefaultManifestUrl);

@@ -1498,7 +1498,7 @@ public partial class ChatViewModel : ViewModelBase
                 serverUrl = await _chatService.UploadAttachmentAsync(AttachedFilePath);
                 if (string.IsNullOrEmpty(serverUrl))
                 {
-                    _dialogService.ShowError("File not sent", "The file could not be sent. Please check your connection and try again.");
+                    _dialogService.ShowError("File not sent", AttachmentLimits.ConnectionMessage);
                     return;
                 }
             }
@@ -1511,7 +1511,7 @@ public partial class ChatViewModel : ViewModelBase
             catch (Exception ex)
             {
                 Log.Warning(ex, "[Upload] attachment upload failed");
-                _dialogService.ShowError("File not sent", "The file could not be sent. Please check your connection and try again.");
+                _dialogService.ShowError("File not sent", AttachmentLimits.ConnectionMessage);
                 return;
             }
         }
