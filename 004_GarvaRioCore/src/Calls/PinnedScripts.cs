@@ -22,13 +22,13 @@ public static class PinnedScripts
     public const string LiveKitIntegrity = "sha384-G/xxtkVytOx/ia9Q8MXxM+V0ohsaY1fZAgVP3iSGTPz4wJ0s3+ulJNKXh/gnzEDZ";
 
     public const string LiveKitPrimaryUrl =
-        "https://cdn.jsdelivr.net/npm/livekit-client@2.22.3/dist/livekit-client.umd.js";
+        $"https://cdn.jsdelivr.net/npm/livekit-client@{LiveKitVersion}/dist/livekit-client.umd.js";
 
     /// <summary>
     /// Fallback for accounts that block jsdelivr: the same file and version from another CDN.
     /// </summary>
     public const string LiveKitFallbackUrl =
-        "https://unpkg.com/livekit-client@2.22.3/dist/livekit-client.umd.js";
+        $"https://unpkg.com/livekit-client@{LiveKitVersion}/dist/livekit-client.umd.js";
 
     /// <summary>
     /// The script tag for the primary URL. If it fails to load, its onerror handler adds a tag

@@ -21,19 +21,6 @@ public static class SelfTestPageHtml
         string sessionJson = JsonSerializer.Serialize(session)
             .Replace("</", "<\\/");
 
-        // The library loads from the first CDN with an integrity hash. If that load fails, onerror
-        // injects the same file from the second CDN with the same hash, so both URLs must serve
-        // identical bytes. On a version change, all four version and hash strings must change
-        // together. Setting this.onerror to null stops the handler from firing a second time.
-        string livekitScriptTag =
-            "<script src=\"https://cdn.jsdelivr.net/npm/livekit-client@2.22.3/dist/livekit-client.umd.js\" " +
-            "integrity=\"sha384-G/xxtkVytOx/ia9Q8MXxM+V0ohsaY1fZAgVP3iSGTPz4wJ0s3+ulJNKXh/gnzEDZ\" " +
-            "crossorigin=\"anonymous\" " +
-            "onerror=\"this.onerror=null;var s=document.createElement('script');" +
-            "s.src='https://unpkg.com/livekit-client@2.22.3/dist/livekit-client.umd.js';" +
-            "s.integrity='sha384-G/xxtkVytOx/ia9Q8MXxM+V0ohsaY1fZAgVP3iSGTPz4wJ0s3+ulJNKXh/gnzEDZ';" +
-            "s.crossOrigin='anonymous';document.head.appendChild(s);\"></script>";
-
         return $@"<!doctype html>
 <html>
 <head>
@@ -87,7 +74,7 @@ public static class SelfTestPageHtml
   </div>
 
   <script id=""session"" type=""application/json"">{sessionJson}</script>
-  {livekitScriptTag}
+  {PinnedScripts.LiveKitScriptTag}
   <script>
     (function () {{
       const status = document.getElementById('status');

@@ -60,7 +60,7 @@ public static class SupportLogBundle
     /// older files are left out.
     /// </summary>
     public static async Task<byte[]> CreateAsync(string logFolder, string deviceInfoText, DateTime nowUtc,
-        int days = 3, long maxBytes = 10 * 1024 * 1024)
+        int days = LookBackDays, long maxBytes = 10 * 1024 * 1024)
     {
         using var buffer = new MemoryStream();
         using (var zip = new ZipArchive(buffer, ZipArchiveMode.Create, leaveOpen: true))

@@ -42,9 +42,9 @@ namespace GarvaRio.Core.ViewModels
 
         public IReadOnlyList<SupportOption> Frequencies { get; } = new[]
         {
-            new SupportOption("once", "Once"),
-            new SupportOption("sometimes", "Sometimes"),
-            new SupportOption("always", "Every time"),
+            new SupportOption(SupportFrequency.Once, "Once"),
+            new SupportOption(SupportFrequency.Sometimes, "Sometimes"),
+            new SupportOption(SupportFrequency.Always, "Every time"),
         };
 
         private SupportOption? _selectedType;
