@@ -68,8 +68,7 @@ public sealed class MeetingFilingClient
                 return (null, ErrorOf(body) ?? $"Filing was refused ({(int)resp.StatusCode}).");
 
             // Web options read the camelCase property names the server sends.
-            var dto = JsonSerializer.Deserialize<MeetingFilingDto>(body, JsonSerializerOptions.Web);
-            return (dto, null);
+            return (JsonSerializer.Deserialize<MeetingFilingDto>(body, JsonSerializerOptions.Web), null);
         }
         catch (Exception ex)
         {

@@ -1200,8 +1200,7 @@ public partial class ChatViewModel : ViewModelBase
             try
             {
                 // Cache-first members, then refresh online.
-                var cached = await _localDb.GetGroupMembersAsync(selected.StringId);
-                usersForGroup = cached;
+                usersForGroup = await _localDb.GetGroupMembersAsync(selected.StringId);
                 _dispatcher.Invoke(ApplyMembers);
             }
             catch (Exception ex) { Log.Warning(ex, "Failed to load cached group members — continuing without cache"); }
@@ -1516,7 +1515,7 @@ public partial class ChatViewModel : ViewModelBase
             }
         }
 
-        var conversationId2 = SelectedChatUser.IsGroup
+        var outgoingConversationId = SelectedChatUser.IsGroup
             ? SelectedChatUser.StringId
             : string.Compare(_userSession.CurrentUserId, SelectedChatUser.StringId) < 0
                 ? (_userSession.CurrentUserId + "_" + SelectedChatUser.StringId)
@@ -1538,7 +1537,7 @@ public partial class ChatViewModel : ViewModelBase
         var newMessage = new ChatMessage
         {
             Id = Guid.NewGuid(),
-            ConversationId = conversationId2,
+            ConversationId = outgoingConversationId,
             SenderId = Guid.TryParse(_userSession.CurrentUserId, out var currentUserGuid) ? currentUserGuid : Guid.Empty,
             SenderDisplayName = "Me",
             Content = textToSend,
@@ -1565,7 +1564,7 @@ public partial class ChatViewModel : ViewModelBase
         await _outbox.EnqueueAsync(new GarvaRio.Core.Data.OutboxMessage
         {
             MessageId = newMessage.Id,
-            ConversationId = conversationId2,
+            ConversationId = outgoingConversationId,
             RecipientId = SelectedChatUser.IsGroup ? null : SelectedChatUser.StringId,
             IsGroup = SelectedChatUser.IsGroup,
             SenderId = _userSession.CurrentUserId,
@@ -1957,7 +1956,7 @@ public partial class ChatViewModel : ViewModelBase
                 if (currentUser != null)
                 {
                     _dispatcher.Invoke(() => CurrentUserDisplayName = currentUser.DisplayName ?? _userSession.CurrentUserId);
-                    RefreshUserPhotoAsync(_userSession.CurrentUserId);
+                    RefreshUserPhoto(_userSession.CurrentUserId);
                 }
 
                 foreach (var group in apiUsers.Where(u => u != null && u.IsGroup))
@@ -2370,10 +2369,10 @@ public partial class ChatViewModel : ViewModelBase
                     if (shown != null) shown.IsFailed = true;
 
                     var text = ExtractPlainText(msg.Content);
-                    var name = text.Length > 60 ? text.Substring(0, 60) + "…" : text;
+                    var preview = text.Length > 60 ? text.Substring(0, 60) + "…" : text;
                     _dialogService.ShowError(
                         "Message not sent",
-                        $"A message you wrote while offline could not be sent:\n\n\"{name}\"\n\n{reason}");
+                        $"A message you wrote while offline could not be sent:\n\n\"{preview}\"\n\n{reason}");
                 });
             }
             catch
@@ -2962,7 +2961,7 @@ public partial class ChatViewModel : ViewModelBase
     private static bool HasPhotoId(ChatUser user, string photoId) =>
         string.Equals(PhotoIdOf(user), photoId, StringComparison.OrdinalIgnoreCase);
 
-    private async void RefreshUserPhotoAsync(string photoId)
+    private async void RefreshUserPhoto(string photoId)
     {
         if (!Guid.TryParse(photoId, out var idGuid)) return;
 
@@ -3024,7 +3023,7 @@ public partial class ChatViewModel : ViewModelBase
             var photoId = PhotoIdOf(user);
             if (Guid.TryParse(photoId, out var guid))
                 user.FullProfilePictureUrl = _photoCache.GetCachedPath(guid);
-            RefreshUserPhotoAsync(photoId);
+            RefreshUserPhoto(photoId);
         }
     }
 
@@ -3040,7 +3039,7 @@ public partial class ChatViewModel : ViewModelBase
 
         // Clearing the once-per-session guard is what makes the next lookup real.
         lock (_photoRefreshLock) { _photoRefreshedThisSession.Remove(photoId); }
-        RefreshUserPhotoAsync(photoId);
+        RefreshUserPhoto(photoId);
     }
 
     #endregion
