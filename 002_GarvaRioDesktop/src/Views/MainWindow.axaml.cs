@@ -21,6 +21,9 @@ using GarvaRio.Desktop.Services;
 
 namespace GarvaRio.Desktop.Views;
 
+/// <summary>
+/// Code-behind for the chat window; bindings are declared in the markup.
+/// </summary>
 public partial class MainWindow : Window
 {
     /// <summary>
