@@ -184,14 +184,14 @@ public sealed class AvaloniaThemeService : IThemeService
     public AppTheme GetCurrentTheme() => _current.IsDark ? AppTheme.Dark : AppTheme.Light;
 
     // Holds the id of the chosen theme.
-    private static readonly string PrefsPath =
+    private static readonly string ThemeFilePath =
         Path.Combine(MacPaths.AppData, "theme.txt");
 
     public ChatTheme Saved()
     {
         try
         {
-            var id = File.Exists(PrefsPath) ? File.ReadAllText(PrefsPath).Trim() : null;
+            var id = File.Exists(ThemeFilePath) ? File.ReadAllText(ThemeFilePath).Trim() : null;
             // A missing file passes null to ById; a read failure gives the default theme.
             return ChatThemes.ById(id);
         }
@@ -253,7 +253,7 @@ public sealed class AvaloniaThemeService : IThemeService
         if (persist)
         {
             // A failed save is ignored; the theme still applies for this run.
-            try { File.WriteAllText(PrefsPath, theme.Id); }
+            try { File.WriteAllText(ThemeFilePath, theme.Id); }
             catch { }
         }
     }

@@ -54,13 +54,13 @@ public sealed class CallHistoryWindow : Window
         ToolTip.SetTip(refreshButton, "Refresh");
         refreshButton.Click += async (_, _) => await ReloadAsync();
 
-        var calendarButton = new Button
+        var searchMeetingsButton = new Button
         {
             Content = "🔍 Search meetings",
             Margin = new Thickness(0, 0, 8, 0),
             VerticalAlignment = VerticalAlignment.Center
         };
-        calendarButton.Click += (_, _) => new MeetingSearchWindow().Show(this);
+        searchMeetingsButton.Click += (_, _) => new MeetingSearchWindow().Show(this);
 
         var headerGrid = new Grid
         {
@@ -74,8 +74,8 @@ public sealed class CallHistoryWindow : Window
             FontWeight = FontWeight.SemiBold,
             VerticalAlignment = VerticalAlignment.Center
         });
-        Grid.SetColumn(calendarButton, 1);
-        headerGrid.Children.Add(calendarButton);
+        Grid.SetColumn(searchMeetingsButton, 1);
+        headerGrid.Children.Add(searchMeetingsButton);
         Grid.SetColumn(refreshButton, 2);
         headerGrid.Children.Add(refreshButton);
 

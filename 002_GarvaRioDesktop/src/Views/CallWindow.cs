@@ -338,7 +338,7 @@ public sealed class CallWindow : Window
                     var n = name.GetString();
                     if (!string.IsNullOrEmpty(n)) participants.Add(n);
                 }
-            var notes = root.TryGetProperty("notes", out var n2) ? n2.GetString() ?? "" : "";
+            var notes = root.TryGetProperty("notes", out var notesValue) ? notesValue.GetString() ?? "" : "";
 
             var ts = TimeSpan.FromSeconds(seconds);
             // Minutes are total minutes, not wrapped at an hour: 3725 seconds gives "62:05".

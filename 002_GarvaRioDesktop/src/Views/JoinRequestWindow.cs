@@ -218,10 +218,10 @@ public sealed class JoinRequestWindow : Window
         if (seconds < 0)
         {
             ring.Opacity = 0.55;
-            if (ring.RenderTransform is ScaleTransform hidden)
+            if (ring.RenderTransform is ScaleTransform resting)
             {
-                hidden.ScaleX = 1;
-                hidden.ScaleY = 1;
+                resting.ScaleX = 1;
+                resting.ScaleY = 1;
             }
             return;
         }

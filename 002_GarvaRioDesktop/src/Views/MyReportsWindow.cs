@@ -177,7 +177,7 @@ public sealed class MyReportsWindow : Window
             },
         };
         // The reply box docks to the bottom; the scrolling thread fills the rest.
-        DockPanel.SetDock(((StackPanel)detailPanel.Children[0]), Dock.Top);
+        DockPanel.SetDock(detailPanel.Children[0], Dock.Top);
         DockPanel.SetDock(_replyBox, Dock.Bottom);
 
         _detail = detailPanel;
@@ -186,11 +186,11 @@ public sealed class MyReportsWindow : Window
         var layer = new Panel { Children = { _placeholder, _detail } };
         // The list column stays 300 wide and the detail takes the rest; with MinWidth 640 that
         // leaves the detail at least 340.
-        var grid2 = new Grid { ColumnDefinitions = new ColumnDefinitions("300,*") };
-        grid2.Children.Add(listBorder);
+        var root = new Grid { ColumnDefinitions = new ColumnDefinitions("300,*") };
+        root.Children.Add(listBorder);
         Grid.SetColumn(layer, 1);
-        grid2.Children.Add(layer);
-        Content = grid2;
+        root.Children.Add(layer);
+        Content = root;
 
         vm.PropertyChanged += OnVmChanged;
         vm.Events.CollectionChanged += OnEventsChanged;
