@@ -59,7 +59,7 @@ public sealed class AppLockSettingsWindow : Window
     /// Both PIN boxes here and on the lock screen cap input at 12 characters; the 6-digit minimum
     /// is only in the label text and is not checked in this window.
     /// </summary>
-    private static TextBox Pin() => new() { PasswordChar = '•', MaxLength = 12 };
+    private static TextBox Pin() => new() { PasswordChar = '•', MaxLength = AppLockService.MaxPinLength };
 
     /// <summary>
     /// Runs on Opened so the layout reflects the stored lock state; until it finishes, the

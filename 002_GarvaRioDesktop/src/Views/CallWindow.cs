@@ -499,7 +499,7 @@ public sealed class CallWindow : Window
 
         // A secure context is the one the Web platform expects; the URL itself never loads
         // and is blocked if it tries to.
-        _web.NavigateToString(html, new Uri("https://app.telnotor.local/call.html"));
+        _web.NavigateToString(html, new Uri($"https://{CallPageHost}/call.html"));
     }
 
     /// <summary>Posts a payload to the page's message listeners.</summary>

@@ -35,7 +35,7 @@ public sealed class LockScreenWindow : Window
     public LockScreenWindow(AppLockService appLock)
     {
         _lock = appLock;
-        _pin = new TextBox { PasswordChar = '•', MaxLength = 12, Width = 240, HorizontalAlignment = HorizontalAlignment.Center };
+        _pin = new TextBox { PasswordChar = '•', MaxLength = AppLockService.MaxPinLength, Width = 240, HorizontalAlignment = HorizontalAlignment.Center };
         _error = new TextBlock { Foreground = WpfMenu.Danger, TextWrapping = TextWrapping.Wrap, HorizontalAlignment = HorizontalAlignment.Center, TextAlignment = TextAlignment.Center };
         _unlock = new Button { Content = "Unlock", Classes = { "accent" }, Width = 240, HorizontalAlignment = HorizontalAlignment.Center, HorizontalContentAlignment = HorizontalAlignment.Center };
         _touchId = new Button { Content = "Use Touch ID", Width = 240, HorizontalAlignment = HorizontalAlignment.Center, HorizontalContentAlignment = HorizontalAlignment.Center, IsVisible = false };

@@ -64,9 +64,9 @@ public sealed class MyReportsWindow : Window
         _detailError = SupportUi.Error();
         _notice = new TextBlock { FontSize = 12 }.Themed(TextBlock.ForegroundProperty, "TextSecondaryBrush");
 
-        // MaxLength 5000 limits reply text at input time; AcceptsReturn lets Enter add line breaks
+        // MaxLength (ReplyMax) limits reply text at input time; AcceptsReturn lets Enter add line breaks
         // instead of triggering a button.
-        _reply = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 70, MaxLength = 5000 };
+        _reply = new TextBox { AcceptsReturn = true, TextWrapping = TextWrapping.Wrap, Height = 70, MaxLength = MyReportsViewModel.ReplyMax };
         _addFile = new Button { Content = "Add a file…", Padding = new Thickness(12, 5), Margin = new Thickness(0, 0, 8, 0) };
         _sendReply = new Button { Content = "Send reply", Padding = new Thickness(16, 5) };
 

@@ -19,41 +19,6 @@ public sealed class SelfTestCallWindow : Window
     private static readonly string LogFilePath =
         Path.Combine(Path.GetTempPath(), "telrirel-selftest.log");
 
-    /// <summary>
-    /// The shim returns early when window.chrome.webview already exists, so a native bridge is left
-    /// untouched.
-    /// </summary>
-    private const string BridgeShim =
-        "<script>\n" +
-        "(function () {\n" +
-        "  if (window.chrome && window.chrome.webview) return;\n" +
-        "  var listeners = [];\n" +
-        "  // Avalonia adds invokeCSharpAction only after the page has loaded (and that can fail), while the\n" +
-        "  // call page talks from its first line. Anything that cannot go straight through waits in an\n" +
-        "  // outbox the host collects with InvokeScript, so no message is lost either way.\n" +
-        "  window.__mxOutbox = [];\n" +
-        "  function send(m) {\n" +
-        "    var s = (typeof m === 'string') ? m : JSON.stringify(m);\n" +
-        "    try {\n" +
-        "      if (typeof window.invokeCSharpAction === 'function') { window.invokeCSharpAction(s); return; }\n" +
-        "      if (window.external && typeof window.external.invokeCSharpAction === 'function') { window.external.invokeCSharpAction(s); return; }\n" +
-        "    } catch (e) { }\n" +
-        "    window.__mxOutbox.push(s);\n" +
-        "  }\n" +
-        "  // WKWebView ignores window.close(); the page calls it after hanging up \u2014 tell the host instead.\n" +
-        "  window.close = function () { send('{\"action\":\"__WINDOW_CLOSE\"}'); };\n" +
-        "  window.chrome = window.chrome || {};\n" +
-        "  window.chrome.webview = {\n" +
-        "    postMessage: send,\n" +
-        "    addEventListener: function (type, cb) { if (type === 'message') listeners.push(cb); },\n" +
-        "    removeEventListener: function (type, cb) { listeners = listeners.filter(function (x) { return x !== cb; }); }\n" +
-        "  };\n" +
-        "  window.__mxHostMessage = function (data) {\n" +
-        "    listeners.forEach(function (cb) { try { cb({ data: data }); } catch (e) { send('[shim] listener error ' + e); } });\n" +
-        "  };\n" +
-        "})();\n" +
-        "</script>";
-
     private readonly LiveKitSelfTestResponse _session;
     private readonly WebBridge _bridge;
     private readonly NativeWebView _web = new();
@@ -100,7 +65,7 @@ public sealed class SelfTestCallWindow : Window
             // Injecting the shim right after the opening head tag lets it run before any page
             // script, so window.close and chrome.webview are replaced before the page first uses
             // them. If no head tag exists, the shim is prepended so it still comes first.
-            html = headOpen >= 0 ? html.Insert(headOpen + "<head>".Length, BridgeShim) : BridgeShim + html;
+            html = headOpen >= 0 ? html.Insert(headOpen + "<head>".Length, CallWindow.BridgeShim) : CallWindow.BridgeShim + html;
             _bridge.Load(html);
             Activate();
         }

@@ -13,6 +13,7 @@ using Avalonia.Threading;
 using GarvaRio.Core.Interfaces;
 using GarvaRio.Core.Services;
 using GarvaRio.Core.ViewModels;
+using GarvaRio.Core.Voice;
 using GarvaRio.Desktop.Services;
 using Microsoft.Extensions.DependencyInjection;
 using System.Threading.Tasks;
@@ -43,7 +44,7 @@ public sealed class SettingsWindow : Window
     /// This must stay in the same order as the language ComboBox items in VoicePane, because the
     /// selected index is used to look up the stored code.
     /// </summary>
-    private static readonly string[] VoiceLanguageCodes = { "auto", "en-IN", "hi-IN", "mr-IN" };
+    private static readonly string[] VoiceLanguageCodes = { "auto", VoiceLanguage.English, VoiceLanguage.Hindi, VoiceLanguage.Marathi };
     private readonly CheckBox _readReceipts;
     private readonly TextBlock _readReceiptsStatus;
     private bool _loading;

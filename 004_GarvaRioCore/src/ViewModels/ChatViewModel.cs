@@ -2913,7 +2913,7 @@ public partial class ChatViewModel : ViewModelBase
             var bytes = await _fileService.PrepareProfilePhotoAsync(pickedPath);
 
             // The picker wrote a downscaled temp copy for us — don't leak it.
-            if (Path.GetFileName(pickedPath).StartsWith("telnotor-profile-", StringComparison.Ordinal))
+            if (Path.GetFileName(pickedPath).StartsWith(GarvaRio.Core.Profile.CameraCapturePage.TempFilePrefix, StringComparison.Ordinal))
             {
                 try { File.Delete(pickedPath); } catch { }
             }
