@@ -123,9 +123,9 @@ public partial class App : Application
     {
         try
         {
-            var roaming = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            var legacyDir = Path.Combine(roaming, "RNChat");
-            var newDir = Path.Combine(roaming, "Telnotor");
+            var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            var legacyDir = Path.Combine(localAppData, "RNChat");
+            var newDir = Path.Combine(localAppData, "Telnotor");
             if (Directory.Exists(legacyDir) && !Directory.Exists(newDir))
             {
                 Directory.Move(legacyDir, newDir);

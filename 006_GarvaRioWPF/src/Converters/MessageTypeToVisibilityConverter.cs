@@ -18,9 +18,9 @@ public class MessageTypeToVisibilityConverter : IValueConverter
         if (value is MessageType messageType)
         {
             // If parameter is a string (from XAML), parse it
-            if (parameter is string paramString && Enum.TryParse(paramString, out MessageType targetType1))
+            if (parameter is string paramString && Enum.TryParse(paramString, out MessageType parsedType))
             {
-                return messageType == targetType1 ? Visibility.Visible : Visibility.Collapsed;
+                return messageType == parsedType ? Visibility.Visible : Visibility.Collapsed;
             }
 
             // If parameter is already a MessageType

@@ -149,14 +149,14 @@ public partial class CalendarWindow : Window
             // New Year fetches both years, and the HashSet keeps a single-year range to one
             // request.
             var years = new HashSet<int> { startLocal.Year, endLocal.AddDays(-1).Year };
-            var holidaysByYear = new List<HolidayDto>();
+            var holidays = new List<HolidayDto>();
             foreach (var y in years)
             {
                 // Each year's holidays are appended in turn. If any request throws, the catch
                 // below leaves the holiday list empty rather than partly filled.
-                holidaysByYear.AddRange(await _meetings.GetHolidaysAsync(_userSession.CurrentUserId ?? string.Empty, y));
+                holidays.AddRange(await _meetings.GetHolidaysAsync(_userSession.CurrentUserId ?? string.Empty, y));
             }
-            _holidays = holidaysByYear;
+            _holidays = holidays;
         }
         catch
         {

@@ -433,7 +433,7 @@ public partial class ChatMainView : UserControl
         finally
         {
             // Re-enabled in finally so a failed join leaves the button usable.
-            if (sender is Button b2) b2.IsEnabled = true;
+            if (sender is Button button) button.IsEnabled = true;
         }
     }
 
@@ -620,7 +620,7 @@ public partial class ChatMainView : UserControl
         }
         finally
         {
-            if (sender is Button b2) b2.IsEnabled = true;
+            if (sender is Button button) button.IsEnabled = true;
         }
     }
 

@@ -22,7 +22,7 @@ internal static class ThemeSwatchBuilder
         var current = themeService.GetCurrentChatTheme();
         foreach (var t in ChatThemes.All)
         {
-            bool sel = string.Equals(t.Id, current.Id, StringComparison.OrdinalIgnoreCase);
+            bool isCurrent = string.Equals(t.Id, current.Id, StringComparison.OrdinalIgnoreCase);
             var card = new Grid
             {
                 Width = 36, Height = 36, Margin = new Thickness(3),
@@ -30,19 +30,19 @@ internal static class ThemeSwatchBuilder
             };
             var chipBase = new Ellipse
             {
-                Fill = so(t.ChatArea),
-                Stroke = so(sel ? t.Primary : "#B0B7C3"),
-                StrokeThickness = sel ? 3 : 1
+                Fill = BrushFromHex(t.ChatArea),
+                Stroke = BrushFromHex(isCurrent ? t.Primary : "#B0B7C3"),
+                StrokeThickness = isCurrent ? 3 : 1
             };
             var bubbleTopLeft = new Ellipse
             {
-                Width = 12, Height = 8, Fill = so(t.ReceivedBubble),
+                Width = 12, Height = 8, Fill = BrushFromHex(t.ReceivedBubble),
                 HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top,
                 Margin = new Thickness(7, 9, 0, 0)
             };
             var bubbleBottomRight = new Ellipse
             {
-                Width = 14, Height = 9, Fill = so(t.SentBubble),
+                Width = 14, Height = 9, Fill = BrushFromHex(t.SentBubble),
                 HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Bottom,
                 Margin = new Thickness(0, 0, 6, 9)
             };
@@ -69,6 +69,6 @@ internal static class ThemeSwatchBuilder
     /// Throws if the string is not a colour the WPF converter understands, so every theme colour
     /// must be a valid colour string.
     /// </summary>
-    internal static SolidColorBrush so(string hex) => new(
+    internal static SolidColorBrush BrushFromHex(string hex) => new(
         (Color)ColorConverter.ConvertFromString(hex));
 }
