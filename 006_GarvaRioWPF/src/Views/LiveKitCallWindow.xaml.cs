@@ -880,10 +880,10 @@ public partial class LiveKitCallWindow : Window
                     if (string.IsNullOrWhiteSpace(text)) continue;
 
                     // Speaker = this call session's participant name.
-                    var speakerIdentity = _session.ParticipantName ?? "You";
+                    var speakerName = _session.ParticipantName ?? "You";
                     Dispatcher.Invoke(() =>
                     {
-                        PostToJs(new { action = "LIVE_TRANSCRIPT", text, speakerName = speakerIdentity, isLive = true });
+                        PostToJs(new { action = "LIVE_TRANSCRIPT", text, speakerName, isLive = true });
                     });
                 }
                 else if (type == "error")
@@ -1387,7 +1387,7 @@ public partial class LiveKitCallWindow : Window
         }
 
         // Release the WebView2 host.
-        try { ((System.Windows.Interop.HwndHost)CallBrowser).Dispose(); } catch { }
+        try { CallBrowser.Dispose(); } catch { }
     }
 
     /// <summary>Removes call.html from disk.</summary>

@@ -43,11 +43,10 @@ namespace GarvaRio.WPF.Views
         /// </summary>
         private HttpClient CreateClient(int timeoutSeconds)
         {
-            var http = new HttpClient(new BearerTokenHandler(_tokenProvider, null))
+            return new HttpClient(new BearerTokenHandler(_tokenProvider, null))
             {
                 Timeout = TimeSpan.FromSeconds(timeoutSeconds)
             };
-            return http;
         }
 
         /// <summary>

@@ -195,8 +195,7 @@ public partial class MeetingSearchWindow : Window
 
             // A null cost shows "Not available" rather than 0.00, so a missing figure is not read
             // as free.
-            string costStr = m.AverageAiCostPerMeetingHour?.ToString("0.00") ?? "Not available";
-            AddMetric("AI cost per meeting hour", costStr);
+            AddMetric("AI cost per meeting hour", m.AverageAiCostPerMeetingHour?.ToString("0.00") ?? "Not available");
             if (!string.IsNullOrWhiteSpace(m.CostNote))
             {
                 MetricsContent.Children.Add(new TextBlock

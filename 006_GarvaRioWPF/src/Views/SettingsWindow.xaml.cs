@@ -203,8 +203,7 @@ public partial class SettingsWindow : Window
 
     private void AppLock_Click(object sender, RoutedEventArgs e)
     {
-        var security = _services.GetRequiredService<AppLockService>();
-        new AppLockSettingsWindow(security)
+        new AppLockSettingsWindow(_services.GetRequiredService<AppLockService>())
         {
             Owner = this,
         }.ShowDialog();
@@ -242,7 +241,7 @@ public partial class SettingsWindow : Window
     // --- Voice & Assistant --------------------------------------------------
 
     // Order must match the combo's items: Auto-detect, English, Hindi, Marathi.
-    private static readonly string[] VoiceLanguageCodes = { "auto", "en-IN", "hi-IN", "mr-IN" };
+    private static readonly string[] VoiceLanguageCodes = { "auto", VoiceLanguage.English, VoiceLanguage.Hindi, VoiceLanguage.Marathi };
     private bool _loading = true;
 
     private void LoadVoicePreferences()

@@ -391,9 +391,9 @@ internal sealed class RemoteControlProbeMarker : Window
         // or shows up in the taskbar or Alt+Tab.
         SetWindowLong(h, GWL_EXSTYLE, GetWindowLong(h, GWL_EXSTYLE) | WS_EX_NOACTIVATE | WS_EX_TOOLWINDOW);
         // Horizontally centred, a tenth of the way down the chosen display.
-        var size = Math.Max(48, (int)(_monitor.Height * 0.10));
-        var x = _monitor.X + (int)(_monitor.Width * 0.50) - size / 2;
-        var y = _monitor.Y + (int)(_monitor.Height * 0.10) - size / 2;
+        var size = Math.Max(48, (int)(_monitor.Height * MonitorProbe.SizeOfHeight));
+        var x = _monitor.X + (int)(_monitor.Width * MonitorProbe.CentreX) - size / 2;
+        var y = _monitor.Y + (int)(_monitor.Height * MonitorProbe.CentreY) - size / 2;
         // -1 is HWND_TOPMOST. The size given here replaces the 40-DIP Width and Height set in the
         // constructor.
         SetWindowPos(h, new nint(-1), x, y, size, size, SWP_NOACTIVATE);
