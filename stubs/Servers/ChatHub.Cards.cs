@@ -69,7 +69,7 @@ public sealed partial class ChatHub
     public List<PollDto> GetPolls(List<Guid> messageIds)
     {
         var me = Me;
-        return messageIds.Where(id => _store.Find(id) is { } m && Takes(m.ConversationId, me))
+        return messageIds.Where(id => _store.Find(id) is { } m && IsInConversation(m.ConversationId, me))
             .Select(Cards.FindPoll).OfType<PollDto>().ToList();
     }
 
@@ -152,7 +152,7 @@ public sealed partial class ChatHub
     public List<ChatEventDto> GetEvents(List<Guid> messageIds)
     {
         var me = Me;
-        return messageIds.Where(id => _store.Find(id) is { } m && Takes(m.ConversationId, me))
+        return messageIds.Where(id => _store.Find(id) is { } m && IsInConversation(m.ConversationId, me))
             .Select(Cards.FindEvent).OfType<ChatEventDto>().ToList();
     }
 

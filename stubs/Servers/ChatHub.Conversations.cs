@@ -84,7 +84,7 @@ public sealed partial class ChatHub
     public List<PinnedMessage> GetPinnedMessages(string conversationId)
     {
         var me = Me;
-        if (!Takes(conversationId, me)) throw new HubException("You are not in this conversation.");
+        if (!IsInConversation(conversationId, me)) throw new HubException("You are not in this conversation.");
         return PinsOf(conversationId);
     }
 
@@ -115,7 +115,7 @@ public sealed partial class ChatHub
         string? attachmentFileName, string? attachmentUrl)
     {
         var me = Me;
-        if (!Takes(conversationId, me)) return new MessageActionResult { Ok = false, Error = "You are not in this conversation." };
+        if (!IsInConversation(conversationId, me)) return new MessageActionResult { Ok = false, Error = "You are not in this conversation." };
         if (_users.FindGroup(conversationId) is { } group && !group.CanPost(me.Id))
             return new MessageActionResult { Ok = false, Error = "Only the channel's owner can post in an announcement channel." };
         if (string.IsNullOrWhiteSpace(content) && attachmentUrl is null)
@@ -160,7 +160,7 @@ public sealed partial class ChatHub
         var me = Me;
         return Conversations.Saved(me.Id)
             .Select(s => _store.Find(s.MessageId))
-            .Where(m => m is not null && Takes(m.ConversationId, me) && Conversations.IsVisible(m, me.Id))
+            .Where(m => m is not null && IsInConversation(m.ConversationId, me) && Conversations.IsVisible(m, me.Id))
             .Select(m => new SavedMessageInfo
             {
                 MessageId = m!.Id, ConversationId = m.ConversationId, ConversationTitle = ChatName(m.ConversationId, me.Id, _users),
@@ -219,7 +219,7 @@ public sealed partial class ChatHub
     public async Task Typing(string conversationId)
     {
         var me = Me;
-        if (!Takes(conversationId, me)) return;
+        if (!IsInConversation(conversationId, me)) return;
         var others = ChatStore.DirectParticipants(conversationId) is { } pair
             ? Clients.Group(UserGroup(pair.Item1 == me.Id ? pair.Item2 : pair.Item1))
             : Clients.GroupExcept(conversationId, _store.ConnectionsOf(me.Id));

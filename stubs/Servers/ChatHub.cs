@@ -211,10 +211,10 @@ public sealed partial class ChatHub : Hub
         return group.Members.Contains(me.Id) ? group : throw new HubException("You are not a member of this group.");
     }
 
-    private bool Takes(string conversationId, StubUser me) => PeopleOf(conversationId, _users).Contains(me.Id);
+    private bool IsInConversation(string conversationId, StubUser me) => PeopleOf(conversationId, _users).Contains(me.Id);
 
     private ChatMessage VisibleMessage(Guid messageId, StubUser me) =>
-        _store.Find(messageId) is { } message && Takes(message.ConversationId, me)
+        _store.Find(messageId) is { } message && IsInConversation(message.ConversationId, me)
             ? message
             : throw new HubException("Unknown message.");
 

@@ -72,7 +72,7 @@ public static class MeetingsApi
             var invited = request.AttendeeIds.Select(users.Find).OfType<StubUser>().Select(u => u.Id).ToHashSet();
             if (invited.Count == 0) invited = ChatHub.PeopleOf(conversationId, users).ToHashSet();
             invited.Remove(me.Id);
-            bool guests = request.GuestEmails is { Count: > 0 };
+            bool hasGuests = request.GuestEmails is { Count: > 0 };
 
             MeetingStore.Meeting meeting;
             ChatMessage invite;
@@ -83,7 +83,7 @@ public static class MeetingsApi
                     EventId = meetings.NextId(), OrganizerId = me.Id, OrganizerName = me.DisplayName, ConversationId = conversationId,
                     Attendees = invited, Title = request.Title.Trim(), Description = request.Description, StartUtc = start, EndUtc = end,
                     Attachments = request.Attachments ?? new List<MeetingAttachment>(),
-                    GuestKey = guests ? Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant() : null,
+                    GuestKey = hasGuests ? Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant() : null,
                 };
                 invite = ChatHub.NewMessage(store, me, conversationId, meeting.ToInvite().ToJson(), MessageType.MeetingInvite,
                     null, null, null, null);
@@ -96,7 +96,7 @@ public static class MeetingsApi
             return Results.Json(new CreateMeetingResponse
             {
                 Message = invite,
-                GuestLink = guests ? $"{http.Scheme}://{http.Host}/guest/meeting/{meeting.EventId}?key={meeting.GuestKey}" : null,
+                GuestLink = hasGuests ? $"{http.Scheme}://{http.Host}/guest/meeting/{meeting.EventId}?key={meeting.GuestKey}" : null,
                 GuestEmailsSent = false,
             });
         });

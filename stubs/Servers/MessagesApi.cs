@@ -45,10 +45,10 @@ public static class MessagesApi
         {
             if (CallsApi.Caller(principal, users) is not { } me) return Results.Forbid();
             if (store.Find(messageId) is not { } message || !Sees(message, me.Id, users, conversations)) return Results.NotFound();
-            bool mine = profiles.SendsReadReceipts(me.Id);
+            bool callerSendsReceipts = profiles.SendsReadReceipts(me.Id);
             var receipts = ChatHub.PeopleOf(message.ConversationId, users).Where(id => id != message.SenderId)
                 .Select(id => users.Find(id.ToString())).OfType<StubUser>()
-                .Select(u => (User: u, Read: mine && profiles.SendsReadReceipts(u.Id) ? store.ReadMark(message.ConversationId, u.Id) : null))
+                .Select(u => (User: u, Read: callerSendsReceipts && profiles.SendsReadReceipts(u.Id) ? store.ReadMark(message.ConversationId, u.Id) : null))
                 .ToList();
             return Results.Json(new MessageSeenBy
             {
@@ -57,7 +57,7 @@ public static class MessagesApi
                     .Select(r => new MessageReadReceipt(r.User.Id, r.User.DisplayName, r.Read!.Value.At)).ToList(),
                 NotSeen = receipts.Where(r => r.Read is not { } mark || mark.UpTo < message.Timestamp)
                     .Select(r => new MessageReadReceipt(r.User.Id, r.User.DisplayName, null)).ToList(),
-                SuppressedByPrivacy = !mine || receipts.Any(r => !profiles.SendsReadReceipts(r.User.Id)),
+                SuppressedByPrivacy = !callerSendsReceipts || receipts.Any(r => !profiles.SendsReadReceipts(r.User.Id)),
             });
         });
 

@@ -65,9 +65,9 @@ public static class RecordsApi
             var sensitivity = Sensitivities.FirstOrDefault(s => string.Equals(s, request.Sensitivity, StringComparison.OrdinalIgnoreCase));
             if (sensitivity is null) return Refused(400, "Unknown sensitivity.");
             var (from, to) = (ChatHub.AsUtc(request.FromUtc), ChatHub.AsUtc(request.ToUtc));
-            bool any = store.History(conversationId, conversations.VisibleFrom(conversationId, me.Id))
+            bool hasMessages = store.History(conversationId, conversations.VisibleFrom(conversationId, me.Id))
                 .Any(m => !m.IsDeleted && m.Timestamp >= from && m.Timestamp < to);
-            if (!any) return Refused(400, "The chat has no messages in that window.");
+            if (!hasMessages) return Refused(400, "The chat has no messages in that window.");
 
             var filing = records.FileInto(me.Id, null, conversationId, $"{ChatTitle(conversationId, me, users)} {from:yyyy-MM-dd} – {to.AddTicks(-1):yyyy-MM-dd}",
                 workspace, folder, sensitivity);
