@@ -245,8 +245,7 @@ public static class DesktopServices
                     // Window creation is posted to the Avalonia UI thread because voice actions
                     // may call openCalendar from a background thread. Post returns before the
                     // window opens.
-                    var dispatcher = Avalonia.Threading.Dispatcher.UIThread;
-                    dispatcher.Post(() =>
+                    Avalonia.Threading.Dispatcher.UIThread.Post(() =>
                     {
                         var window = new CalendarWindow();
                         var mainWindow = MacPaths.MainWindow;

@@ -120,7 +120,7 @@ public sealed class CalendarWindow : Window
 
         Grid.SetRow(_body, 1);
         Grid.SetRow(_loading, 1);
-        var content = new Grid
+        Content = new Grid
         {
             RowDefinitions = new RowDefinitions("Auto,*"),
             Children =
@@ -130,7 +130,6 @@ public sealed class CalendarWindow : Window
                 _loading
             }
         };
-        Content = content;
         Opened += async (_, _) =>
         {
             await ReloadAsync();
@@ -304,13 +303,12 @@ public sealed class CalendarWindow : Window
                 var title = entry.IsAllDay ? entry.Title : $"{entry.StartUtc.ToLocalTime():HH:mm} {entry.Title}";
                 var pill = Chip(title, BrushFor(entry.EventType), AccentFor(entry.EventType), 3);
                 ToolTip.SetTip(pill, EventTooltip(entry));
-                var captured = entry;
                 pill.PointerReleased += (s, args) =>
                 {
                     // Marking the event handled stops the cell underneath from also switching to
                     // day view.
                     args.Handled = true;
-                    ShowEntryMenu(captured, s as Control ?? this);
+                    ShowEntryMenu(entry, s as Control ?? this);
                 };
                 dayStack.Children.Add(pill);
             }
@@ -434,7 +432,6 @@ public sealed class CalendarWindow : Window
             // Events sit above and handle their own clicks; the
             // handler skips the scheduler for slots that have
             // already passed.
-            var canvasDate = date;
             canvas.PointerReleased += async (s, e) =>
             {
                 // Only clicks on the lane background, the shading bands or the hour lines open the
@@ -444,7 +441,7 @@ public sealed class CalendarWindow : Window
                 var hourFraction = e.GetPosition(s as Visual).Y / HourHeight;
                 // Snaps down to the half-hour the click fell in. For example, y = 330 gives 330 /
                 // 44 = 7.5 h, and 7.5 × 60 / 30 = 15 slots, so the slot is 07:30.
-                var slotLocal = canvasDate.AddMinutes(Math.Floor(hourFraction * 60 / 30) * 30);
+                var slotLocal = date.AddMinutes(Math.Floor(hourFraction * 60 / 30) * 30);
                 // Slots at or before the current moment never open the scheduler.
                 if (slotLocal <= DateTime.Now) return;
                 await OpenSchedulerAtAsync(slotLocal);
@@ -476,11 +473,10 @@ public sealed class CalendarWindow : Window
                 ToolTip.SetTip(block, EventTooltip(entry));
                 Canvas.SetTop(block, (startLocal - date).TotalHours * HourHeight);
                 Canvas.SetLeft(block, 4);
-                var captured = entry;
                 block.PointerReleased += (bs, args) =>
                 {
                     args.Handled = true;
-                    ShowEntryMenu(captured, bs as Control ?? this);
+                    ShowEntryMenu(entry, bs as Control ?? this);
                 };
                 block.PointerEntered += (_, _) => block.Opacity = 1;
                 block.PointerExited += (_, _) => block.Opacity = 0.95;

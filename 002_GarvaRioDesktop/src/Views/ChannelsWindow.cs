@@ -132,16 +132,13 @@ public sealed class ChannelsWindow : Window
                                             size: 11, opacity: 0.6));
             row.Children.Add(text);
 
-            // The current channel is copied into a local so that each Join or Leave handler acts
-            // on its own row.
-            var info = ch;
             // A company channel the user already belongs to gets a plain note in place of a Leave
             // link; a company channel they are not in still gets Join.
-            Control action = info.IsCompanyChannel && info.IsMember
+            Control action = ch.IsCompanyChannel && ch.IsMember
                 ? ParityUi.Text("Everyone is in it", size: 12, opacity: 0.6)
-                : info.IsMember
-                    ? ParityUi.Link("Leave", () => _vm.LeaveCommand.ExecuteAsync(info), WpfMenu.Danger)
-                    : ParityUi.Link("Join", () => _vm.JoinCommand.ExecuteAsync(info), null);
+                : ch.IsMember
+                    ? ParityUi.Link("Leave", () => _vm.LeaveCommand.ExecuteAsync(ch), WpfMenu.Danger)
+                    : ParityUi.Link("Join", () => _vm.JoinCommand.ExecuteAsync(ch), null);
             action.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(action, 1);
             row.Children.Add(action);

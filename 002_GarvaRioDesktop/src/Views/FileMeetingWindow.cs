@@ -415,7 +415,7 @@ public sealed class FileMeetingWindow : Window
         if (node.IsAlreadyFiled)
             content.Children.Add(new TextBlock { Text = " ✓", FontSize = 11, Foreground = Green, VerticalAlignment = VerticalAlignment.Center });
 
-        var row = new Button
+        return new Button
         {
             Content = content,
             Background = Brushes.Transparent,
@@ -428,6 +428,5 @@ public sealed class FileMeetingWindow : Window
             Command = _vm.SelectLocationCommand,
             CommandParameter = node,
         };
-        return row;
     }
 }

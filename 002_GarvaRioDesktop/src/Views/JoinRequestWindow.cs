@@ -197,7 +197,7 @@ public sealed class JoinRequestWindow : Window
 
     private static Ellipse PulseRing()
     {
-        var ring = new Ellipse
+        return new Ellipse
         {
             Width = 148,
             Height = 148,
@@ -209,7 +209,6 @@ public sealed class JoinRequestWindow : Window
             RenderTransformOrigin = new RelativePoint(0.5, 0.5, RelativeUnit.Relative),
             RenderTransform = new ScaleTransform(0.75, 0.75)
         };
-        return ring;
     }
 
     private static void Animate(Ellipse ring, double seconds)

@@ -298,12 +298,11 @@ public sealed class MeetingIntelligenceWindow : Window
                 SetColumnOf(followUp, 1)
             }
         };
-        StackPanel section = new()
+        return new StackPanel
         {
             Margin = new Thickness(0, 0, 0, 14),
             Children = { header, _actionsList, _noActions }
         };
-        return section;
     }
 
     private Avalonia.Controls.Control AskSection()
@@ -313,7 +312,7 @@ public sealed class MeetingIntelligenceWindow : Window
         Grid.SetColumn(_askButton, 1);
         input.Children.Add(_askButton);
 
-        StackPanel section = new()
+        return new StackPanel
         {
             Margin = new Thickness(0, 0, 0, 14),
             Children =
@@ -324,16 +323,14 @@ public sealed class MeetingIntelligenceWindow : Window
                 _answerPanel
             }
         };
-        return section;
     }
 
     private Avalonia.Controls.Control TranscriptSection()
     {
-        StackPanel section = new()
+        return new StackPanel
         {
             Children = { _transcriptToggle, _transcript }
         };
-        return section;
     }
 
     // ════════════════════════════════════════════════════════════════════════

@@ -136,10 +136,8 @@ public sealed class MessageSearchWindow : Window
             card.Children.Add(ParityUi.Text(string.IsNullOrEmpty(hit.FileName) ? hit.Snippet : $"📎 {hit.FileName}  {hit.Snippet}"));
             var row = ParityUi.Row(card);
             row.Cursor = new Cursor(StandardCursorType.Hand);
-            // A local copy per iteration gives each handler its own hit.
-            var target = hit;
             // The window closes only after the chat has finished opening the result.
-            row.PointerPressed += async (_, _) => { await _chat.OpenSearchResultAsync(target); Close(); };
+            row.PointerPressed += async (_, _) => { await _chat.OpenSearchResultAsync(hit); Close(); };
             _results.Children.Add(row);
         }
     }
@@ -188,11 +186,10 @@ public sealed class SavedMessagesWindow : Window
             card.Children.Add(ParityUi.Text($"{saved.ConversationTitle} · {saved.SenderName} · {ParityUi.Local(saved.SentAtUtc)}", 12, opacity: 0.6));
             card.Children.Add(ParityUi.Text(saved.Preview));
             var actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 4 };
-            var item = saved;
             // Going to a message closes the window. Removing it leaves the window open, and the
             // collection change redraws the list.
-            actions.Children.Add(ParityUi.Link("Go to", () => { _chat.GoToSavedCommand.Execute(item); Close(); }));
-            actions.Children.Add(ParityUi.Link("Remove", () => _ = _chat.RemoveSavedCommand.ExecuteAsync(item), WpfMenu.Danger));
+            actions.Children.Add(ParityUi.Link("Go to", () => { _chat.GoToSavedCommand.Execute(saved); Close(); }));
+            actions.Children.Add(ParityUi.Link("Remove", () => _ = _chat.RemoveSavedCommand.ExecuteAsync(saved), WpfMenu.Danger));
             card.Children.Add(actions);
             _list.Children.Add(ParityUi.Row(card));
         }

@@ -569,9 +569,8 @@ public sealed class ScheduleMeetingWindow : MeetingDialogWindow
         foreach (AttachItem att in _attachments)
         {
             var remove = new Button { Padding = new Thickness(4, 0), Margin = new Thickness(4, 0, 0, 0), Background = Brushes.Transparent, BorderThickness = new Thickness(0), Content = new MaterialIcon { Kind = MaterialIconKind.Close, Width = 12, Height = 12, Foreground = new SolidColorBrush(Color.Parse("#333333")) } };
-            AttachItem captured = att;
             // Removing a file rebuilds the whole chip list from _attachments.
-            remove.Click += (_, _) => { _attachments.Remove(captured); RenderAttachments(); };
+            remove.Click += (_, _) => { _attachments.Remove(att); RenderAttachments(); };
             _attachList.Children.Add(new Border
             {
                 Background = new SolidColorBrush(Color.Parse("#EEF3FD")),
@@ -583,7 +582,7 @@ public sealed class ScheduleMeetingWindow : MeetingDialogWindow
                     Orientation = Avalonia.Layout.Orientation.Horizontal,
                     Children =
                     {
-                        new TextBlock { Text = captured.Name, FontSize = 11, VerticalAlignment = VerticalAlignment.Center, MaxWidth = 140, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, Foreground = new SolidColorBrush(Color.Parse("#333333")) },
+                        new TextBlock { Text = att.Name, FontSize = 11, VerticalAlignment = VerticalAlignment.Center, MaxWidth = 140, TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis, Foreground = new SolidColorBrush(Color.Parse("#333333")) },
                         remove,
                     },
                 },
