@@ -255,8 +255,6 @@ public partial class CalendarWindow : Window
             // company holidays get a Delete action; public holidays are read-only.
             foreach (var holiday in dayHolidays)
             {
-                // Each handler gets its own copy of the item it acts on.
-                var localHoliday = holiday;
                 var chip = new Border
                 {
                     Background = HolidayBrush,
@@ -276,7 +274,7 @@ public partial class CalendarWindow : Window
                 };
                 // Marking the event handled stops the click from bubbling to the cell, which would
                 // otherwise switch to the day view.
-                chip.MouseLeftButtonUp += async (_, e) => { e.Handled = true; await OnHolidayClickedAsync(localHoliday); };
+                chip.MouseLeftButtonUp += async (_, e) => { e.Handled = true; await OnHolidayClickedAsync(holiday); };
                 stack.Children.Add(chip);
             }
 
@@ -285,7 +283,6 @@ public partial class CalendarWindow : Window
             const int maxShown = 3;
             foreach (var entry in dayEntries.Take(maxShown))
             {
-                var localEntry = entry;
                 var eventBlock = new Border
                 {
                     Background = BrushFor(entry.EventType),
@@ -309,7 +306,7 @@ public partial class CalendarWindow : Window
                 eventBlock.MouseLeftButtonUp += (sender, e) =>
                 {
                     e.Handled = true; // don't let the cell's open-day handler also fire
-                    ShowEntryMenu(localEntry, (FrameworkElement)sender);
+                    ShowEntryMenu(entry, (FrameworkElement)sender);
                 };
                 stack.Children.Add(eventBlock);
             }
@@ -405,7 +402,6 @@ public partial class CalendarWindow : Window
             // company/public holidays sit in the header below the day label
             foreach (var holiday in _holidays.Where(h => h.Date.Date == date))
             {
-                var localHoliday = holiday;
                 var chip = new Border
                 {
                     Background = HolidayBrush,
@@ -425,7 +421,7 @@ public partial class CalendarWindow : Window
                         MaxWidth = 180
                     }
                 };
-                chip.MouseLeftButtonUp += async (_, e) => { e.Handled = true; await OnHolidayClickedAsync(localHoliday); };
+                chip.MouseLeftButtonUp += async (_, e) => { e.Handled = true; await OnHolidayClickedAsync(holiday); };
                 headerCell.Children.Add(chip);
             }
 
@@ -556,11 +552,10 @@ public partial class CalendarWindow : Window
                 // Blocks are at least 20 px tall, so a short entry stays clickable. The −2 px
                 // leaves a gap before a back-to-back entry.
                 block.Height = Math.Max(20, (segEnd - segStart).TotalHours * HourHeight - 2);
-                var localEntry = entry;
                 block.MouseLeftButtonUp += (s, e) =>
                 {
                     e.Handled = true;
-                    ShowEntryMenu(localEntry, (FrameworkElement)s);
+                    ShowEntryMenu(entry, (FrameworkElement)s);
                 };
                 block.MouseEnter += (_, _) => block.Opacity = 1.0; // un-transparent on hover
                 block.MouseLeave += (_, _) => block.Opacity = 0.95;
