@@ -32,12 +32,13 @@ internal static unsafe partial class MacNative
         catch { return false; }
     }
 
-    private static void Call(Action action, string what)
+    /// <summary>False when the call was skipped or threw, so a caller waiting on a callback can stop waiting.</summary>
+    private static bool Call(Action action, string what)
     {
         // Every wrapped call is skipped entirely when the library did not load.
-        if (!IsAvailable) return;
-        try { action(); }
-        catch (Exception ex) { Program.Log("[Native] " + what + " failed: " + ex.Message); }
+        if (!IsAvailable) return false;
+        try { action(); return true; }
+        catch (Exception ex) { Program.Log("[Native] " + what + " failed: " + ex.Message); return false; }
     }
 
     /// <summary>
@@ -68,12 +69,8 @@ internal static unsafe partial class MacNative
         _touchId = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         // The native call reports back through OnTouchId; this task stays pending until that
         // callback fires, or ends false when the call itself fails.
-        try { var b = Utf8(reason); fixed (byte* p = b) mx_touchid_authenticate(p, &OnTouchId); }
-        catch (Exception ex)
-        {
-            Program.Log("[Native] Touch ID failed: " + ex.Message);
+        if (!Call(() => { var b = Utf8(reason); fixed (byte* p = b) mx_touchid_authenticate(p, &OnTouchId); }, "Touch ID"))
             _touchId.TrySetResult(false);
-        }
         return _touchId.Task;
     }
 
@@ -98,12 +95,8 @@ internal static unsafe partial class MacNative
         _micPermission = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
         // Passes OnMicPermission as an unmanaged function pointer, which needs its
         // UnmanagedCallersOnly attribute.
-        try { mx_microphone_permission(&OnMicPermission); }
-        catch (Exception ex)
-        {
-            Program.Log("[Native] microphone permission failed: " + ex.Message);
+        if (!Call(() => mx_microphone_permission(&OnMicPermission), "microphone permission"))
             _micPermission.TrySetResult(false);
-        }
         return _micPermission.Task;
     }
 
