@@ -348,7 +348,7 @@ public partial class SignalRChatService
         {
             await _connection.InvokeAsync("MarkConversationRead", conversationId, uptoMessageId);
         }
-        catch (HubException ex) when (ex.Message.Contains("Method does not exist", StringComparison.OrdinalIgnoreCase))
+        catch (Exception ex) when (IsMissingHubMethod(ex))
         {
             // Only the missing-method answer disables read receipts. Any other error is dropped
             // below, and the next call tries again.
