@@ -175,17 +175,7 @@ public sealed class MeetingLobbyViewModel : ViewModelBase, IDisposable
 
         Error = null;
         // A null result sets no error, and the refresh below still runs.
-        LobbyDecisionResult? result;
-        try
-        {
-            result = await _chat.DecideMeetingGuestAsync(_roomName, guest.RequestId, admit);
-        }
-        catch (Exception ex)
-        {
-            Log.Warning("[Lobby] decision failed for {Room}: {Type}", _roomName, ex.GetType().Name);
-            Error = "The decision could not be sent.";
-            result = null;
-        }
+        LobbyDecisionResult? result = await SendDecisionAsync(guest, admit);
         if (result is not null && !result.Ok)
         {
             // «No longer waiting» is the benign, common case — the guest left,
@@ -214,18 +204,28 @@ public sealed class MeetingLobbyViewModel : ViewModelBase, IDisposable
         {
             // Each result is ignored. A guest who already left simply stays off the refreshed
             // list.
-            try
-            {
-                await _chat.DecideMeetingGuestAsync(_roomName, guest.RequestId, admit: true);
-            }
-            catch (Exception ex)
-            {
-                Log.Warning("[Lobby] decision failed for {Room}: {Type}", _roomName, ex.GetType().Name);
-                Error = "The decision could not be sent.";
-            }
+            await SendDecisionAsync(guest, admit: true);
         }
 
         await RefreshAsync();
+    }
+
+    /// <summary>
+    /// The server's answer, or null. A decision that cannot be sent at all (the connection is
+    /// gone) is logged and shown in <see cref="Error"/> instead of escaping the command.
+    /// </summary>
+    private async Task<LobbyDecisionResult?> SendDecisionAsync(MeetingLobbyGuest guest, bool admit)
+    {
+        try
+        {
+            return await _chat.DecideMeetingGuestAsync(_roomName, guest.RequestId, admit);
+        }
+        catch (Exception ex)
+        {
+            Log.Warning("[Lobby] decision failed for {Room}: {Type}", _roomName, ex.GetType().Name);
+            Error = "The decision could not be sent.";
+            return null;
+        }
     }
 
     // Raised for every room's lobby; this view model only cares about its own.
