@@ -17,7 +17,6 @@ public partial class LockScreenWindow : Window
     /// Non-null while a retry lockout is running; every unlock path returns early while it is set.
     /// </summary>
     private          DateTime?         _retryAt;
-    private          bool              _unlocking;
 
     public LockScreenWindow(AppLockService appLock)
     {
@@ -56,11 +55,10 @@ public partial class LockScreenWindow : Window
     {
         // Also guards the Enter key path, which calls this handler directly even while the button
         // is disabled.
-        if (_retryAt != null || _unlocking) return;
+        if (_retryAt != null || !UnlockButton.IsEnabled) return;
         var pin = PinBox.Password;
         if (string.IsNullOrEmpty(pin)) return;
 
-        _unlocking = true;
         UnlockButton.IsEnabled = false;
         try
         {
@@ -97,7 +95,6 @@ public partial class LockScreenWindow : Window
             // Stays disabled if this attempt started a countdown; the countdown re-enables it when
             // it expires.
             UnlockButton.IsEnabled = _retryAt == null;
-            _unlocking = false;
         }
     }
 
