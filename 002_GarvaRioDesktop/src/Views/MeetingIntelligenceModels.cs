@@ -12,7 +12,9 @@ public sealed class MiTranscriptLine
     /// A minute-and-second label, so 75000 ms shows as "1:15"; offsets of an hour or more use
     /// "h:mm:ss", so 3,725,000 ms shows as "1:02:05".
     /// </summary>
-    public string TimeLabel => TimeSpan.FromMilliseconds(StartOffsetMs).ToString(StartOffsetMs >= 3_600_000 ? @"h\:mm\:ss" : @"m\:ss");
+    public string TimeLabel => OffsetLabel(StartOffsetMs);
+    /// <summary>The label of any offset into the meeting; citations and action items use it too.</summary>
+    internal static string OffsetLabel(int ms) => TimeSpan.FromMilliseconds(ms).ToString(ms >= 3_600_000 ? @"h\:mm\:ss" : @"m\:ss");
     public string SpeakerLabel { get; set; } = "";
     public string Text { get; set; } = "";
 }
@@ -29,7 +31,7 @@ public sealed class MiCitation
     /// Same form as the transcript, followed by the speaker, so 75000 ms from a speaker "A"
     /// reads "1:15 - A".
     /// </summary>
-    public string Label => $"{TimeSpan.FromMilliseconds(StartOffsetMs).ToString(StartOffsetMs >= 3_600_000 ? @"h\:mm\:ss" : @"m\:ss")} - {SpeakerLabel}";
+    public string Label => $"{MiTranscriptLine.OffsetLabel(StartOffsetMs)} - {SpeakerLabel}";
 }
 
 /// <summary>An answer with its supporting citations.</summary>
@@ -73,7 +75,7 @@ public sealed class MiActionItem
     /// Null when there is no source offset, so the view can tell "no timestamp" apart from "0:00".
     /// </summary>
     public string? TimestampLabel => SourceStartOffsetMs.HasValue
-        ? TimeSpan.FromMilliseconds(SourceStartOffsetMs.Value).ToString(SourceStartOffsetMs.Value >= 3_600_000 ? @"h\:mm\:ss" : @"m\:ss")
+        ? MiTranscriptLine.OffsetLabel(SourceStartOffsetMs.Value)
         : null;
 }
 

@@ -10,7 +10,9 @@ public sealed class MiTranscriptLine
     /// <summary>
     /// Offsets of an hour or more use "h:mm:ss", so 3,725,000 ms shows as "1:02:05".
     /// </summary>
-    public string TimeLabel      => TimeSpan.FromMilliseconds(StartOffsetMs).ToString(StartOffsetMs >= 3_600_000 ? @"h\:mm\:ss" : @"m\:ss");
+    public string TimeLabel      => OffsetLabel(StartOffsetMs);
+    /// <summary>The label of any offset into the meeting; citations and action items use it too.</summary>
+    internal static string OffsetLabel(int ms) => TimeSpan.FromMilliseconds(ms).ToString(ms >= 3_600_000 ? @"h\:mm\:ss" : @"m\:ss");
     public string SpeakerLabel   { get; set; } = "";
     public string Text           { get; set; } = "";
 }
@@ -24,7 +26,7 @@ public sealed class MiCitation
     /// <summary>
     /// Same rule as transcript lines: 90,500 ms gives "1:30 - " followed by the speaker.
     /// </summary>
-    public string Label         => $"{TimeSpan.FromMilliseconds(StartOffsetMs).ToString(StartOffsetMs >= 3_600_000 ? @"h\:mm\:ss" : @"m\:ss")} - {SpeakerLabel}";
+    public string Label         => $"{MiTranscriptLine.OffsetLabel(StartOffsetMs)} - {SpeakerLabel}";
 }
 
 public sealed class MiAnswer
@@ -58,7 +60,7 @@ public sealed class MiActionItem
     /// Null when there is no source offset; TimestampVisibility collapses the label in that case.
     /// </summary>
     public string?  TimestampLabel       => SourceStartOffsetMs is { } ms
-        ? TimeSpan.FromMilliseconds(ms).ToString(ms >= 3_600_000 ? @"h\:mm\:ss" : @"m\:ss")
+        ? MiTranscriptLine.OffsetLabel(ms)
         : null;
     public Visibility TimestampVisibility =>
         SourceStartOffsetMs is not null ? Visibility.Visible : Visibility.Collapsed;
