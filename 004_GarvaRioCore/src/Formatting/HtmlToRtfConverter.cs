@@ -48,7 +48,6 @@ public static class HtmlToRtfConverter
                 var tagParts = part.Trim('<', '>', '/').Split(new[] { ' ' }, 2);
                 var tagName = tagParts[0].ToLowerInvariant();
                 bool isClosing = part.StartsWith("</", StringComparison.Ordinal);
-                bool isSelfClosing = part.EndsWith("/>", StringComparison.Ordinal);
 
                 switch (tagName)
                 {
@@ -99,10 +98,9 @@ public static class HtmlToRtfConverter
                         if (isClosing) rtfContent.Append(@"\par ");
                         break;
                     case "br":
-                        if (!isSelfClosing) rtfContent.Append(@"\line ");
+                        rtfContent.Append(@"\line ");
                         break;
                 }
-                if (isSelfClosing && tagName == "br") rtfContent.Append(@"\line ");
             }
             else
             {
