@@ -74,6 +74,13 @@ public sealed class ChatViewModelTests : StandInTests
         await danielChat.SendDirectMessageAsync(daniel.Id.ToString(), asha.Id.ToString(), "Lunch at one?");
         await Eventually(() => danielRow.UnreadCount == 1);
         Assert.DoesNotContain(await _ui.Read(() => chat.CurrentMessages.ToList()), m => m.Content == "Lunch at one?");
+
+        // The same text sent again is a second message, also once the chat is opened again.
+        await SendAsync(chat, "Hello Ben");
+        await _ui.InvokeAsync(() => chat.SelectedChatUser = danielRow);
+        await _ui.InvokeAsync(() => chat.SelectedChatUser = chat.FilteredChats.Single(c => c.StringId == ben.Id.ToString()));
+        await Eventually(() => chat.CurrentMessages.Any(m => m.Content == "Are you there?"));
+        Assert.Equal(2, await _ui.Read(() => chat.CurrentMessages.Count(m => m.Content == "Hello Ben")));
         Assert.Empty(_ui.Faults);
     }
 

@@ -1742,10 +1742,11 @@ public partial class ChatViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Two messages count as the same when their ids match. Otherwise conversation, sender and type
-    /// must match, plus one of: the same attachment URL; the same file name within 120 s; or the
-    /// same text, no attachments and within 120 s. Example: "ok" at 10:00:05 and "ok" at 10:00:07
-    /// match; "ok" three minutes later does not.
+    /// Two messages count as the same when their ids match. Otherwise one must still wait for its
+    /// send while the other does not, conversation, sender and type must match, plus one of: the
+    /// same attachment URL; the same file name within 120 s; or the same text, no attachments and
+    /// within 120 s. Example: a pending "ok" at 10:00:05 and a sent "ok" at 10:00:07 match; two
+    /// sent "ok"s, or "ok" three minutes later, do not.
     /// </summary>
     private static bool IsSameMessage(ChatMessage? existing, ChatMessage? incoming)
     {
@@ -1754,6 +1755,9 @@ public partial class ChatViewModel : ViewModelBase
         if (existing.ConversationId != incoming.ConversationId) return false;
         if (existing.SenderId != incoming.SenderId) return false;
         if (existing.Type != incoming.Type) return false;
+        // Only a copy still waiting for its send can stand for the stored copy of the same message;
+        // two sent (or two waiting) messages with their own ids are two messages, whatever they say.
+        if (existing.IsSyncPending == incoming.IsSyncPending) return false;
 
         if (!string.IsNullOrEmpty(existing.AttachmentUrl) &&
             existing.AttachmentUrl == incoming.AttachmentUrl)
