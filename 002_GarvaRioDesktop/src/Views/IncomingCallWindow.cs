@@ -115,6 +115,9 @@ public sealed class IncomingCallWindow : Window
         // Stopping on every close, including a remote cancel, keeps a late tick from firing Finish
         // on a closed window.
         Closed += (_, _) => _timeout.Stop();
+        // Closing the window from its title bar is a refusal, as the Decline button is; only Finish
+        // and CloseRemotely close it from code.
+        Closing += (_, e) => { if (!e.IsProgrammatic) Accepted = false; };
     }
 
     /// <summary>Called when the caller cancelled before we answered.</summary>

@@ -15,6 +15,7 @@ namespace GarvaRio.WPF.Views
         };
 
         private readonly System.Windows.Threading.DispatcherTimer _timeoutTimer;
+        private bool _closedRemotely;
 
         public CallInvite Invite { get; }
         public bool? Accepted { get; private set; }
@@ -53,6 +54,8 @@ namespace GarvaRio.WPF.Views
             };
             Loaded += (_, _) => _timeoutTimer.Start();
             Closed += (_, _) => _timeoutTimer.Stop();
+            // Closing the prompt from its title bar is a refusal, as the Decline button is.
+            Closing += (_, _) => { if (!_closedRemotely) Accepted ??= false; };
         }
 
         private void OnAcceptClick(object sender, RoutedEventArgs e)
@@ -72,6 +75,7 @@ namespace GarvaRio.WPF.Views
         /// </summary>
         public void CloseRemotely()
         {
+            _closedRemotely = true;
             Close();
         }
 
