@@ -220,7 +220,13 @@ public sealed class RichComposer : UserControl
     // Loads the page once, then flushes the commands queued while it was starting up.
     private void OnAttachedToTree(object? sender, VisualTreeAttachmentEventArgs e)
     {
-        if (_loaded) return;
+        // Attached again: the page is still loaded, so only the drain that the detach stopped
+        // starts again.
+        if (_loaded)
+        {
+            _bridge.Resume();
+            return;
+        }
         _loaded = true;
         // The bridge is loaded only once per control.
         _bridge.Load(Page);
@@ -241,8 +247,8 @@ public sealed class RichComposer : UserControl
 
     private void OnDetachedFromTree(object? sender, VisualTreeAttachmentEventArgs e)
     {
-        // The bridge is disposed on detach, but _loaded stays true, so attaching again does not
-        // load the page a second time.
+        // The bridge is disposed on detach, but _loaded stays true, so attaching again resumes it
+        // instead of loading the page a second time.
         _bridge.Dispose();
     }
 }

@@ -109,4 +109,7 @@ public sealed class WebBridge : IDisposable
 	}
 
 	public void Dispose() => _timer.Stop();
+
+	/// <summary>Starts the outbox drain again after <see cref="Dispose"/>, for a page that is still loaded.</summary>
+	public void Resume() => _timer.Start();
 }
