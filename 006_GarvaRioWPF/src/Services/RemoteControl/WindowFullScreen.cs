@@ -95,19 +95,16 @@ internal sealed class WindowFullScreen
         _window.Topmost = _topmost;
         _window.WindowStyle = _style;
         _window.ResizeMode = _resize;
-        // A maximized window gets its state back, and WPF keeps its restore size. Only a normal
-        // window needs the saved bounds reapplied.
+        // The saved normal bounds are reapplied first: Enter resized the normal window to the
+        // monitor, so a maximized window would otherwise un-maximize to the monitor's size.
+        _window.WindowState = WindowState.Normal;
+        _window.Left = _bounds.Left;
+        _window.Top = _bounds.Top;
+        _window.Width = _bounds.Width;
+        _window.Height = _bounds.Height;
         if (_state == WindowState.Maximized)
         {
             _window.WindowState = WindowState.Maximized;
-        }
-        else
-        {
-            _window.WindowState = WindowState.Normal;
-            _window.Left = _bounds.Left;
-            _window.Top = _bounds.Top;
-            _window.Width = _bounds.Width;
-            _window.Height = _bounds.Height;
         }
     }
 
