@@ -1742,11 +1742,11 @@ public partial class ChatViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Two messages count as the same when their ids match. Otherwise one must still wait for its
-    /// send while the other does not, conversation, sender and type must match, plus one of: the
-    /// same attachment URL; the same file name within 120 s; or the same text, no attachments and
-    /// within 120 s. Example: a pending "ok" at 10:00:05 and a sent "ok" at 10:00:07 match; two
-    /// sent "ok"s, or "ok" three minutes later, do not.
+    /// Two messages count as the same when their ids match. Otherwise conversation, sender and type
+    /// must match, exactly one of the two must still wait for its send, plus one of: the same
+    /// attachment URL; the same file name within 120 s; or the same text, no attachments and within
+    /// 120 s. Example: a pending "ok" at 10:00:05 and a sent "ok" at 10:00:07 match; two sent "ok"s,
+    /// or "ok" three minutes later, do not.
     /// </summary>
     private static bool IsSameMessage(ChatMessage? existing, ChatMessage? incoming)
     {
